@@ -1,0 +1,9 @@
+namespace EVVETEC.Application;
+
+internal static class StringPathExtensions
+{
+    /// <summary>
+    /// True only when the path is non-blank and names an existing file; directories give false.
+    /// </summary>
+    public static bool HasValueOrExists(this string? path) => !string.IsNullOrWhiteSpace(path) && File.Exists(path);
+}

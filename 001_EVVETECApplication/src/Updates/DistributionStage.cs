@@ -1,0 +1,20 @@
+namespace EVVETEC.Application.Updates;
+
+/// <summary>
+/// Stages of an update, from not configured through checking, download and verify to apply, ending
+/// in Completed, Cancelled or Failed.
+/// </summary>
+public enum DistributionStage
+{
+    NotConfigured,
+    Checking,
+    UpToDate,
+    Available,
+    Downloading,
+    Verifying,
+    Ready,
+    Applying,
+    Completed,
+    Cancelled,
+    Failed
+}
