@@ -12,6 +12,16 @@ public sealed class AuthResult
 public sealed class UserInfo
 {
     public string UserId { get; set; } = string.Empty;
+    /// <summary>
+    /// The account id as reporting keys it: the same digits the API client sends as the last known
+    /// user id.
+    /// </summary>
+    public string EVVETECUserId => UserId;
+    /// <summary>Numeric account id; 0 when UserId is not a plain positive number.</summary>
+    public long Id => long.TryParse(UserId, System.Globalization.NumberStyles.None,
+        System.Globalization.CultureInfo.InvariantCulture, out long id) ? id : 0;
+    /// <summary>Kind of account the session belongs to, when the sign-in names one.</summary>
+    public string? ParentKind { get; set; }
     public string Username { get; set; } = string.Empty;
     public string DisplayName { get; set; } = string.Empty;
     public string? AvatarUrl { get; set; }

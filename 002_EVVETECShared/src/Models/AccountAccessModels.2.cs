@@ -16,7 +16,13 @@ public enum AccountAccessStatus
     /// StatusUnknown is distinct from BackendUnavailable: one means the status could not be
     /// classified, the other that the service could not be reached.
     /// </summary>
-    StatusUnknown
+    StatusUnknown,
+    Unauthorized,
+    Forbidden,
+    SessionCapacity,
+    ForumConfigurationError,
+    Pending,
+    TransportSecurityFailure
 }
 
 /// <summary>Protected operation category used during account-status resolution.</summary>
@@ -30,5 +36,6 @@ public enum AccountAccessOperation
     DownloadAuthorization,
     Install,
     PatchUpdate,
-    LanguageFiles
+    LanguageFiles,
+    SessionHeartbeat
 }

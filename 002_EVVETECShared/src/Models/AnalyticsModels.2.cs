@@ -36,7 +36,8 @@ public enum AnalyticsEventType
     [JsonStringEnumMemberName("patch_remove_completed")] PatchRemoveCompleted,
     [JsonStringEnumMemberName("patch_removed_due_to_account_restriction")] PatchRemovedDueToAccountRestriction,
     [JsonStringEnumMemberName("update_check_completed")] UpdateCheckCompleted,
-    [JsonStringEnumMemberName("launcher_operation_failed")] LauncherOperationFailed
+    [JsonStringEnumMemberName("launcher_operation_failed")] LauncherOperationFailed,
+    [JsonStringEnumMemberName("patch_verify_failed")] PatchVerifyFailed
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<AnalyticsResultKind>))]

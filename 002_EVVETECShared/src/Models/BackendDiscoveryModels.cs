@@ -20,7 +20,10 @@ public enum CatalogPatchState
     UpdateAvailable = 2,
     AccessRevoked = 3,
     ComingSoon = 4,
-    CompatibilityUnknown = 5
+    CompatibilityUnknown = 5,
+    UnsafeDownload = 6,
+    Unchecked = 7,
+    UnsupportedGame = 8
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<ForumReplyEntitlementStatus>))]
@@ -32,5 +35,6 @@ public enum ForumReplyEntitlementStatus
     [JsonStringEnumMemberName("FORUM_THREAD_NOT_CONFIGURED")] ThreadNotConfigured,
     [JsonStringEnumMemberName("FORUM_REPLY_REQUIRED")] ReplyRequired,
     [JsonStringEnumMemberName("FORUM_REPLY_VERIFIED")] ReplyVerified,
-    [JsonStringEnumMemberName("FORUM_CHECK_UNAVAILABLE")] CheckUnavailable
+    [JsonStringEnumMemberName("FORUM_CHECK_UNAVAILABLE")] CheckUnavailable,
+    [JsonStringEnumMemberName("FORUM_REPLY_REJECTED")] Rejected
 }

@@ -28,7 +28,8 @@ public enum StoreLocatorStatus
     NotFound,
     NotConfigured,
     NotImplemented,
-    Error
+    Error,
+    Ambiguous
 }
 
 public enum ReleaseChannel

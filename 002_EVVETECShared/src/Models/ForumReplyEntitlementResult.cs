@@ -23,6 +23,9 @@ public sealed class ForumReplyEntitlementResult
     [JsonPropertyName("checkedAt")]
     public DateTimeOffset? CheckedAt { get; set; }
 
+    [JsonPropertyName("verifiedAt")]
+    public DateTimeOffset? VerifiedAt { get; set; }
+
     [JsonPropertyName("cached")]
     public bool Cached { get; set; }
 

@@ -222,3 +222,34 @@ public sealed record GameObservationTechnical
     [JsonPropertyName("detectionSource"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? DetectionSource { get; init; }
     [JsonPropertyName("detectionConfidence"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? DetectionConfidence { get; init; }
 }
+
+/// <summary>
+/// A store-specific release of a game's patch; the catalog parser promotes the first variant to
+/// primary when none is marked.
+/// </summary>
+public sealed class GameReleaseVariantDefinition
+{
+    [JsonPropertyName("variantKey")]
+    public string VariantKey { get; set; } = string.Empty;
+
+    [JsonPropertyName("label")]
+    public string Label { get; set; } = string.Empty;
+
+    [JsonPropertyName("storefront")]
+    public string Storefront { get; set; } = "steam";
+
+    [JsonPropertyName("targetBuildId")]
+    public string? TargetBuildId { get; set; }
+
+    [JsonPropertyName("patchVersion")]
+    public string PatchVersion { get; set; } = string.Empty;
+
+    [JsonPropertyName("releaseId")]
+    public string? ReleaseId { get; set; }
+
+    [JsonPropertyName("isPrimary")]
+    public bool IsPrimary { get; set; }
+
+    [JsonIgnore]
+    public string DisplayLabel => string.IsNullOrWhiteSpace(PatchVersion) ? Label : $"{Label} ({PatchVersion})";
+}

@@ -6,7 +6,11 @@ public enum FolderValidationStatus
     Valid = 0,
     Invalid = 1,
     VersionUnsupported = 2,
-    NotModifiable = 3
+    NotModifiable = 3,
+    Mismatched = 4,
+    Ambiguous = 5,
+    Warning = 6,
+    Error = 7
 }
 
 /// <summary>Engine family a game is built on.</summary>
@@ -45,7 +49,9 @@ public enum GamePublishStatus
     Packaged = 2,
     Tested = 3,
     Published = 4,
-    Archived = 5
+    Archived = 5,
+    ComingSoon = 6,
+    DownloadOnly = 7
 }
 
 /// <summary>Audience that may see a catalog game.</summary>

@@ -20,5 +20,7 @@ public enum InstallState
     Validating,
     Completed,
     Failed,
-    Restoring
+    Restoring,
+    Queued,
+    Preparing
 }

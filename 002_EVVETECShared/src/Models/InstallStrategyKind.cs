@@ -16,5 +16,11 @@ public enum InstallStrategyKind
     PatchworkText,
     BepInExPlugin,
     ManifestDriven,
-    UnityAssetInjection
+    UnityAssetInjection,
+    FileSync,
+    ArchiveExtract,
+    BatchMove,
+    SteamDepotCopy,
+    LocalServerPassthroughProxy,
+    AddressablesOriginalCacheProtection
 }

@@ -2,14 +2,12 @@ using System.Text.Json.Serialization;
 
 namespace EVVETEC.Shared.Models;
 
-public sealed class LanguageFileSourceDefinition
+/// <summary>
+/// A language file as a signed patch manifest lists it; LanguageFileSourceDefinition adds the
+/// editorial fields.
+/// </summary>
+public class LanguageFileManifestEntry
 {
-    [JsonPropertyName("id")]
-    public string Id { get; set; } = string.Empty;
-
-    [JsonPropertyName("displayName")]
-    public string DisplayName { get; set; } = string.Empty;
-
     /// <summary>
     /// Defaults to Turkish when the definition omits a language.
     /// </summary>
@@ -21,9 +19,6 @@ public sealed class LanguageFileSourceDefinition
 
     [JsonPropertyName("sourceType")]
     public LanguageFileSourceType SourceType { get; set; }
-
-    [JsonPropertyName("sourceUrl")]
-    public string? SourceUrl { get; set; }
 
     [JsonPropertyName("resourceId")]
     public string? ResourceId { get; set; }
@@ -48,6 +43,18 @@ public sealed class LanguageFileSourceDefinition
     /// </summary>
     [JsonPropertyName("requiresAuthorization")]
     public bool RequiresAuthorization { get; set; }
+}
+
+public sealed class LanguageFileSourceDefinition : LanguageFileManifestEntry
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = string.Empty;
+
+    [JsonPropertyName("displayName")]
+    public string DisplayName { get; set; } = string.Empty;
+
+    [JsonPropertyName("sourceUrl")]
+    public string? SourceUrl { get; set; }
 
     [JsonPropertyName("description")]
     public string? Description { get; set; }

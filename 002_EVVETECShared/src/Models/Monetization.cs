@@ -54,3 +54,34 @@ public enum SupporterAccent
     [JsonStringEnumMemberName("slate")]
     LegacySlate
 }
+
+/// <summary>
+/// A contributor shown on a game's team tab. ForumUserId is null when the catalog row carries no
+/// positive id.
+/// </summary>
+public sealed class SupporterDefinition
+{
+    [JsonPropertyName("displayName")]
+    public string DisplayName { get; set; } = string.Empty;
+
+    [JsonPropertyName("roleOrTier")]
+    public string RoleOrTier { get; set; } = string.Empty;
+
+    [JsonPropertyName("forumUserId")]
+    public int? ForumUserId { get; set; }
+
+    [JsonPropertyName("forumProfileUrl")]
+    public string? ForumProfileUrl { get; set; }
+
+    [JsonPropertyName("displayOrder")]
+    public int DisplayOrder { get; set; }
+
+    [JsonPropertyName("enabled")]
+    public bool Enabled { get; set; } = true;
+
+    [JsonPropertyName("displayPublicly")]
+    public bool DisplayPublicly { get; set; } = true;
+
+    [JsonPropertyName("accent")]
+    public SupporterAccent Accent { get; set; }
+}

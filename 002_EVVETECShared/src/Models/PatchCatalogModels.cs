@@ -67,6 +67,49 @@ public sealed class PatchQuotaSnapshotResponse
     public List<ActivePatchInstallationItem> ActiveInstallations { get; set; } = new();
 }
 
+public sealed class ActivePatchInstallationItem
+{
+    [JsonPropertyName("gameId")]
+    public string GameId { get; set; } = string.Empty;
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// Body of installations/sync; Action is snapshot, install or uninstall, and the fields that an
+/// action does not use stay null.
+/// </summary>
+public sealed class PatchQuotaSyncRequest
+{
+    [JsonPropertyName("schemaVersion")]
+    public int SchemaVersion { get; set; } = 1;
+
+    [JsonPropertyName("action")]
+    public string Action { get; set; } = string.Empty;
+
+    [JsonPropertyName("reconcile")]
+    public bool Reconcile { get; set; }
+
+    [JsonPropertyName("installedGameIds")]
+    public List<string>? InstalledGameIds { get; set; }
+
+    [JsonPropertyName("activeGameIds")]
+    public List<string>? ActiveGameIds { get; set; }
+
+    [JsonPropertyName("gameId")]
+    public string? GameId { get; set; }
+
+    [JsonPropertyName("releaseId")]
+    public string? ReleaseId { get; set; }
+
+    [JsonPropertyName("variantKey")]
+    public string? VariantKey { get; set; }
+
+    [JsonPropertyName("patchVersion")]
+    public string? PatchVersion { get; set; }
+}
+
 public sealed class NativePlatformStatusSnapshot
 {
     public bool Operational { get; set; } = true;

@@ -114,3 +114,10 @@ public static class PatchCompatibilitySigningPayload
             values.Select(value => Convert.ToBase64String(Encoding.UTF8.GetBytes(value))));
     }
 }
+
+public static class PatchCompatibilityProfileVersion
+{
+    /// <summary>The verifier accepts only this policy version, and only approved profiles.</summary>
+    public const int CurrentPolicyVersion = 1;
+    public const string PendingApprovalStatus = "PENDING";
+}

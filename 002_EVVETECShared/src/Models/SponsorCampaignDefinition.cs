@@ -79,3 +79,60 @@ public sealed class GameFeedbackSubmissionResponse
     [JsonPropertyName("feedbackId")]
     public string? FeedbackId { get; set; }
 }
+
+public sealed class GameFeedbackSubmissionRequest
+{
+    [JsonPropertyName("gameId")]
+    public string GameId { get; set; } = string.Empty;
+
+    [JsonPropertyName("patchVersion")]
+    public string? PatchVersion { get; set; }
+
+    [JsonPropertyName("steamBuildId")]
+    public string? SteamBuildId { get; set; }
+
+    [JsonPropertyName("storefront")]
+    public string? Storefront { get; set; }
+
+    [JsonPropertyName("category")]
+    public string? Category { get; set; }
+
+    [JsonPropertyName("reasonLabel")]
+    public string? ReasonLabel { get; set; }
+
+    [JsonPropertyName("message")]
+    public string? Message { get; set; }
+
+    [JsonPropertyName("screenshotBase64")]
+    public string? ScreenshotBase64 { get; set; }
+
+    [JsonPropertyName("screenshotMimeType")]
+    public string? ScreenshotMimeType { get; set; }
+
+    [JsonPropertyName("clientVersion")]
+    public string? ClientVersion { get; set; }
+}
+
+/// <summary>
+/// A catalog or status announcement. Like a sponsor campaign, its window is active from StartsAt
+/// inclusive up to EndsAt exclusive, and a missing bound leaves that side open.
+/// </summary>
+public sealed class NativeAnnouncementDefinition
+{
+    public string Id { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public string Message { get; set; } = string.Empty;
+    public string Severity { get; set; } = "info";
+    public string? ActionLabel { get; set; }
+    public string? TargetGameId { get; set; }
+    public string? TargetUrl { get; set; }
+    public DateTimeOffset? StartsAt { get; set; }
+    public DateTimeOffset? EndsAt { get; set; }
+    public bool Enabled { get; set; } = true;
+    public string DisplayMode { get; set; } = "static";
+    public string ScrollSpeed { get; set; } = "normal";
+    public string? Badge { get; set; }
+
+    public bool IsActiveAt(DateTimeOffset utcNow) =>
+        Enabled && (!StartsAt.HasValue || StartsAt.Value <= utcNow) && (!EndsAt.HasValue || EndsAt.Value > utcNow);
+}

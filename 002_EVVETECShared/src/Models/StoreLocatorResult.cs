@@ -49,6 +49,12 @@ public sealed class StoreLocatorResult
 
     public bool IsUsable => Status == StoreLocatorStatus.FoundValid;
     /// <summary>
+    /// True when the store's own record led to an install folder that passed validation, with or
+    /// without a version warning.
+    /// </summary>
+    public bool StoreAccepted => Status is StoreLocatorStatus.FoundValid or StoreLocatorStatus.FoundUnsupportedVersion &&
+        !string.IsNullOrWhiteSpace(InstallPath);
+    /// <summary>
     /// True only for an unsupported-version find that has a path and a validation with no errors,
     /// and that was flagged by status, by a hash mismatch or by an unsupported version. Any
     /// validation error blocks installing even after the warning.

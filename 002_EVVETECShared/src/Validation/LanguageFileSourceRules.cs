@@ -84,9 +84,9 @@ public static partial class LanguageFileSourceRules
         switch (source.SourceType)
         {
             case LanguageFileSourceType.LocalFile:
-            case LanguageFileSourceType.InstalledLauncherRelativeFile:
+            case LanguageFileSourceType.LocalFolder:
             // These types are all located by a path or URL, so each needs SourceUrl.
-            case LanguageFileSourceType.PublicManifestUrl:
+            case LanguageFileSourceType.RemoteUrl:
                 if (string.IsNullOrWhiteSpace(source.SourceUrl))
                     errors.Add("Seçilen kaynak türü için kaynak yolu veya URL zorunludur.");
                 break;

@@ -61,13 +61,30 @@ public sealed class HttpAnalyticsClient : IAnalyticsClient
         }
 
         // This flush starts without being awaited, so Start does not block on the network.
-        Track(new AnalyticsEvent { EventType = AnalyticsEventType.LauncherStarted });
+        Track(new AnalyticsEvent { EventType = AnalyticsEventType.LauncherSessionStarted });
         _ = FlushAsync();
         _heartbeatTimer = new Timer(_ =>
         {
             Track(new AnalyticsEvent { EventType = AnalyticsEventType.LauncherHeartbeat });
             _ = FlushAsync();
         }, null, _heartbeatInterval, _heartbeatInterval);
+    }
+
+    /// <summary>
+    /// Opens the analytics session of one signed-in account: its id must be the same plain
+    /// positive number in both forms, otherwise no event could be attributed to it. The session then
+    /// starts (heartbeat and LauncherStarted) and its first batch is sent before this returns. The
+    /// account kind is not sent, because the batch format has no field for it.
+    /// </summary>
+    public async Task EstablishSessionAsync(string userId, string id, string? parentKind, CancellationToken ct = default)
+    {
+        if (string.IsNullOrWhiteSpace(userId) || !string.Equals(userId, id, StringComparison.Ordinal)
+            || !long.TryParse(id, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var numeric)
+            || numeric <= 0)
+            throw new OpenRightTokenException("Analitik oturumu için geçerli hesap bağlamı yok.");
+        ct.ThrowIfCancellationRequested();
+        Start();
+        await FlushAsync(ct).ConfigureAwait(false);
     }
 
     public void Track(AnalyticsEvent analyticsEvent)

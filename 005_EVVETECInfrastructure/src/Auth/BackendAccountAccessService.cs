@@ -83,7 +83,7 @@ public sealed class BackendAccountAccessService : IAccountAccessService
 				// here. A 401 is the only status treated as not signed in.
 				if (document == null || document.RootElement.ValueKind != JsonValueKind.Object)
 					return Completed(AccountAccessResult.Denied(
-						AccountAccessStatus.BackendProtocolError,
+						AccountAccessStatus.StatusUnknown,
 						authenticated: response.StatusCode != HttpStatusCode.Unauthorized,
 						reasonCode: "MALFORMED_RESPONSE", diagnostics: diagnostics));
 
@@ -100,14 +100,14 @@ public sealed class BackendAccountAccessService : IAccountAccessService
 				{
 					// A 403 passes through only the listed statuses. Anything else a 403 carries,
 					// including Active, is treated as a protocol error.
-					var mapped = status is AccountAccessStatus.Unauthenticated or AccountAccessStatus.OutOfScope
-						or AccountAccessStatus.Pending or AccountAccessStatus.Suspended or AccountAccessStatus.BackendUnavailable
-						? status : AccountAccessStatus.BackendProtocolError;
+					var mapped = status is AccountAccessStatus.SessionExpired or AccountAccessStatus.EntitlementDenied
+						or AccountAccessStatus.Pending or AccountAccessStatus.AccountRestricted or AccountAccessStatus.BackendUnavailable
+						? status : AccountAccessStatus.StatusUnknown;
 					return Completed(AccountAccessResult.Denied(mapped, authenticated,
 						reasonCode: reasonCode ?? AccountAccessResult.ToReasonCode(mapped), diagnostics: diagnostics));
 				}
 				if (!response.IsSuccessStatusCode)
-					return Completed(AccountAccessResult.Denied(AccountAccessStatus.BackendProtocolError, authenticated,
+					return Completed(AccountAccessResult.Denied(AccountAccessStatus.StatusUnknown, authenticated,
 						reasonCode: reasonCode ?? "UNEXPECTED_HTTP_STATUS", diagnostics: diagnostics));
 				if (status != AccountAccessStatus.Active)
 					return Completed(AccountAccessResult.Denied(status, authenticated,
@@ -124,7 +124,7 @@ public sealed class BackendAccountAccessService : IAccountAccessService
 				var isLauncherAdmin = TryReadBoolean(root, "isLauncherAdmin", out var adminValue) && adminValue;
 				if (!authenticated || !hasRequiredPositiveFields)
 					return Completed(AccountAccessResult.Denied(
-						AccountAccessStatus.BackendProtocolError,
+						AccountAccessStatus.StatusUnknown,
 						authenticated,
 						reasonCode: "INCOMPLETE_RESPONSE",
 						diagnostics: diagnostics));

@@ -252,11 +252,11 @@ public sealed class BackendForumReplyEntitlementService(
             // A forced refresh must never be accepted as a cache hit.
             var knownStatus = Enum.IsDefined(parsed.Status);
             var requiresThread =
-                parsed.Status is ForumReplyEntitlementStatus.Verified or ForumReplyEntitlementStatus.NotYetVerified;
+                parsed.Status is ForumReplyEntitlementStatus.ReplyVerified or ForumReplyEntitlementStatus.ReplyRequired;
             // Verified must match the Verified status, and both Verified and NotYetVerified must
             // name a positive thread id. Unknown enum values are rejected.
             var consistent = knownStatus
-                             && parsed.Verified == (parsed.Status == ForumReplyEntitlementStatus.Verified)
+                             && parsed.Verified == (parsed.Status == ForumReplyEntitlementStatus.ReplyVerified)
                              && (!requiresThread || parsed.ForumThreadId is > 0);
             if (!consistent || (forceRefresh && parsed.Cached))
             {
@@ -266,7 +266,7 @@ public sealed class BackendForumReplyEntitlementService(
             parsed.DiagnosticCorrelationId = correlationId;
             // The diagnostic reason is always overwritten, so a backend-supplied code is never
             // passed through.
-            parsed.DiagnosticReasonCode = parsed.Status == ForumReplyEntitlementStatus.Unavailable
+            parsed.DiagnosticReasonCode = parsed.Status == ForumReplyEntitlementStatus.CheckUnavailable
                 ? "FORUM_BACKEND_UNAVAILABLE"
                 : null;
             return parsed;
@@ -307,7 +307,7 @@ public sealed class BackendForumReplyEntitlementService(
         DiagnosticReasonCode = reason,
         DiagnosticCorrelationId = correlationId,
         GameId = gameId,
-        Status = ForumReplyEntitlementStatus.Unavailable,
+        Status = ForumReplyEntitlementStatus.CheckUnavailable,
         Verified = false,
         Cached = false,
         CheckedAt = DateTimeOffset.UtcNow,

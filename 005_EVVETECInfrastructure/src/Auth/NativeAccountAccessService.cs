@@ -44,7 +44,7 @@ public sealed class NativeAccountAccessService : IAccountAccessService
             if (user is null)
                 return new AccountAccessResult
                 {
-                    Status = AccountAccessStatus.LoginRequired,
+                    Status = AccountAccessStatus.SessionExpired,
                     ReasonCode = "SESSION_EXPIRED"
                 };
 

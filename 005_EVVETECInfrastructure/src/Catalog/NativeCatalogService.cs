@@ -304,7 +304,7 @@ public sealed class NativeCatalogService : ICatalogService
             bool isTestMode = HasTruthyTestFlag(game) || parsedExtras.HasTestModeRelease ||
                               (!string.IsNullOrWhiteSpace(availabilityLabel) && availabilityLabel.Equals("Test Modu", StringComparison.OrdinalIgnoreCase));
             entry.IsTestMode = isTestMode;
-            if (isTestMode) entry.ReleaseChannel = ReleaseChannel.Test;
+            if (isTestMode) entry.ReleaseChannel = ReleaseChannel.Qa;
 
             // Backend bakım/disabled kararı her zaman release kaydından
             // önce gelir: bakım oyunu test modu olsa bile indirilemez görünmelidir.
@@ -331,7 +331,7 @@ public sealed class NativeCatalogService : ICatalogService
                 {
                     entry.DownloadAvailable = true;
                     entry.IsAccessible = true;
-                    entry.ClientPatchState = CatalogPatchState.Available;
+                    entry.ClientPatchState = CatalogPatchState.Ready;
                     var upstreamStatus = availabilityStatus?.ToUpperInvariant();
                     // Only these four upstream statuses pass through; any other value becomes
                     // TEST_MODE or PUBLISHED.
@@ -360,7 +360,7 @@ public sealed class NativeCatalogService : ICatalogService
                 entry.DownloadAvailable = declaredDl ?? (_options.IsDeliveryConfigured &&
                                                          entry.Variants.Any(v => !string.IsNullOrWhiteSpace(v.ReleaseId)));
                 entry.IsAccessible = true;
-                entry.ClientPatchState = entry.DownloadAvailable ? CatalogPatchState.Available : CatalogPatchState.UnsafeDownload;
+                entry.ClientPatchState = entry.DownloadAvailable ? CatalogPatchState.Ready : CatalogPatchState.UnsafeDownload;
                 entry.AvailabilityStatus = !string.IsNullOrWhiteSpace(availabilityStatus) ? availabilityStatus!.ToUpperInvariant() : "TEST_MODE";
                 entry.AvailabilityLabel = !string.IsNullOrWhiteSpace(availabilityLabel) ? availabilityLabel! : "Test Modu";
                 entry.AvailabilityReason = !string.IsNullOrWhiteSpace(availabilityReason)
@@ -412,7 +412,7 @@ public sealed class NativeCatalogService : ICatalogService
             var campaigns = new List<SponsorCampaignDefinition>();
             foreach (var campaign in match.SponsorCampaigns)
                 campaigns.Add(campaign);
-            foreach (var campaign in catalog.SponsorCampaigns.Where(s => s.Placement == SponsorPlacement.GameDetail &&
+            foreach (var campaign in catalog.SponsorCampaigns.Where(s => s.Placement == SponsorPlacement.GameDetailSponsor &&
                          (string.IsNullOrEmpty(s.GameId) || string.Equals(s.GameId, match.GameId, StringComparison.OrdinalIgnoreCase) ||
                           string.Equals(s.GameId, match.Slug, StringComparison.OrdinalIgnoreCase))))
             {
@@ -806,8 +806,8 @@ public sealed class NativeCatalogService : ICatalogService
             {
                 "HOME_HERO_SECONDARY" => SponsorPlacement.HomeHeroSecondary,
                 "CATALOG_BANNER" => SponsorPlacement.CatalogBanner,
-                "GAME_DETAIL_SPONSOR" => SponsorPlacement.GameDetail,
-                _ => string.IsNullOrWhiteSpace(gameId) ? SponsorPlacement.CatalogBanner : SponsorPlacement.GameDetail
+                "GAME_DETAIL_SPONSOR" => SponsorPlacement.GameDetailSponsor,
+                _ => string.IsNullOrWhiteSpace(gameId) ? SponsorPlacement.CatalogBanner : SponsorPlacement.GameDetailSponsor
             };
             result.Add(new SponsorCampaignDefinition
             {
@@ -1118,7 +1118,7 @@ public sealed class NativeCatalogService : ICatalogService
         if (!string.IsNullOrWhiteSpace(game.EpicCatalogItemId) || !string.IsNullOrWhiteSpace(game.EpicAppName))
             stores.Add(new StoreDefinition { Provider = StoreProvider.Epic, IsEnabled = true, EpicCatalogItemId = game.EpicCatalogItemId, EpicAppName = game.EpicAppName });
         if (!string.IsNullOrWhiteSpace(game.GogProductId))
-            stores.Add(new StoreDefinition { Provider = StoreProvider.Gog, IsEnabled = true, GogProductId = game.GogProductId });
+            stores.Add(new StoreDefinition { Provider = StoreProvider.GOG, IsEnabled = true, GogProductId = game.GogProductId });
         // A manual store entry is added when no store id exists, or whenever the game is
         // downloadable or in test mode.
         if (stores.Count == 0 || game.DownloadAvailable || game.IsTestMode)

@@ -29,7 +29,7 @@ public static class AtomicStateFile
                     File.Move(temporary, path, overwrite: true);
                     return Task.CompletedTask;
                 },
-                cancellationToken: token).ConfigureAwait(false);
+                ct: token).ConfigureAwait(false);
         }
         finally { if (File.Exists(temporary)) { try { File.Delete(temporary); } catch (IOException) { } } }
     }

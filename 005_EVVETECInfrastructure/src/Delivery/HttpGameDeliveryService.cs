@@ -71,7 +71,7 @@ public sealed class HttpGameDeliveryService : IGameDeliveryService
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {
-                throw new ManifestDownloadException("MANIFEST_TIMEOUT", CancellationReason: nameof(OperationCanceledException), Attempt: attempt, MaxAttempts: maxAttempts);
+                throw new ManifestDownloadException("MANIFEST_TIMEOUT", safeExceptionType: nameof(OperationCanceledException), retryAttempt: attempt, retryMax: maxAttempts);
             }
             catch (HttpRequestException exception)
             {
@@ -83,9 +83,9 @@ public sealed class HttpGameDeliveryService : IGameDeliveryService
                 };
                 throw new ManifestDownloadException(
                     client,
-                    CancellationReason: nameof(HttpRequestException),
-                    Attempt: attempt,
-                    MaxAttempts: maxAttempts);
+                    safeExceptionType: nameof(HttpRequestException),
+                    retryAttempt: attempt,
+                    retryMax: maxAttempts);
             }
             using (response)
             {
@@ -108,7 +108,7 @@ public sealed class HttpGameDeliveryService : IGameDeliveryService
                         try { await _delay(delay, deadline.Token); continue; }
                         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
                         {
-                            throw new ManifestDownloadException("MANIFEST_TIMEOUT", response.StatusCode, ProtectedResponseGuard.ReadCorrelationId(response), CancellationReason: nameof(OperationCanceledException), Attempt: attempt, MaxAttempts: maxAttempts);
+                            throw new ManifestDownloadException("MANIFEST_TIMEOUT", response.StatusCode, ProtectedResponseGuard.ReadCorrelationId(response), safeExceptionType: nameof(OperationCanceledException), retryAttempt: attempt, retryMax: maxAttempts);
                         }
                     }
                 }
@@ -120,7 +120,7 @@ public sealed class HttpGameDeliveryService : IGameDeliveryService
             {
                 var code = response.StatusCode; var correlationId = ProtectedResponseGuard.ReadCorrelationId(response);
                 var backendReason = await ProtectedResponseGuard.ReadSafeBackendReasonAsync(response, ct);
-                throw new ManifestDownloadException("MANIFEST_DOWNLOAD_FAILED", code, correlationId, backendReason, Attempt: attempt, MaxAttempts: maxAttempts);
+                throw new ManifestDownloadException("MANIFEST_DOWNLOAD_FAILED", code, correlationId, backendReason, retryAttempt: attempt, retryMax: maxAttempts);
             }
             try
             {
@@ -133,17 +133,17 @@ public sealed class HttpGameDeliveryService : IGameDeliveryService
                         "MANIFEST_INVALID",
                         response.StatusCode,
                         ProtectedResponseGuard.ReadCorrelationId(response),
-                        Attempt: attempt,
-                        MaxAttempts: maxAttempts);
+                        retryAttempt: attempt,
+                        retryMax: maxAttempts);
                 return manifest;
             }
             catch (JsonException)
             {
-                throw new ManifestDownloadException("MANIFEST_JSON_INVALID", response.StatusCode, ProtectedResponseGuard.ReadCorrelationId(response), CancellationReason: nameof(JsonException), Attempt: attempt, MaxAttempts: maxAttempts);
+                throw new ManifestDownloadException("MANIFEST_JSON_INVALID", response.StatusCode, ProtectedResponseGuard.ReadCorrelationId(response), safeExceptionType: nameof(JsonException), retryAttempt: attempt, retryMax: maxAttempts);
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {
-                throw new ManifestDownloadException("MANIFEST_TIMEOUT", response.StatusCode, ProtectedResponseGuard.ReadCorrelationId(response), CancellationReason: nameof(OperationCanceledException), Attempt: attempt, MaxAttempts: maxAttempts);
+                throw new ManifestDownloadException("MANIFEST_TIMEOUT", response.StatusCode, ProtectedResponseGuard.ReadCorrelationId(response), safeExceptionType: nameof(OperationCanceledException), retryAttempt: attempt, retryMax: maxAttempts);
             }
             }
         }
@@ -230,7 +230,7 @@ public sealed class HttpGameDeliveryService : IGameDeliveryService
         return null;
     }
 
-    public async Task<(string Url, DateTimeOffset ExpiresAt)?> RenewDownloadUrlAsync(
+    public async Task<(string Url, DateTimeOffset ExpiresAtUtc)?> RenewDownloadUrlAsync(
         GameDefinition game,
         PatchManifest manifest,
         DownloadAuthorization auth,

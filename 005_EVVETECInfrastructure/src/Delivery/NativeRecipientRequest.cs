@@ -56,6 +56,54 @@ public sealed class NativeRecipientRequest : IDisposable
         });
     }
 
+    /// <summary>
+    /// Opens the key-release answer to this request, once. The answer holds exactly "delivery",
+    /// the signed delivery lease, and "keyRelease", a signed key-release document, each as the
+    /// unpadded base64url of its envelope bytes. The lease goes through NativeDeliveryLeaseVerifier;
+    /// the key release must be signed by a pinned delivery key and name this request (its hash,
+    /// nonce, recipient key and session key), the lease's key release id, the release and the
+    /// package key id. Its wrappedKey is the package key encrypted to this request's RSA key with
+    /// OAEP SHA-256 and must open to 32 bytes.
+    /// </summary>
+    public (NativeCiphertextLease Lease, EVVETEC.Shared.Models.PackageDecryptionMaterial Material) Open(byte[] response,
+        byte[] signedRelease, EVVETEC.Infrastructure.Config.NativeClientOptions options, string subject, long xfId,
+        long sessionExpiry, string keyId, DateTimeOffset now)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        // A request opens at most one answer, so a replayed or second answer is refused.
+        if (Interlocked.Exchange(ref consumed, 1) != 0) throw new InvalidDataException("Alıcı isteği zaten kullanıldı.");
+        byte[]? key = null;
+        try
+        {
+            using var document = JsonDocument.Parse(response, new JsonDocumentOptions { MaxDepth = 8 });
+            var root = document.RootElement;
+            Unique(root);
+            Exact(root, "delivery", "keyRelease");
+            var lease = NativeDeliveryLeaseVerifier.Verify(Unurl(root.GetProperty("delivery").GetString() ?? ""), signedRelease,
+                options, subject, xfId, sessionExpiry, Nonce, now);
+            var release = EVVETEC.Infrastructure.Catalog.NativeEnvelopeVerifier.Verify(
+                Unurl(root.GetProperty("keyRelease").GetString() ?? ""), "key-release", options.DeliveryPins, now).GetProperty("data");
+            Exact(release, "keyId", "keyReleaseId", "nonce", "recipientSha256", "releaseId", "requestSha256", "sessionSha256", "wrappedKey");
+            if (release.GetProperty("keyReleaseId").GetString() != lease.KeyReleaseId
+                || release.GetProperty("releaseId").GetString() != ReleaseId
+                || release.GetProperty("nonce").GetString() != Nonce
+                || release.GetProperty("requestSha256").GetString() != requestSha
+                || release.GetProperty("recipientSha256").GetString() != recipientSha
+                || release.GetProperty("sessionSha256").GetString() != sessionSha
+                || release.GetProperty("keyId").GetString() != keyId)
+                throw new InvalidDataException();
+            key = recipient.Decrypt(Unurl(release.GetProperty("wrappedKey").GetString() ?? ""), RSAEncryptionPadding.OaepSHA256);
+            if (key.Length != 32) throw new InvalidDataException();
+            return (lease, new EVVETEC.Shared.Models.PackageDecryptionMaterial(key));
+        }
+        catch (Exception ex) when (ex is JsonException or CryptographicException or FormatException or InvalidOperationException
+            or KeyNotFoundException or ArgumentException or InvalidDataException)
+        {
+            if (key is not null) CryptographicOperations.ZeroMemory(key);
+            throw new InvalidDataException("Paket anahtarı teslimi doğrulanamadı.", ex);
+        }
+    }
+
     private static string Hash(ReadOnlySpan<byte> bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
     private static byte[] Unurl(string value)
     {

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using EVVETEC.Infrastructure.Http;
-using EVVETEC.Shared.Diagnostics;
 
 namespace EVVETEC.Infrastructure.Diagnostics;
 

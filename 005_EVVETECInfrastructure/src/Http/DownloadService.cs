@@ -86,6 +86,93 @@ public sealed class DownloadService : IDownloadService
             attempt: MaxRetries);
     }
 
+    /// <summary>
+    /// Downloads a granted package with Range resume. Before an attempt whose signed URL is within
+    /// five seconds of expiry, or after the storage refused the URL, renewUrl is asked for a fresh
+    /// URL to the same object; no renewal ends the download as an expired grant. The finished file
+    /// must have the grant's transfer size and SHA-256, otherwise it is deleted.
+    /// </summary>
+    public async Task<DownloadResult> DownloadAuthorizedPackageAsync(
+        DownloadAuthorization authorization,
+        string destinationPath,
+        IProgress<DownloadProgress> progress,
+        Func<CancellationToken, Task<(string Url, DateTimeOffset ExpiresAtUtc)?>> renewUrl,
+        CancellationToken ct = default)
+    {
+        var url = authorization.Url;
+        var expiresAt = authorization.ExpiresAt;
+        DownloadResult? lastResult = null;
+        for (var attempt = 1; attempt <= MaxRetries; attempt++)
+        {
+            try
+            {
+                if (expiresAt <= TransferClock.GetUtcNow().AddSeconds(5) || lastResult?.FailureReasonCode == "PACKAGE_GRANT_FAILED")
+                {
+                    var renewed = await renewUrl(ct);
+                    if (renewed is null)
+                    {
+                        TryDeleteFile(destinationPath + ".part");
+                        return DownloadResult.Fail("İndirme bağlantısı yenilenemedi.", "PACKAGE_GRANT_EXPIRED", false,
+                            lastResult?.HttpStatusCode, attempt: attempt);
+                    }
+                    (url, expiresAt) = renewed.Value;
+                }
+
+                var result = await TryDownloadAsync(url, destinationPath, progress, authorization.TransferSize, true, attempt, ct);
+                lastResult = result;
+                if (result.Success)
+                {
+                    return await VerifyTransferAsync(result, authorization, destinationPath, ct);
+                }
+                // A refused URL is retried once renewed; other failures follow the transient rule
+                // of DownloadAsync.
+                if (!result.IsTransient && result.FailureReasonCode != "PACKAGE_GRANT_FAILED" || attempt >= MaxRetries)
+                {
+                    return result;
+                }
+
+                progress.Report(new DownloadProgress { Status = $"İndirme kesildi ({attempt}/{MaxRetries}). Kaldığı yerden devam ediliyor..." });
+                await Task.Delay(RetryDelay(attempt), ct);
+            }
+            catch (OperationCanceledException)
+            {
+                TryDeleteFile(destinationPath);
+                TryDeleteFile(destinationPath + ".part");
+                return DownloadResult.Fail("İndirme iptal edildi.", "PACKAGE_STREAM_INTERRUPTED", false, attempt: attempt);
+            }
+        }
+
+        return lastResult ?? DownloadResult.Fail(
+            "Maksimum yeniden deneme sayısına ulaşıldı.",
+            "PACKAGE_STREAM_INTERRUPTED",
+            true,
+            attempt: MaxRetries);
+    }
+
+    private static async Task<DownloadResult> VerifyTransferAsync(DownloadResult result, DownloadAuthorization authorization, string path, CancellationToken ct)
+    {
+        string? failure;
+        try
+        {
+            await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize, useAsync: true);
+            failure = stream.Length != authorization.TransferSize ? "PACKAGE_SIZE_MISMATCH"
+                : !string.Equals(Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(stream, ct)),
+                    authorization.TransferSha256, StringComparison.OrdinalIgnoreCase) ? "PACKAGE_SHA_MISMATCH"
+                : null;
+        }
+        catch (Exception exception) when (IsLocalWriteException(exception))
+        {
+            TryDeleteFile(path);
+            return DownloadResult.Fail("İndirilen paket okunamadı.", "PACKAGE_LOCAL_WRITE_FAILED", false,
+                exceptionType: SafeExceptionType(exception), attempt: result.Attempt, elapsedMilliseconds: result.ElapsedMilliseconds);
+        }
+        if (failure is null) return result;
+        TryDeleteFile(path);
+        return DownloadResult.Fail("İndirilen paket doğrulanamadı.", failure, false,
+            bytesReceived: result.BytesReceived, expectedBytes: authorization.TransferSize,
+            attempt: result.Attempt, elapsedMilliseconds: result.ElapsedMilliseconds);
+    }
+
     private async Task<DownloadResult> TryDownloadAsync(
         string url,
         string destinationPath,
@@ -233,7 +320,7 @@ public sealed class DownloadService : IDownloadService
                         "Sunucu kısmi aralık başlangıcını doğrulamadı.",
                         "PACKAGE_STREAM_INTERRUPTED",
                         true,
-                        statusCode: 206,
+                        httpStatusCode: 206,
                         traceId: downloadTraceId,
                         attempt: attempt,
                         elapsedMilliseconds: stopwatch.ElapsedMilliseconds);

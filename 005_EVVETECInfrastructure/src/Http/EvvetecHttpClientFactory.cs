@@ -210,6 +210,9 @@ public sealed class EvvetecHttpClientFactory : IDisposable {
         }
     }
 
+    /// <summary>The API client, for callers that send host-absolute paths through it.</summary>
+    public HttpClient CreateClient() => Client;
+
     public string? LastKnownUserId => Volatile.Read(ref _lastKnownUserId);
 
     public HttpClient ObjectStoreClient {

@@ -25,9 +25,9 @@ internal static class ProtectedResponseGuard {
         int httpStatus = (int)response.StatusCode;
         // The status code sets a default. For 401/403 only, a recognised reason code in the body
         // can replace it.
-        AccountAccessStatus status = httpStatus >= 500 ? AccountAccessStatus.Unavailable
+        AccountAccessStatus status = httpStatus >= 500 ? AccountAccessStatus.BackendUnavailable
             : httpStatus == 429 ? AccountAccessStatus.RateLimited
-            : AccountAccessStatus.Unknown;
+            : AccountAccessStatus.StatusUnknown;
         string? reasonCode = null;
         try {
             await using Stream stream = await response.Content.ReadAsStreamAsync(ct);
@@ -45,7 +45,7 @@ internal static class ProtectedResponseGuard {
             }
             AccountAccessStatus classified = AccountAccessResult.FromReasonCode(reasonCode);
             if ((response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) &&
-                classified != AccountAccessStatus.Unknown && classified != default(AccountAccessStatus)) {
+                classified != AccountAccessStatus.StatusUnknown && classified != default(AccountAccessStatus)) {
                 status = classified;
             }
         }

@@ -1,6 +1,5 @@
 namespace EVVETEC.Infrastructure.Http;
 
-using EVVETEC.Shared.Diagnostics;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Threading;

@@ -1,4 +1,3 @@
-using EVVETEC.Core;
 
 namespace EVVETEC.Infrastructure.Logging;
 

@@ -17,3 +17,14 @@ public enum LogSeverity
     Warning,
     Error
 }
+
+/// <summary>
+/// One log line; the message is already redacted when the entry is made.
+/// </summary>
+public sealed class LogEntry
+{
+    public DateTimeOffset Timestamp { get; init; }
+    public LogSeverity Severity { get; init; }
+    public string Component { get; init; } = string.Empty;
+    public string Message { get; init; } = string.Empty;
+}

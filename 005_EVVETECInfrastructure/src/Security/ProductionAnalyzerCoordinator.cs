@@ -3,7 +3,6 @@ using EVVETEC.Infrastructure.Config;
 using EVVETEC.Infrastructure.Delivery;
 using EVVETEC.Infrastructure.Http;
 using EVVETEC.Shared.Branding;
-using EVVETEC.Shared.Configuration;
 using EVVETEC.Shared.Models;
 
 namespace EVVETEC.Infrastructure.Security;

@@ -79,7 +79,7 @@ public sealed class VerifiedAnalyzerRunner
                 var current = await _registry.SelectAsync(moduleId, moduleVersion, token);
                 // The approval must still be fresh, must pass validation, and must have the same
                 // signing payload as the one the run started with.
-                return current.Approval is not null && _registry.IsFresh(current.Approval) && AnalyzerModuleSigningPayload.Create(current.Approval.Manifest) == AnalyzerModuleSigningPayload.Create(approval.Manifest) && _moduleVerifier.Validate(current.Approval.Manifest, coreVersion, current.Approval.Revocations).Success;
+                return current.Selection is not null && _registry.IsFresh(current.Selection) && AnalyzerModuleSigningPayload.Create(current.Selection.Manifest) == AnalyzerModuleSigningPayload.Create(approval.Manifest) && _moduleVerifier.Validate(current.Selection.Manifest, coreVersion, current.Selection.Revocations).Success;
             }
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException) { return new(false, "MODULE_INPUT_UNAVAILABLE"); }
