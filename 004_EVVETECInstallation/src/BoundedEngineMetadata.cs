@@ -12,12 +12,12 @@ internal static class BoundedEngineMetadata
     {
         // Exactly one file is accepted.
         if (request.Files.Count is not 1)
-            return Fail(AnalyzerResponseStatus.Failure, GameEngineKind.Unknown, "ANALYZER_INPUT_COUNT", [], request);
+            return Fail(AnalyzerResponseStatus.MalformedInput, GameEngineKind.Unknown, "ANALYZER_INPUT_COUNT", [], request);
         // ownsHandle is false, so disposing this wrapper leaves the caller's handle open.
         using var handle = new SafeFileHandle((nint)request.Files[0].Handle, false);
         var length = request.Files[0].Length;
-        try { return request.AnalysisKind switch { "unity-header-v1" => AnalyzeUnity(request, handle, length), "unreal-pak-v1" => AnalyzeUnreal(request, handle, length), "godot-pck-v1" => AnalyzeGodot(request, handle, length), _ => Fail(AnalyzerResponseStatus.Unsupported, GameEngineKind.Unknown, "ANALYZER_KIND_UNKNOWN", [], request) }; }
-        catch (Exception exception) when (exception is IOException or InvalidDataException or ArgumentException or OverflowException) { return Fail(AnalyzerResponseStatus.Failure, GameEngineKind.Unknown, "ANALYZER_HEADER_INVALID", [], request); }
+        try { return request.AnalysisKind switch { "unity-header-v1" => AnalyzeUnity(request, handle, length), "unreal-pak-v1" => AnalyzeUnreal(request, handle, length), "godot-pck-v1" => AnalyzeGodot(request, handle, length), _ => Fail(AnalyzerResponseStatus.Unknown, GameEngineKind.Unknown, "ANALYZER_KIND_UNKNOWN", [], request) }; }
+        catch (Exception exception) when (exception is IOException or InvalidDataException or ArgumentException or OverflowException) { return Fail(AnalyzerResponseStatus.MalformedInput, GameEngineKind.Unknown, "ANALYZER_HEADER_INVALID", [], request); }
     }
 
     /// <summary>
@@ -73,7 +73,7 @@ internal static class BoundedEngineMetadata
         {
             var offset = 8;
             var format = Big32(header, ref offset);
-            if (format is < 6 or > 8) return Fail(AnalyzerResponseStatus.Unsupported, GameEngineKind.Unknown, "UNITY_BUNDLE_FORMAT_UNSUPPORTED", [], request);
+            if (format is < 6 or > 8) return Fail(AnalyzerResponseStatus.Unknown, GameEngineKind.Unknown, "UNITY_BUNDLE_FORMAT_UNSUPPORTED", [], request);
             // The first string is read only to step past it.
             AsciiZero(header, ref offset);
             var version = AsciiZero(header, ref offset);
@@ -81,45 +81,45 @@ internal static class BoundedEngineMetadata
             var compressed = Big32(header, ref offset);
             var uncompressed = Big32(header, ref offset);
             var flags = Big32(header, ref offset);
-            if ((long)fileSize != length || compressed == 0 || uncompressed == 0 || !UnityVersion(version)) return Fail(AnalyzerResponseStatus.Failure, GameEngineKind.Unknown, "UNITY_BUNDLE_HEADER_INVALID", [], request);
-            if (uncompressed > 64 * 1024 * 1024 || (flags & 63u) > 3) return Fail(AnalyzerResponseStatus.Unsupported, GameEngineKind.Unknown, "UNITY_BUNDLE_BLOCK_FORMAT_UNSUPPORTED", [], request);
+            if ((long)fileSize != length || compressed == 0 || uncompressed == 0 || !UnityVersion(version)) return Fail(AnalyzerResponseStatus.MalformedInput, GameEngineKind.Unknown, "UNITY_BUNDLE_HEADER_INVALID", [], request);
+            if (uncompressed > 64 * 1024 * 1024 || (flags & 63u) > 3) return Fail(AnalyzerResponseStatus.Unknown, GameEngineKind.Unknown, "UNITY_BUNDLE_BLOCK_FORMAT_UNSUPPORTED", [], request);
             // Format 7 and later round the payload start up to 16 bytes, so 45 becomes 48.
             var payload = format >= 7 ? (offset + 15) & ~15 : offset;
             // Without flag 0x80, payloadSize equals payload, so the next check only asks that
             // payload fit before the last compressed bytes.
             var payloadSize = (flags & 128u) != 0 ? length - compressed : payload;
-            if (payloadSize < payload || payloadSize > length - compressed) return Fail(AnalyzerResponseStatus.Failure, GameEngineKind.Unknown, "UNITY_BUNDLE_OFFSET_INVALID", [], request);
-            return Success(GameEngineKind.Unity, "UNITY_BUNDLE_HEADER", [new(AnalyzerFactKind.StructureKind, "UnityFS"), new(AnalyzerFactKind.FormatVersion, format.ToString()), new(AnalyzerFactKind.EngineVersion, version)], request);
+            if (payloadSize < payload || payloadSize > length - compressed) return Fail(AnalyzerResponseStatus.MalformedInput, GameEngineKind.Unknown, "UNITY_BUNDLE_OFFSET_INVALID", [], request);
+            return Success(GameEngineKind.Unity, "UNITY_BUNDLE_HEADER", [new(AnalyzerFactKind.ContainerFormat, "UnityFS"), new(AnalyzerFactKind.FormatVersion, format.ToString()), new(AnalyzerFactKind.EngineVersion, version)], request);
         }
-        if (header.Length < 20) return Fail(AnalyzerResponseStatus.Unsupported, GameEngineKind.Unknown, "UNITY_HEADER_UNKNOWN", [], request);
+        if (header.Length < 20) return Fail(AnalyzerResponseStatus.Unknown, GameEngineKind.Unknown, "UNITY_HEADER_UNKNOWN", [], request);
         var serializedFormat = BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(8));
-        if (serializedFormat is < 14 or > 22) return Fail(AnalyzerResponseStatus.Unsupported, GameEngineKind.Unknown, "UNITY_SERIALIZED_FORMAT_UNSUPPORTED", [], request);
+        if (serializedFormat is < 14 or > 22) return Fail(AnalyzerResponseStatus.Unknown, GameEngineKind.Unknown, "UNITY_SERIALIZED_FORMAT_UNSUPPORTED", [], request);
         // Format 22 and later use a 48-byte header with 64-bit sizes. Earlier formats use 20 bytes
         // and 32-bit fields. The format is read at offset 8 in both layouts.
         var minimum = serializedFormat >= 22 ? 48 : 20;
-        if (header.Length < minimum || header[16] > 1) return Fail(AnalyzerResponseStatus.Failure, GameEngineKind.Unknown, "UNITY_SERIALIZED_HEADER_INVALID", [], request);
+        if (header.Length < minimum || header[16] > 1) return Fail(AnalyzerResponseStatus.MalformedInput, GameEngineKind.Unknown, "UNITY_SERIALIZED_HEADER_INVALID", [], request);
         var metadataSize = BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(serializedFormat >= 22 ? 20 : 0));
         var recordedSize = serializedFormat >= 22 ? BinaryPrimitives.ReadUInt64BigEndian(header.AsSpan(24)) : BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(4));
         var dataEnd = serializedFormat >= 22 ? BinaryPrimitives.ReadUInt64BigEndian(header.AsSpan(32)) : BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(12));
         // dataEnd is checked against minimum before the subtraction, so the metadata limit never
         // goes negative. Because dataEnd is also no more than length, the cast to long cannot
         // overflow.
-        if ((long)recordedSize != length || metadataSize < 8 || dataEnd < (ulong)minimum || dataEnd > (ulong)length || metadataSize > (ulong)((long)dataEnd - minimum)) return Fail(AnalyzerResponseStatus.Failure, GameEngineKind.Unknown, "UNITY_SERIALIZED_BOUNDS_INVALID", [], request);
+        if ((long)recordedSize != length || metadataSize < 8 || dataEnd < (ulong)minimum || dataEnd > (ulong)length || metadataSize > (ulong)((long)dataEnd - minimum)) return Fail(AnalyzerResponseStatus.MalformedInput, GameEngineKind.Unknown, "UNITY_SERIALIZED_BOUNDS_INVALID", [], request);
         var position = minimum;
         var unityVersion = AsciiZero(header, ref position);
         // The version string and its NUL must fit inside metadataSize, counted from the end of the
         // header.
-        if (!UnityVersion(unityVersion) || position - minimum > (long)metadataSize) return Fail(AnalyzerResponseStatus.Failure, GameEngineKind.Unknown, "UNITY_SERIALIZED_VERSION_INVALID", [], request);
-        return Success(GameEngineKind.Unity, "UNITY_SERIALIZED_HEADER", [new(AnalyzerFactKind.StructureKind, "UnitySerializedFile"), new(AnalyzerFactKind.FormatVersion, serializedFormat.ToString()), new(AnalyzerFactKind.EngineVersion, unityVersion)], request);
+        if (!UnityVersion(unityVersion) || position - minimum > (long)metadataSize) return Fail(AnalyzerResponseStatus.MalformedInput, GameEngineKind.Unknown, "UNITY_SERIALIZED_VERSION_INVALID", [], request);
+        return Success(GameEngineKind.Unity, "UNITY_SERIALIZED_HEADER", [new(AnalyzerFactKind.ContainerFormat, "UnitySerializedFile"), new(AnalyzerFactKind.FormatVersion, serializedFormat.ToString()), new(AnalyzerFactKind.EngineVersion, unityVersion)], request);
     }
 
     private static AnalyzerWorkerResponse AnalyzeGodot(AnalyzerWorkerRequest request, SafeFileHandle handle, long length)
     {
-        if (!TryLocateGodotPack(handle, length, out var offset, out var available)) return Fail(AnalyzerResponseStatus.Unsupported, GameEngineKind.Unknown, "GODOT_PCK_UNKNOWN", [], request);
+        if (!TryLocateGodotPack(handle, length, out var offset, out var available)) return Fail(AnalyzerResponseStatus.Unknown, GameEngineKind.Unknown, "GODOT_PCK_UNKNOWN", [], request);
         var header = ReadAt(handle, length, offset, (int)Math.Min(available, 100));
-        if (header.Length < 32) return Fail(AnalyzerResponseStatus.Failure, GameEngineKind.Unknown, "GODOT_PCK_HEADER_INVALID", [], request);
+        if (header.Length < 32) return Fail(AnalyzerResponseStatus.MalformedInput, GameEngineKind.Unknown, "GODOT_PCK_HEADER_INVALID", [], request);
         var format = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(4));
-        if (format is not (2 or 3)) return Fail(AnalyzerResponseStatus.Unsupported, GameEngineKind.Unknown, "GODOT_PCK_FORMAT_UNSUPPORTED", [], request);
+        if (format is not (2 or 3)) return Fail(AnalyzerResponseStatus.Unknown, GameEngineKind.Unknown, "GODOT_PCK_FORMAT_UNSUPPORTED", [], request);
         var major = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(8));
         var minor = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(12));
         var patch = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(16));
@@ -130,38 +130,38 @@ internal static class BoundedEngineMetadata
         // the pack. Otherwise it is a file offset and must fall between the pack's start and its
         // end. Only the low three flag bits may be set.
         if (major is < 3 or > 4 || minor > 99 || patch > 999 || (flags & 0xfffffff8u) != 0 || (higherRelativeFeatures ? absolute > (ulong)available : absolute < (ulong)offset || absolute > (ulong)(offset + available)))
-            return Fail(AnalyzerResponseStatus.Unsupported, GameEngineKind.Unknown, "GODOT_PCK_FEATURE_UNSUPPORTED", [], request);
-        if ((format is 2 && header.Length < 100) || (format is 3 && header.Length < 40)) return Fail(AnalyzerResponseStatus.Failure, GameEngineKind.Unknown, "GODOT_PCK_HEADER_INVALID", [], request);
+            return Fail(AnalyzerResponseStatus.Unknown, GameEngineKind.Unknown, "GODOT_PCK_FEATURE_UNSUPPORTED", [], request);
+        if ((format is 2 && header.Length < 100) || (format is 3 && header.Length < 40)) return Fail(AnalyzerResponseStatus.MalformedInput, GameEngineKind.Unknown, "GODOT_PCK_HEADER_INVALID", [], request);
         var directory = format is 3 ? BinaryPrimitives.ReadUInt64LittleEndian(header.AsSpan(32)) : 96UL;
         // The 4-byte count must fit inside the pack. Format 2 always places the directory at 96.
-        if (directory > (ulong)(available - 4) || directory < (ulong)(format is 3 ? 40 : 96)) return Fail(AnalyzerResponseStatus.Failure, GameEngineKind.Unknown, "GODOT_PCK_DIRECTORY_INVALID", [], request);
+        if (directory > (ulong)(available - 4) || directory < (ulong)(format is 3 ? 40 : 96)) return Fail(AnalyzerResponseStatus.MalformedInput, GameEngineKind.Unknown, "GODOT_PCK_DIRECTORY_INVALID", [], request);
         var count = BinaryPrimitives.ReadUInt32LittleEndian(ReadAt(handle, length, offset + (long)directory, 4));
         if (count > 1_000_000) return Fail(AnalyzerResponseStatus.ResourceLimit, GameEngineKind.Unknown, "GODOT_PCK_DIRECTORY_LIMIT", [], request);
         // Each entry needs at least 40 bytes after the count. For example, 1,000 entries need
         // 40,000 bytes. The product cannot overflow because count is at most 1,000,000.
-        if ((ulong)count * 40 > (ulong)(available - (long)directory - 4)) return Fail(AnalyzerResponseStatus.Failure, GameEngineKind.Unknown, "GODOT_PCK_DIRECTORY_INVALID", [], request);
+        if ((ulong)count * 40 > (ulong)(available - (long)directory - 4)) return Fail(AnalyzerResponseStatus.MalformedInput, GameEngineKind.Unknown, "GODOT_PCK_DIRECTORY_INVALID", [], request);
         var structure = offset == 0 ? "GodotPck" : "GodotEmbeddedPck";
-        return Success(GameEngineKind.Godot, offset == 0 ? "GODOT_PCK_HEADER" : "GODOT_EMBEDDED_PCK_HEADER", [new(AnalyzerFactKind.StructureKind, structure + ((flags & 0x00000001u) is 0 ? "" : "EncryptedDirectory")), new(AnalyzerFactKind.FormatVersion, format.ToString()), new(AnalyzerFactKind.EngineVersion, $"{major}.{minor}.{patch}"), new(AnalyzerFactKind.EntryCount, count.ToString())], request);
+        return Success(GameEngineKind.Godot, offset == 0 ? "GODOT_PCK_HEADER" : "GODOT_EMBEDDED_PCK_HEADER", [new(AnalyzerFactKind.ContainerFormat, structure + ((flags & 0x00000001u) is 0 ? "" : "EncryptedDirectory")), new(AnalyzerFactKind.FormatVersion, format.ToString()), new(AnalyzerFactKind.EngineVersion, $"{major}.{minor}.{patch}"), new(AnalyzerFactKind.EntryCount, count.ToString())], request);
     }
 
     private static AnalyzerWorkerResponse AnalyzeUnreal(AnalyzerWorkerRequest request, SafeFileHandle handle, long length)
     {
-        if (length < 44) return Fail(AnalyzerResponseStatus.Unsupported, GameEngineKind.Unknown, "UNREAL_PAK_UNKNOWN", [], request);
+        if (length < 44) return Fail(AnalyzerResponseStatus.Unknown, GameEngineKind.Unknown, "UNREAL_PAK_UNKNOWN", [], request);
         var footer = ReadAt(handle, length, length - 44, 44);
-        if (BinaryPrimitives.ReadUInt32LittleEndian(footer) != 0x5a6f12e1u) return Fail(AnalyzerResponseStatus.Unsupported, GameEngineKind.Unknown, "UNREAL_PAK_FOOTER_UNSUPPORTED", [], request);
+        if (BinaryPrimitives.ReadUInt32LittleEndian(footer) != 0x5a6f12e1u) return Fail(AnalyzerResponseStatus.Unknown, GameEngineKind.Unknown, "UNREAL_PAK_FOOTER_UNSUPPORTED", [], request);
         var version = BinaryPrimitives.ReadUInt32LittleEndian(footer.AsSpan(4));
-        if (version is < 1 or > 3) return Fail(AnalyzerResponseStatus.Unsupported, GameEngineKind.Unknown, "UNREAL_PAK_FORMAT_UNSUPPORTED", [], request);
+        if (version is < 1 or > 3) return Fail(AnalyzerResponseStatus.Unknown, GameEngineKind.Unknown, "UNREAL_PAK_FORMAT_UNSUPPORTED", [], request);
         var indexOffset = BinaryPrimitives.ReadUInt64LittleEndian(footer.AsSpan(8));
         var indexSize = BinaryPrimitives.ReadUInt64LittleEndian(footer.AsSpan(16));
         // The first test keeps the subtraction non-negative. The index must end at or before the
         // 44-byte footer.
-        if (indexOffset > (ulong)(length - 44) || indexSize > (ulong)(length - 44 - (long)indexOffset)) return Fail(AnalyzerResponseStatus.Failure, GameEngineKind.Unknown, "UNREAL_PAK_INDEX_INVALID", [], request);
+        if (indexOffset > (ulong)(length - 44) || indexSize > (ulong)(length - 44 - (long)indexOffset)) return Fail(AnalyzerResponseStatus.MalformedInput, GameEngineKind.Unknown, "UNREAL_PAK_INDEX_INVALID", [], request);
         // This matches the ReadAt cap, so the cast to int cannot lose data.
         if (indexSize > 256 * 1024) return Fail(AnalyzerResponseStatus.ResourceLimit, GameEngineKind.Unknown, "UNREAL_PAK_INDEX_LIMIT", [], request);
         var hash = System.Security.Cryptography.SHA1.HashData(ReadAt(handle, length, (long)indexOffset, (int)indexSize));
         // The last 20 footer bytes must equal the SHA-1 of the index.
-        if (!hash.AsSpan().SequenceEqual(footer.AsSpan(24, 20))) return Fail(AnalyzerResponseStatus.Failure, GameEngineKind.Unknown, "UNREAL_PAK_INDEX_CORRUPT", [], request);
-        return Success(GameEngineKind.UnrealEngine, "UNREAL_PAK_LEGACY_INDEX", [new(AnalyzerFactKind.StructureKind, "UnrealPak"), new(AnalyzerFactKind.FormatVersion, version.ToString())], request);
+        if (!hash.AsSpan().SequenceEqual(footer.AsSpan(24, 20))) return Fail(AnalyzerResponseStatus.MalformedInput, GameEngineKind.Unknown, "UNREAL_PAK_INDEX_CORRUPT", [], request);
+        return Success(GameEngineKind.Unreal, "UNREAL_PAK_LEGACY_INDEX", [new(AnalyzerFactKind.ContainerFormat, "UnrealPak"), new(AnalyzerFactKind.FormatVersion, version.ToString())], request);
     }
 
     private static byte[] ReadAt(SafeFileHandle handle, long length, long offset, int bytes)
@@ -179,7 +179,7 @@ internal static class BoundedEngineMetadata
         }
         return buffer;
     }
-    private static AnalyzerWorkerResponse Success(GameEngineKind engine, string reason, AnalyzerWorkerFact[] facts, AnalyzerWorkerRequest request) => new(1, request.RequestId, AnalyzerResponseStatus.Completed, engine, facts, reason);
+    private static AnalyzerWorkerResponse Success(GameEngineKind engine, string reason, AnalyzerWorkerFact[] facts, AnalyzerWorkerRequest request) => new(1, request.RequestId, AnalyzerResponseStatus.Complete, engine, facts, reason);
     private static AnalyzerWorkerResponse Fail(AnalyzerResponseStatus status, GameEngineKind engine, string reason, AnalyzerWorkerFact[] facts, AnalyzerWorkerRequest request) => new(1, request.RequestId, status, engine, facts, reason);
     /// <summary>
     /// Unlike ReadAt, this applies no cap or bounds and returns false at end of file.

@@ -906,6 +906,36 @@ public sealed class BackupEngine : IBackupService
         return results.OrderByDescending(m => m.Timestamp).ToList();
     }
 
+    /// <summary>
+    /// The backup kept in the game folder for this game, matched by game id or slug; null when
+    /// there is none. Blocks on the folder discovery, so callers run it off the UI thread.
+    /// </summary>
+    public BackupMetadata? TryLoadMetadataForGamePath(string gameFolderPath, GameDefinition game)
+        => DiscoverGameFolderBackupAsync(game.GameId, gameFolderPath, game.Slug).GetAwaiter().GetResult();
+
+    /// <summary>
+    /// Every readable backup under the read roots and the cached metadata paths, whatever the game,
+    /// each id once and the newest first.
+    /// </summary>
+    public IEnumerable<BackupMetadata> List()
+    {
+        string[] externalFiles;
+        lock (_externalSync)
+        {
+            externalFiles = _externalMetadataFiles.Values.ToArray();
+        }
+
+        var seenIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        return _readRoots.Where(Directory.Exists)
+            .SelectMany(root => Directory.GetDirectories(root).Select(dir => Path.Combine(dir, "backup-metadata.json")))
+            .Concat(externalFiles)
+            .Where(File.Exists)
+            .Select(path => ReadNormalizedMetadataAsync(path).GetAwaiter().GetResult())
+            .Where(meta => meta is not null && seenIds.Add(meta.BackupId))
+            .OrderByDescending(meta => meta!.Timestamp)
+            .ToList()!;
+    }
+
     public bool BackupExists(string backupId)
     {
         if (string.IsNullOrWhiteSpace(backupId))

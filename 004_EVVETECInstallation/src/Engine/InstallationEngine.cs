@@ -1026,8 +1026,8 @@ public sealed partial class InstallationEngine : IInstallationService
             // else is Add-only, which means it may only create a missing file.
             var target = manifest.TargetRules.GetValueOrDefault(file.RelativePath, file.RelativePath).Replace('\\', '/');
             rules[target] = approvedHashes.TryGetValue(target, out var sourceHashes)
-                ? new PatchCompatibilityFileRule(PatchFileOperationKind.Replace, sourceHashes)
-                : new PatchCompatibilityFileRule(PatchFileOperationKind.Add, Array.Empty<string>());
+                ? new PatchCompatibilityFileRule(PatchFileOperationKind.ReplaceExisting, sourceHashes)
+                : new PatchCompatibilityFileRule(PatchFileOperationKind.AddOnly, Array.Empty<string>());
         }
 
         return rules;
@@ -1062,12 +1062,12 @@ public sealed partial class InstallationEngine : IInstallationService
             }
 
             // Files already holding the patched content pass under either rule.
-            if (destination.State == PatchDestinationState.AlreadyApplied)
+            if (destination.State == PatchDestinationState.MatchesPayload)
                 continue;
 
             // An Add target that already exists with unknown content is refused, not overwritten.
             // The failure reports zero modified files, so rollback leaves the backup untouched.
-            if (rule.Operation == PatchFileOperationKind.Add)
+            if (rule.Operation == PatchFileOperationKind.AddOnly)
             {
                 if (destination.State == PatchDestinationState.Missing)
                     continue;
@@ -1084,7 +1084,7 @@ public sealed partial class InstallationEngine : IInstallationService
 
             // A Replace target passes only if it exists and its current hash is among the approved
             // source hashes.
-            if (destination.State == PatchDestinationState.Existing
+            if (destination.State == PatchDestinationState.ExistingDifferent
                 && destination.ExistingSha256 is { } existingSha256
                 && rule.ApprovedSourceSha256.Contains(existingSha256, StringComparer.OrdinalIgnoreCase))
             {
@@ -1429,12 +1429,12 @@ public sealed partial class InstallationEngine : IInstallationService
 
         return access.Status switch
         {
-            AccountAccessStatus.Restricted => "EVVETEC hesabınızın Launcher erişimi kısıtlandı.",
+            AccountAccessStatus.AccountRestricted => "EVVETEC hesabınızın Launcher erişimi kısıtlandı.",
             AccountAccessStatus.Forbidden => "Bu Türkçe yamayı kurmak için hesabınızın erişim yetkisi bulunmuyor.",
             AccountAccessStatus.ForumReplyRequired => "Forum konusunda mesajınız bulunmuyor. Kuruluma devam etmek için ilgili yama konusuna yanıt yazıp tekrar deneyin.",
             AccountAccessStatus.SessionExpired => "Oturumunuz geçersiz. Lütfen yeniden giriş yapın.",
             AccountAccessStatus.RateLimited => "Çok fazla istek gönderildi. Lütfen kısa süre sonra tekrar deneyin.",
-            AccountAccessStatus.Unavailable => "Hesap durumu doğrulanamadı. Lütfen tekrar deneyin.",
+            AccountAccessStatus.BackendUnavailable => "Hesap durumu doğrulanamadı. Lütfen tekrar deneyin.",
             _ => "Korunan işlem için hesap erişimi doğrulanamadı."
         };
     }

@@ -168,11 +168,11 @@ public sealed class FileOverlayInstallStrategy : IInstallStrategy
                     if (context.ApprovedFileRules is { } approvedFileRules && !usedCleanBackupSource)
                     {
                         var approvedForFile = approvedFileRules.TryGetValue(normalizedRel, out var rule)
-                            && rule.Operation is PatchFileOperationKind.Replace or PatchFileOperationKind.Append;
+                            && rule.Operation is PatchFileOperationKind.ReplaceExisting or PatchFileOperationKind.AddOnly;
                         // An Append rule is approved only when no target exists; a Replace rule
                         // needs an existing target whose hash is in the approved source list. Any
                         // other case is rejected.
-                        if (approvedForFile && rule!.Operation == PatchFileOperationKind.Append)
+                        if (approvedForFile && rule!.Operation == PatchFileOperationKind.AddOnly)
                         {
                             approvedForFile = target is null;
                         }

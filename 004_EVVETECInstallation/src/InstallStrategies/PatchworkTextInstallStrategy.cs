@@ -1,7 +1,6 @@
 using EVVETEC.Infrastructure.Diagnostics;
 using EVVETEC.Shared.Interfaces;
 using EVVETEC.Shared.Models;
-using EVVETEC.Shared.Security;
 using System.IO.Compression;
 using EVVETEC.Installation.Security;
 

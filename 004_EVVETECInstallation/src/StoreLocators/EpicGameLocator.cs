@@ -80,10 +80,10 @@ public sealed class EpicGameLocator : IGameStoreLocator
                 // found.
                 var statusResult = validationResult.Status switch
                 {
-                    FolderValidationStatus.Valid => StoreLocatorStatus.Found,
-                    FolderValidationStatus.Warning => StoreLocatorStatus.Warning,
-                    FolderValidationStatus.Invalid => StoreLocatorStatus.Invalid,
-                    _ => StoreLocatorStatus.Warning
+                    FolderValidationStatus.Valid => StoreLocatorStatus.FoundValid,
+                    FolderValidationStatus.Warning => StoreLocatorStatus.FoundUnsupportedVersion,
+                    FolderValidationStatus.Invalid => StoreLocatorStatus.FoundInvalid,
+                    _ => StoreLocatorStatus.FoundUnsupportedVersion
                 };
 
                 // The validator's version wins only when it is non-empty and its confidence is

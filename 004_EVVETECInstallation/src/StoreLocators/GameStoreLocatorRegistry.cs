@@ -30,8 +30,8 @@ public sealed class GameStoreLocatorRegistry
         {
             [StoreProvider.Steam] = steamLocator,
             [StoreProvider.Epic] = epicLocator,
-            [StoreProvider.Gog] = gogLocator,
-            [StoreProvider.MicrosoftStore] = microsoftLocator,
+            [StoreProvider.GOG] = gogLocator,
+            [StoreProvider.Microsoft] = microsoftLocator,
             [StoreProvider.Manual] = manualLocator
         };
     }
@@ -176,7 +176,7 @@ public sealed class GameStoreLocatorRegistry
                 result.IsIdentityVerified = false;
                 result.IsPatchCompatibilityVerified = false;
                 result.CompatibilityWarningReason = "STEAM_APPID_MISMATCH";
-                result.Status = StoreLocatorStatus.Mismatched;
+                result.Status = StoreLocatorStatus.FoundInvalid;
                 if (result.ValidationResult is not null)
                 {
                     result.ValidationResult.ConflictingSteamAppId = inspection.ConflictingAppId;
@@ -194,7 +194,7 @@ public sealed class GameStoreLocatorRegistry
                 // Build data is applied only to a clean validation with no errors; a mismatch or
                 // any error leaves it untouched.
                 if (metadata is not null
-                    && result.Status != StoreLocatorStatus.Mismatched
+                    && result.Status != StoreLocatorStatus.FoundInvalid
                     && result.ValidationResult is { Errors.Count: 0 } validation)
                 {
                     result.VerifiedStoreProvider = StoreProvider.Steam;
@@ -220,9 +220,9 @@ public sealed class GameStoreLocatorRegistry
                         // AND keeps an earlier unsupported verdict; the build mapping can only
                         // narrow support, never restore it.
                         validation.IsVersionSupported = validation.IsVersionSupported && supported;
-                        validation.Status = validation.IsVersionSupported ? FolderValidationStatus.Ready : FolderValidationStatus.Mismatched;
-                        validation.IsPatchCompatibilityVerified = validation.Status == FolderValidationStatus.Ready;
-                        result.Status = validation.Status == FolderValidationStatus.Ready ? StoreLocatorStatus.Ready : StoreLocatorStatus.Mismatched;
+                        validation.Status = validation.IsVersionSupported ? FolderValidationStatus.Valid : FolderValidationStatus.Mismatched;
+                        validation.IsPatchCompatibilityVerified = validation.Status == FolderValidationStatus.Valid;
+                        result.Status = validation.Status == FolderValidationStatus.Valid ? StoreLocatorStatus.FoundValid : StoreLocatorStatus.FoundInvalid;
                         result.DetectedGameVersion = validation.DetectedGameVersion;
                         result.DetectedGameVersionSource = validation.DetectedGameVersionSource;
                         result.DetectionConfidence = validation.DetectionConfidence;

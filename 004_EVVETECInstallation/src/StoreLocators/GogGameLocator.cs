@@ -11,7 +11,7 @@ public sealed class GogGameLocator : IGameStoreLocator
 {
     private readonly IGameFolderValidator _validator;
 
-    public StoreProvider Provider => StoreProvider.Gog;
+    public StoreProvider Provider => StoreProvider.GOG;
 
     public GogGameLocator(IGameFolderValidator validator)
     {
@@ -46,10 +46,10 @@ public sealed class GogGameLocator : IGameStoreLocator
                 Provider = Provider,
                 Status = validation.Status switch
                 {
-                    FolderValidationStatus.Ready => StoreLocatorStatus.Ready,
-                    FolderValidationStatus.IncompleteInstall => StoreLocatorStatus.IncompleteInstall,
-                    FolderValidationStatus.Mismatched => StoreLocatorStatus.Mismatched,
-                    _ => StoreLocatorStatus.IncompleteInstall
+                    FolderValidationStatus.Valid => StoreLocatorStatus.FoundValid,
+                    FolderValidationStatus.Invalid => StoreLocatorStatus.FoundInvalid,
+                    FolderValidationStatus.Mismatched => StoreLocatorStatus.FoundInvalid,
+                    _ => StoreLocatorStatus.FoundInvalid
                 },
                 InstallPath = path,
                 ValidationResult = validation,

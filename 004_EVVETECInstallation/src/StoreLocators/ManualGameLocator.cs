@@ -64,11 +64,11 @@ public sealed class ManualGameLocator : IGameStoreLocator
             Provider = Provider,
             Status = validation.Status switch
             {
-                FolderValidationStatus.Ready => StoreLocatorStatus.Ready,
-                FolderValidationStatus.IncompleteInstall => StoreLocatorStatus.IncompleteInstall,
-                FolderValidationStatus.Mismatched => StoreLocatorStatus.Mismatched,
+                FolderValidationStatus.Valid => StoreLocatorStatus.FoundValid,
+                FolderValidationStatus.Invalid => StoreLocatorStatus.FoundInvalid,
+                FolderValidationStatus.Mismatched => StoreLocatorStatus.FoundInvalid,
                 FolderValidationStatus.Error => StoreLocatorStatus.Error,
-                _ => StoreLocatorStatus.IncompleteInstall
+                _ => StoreLocatorStatus.FoundInvalid
             },
             InstallPath = folderPath,
             ValidationResult = validation,
@@ -82,7 +82,7 @@ public sealed class ManualGameLocator : IGameStoreLocator
             EvidenceSource = validation.EvidenceSource ?? validation.DetectedGameVersionSource ?? "UNKNOWN",
             ConfidenceLevel = validation.ConfidenceLevel ?? validation.DetectionConfidence ?? "UNKNOWN",
             IsIdentityVerified = validation.IsIdentityVerified && validation.Errors.Count == 0,
-            IsPatchCompatibilityVerified = validation.Status == FolderValidationStatus.Ready,
+            IsPatchCompatibilityVerified = validation.Status == FolderValidationStatus.Valid,
             LocalFileFingerprints = new Dictionary<string, string>(validation.LocalFileFingerprints, StringComparer.Ordinal),
             CompatibilityWarningReason = validation.CompatibilityWarningReason,
             AnalyzerStatus = validation.AnalyzerStatus,

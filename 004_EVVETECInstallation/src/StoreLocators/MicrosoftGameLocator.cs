@@ -53,10 +53,10 @@ public sealed class MicrosoftGameLocator(IGameFolderValidator validator) : IGame
             // carries.
             var status = validation.Status switch
             {
-                FolderValidationStatus.Accepted => StoreLocatorStatus.Found,
+                FolderValidationStatus.Valid => StoreLocatorStatus.FoundValid,
                 FolderValidationStatus.Ambiguous => StoreLocatorStatus.Ambiguous,
-                FolderValidationStatus.Unsupported => StoreLocatorStatus.Unsupported,
-                FolderValidationStatus.Rejected => StoreLocatorStatus.Invalid,
+                FolderValidationStatus.VersionUnsupported => StoreLocatorStatus.FoundUnsupportedVersion,
+                FolderValidationStatus.Invalid => StoreLocatorStatus.FoundInvalid,
                 _ => StoreLocatorResult.NotFound(Provider).Status,
             };
 

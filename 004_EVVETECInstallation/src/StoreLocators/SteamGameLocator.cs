@@ -60,7 +60,7 @@ public sealed class SteamGameLocator : IGameStoreLocator
             var validation = _validator.Validate(installPath, definition, detectionDefinition);
             // A rejected folder means the manifest points at files that do not match, so its build
             // id is discarded and is never reported or mapped.
-            var appManifestIsStale = validation.Status == FolderValidationStatus.Rejected;
+            var appManifestIsStale = validation.Status == FolderValidationStatus.Invalid;
             var acceptedBuildId = appManifestIsStale ? null : buildId;
             // The build mapping only applies when the validator did not already reach HIGH
             // confidence, so stronger file-based evidence is never overwritten.
@@ -84,9 +84,9 @@ public sealed class SteamGameLocator : IGameStoreLocator
                 if (validation.Errors.Count == 0)
                 {
                     validation.Status = validation.IsVersionSupported
-                        ? FolderValidationStatus.Accepted
-                        : FolderValidationStatus.Unsupported;
-                    validation.IsPatchCompatibilityVerified = validation.Status == FolderValidationStatus.Accepted;
+                        ? FolderValidationStatus.Valid
+                        : FolderValidationStatus.VersionUnsupported;
+                    validation.IsPatchCompatibilityVerified = validation.Status == FolderValidationStatus.Valid;
                 }
             }
 
@@ -108,11 +108,11 @@ public sealed class SteamGameLocator : IGameStoreLocator
             // Unlike the Microsoft locator, unrecognised statuses map to Invalid here.
             var locatorStatus = validation.Status switch
             {
-                FolderValidationStatus.Accepted => StoreLocatorStatus.Found,
+                FolderValidationStatus.Valid => StoreLocatorStatus.FoundValid,
                 FolderValidationStatus.Ambiguous => StoreLocatorStatus.Ambiguous,
-                FolderValidationStatus.Unsupported => StoreLocatorStatus.Unsupported,
-                FolderValidationStatus.Rejected => StoreLocatorStatus.Invalid,
-                _ => StoreLocatorStatus.Invalid,
+                FolderValidationStatus.VersionUnsupported => StoreLocatorStatus.FoundUnsupportedVersion,
+                FolderValidationStatus.Invalid => StoreLocatorStatus.FoundInvalid,
+                _ => StoreLocatorStatus.FoundInvalid,
             };
 
             results.Add(new StoreLocatorResult
@@ -132,7 +132,7 @@ public sealed class SteamGameLocator : IGameStoreLocator
                     ?? (acceptedBuildId is not null ? "STEAM_APPMANIFEST" : "UNKNOWN"),
                 ConfidenceLevel = validation.ConfidenceLevel ?? validation.DetectionConfidence ?? "UNKNOWN",
                 IsIdentityVerified = !appManifestIsStale && validation.Errors.Count == 0,
-                IsPatchCompatibilityVerified = locatorStatus == StoreLocatorStatus.Found,
+                IsPatchCompatibilityVerified = locatorStatus == StoreLocatorStatus.FoundValid,
                 LocalFileFingerprints = new Dictionary<string, string>(
                     validation.LocalFileFingerprints,
                     StringComparer.Ordinal),

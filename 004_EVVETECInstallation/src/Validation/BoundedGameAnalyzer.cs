@@ -35,7 +35,7 @@ public sealed partial class BoundedGameAnalyzer
         string reason = analysis.ReasonCode;
         // Nothing is fingerprinted unless the analysis succeeded and the folder is a real,
         // existing directory rather than a link.
-        if (analysis.Status != GameAnalysisStatus.Success || string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder) || IsLink(folder))
+        if (analysis.Status != GameAnalysisStatus.Complete || string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder) || IsLink(folder))
             return new BoundedRuntimeInspection(analysis, null, facts, reason, localFingerprints, observationFingerprints);
         var root = Path.GetFullPath(folder);
         if (!string.IsNullOrWhiteSpace(storeDefinition.ExpectedExecutable))
@@ -137,9 +137,9 @@ public sealed partial class BoundedGameAnalyzer
                     // Managed folder means Mono, and with neither no backend fact is added.
                     if (ReadOnlyGamePathPolicy.TryResolve(root, "GameAssembly.dll", out var il2cppPath) && File.Exists(il2cppPath)
                         && ReadOnlyGamePathPolicy.TryResolve(root, dataName + "/il2cpp_data", out var il2cppData) && Directory.Exists(il2cppData))
-                        facts.Add(new(AnalyzerFactKind.Backend, "IL2CPP"));
+                        facts.Add(new(AnalyzerFactKind.ScriptBackend, "IL2CPP"));
                     else if (ReadOnlyGamePathPolicy.TryResolve(root, dataName + "/Managed", out var managed) && Directory.Exists(managed))
-                        facts.Add(new(AnalyzerFactKind.Backend, "Mono"));
+                        facts.Add(new(AnalyzerFactKind.ScriptBackend, "Mono"));
                 }
                 return (facts, unityVersion, reason);
             }
@@ -167,7 +167,7 @@ public sealed partial class BoundedGameAnalyzer
                     return await ReadMetadataAsync(root, engine, "godot-pck-v1", relativePath, ct).ConfigureAwait(false);
                 }
             }
-            if (engine == GameEngineKind.UnrealEngine)
+            if (engine == GameEngineKind.Unreal)
             {
                 foreach (var dir in Directory.EnumerateDirectories(root, "*", SearchOption.TopDirectoryOnly).Take(MaximumDirectoryEntries))
                 {
@@ -223,7 +223,7 @@ public sealed partial class BoundedGameAnalyzer
             response = BoundedEngineMetadata.Analyze(new AnalyzerWorkerRequest(1, Guid.NewGuid().ToString("N"), kind,
                 [new AnalyzerReadOnlyFile("metadata", handle.DangerousGetHandle().ToInt64(), length)]));
         }
-        if (response.Status != AnalyzerResponseStatus.Success)
+        if (response.Status != AnalyzerResponseStatus.Complete)
             return (Array.Empty<AnalyzerWorkerFact>(), null, response.ReasonCode);
         // A successful answer that names a different engine than the folder analysis found is
         // discarded, so facts from one engine are never reported under another.

@@ -4,7 +4,6 @@ using EVVETEC.Installation.Engine;
 using EVVETEC.Installation.StoreLocators;
 using EVVETEC.Shared.Interfaces;
 using EVVETEC.Shared.Models;
-using EVVETEC.Shared.Security;
 
 namespace EVVETEC.Installation.Validation;
 
@@ -23,8 +22,8 @@ public sealed class GameCompatibilityEngine
         var initial = locators.ValidateKnownPath(folder, provider, metadata, hashes, ct);
         // A Steam build ID is used to narrow releases only when the store is unverified or was not
         // chosen; a verified store provider keeps every release in play.
-        var canRankTargets = provider == StoreProvider.Unknown
-            || initial.VerifiedStoreProvider == StoreProvider.Unknown;
+        var canRankTargets = provider == StoreProvider.Manual
+            || initial.VerifiedStoreProvider == StoreProvider.Manual;
         var selection = GamePatchReleaseResolver.ResolvePatchState(metadata, folder, hashes, ct,
             canRankTargets && !string.IsNullOrWhiteSpace(initial.DetectedSteamBuildId)
                 ? release => !GameVersionIdentity.HasSteamBuildConstraints(release.SupportedGameVersions, release.DetectionDefinition)
@@ -101,7 +100,7 @@ public sealed class GameCompatibilityEngine
         var snapshot = MetadataFingerprint(game);
         if (!game.StoreDefinitions.Any(s => s.IsEnabled && s.Provider == provider))
             return D(GameCompatibilityState.UnsupportedStore, "STORE_NOT_SUPPORTED", "Seçilen mağaza veya klasör yöntemi bu oyun için desteklenmiyor.");
-        if (observation.ValidationResult?.Errors.Count > 0 || observation.Status is StoreLocatorStatus.Missing or StoreLocatorStatus.FilesMissing)
+        if (observation.ValidationResult?.Errors.Count > 0 || observation.Status is StoreLocatorStatus.NotFound or StoreLocatorStatus.FoundInvalid)
             return D(GameCompatibilityState.MissingFiles, "GAME_FOLDER_INVALID", "Gerekli oyun dosyaları veya mağaza kimliği doğrulanamadı.");
 
         var exactReleases = game.PatchReleases.Where(r =>
@@ -125,7 +124,7 @@ public sealed class GameCompatibilityEngine
             return D(GameCompatibilityState.SourceMismatch, "SOURCE_SHA256_MISMATCH", "Oyun dosyaları onaylı orijinal kaynaklarla eşleşmiyor.");
 
         var buildId = observation.DetectedSteamBuildId;
-        bool providerKnown = provider == StoreProvider.Unknown || observation.VerifiedStoreProvider == StoreProvider.Unknown;
+        bool providerKnown = provider == StoreProvider.Manual || observation.VerifiedStoreProvider == StoreProvider.Manual;
         // Build constraints are also applied when no release was selected, so an unmatched folder
         // with a build ID is reported as UnsupportedBuild rather than a plain mismatch.
         if (providerKnown && !string.IsNullOrWhiteSpace(buildId) && (GameVersionIdentity.HasSteamBuildConstraints(game.SupportedGameVersions,

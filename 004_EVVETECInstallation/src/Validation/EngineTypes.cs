@@ -17,7 +17,9 @@ public enum GameCompatibilityState
     UnsupportedRelease,
     InvalidMetadata,
     MetadataUnavailable,
-    UnsupportedStore
+    UnsupportedStore,
+    CompatibleProfile,
+    CompatibleHistoricalProfile
 }
 
 public enum GameVersionRelation
@@ -38,7 +40,8 @@ public enum GamePatchReleaseSelectionKind
     InstalledCurrent,
     InstalledUpgradeable,
     InstalledIncompatible,
-    CompatibilityOverride
+    CompatibilityOverride,
+    PreparedWithoutBaseline
 }
 
 /// <summary>

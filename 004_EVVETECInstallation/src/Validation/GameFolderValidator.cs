@@ -35,7 +35,7 @@ public sealed class GameFolderValidator : IGameFolderValidator
         // filled, and no diagnostics are emitted.
         if (string.IsNullOrWhiteSpace(folderPath) || !Directory.Exists(folderPath))
         {
-            result.Status = FolderValidationStatus.Failed;
+            result.Status = FolderValidationStatus.Invalid;
             result.Errors.Add("Klasör bulunamadı: " + folderPath);
             return result;
         }
@@ -205,15 +205,15 @@ public sealed class GameFolderValidator : IGameFolderValidator
         // even when its version is supported.
         if (result.Errors.Count > 0)
         {
-            result.Status = FolderValidationStatus.Failed;
+            result.Status = FolderValidationStatus.Invalid;
         }
         else if (!result.IsVersionSupported)
         {
-            result.Status = FolderValidationStatus.UnsupportedVersion;
+            result.Status = FolderValidationStatus.VersionUnsupported;
         }
         else
         {
-            result.Status = FolderValidationStatus.Ready;
+            result.Status = FolderValidationStatus.Valid;
         }
 
         // This is a blocking wait on the async analyzer, because Validate itself is synchronous.
@@ -223,7 +223,7 @@ public sealed class GameFolderValidator : IGameFolderValidator
             detectionDefinition,
             gameId,
             hashProvider: hashProvider,
-            cancellationToken: cancellationToken).GetAwaiter().GetResult();
+            ct: cancellationToken).GetAwaiter().GetResult();
         result.SteamAppId = SteamInstallationMetadataReaderIsAppId(storeDefinition.SteamAppId)
             ? storeDefinition.SteamAppId
             : null;
@@ -242,7 +242,7 @@ public sealed class GameFolderValidator : IGameFolderValidator
         // Identity counts as verified whenever no errors were added. Warnings, including hash
         // mismatches, do not affect it.
         result.IsIdentityVerified = result.Errors.Count == 0;
-        result.IsPatchCompatibilityVerified = result.Status == FolderValidationStatus.Ready;
+        result.IsPatchCompatibilityVerified = result.Status == FolderValidationStatus.Valid;
         // When no version was detected but every hash matched, the evidence is still reported as
         // exact-hash with HIGH confidence.
         result.EvidenceSource = result.DetectedGameVersionSource ?? (result.HasVerifiedTargetFileHashes ? "EXACT_SOURCE_HASH" : "UNKNOWN");

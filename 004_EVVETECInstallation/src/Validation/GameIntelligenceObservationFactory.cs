@@ -98,7 +98,7 @@ public static class GameIntelligenceObservationFactory
                 {
                     break;
                 }
-                if (item.Kind != GameAnalysisEvidenceKind.FileHash || !GameIntelligenceObservationValidator.IsHexSha256(item.Value))
+                if (item.Kind != GameAnalysisEvidenceKind.ApprovedIdentityFingerprint || !GameIntelligenceObservationValidator.IsHexSha256(item.Value))
                 {
                     continue;
                 }

@@ -133,9 +133,9 @@ public static class GamePatchReleaseResolver
         return new GamePatchReleaseSelection
         {
             Kind = newer is not null
-                ? GamePatchReleaseSelectionKind.UpdateAvailable
+                ? GamePatchReleaseSelectionKind.InstalledUpgradeable
                 : newestFirst.Any(candidate => IsNewerPatch(candidate, installed.Release))
-                    ? GamePatchReleaseSelectionKind.UpToDateWithNewerDiagnostic
+                    ? GamePatchReleaseSelectionKind.InstalledCurrent
                     : GamePatchReleaseSelectionKind.InstalledCurrent,
             TargetRelease = newer ?? installed.Release,
             InstalledRelease = installed.Release,
@@ -252,7 +252,7 @@ public static class GamePatchReleaseResolver
         // A custom provider also accepts variants marked "manual".
         var storeScoped = variants
             .Where(v => string.Equals(v.Storefront?.Trim(), expectedStore, StringComparison.OrdinalIgnoreCase)
-                        || (provider == StoreProvider.Custom &&
+                        || (provider == StoreProvider.Manual &&
                             string.Equals(v.Storefront?.Trim(), "manual", StringComparison.OrdinalIgnoreCase)))
             .ToList();
 

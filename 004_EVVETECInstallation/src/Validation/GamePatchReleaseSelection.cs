@@ -30,7 +30,7 @@ public sealed class GamePatchReleaseSelection
     /// InstalledIncompatible never do.
     /// </summary>
     public bool IsKnownInstalledPatch => Kind is GamePatchReleaseSelectionKind.PreparedWithoutBaseline
-        or GamePatchReleaseSelectionKind.InstalledLatest
+        or GamePatchReleaseSelectionKind.InstalledCurrent
         or GamePatchReleaseSelectionKind.InstalledUpgradeable;
 
     /// <summary>

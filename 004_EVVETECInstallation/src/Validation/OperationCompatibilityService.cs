@@ -61,7 +61,7 @@ public sealed class OperationAwareCompatibilityService
             return Reject("COMPATIBILITY_PACKAGE_BINDING_MISMATCH");
         }
         if (manifest.InstallStrategy is not (
-                InstallStrategyKind.FileReplace or
+                InstallStrategyKind.FileOverlay or
                 InstallStrategyKind.ArchiveExtract or
                 InstallStrategyKind.BatchMove or
                 InstallStrategyKind.SteamDepotCopy))
@@ -78,7 +78,7 @@ public sealed class OperationAwareCompatibilityService
         var analysis = await new BoundedGameAnalyzer().AnalyzeAsync(folder, profile.Identity, ct);
         // The folder must prove itself to be the manifest's game, using the profile's identity
         // rules.
-        if (analysis.Identity != GameIdentityStatus.Verified || analysis.GameId != manifest.GameId)
+        if (analysis.Identity != GameIdentityStatus.FingerprintVerified || analysis.GameId != manifest.GameId)
             return Reject("COMPATIBILITY_IDENTITY_UNVERIFIED");
         // An Unknown required engine means the profile places no engine constraint.
         if (profile.RequiredEngine != GameEngineKind.Unknown &&
@@ -129,22 +129,22 @@ public sealed class OperationAwareCompatibilityService
         {
             if (!policies.TryGetValue(destination.RelativePath, out var rule))
                 return Reject("COMPATIBILITY_POLICY_INCOMPLETE");
-            // An Unchanged rule always rejects; its reason code only says whether the file still
+            // A BinaryDelta rule always rejects; its reason code only says whether the file still
             // held an approved source hash.
-            if (rule.Operation == PatchFileOperationKind.Unchanged)
+            if (rule.Operation == PatchFileOperationKind.BinaryDelta)
             {
-                return destination.State == PatchDestinationState.SupportedHash &&
+                return destination.State == PatchDestinationState.ExistingDifferent &&
                     destination.ExistingSha256 is not null && rule.ApprovedSourceSha256.Contains(
                         destination.ExistingSha256, StringComparer.OrdinalIgnoreCase)
                     ? Reject("COMPATIBILITY_DELTA_STRATEGY_UNAVAILABLE")
                     : Reject("COMPATIBILITY_SOURCE_UNVERIFIED");
             }
             // A destination already at its target hash is accepted whatever the rule operation.
-            if (destination.State == PatchDestinationState.ExpectedHash)
+            if (destination.State == PatchDestinationState.MatchesPayload)
                 continue;
             // An Add rule allows only a missing destination; any existing file counts as a
             // collision.
-            if (rule.Operation == PatchFileOperationKind.Add)
+            if (rule.Operation == PatchFileOperationKind.AddOnly)
             {
                 if (destination.State == PatchDestinationState.Missing)
                     continue;
@@ -152,8 +152,8 @@ public sealed class OperationAwareCompatibilityService
             }
             // Replacing the entry in the returned map narrows that file's approved sources to the
             // single hash observed now.
-            if (installAnyway && rule.Operation == PatchFileOperationKind.Replace &&
-                destination.State == PatchDestinationState.SupportedHash &&
+            if (installAnyway && rule.Operation == PatchFileOperationKind.ReplaceExisting &&
+                destination.State == PatchDestinationState.ExistingDifferent &&
                 destination.ExistingSha256 is not null)
             {
                 // The human-only bypass narrows this exact replacement to its currently
@@ -166,7 +166,7 @@ public sealed class OperationAwareCompatibilityService
             }
             // Apart from the bypass, a replacement needs a hash-matched destination whose current
             // hash is in the rule's approved source list.
-            if (destination.State != PatchDestinationState.SupportedHash ||
+            if (destination.State != PatchDestinationState.ExistingDifferent ||
                 destination.ExistingSha256 is null ||
                 !rule.ApprovedSourceSha256.Contains(
                     destination.ExistingSha256, StringComparer.OrdinalIgnoreCase))
@@ -185,8 +185,8 @@ public sealed class OperationAwareCompatibilityService
     }
 
     /// <summary>
-    /// Rejections carry no build id and no rules, and NovelAddition only fills the operation slot.
+    /// Rejections carry no build id and no rules, and AddOnly only fills the operation slot.
     /// </summary>
     internal static OperationCompatibilityDecision Reject(string reason) =>
-        new(false, reason, ObservedPatchOperation.NovelAddition, null);
+        new(false, reason, ObservedPatchOperation.AddOnly, null);
 }

@@ -61,11 +61,11 @@ public sealed class PatchOperationInspector
         foreach (var entry in manifest.Files)
         {
             ct.ThrowIfCancellationRequested();
-            if (!PatchManifestValidator.IsValidPath(entry.Path))
+            if (!PatchManifestValidator.IsValidPath(entry.RelativePath))
                 return Reject("PATCH_ENTRY_PATH_INVALID");
             // A null result means a parent could not be resolved without following links, so the
             // destination's location is unproven.
-            var absolute = NoFollowPath.TryResolveExistingParent(root, entry.Path, out _);
+            var absolute = NoFollowPath.TryResolveExistingParent(root, entry.RelativePath, out _);
             if (absolute is null)
                 return Reject("PATCH_ANCHOR_CHANGED");
             if (File.Exists(absolute) || Directory.Exists(absolute))
@@ -103,29 +103,31 @@ public sealed class PatchOperationInspector
                     return Reject("PATCH_DESTINATION_UNREADABLE");
                 }
                 remaining -= entry.Size;
-                observations.Add(new(entry.Path,
+                observations.Add(new(entry.RelativePath,
                     string.Equals(hash, entry.Sha256, StringComparison.OrdinalIgnoreCase)
-                        ? PatchDestinationState.SupportedHash
-                        : PatchDestinationState.Conflicting,
+                        ? PatchDestinationState.MatchesPayload
+                        : PatchDestinationState.ExistingDifferent,
                     hash));
             }
             else
             {
-                observations.Add(new(entry.Path, PatchDestinationState.Missing));
+                observations.Add(new(entry.RelativePath, PatchDestinationState.Missing, null));
             }
         }
 
-        // No path returns Complete as true, so each result carries a reason code for the caller.
+        // Every destination was observed, so the inspection is complete; each result still
+        // carries a reason code naming the operation it saw. Only the rejections above are
+        // incomplete.
         var raw = observations.ToArray();
         if (raw.All(item => item.State == PatchDestinationState.Missing))
-            return new(false, ObservedPatchOperation.NovelAddition, raw, "PATCH_NOVEL_ADDITION");
-        if (raw.All(item => item.State == PatchDestinationState.SupportedHash))
-            return new(false, ObservedPatchOperation.AlreadyApplied, raw,
+            return new(true, ObservedPatchOperation.AddOnly, raw, "PATCH_NOVEL_ADDITION");
+        if (raw.All(item => item.State == PatchDestinationState.MatchesPayload))
+            return new(true, ObservedPatchOperation.NoChanges, raw,
                 "PATCH_ALREADY_APPLIED_IDENTICAL");
-        return new(false, ObservedPatchOperation.MixedConflict, raw,
+        return new(true, ObservedPatchOperation.Mixed, raw,
             "PATCH_MIXED_OR_CONFLICTING_DESTINATIONS");
 
         PatchOperationInspection Reject(string reason) =>
-            new(false, ObservedPatchOperation.NovelAddition, observations.ToArray(), reason);
+            new(false, ObservedPatchOperation.AddOnly, observations.ToArray(), reason);
     }
 }
