@@ -8,7 +8,7 @@ namespace EVVETEC.Application;
 public static class AccessFailurePresentation
 {
     /// <summary>
-    /// reason is read only for NetworkError and for unlisted statuses. Under NetworkError, timeout
+    /// reason is read only for BackendUnavailable and for unlisted statuses. Under BackendUnavailable, timeout
     /// codes and network-error codes each get their own wording, and any other or null reason gets
     /// a generic one. Under unlisted statuses only FORUM_THREAD_NOT_CONFIGURED differs. Matching is
     /// exact and case-sensitive.
@@ -17,23 +17,23 @@ public static class AccessFailurePresentation
         AccountAccessStatus status,
         string? reason = null) => status switch
     {
-        AccountAccessStatus.MessageRequired =>
+        AccountAccessStatus.ForumReplyRequired =>
             "Yamayı indirmek için forum konusuna kısa bir mesaj bırakın. " +
             "“Teşekkürler” yazarak çeviri ekibine destek olabilirsiniz. " +
             "Mesajınızı gönderdikten sonra “Yeniden Denetle”ye basın.",
-        AccountAccessStatus.InvalidSession =>
+        AccountAccessStatus.SessionExpired =>
             "Oturumunuz geçersiz veya süresi dolmuş. Yeniden giriş yapın.",
-        AccountAccessStatus.Banned =>
+        AccountAccessStatus.AccountBanned =>
             "Hesabınız yasaklı. Hesap durumunu forumdan inceleyebilirsiniz.",
-        AccountAccessStatus.InvalidAccount =>
+        AccountAccessStatus.AccountInvalid =>
             "Sunucu hesabınızın geçersiz olduğunu bildirdi. Destek ile iletişime geçin.",
         AccountAccessStatus.AccountRestricted =>
             "Sunucu hesabınızın erişimini kısıtladı. Destek ile iletişime geçin.",
-        AccountAccessStatus.NotAuthorized =>
+        AccountAccessStatus.EntitlementDenied =>
             "Sunucu bu yama için indirme izni vermedi. Destek ile iletişime geçin.",
         AccountAccessStatus.RateLimited =>
             "Çok sık deneme yapıldı. Biraz bekleyip yeniden denetleyin.",
-        AccountAccessStatus.NetworkError => reason is
+        AccountAccessStatus.BackendUnavailable => reason is
             "BACKEND_TIMEOUT" or "FORUM_TIMEOUT"
                 ? "Denetim zaman aşımına uğradı. Bağlantınızı kontrol edip yeniden denetleyin."
                 : reason is "FORUM_NETWORK_ERROR" or "BACKEND_NETWORK_ERROR"

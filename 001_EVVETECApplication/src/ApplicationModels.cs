@@ -13,7 +13,8 @@ public enum ExperiencePhase
     LoadingCatalog,
     Ready,
     AccessDenied,
-    CatalogError
+    CatalogError,
+    LoginFailed
 }
 
 /// <summary>
@@ -37,7 +38,10 @@ public enum GameFolderPatchPresence
     MissingFolderOrExecutable,
     CleanUnpatched,
     FullyPatched,
-    PartialNeedsRepair
+    PartialNeedsRepair,
+    CompatibleHistoricalMatch,
+    NoExpectedOriginalTargetsButModifiedAddOnlyTargets,
+    PartiallyChanged
 }
 
 public enum LauncherNotificationKind

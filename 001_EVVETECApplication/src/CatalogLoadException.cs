@@ -1,5 +1,4 @@
 using System.Net.Http;
-using EVVETEC.Installation.Backups;
 using EVVETEC.Installation.Validation;
 using EVVETEC.Shared.Models;
 

@@ -3,7 +3,7 @@ namespace EVVETEC.Application;
 public static class ExperiencePresentation
 {
     public static bool ShowsLogin(ExperiencePhase phase) => phase is
-        ExperiencePhase.Connecting or ExperiencePhase.LoginRequired or ExperiencePhase.LoginFailed;
+        ExperiencePhase.Authenticating or ExperiencePhase.SignedOut or ExperiencePhase.LoginFailed;
 
     public static bool ShowsLibrary(ExperiencePhase phase) => phase == ExperiencePhase.Ready;
 

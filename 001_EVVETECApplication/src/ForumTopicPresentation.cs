@@ -51,13 +51,13 @@ public sealed class ForumTopicPresentation
     public string Views => ViewCount is { } count ? $"{count:N0} görüntülenme" : "";
     public string Metric => _card.Entry.Discovery.ForumMetricText ?? "";
     /// <summary>
-    /// Confirmation needs both Verified and Replied. Only an Unknown status asks for participation,
+    /// Confirmation needs both Verified and ReplyVerified. Only a ReplyRequired status asks for participation,
     /// and every other state shows nothing.
     /// </summary>
     public string Participation =>
-        _card.Entry.ForumEntitlement is { Verified: true, Status: ForumReplyEntitlementStatus.Replied }
+        _card.Entry.ForumEntitlement is { Verified: true, Status: ForumReplyEntitlementStatus.ReplyVerified }
             ? "Katılım doğrulandı"
-            : _card.Entry.ForumEntitlement?.Status is ForumReplyEntitlementStatus.Unknown
+            : _card.Entry.ForumEntitlement?.Status is ForumReplyEntitlementStatus.ReplyRequired
                 ? "Forum katılımı gerekli"
                 : "";
 }

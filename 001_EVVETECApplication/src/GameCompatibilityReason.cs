@@ -33,7 +33,7 @@ public static class GameCompatibilityReason
         var releaseSelection = sourceMatched && release is not null
             ? new GamePatchReleaseSelection
             {
-                Kind = GamePatchReleaseSelectionKind.Selected,
+                Kind = GamePatchReleaseSelectionKind.CleanSource,
                 TargetRelease = release
             }
             : GamePatchReleaseSelection.Unsupported();
@@ -44,8 +44,8 @@ public static class GameCompatibilityReason
             Provider = store,
             DetectedSteamBuildId = buildId,
             Status = locatorUsable
-                ? StoreLocatorStatus.Found
-                : StoreLocatorStatus.DirectorySelectionCancelled,
+                ? StoreLocatorStatus.FoundValid
+                : StoreLocatorStatus.NotFound,
             ValidationResult = new FolderValidationResult { TargetFileHashMismatches = targetHashMismatch
                 ? new List<TargetFileHashMismatch> { new() }
                 : new List<TargetFileHashMismatch>() }

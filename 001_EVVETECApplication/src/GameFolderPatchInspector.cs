@@ -1,11 +1,8 @@
 using EVVETEC.Installation.Engine;
 using EVVETEC.Installation.Security;
 using EVVETEC.Installation.Validation;
-using EVVETEC.Shared.Abstractions;
-using EVVETEC.Shared.Infrastructure;
 using EVVETEC.Shared.Interfaces;
 using EVVETEC.Shared.IO;
-using EVVETEC.Shared.Logging;
 using EVVETEC.Shared.Models;
 using System.Security.Cryptography;
 namespace EVVETEC.Application
@@ -263,8 +260,8 @@ namespace EVVETEC.Application
 
             // The injection path runs only when injected hashes are recorded; otherwise a
             // Unity-injection game falls through to the ordinary hash comparison.
-            if ((backupRecord?.InstallStrategy == InstallStrategyKind.UnityInjection ||
-                 game.InstallDefinition.Strategy == InstallStrategyKind.UnityInjection) &&
+            if ((backupRecord?.InstallStrategy == InstallStrategyKind.UnityAssetInjection ||
+                 game.InstallDefinition.Strategy == InstallStrategyKind.UnityAssetInjection) &&
                 backupRecord?.InstalledFileHashes is { Count: > 0 } injectedHashes)
             {
                 return EvaluateUnityInjectedFolder(game, fullFolder, injectedHashes, backupMeta, hashCache, ct);
@@ -360,7 +357,7 @@ namespace EVVETEC.Application
                     {
                         matched++;
                         var state = GameTargetFileClassifier.Classify(game, rel, diskHash, targetVersion);
-                        if (state != GameTargetFileState.ActivePatched)
+                        if (state != GameTargetFileState.VerifiedTurkishPatched)
                             corruptedMatched++;
                     }
                 }
@@ -411,7 +408,7 @@ namespace EVVETEC.Application
                     var currentHash = ReadHash(game.GameId, fullFolder, file.RelativePath, fileFull, hashCache, ct);
                     var currentState = GameTargetFileClassifier.Classify(game, file.RelativePath, currentHash);
                     if (!string.Equals(currentHash, file.OriginalHash, StringComparison.OrdinalIgnoreCase) &&
-                        currentState != GameTargetFileState.ActivePatched)
+                        currentState != GameTargetFileState.VerifiedTurkishPatched)
                     {
                         corrupted = true;
                         break;
@@ -467,7 +464,7 @@ namespace EVVETEC.Application
                     !string.Equals(diskHash, storedOriginalHash, StringComparison.OrdinalIgnoreCase))
                 {
                     // A match against signed outputs is accepted as well
-                    if (GameTargetFileClassifier.Classify(game, relativePath, diskHash) == GameTargetFileState.ActivePatched)
+                    if (GameTargetFileClassifier.Classify(game, relativePath, diskHash) == GameTargetFileState.VerifiedTurkishPatched)
                         continue;
 
                     allOriginal = false;
@@ -590,7 +587,7 @@ namespace EVVETEC.Application
         /// <summary>Yalnızca dosya ekleyen (ADD-ONLY desenli) yamaları tespit eder.</summary>
         public static bool IsAddOnlyPatch(GameDefinition? game)
         {
-            if (game is null || game.InstallDefinition.Strategy == InstallStrategyKind.UnityInjection) return false;
+            if (game is null || game.InstallDefinition.Strategy == InstallStrategyKind.UnityAssetInjection) return false;
 
             // Any supported source hash means the patch modifies existing files, so it cannot be
             // add-only.

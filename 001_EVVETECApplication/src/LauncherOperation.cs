@@ -56,9 +56,9 @@ public sealed class LauncherOperation : ObservableObject
     public bool ShowsPercentage => !IsIndeterminate && (HasTransferProgress || Successful);
     public string PercentageText => ShowsPercentage ? Percentage.ToString("0") + "%" : string.Empty;
     /// <summary>
-    /// Rechecking is offered only after the run has ended with a denial for an unverified email.
+    /// Rechecking is offered only after the run has ended with a denial for a missing forum reply.
     /// </summary>
-    public bool CanRecheckReply => !Active && _deniedStatus == AccountAccessStatus.EmailUnverified;
+    public bool CanRecheckReply => !Active && _deniedStatus == AccountAccessStatus.ForumReplyRequired;
     public string? ForumUrl { get; private set; }
     public string Title { get; }
     public string CoverUrl { get; }
@@ -97,12 +97,12 @@ public sealed class LauncherOperation : ObservableObject
     public void Report(InstallationProgress progress)
     {
         if (!Active) return;
-        var step = progress.State switch { InstallState.Downloading => 0, InstallState.Verifying => 1, InstallState.Completed => 3, InstallState.Queued or InstallState.Idle or InstallState.Resolving or InstallState.Preparing or InstallState.AwaitingApproval => -1, _ => 2 };
+        var step = progress.State switch { InstallState.Downloading => 0, InstallState.Verifying => 1, InstallState.Completed => 3, InstallState.Queued or InstallState.Idle or InstallState.ResolvingRelease or InstallState.Preparing or InstallState.Authorizing => -1, _ => 2 };
         // Step has no change notification of its own, so it is raised below only when it actually
         // changes.
         var movedStep = Step != step;
         Step = step;
-        StageText = progress.State switch { InstallState.Downloading => "İndiriliyor", InstallState.Verifying => "Paket doğrulanıyor", InstallState.Completed => "Tamamlandı", InstallState.Queued => "Sırada", InstallState.Idle or InstallState.Resolving or InstallState.Preparing or InstallState.AwaitingApproval => "Hazırlanıyor", _ => "Kuruluyor" };
+        StageText = progress.State switch { InstallState.Downloading => "İndiriliyor", InstallState.Verifying => "Paket doğrulanıyor", InstallState.Completed => "Tamamlandı", InstallState.Queued => "Sırada", InstallState.Idle or InstallState.ResolvingRelease or InstallState.Preparing or InstallState.Authorizing => "Hazırlanıyor", _ => "Kuruluyor" };
         // A real percentage needs a Downloading state and a positive total. Every other state
         // shows the bar as indeterminate and keeps the last percentage.
         var real = progress.State == InstallState.Downloading && progress.DownloadedBytes is >= 0 && progress.TotalBytes is > 0;

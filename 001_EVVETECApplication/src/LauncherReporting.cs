@@ -5,7 +5,6 @@ using EVVETEC.Infrastructure.Catalog;
 using EVVETEC.Infrastructure.Config;
 using EVVETEC.Infrastructure.Delivery;
 using EVVETEC.Infrastructure.Diagnostics;
-using EVVETEC.Infrastructure.Registration;
 using EVVETEC.Installation.StoreLocators;
 using EVVETEC.Installation.Validation;
 using EVVETEC.Shared.Interfaces;
@@ -80,7 +79,7 @@ public sealed partial class LauncherReporting : IAsyncDisposable
         Actor? actor = Volatile.Read(ref _actor);
         // Comparing against the factory's current user drops events after a user switch the
         // reporter has not yet caught up with; a cancelled lifetime means shutdown is under way.
-        if (actor?.UserId != _httpFactory.LastKnownUserId || actor.Lifetime.IsCancellationRequested) return;
+        if (actor is null || actor.UserId != _httpFactory.LastKnownUserId || actor.Lifetime.IsCancellationRequested) return;
         actor.Analytics.Track(value);
     }
 
@@ -143,11 +142,11 @@ public sealed partial class LauncherReporting : IAsyncDisposable
         }
         Track(new AnalyticsEvent
         {
-            EventType = AnalyticsEventType.LauncherError,
+            EventType = AnalyticsEventType.LauncherOperationFailed,
             GameId = game?.GameId,
             PatchVersion = game?.PatchVersion,
             EventId = eventId,
-            Result = AnalyticsResultKind.Error,
+            Result = AnalyticsResultKind.Failed,
             Operation = operation,
             Stage = stage,
             ErrorId = correlation.Length <= 32 ? correlation : eventId,
@@ -194,8 +193,8 @@ public sealed partial class LauncherReporting : IAsyncDisposable
             NativeDeliveryDiagnostics.PopulateInstallFailure(
                 result,
                 null,
-                stage: result.FailureStage ?? "Install",
-                correlationId: result.DiagnosticCorrelationId,
+                fallbackStage: result.FailureStage ?? "Install",
+                fallbackCorrelationId: result.DiagnosticCorrelationId,
                 requestedPatchVersion: result.RequestedPatchVersion ?? game.PatchVersion);
         // Repair takes precedence over update, and update over install.
         string operation = repairing ? "patch-repair" : updating ? "patch-update" : "patch-install";
@@ -210,11 +209,11 @@ public sealed partial class LauncherReporting : IAsyncDisposable
         Track(new AnalyticsEvent
         {
             EventType = result.Success
-                ? (updating ? AnalyticsEventType.PatchUpdated : AnalyticsEventType.PatchInstalled)
+                ? (updating ? AnalyticsEventType.PatchUpdateCompleted : AnalyticsEventType.PatchInstallCompleted)
                 : AnalyticsEventType.PatchInstallFailed,
             GameId = game.GameId,
             PatchVersion = result.RequestedPatchVersion ?? game.PatchVersion,
-            Result = result.Success ? AnalyticsResultKind.Success : AnalyticsResultKind.Error,
+            Result = result.Success ? AnalyticsResultKind.Success : AnalyticsResultKind.Failed,
             Operation = operation,
             ErrorId = result.Success ? null : (result.DiagnosticCorrelationId is { Length: <= 32 } id ? id : null),
             ErrorCode = result.FailureReasonCode,
@@ -293,7 +292,7 @@ public sealed partial class LauncherReporting : IAsyncDisposable
             EventType = AnalyticsEventType.PatchVerifyFailed,
             GameId = game.GameId,
             PatchVersion = patchVersion ?? game.PatchVersion,
-            Result = AnalyticsResultKind.Error,
+            Result = AnalyticsResultKind.Failed,
             Operation = "patch-verify",
             Stage = "Verify",
             ErrorId = correlationId.Length <= 32 ? correlationId : null,
@@ -375,7 +374,7 @@ public sealed partial class LauncherReporting : IAsyncDisposable
         Actor? actor = Volatile.Read(ref _actor);
         // Uses the same user and lifetime guard as Track, so a flush never sends under a user who
         // is no longer current.
-        if (actor?.UserId != _httpFactory.LastKnownUserId || actor.Lifetime.IsCancellationRequested) return;
+        if (actor is null || actor.UserId != _httpFactory.LastKnownUserId || actor.Lifetime.IsCancellationRequested) return;
         try
         {
             using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct, actor.Lifetime.Token);
@@ -410,7 +409,7 @@ public sealed partial class LauncherReporting : IAsyncDisposable
         try
         {
             Actor? actor = _actor;
-            if (actor?.UserId != _httpFactory.LastKnownUserId) return;
+            if (actor is null || actor.UserId != _httpFactory.LastKnownUserId) return;
             using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct, actor.Lifetime.Token);
             deadline.CancelAfter(TimeSpan.FromSeconds(15));
             FolderValidationResult? validation = result.ValidationResult;
@@ -419,7 +418,7 @@ public sealed partial class LauncherReporting : IAsyncDisposable
             string? version = result.DetectedGameVersion ?? validation.DetectedGameVersion;
             string? versionSource = result.DetectedGameVersionSource ?? validation.DetectedGameVersionSource;
             // A version that redaction would change is treated as possibly personal and dropped.
-            if (!GameIntelligenceObservationValidator.IsSafeTechnicalVersion(version) || !string.Equals(version, LauncherDiagnostics.RedactText(version ?? "", true), StringComparison.Ordinal)) version = null;
+            if (!GameIntelligenceObservationValidator.IsSafeTechnicalVersion(version, 80) || !string.Equals(version, LauncherDiagnostics.RedactText(version ?? "", true), StringComparison.Ordinal)) version = null;
             if (!GameIntelligenceObservationValidator.IsSafeDetectionSource(versionSource)) versionSource = "UNKNOWN";
             string? build = result.DetectedSteamBuildId;
             string? appId = result.SteamAppId;
@@ -443,7 +442,7 @@ public sealed partial class LauncherReporting : IAsyncDisposable
                     validation.HasTargetFileHashMismatch || changedFingerprint is not null)
                 {
                     bool targetDrift = validation.HasTargetFileHashMismatch || changedFingerprint is not null;
-                    AnalyticsEventType type = targetDrift ? AnalyticsEventType.TargetHashesChanged : AnalyticsEventType.VersionMismatch;
+                    AnalyticsEventType type = targetDrift ? AnalyticsEventType.GameUpdateTargetFilesChanged : AnalyticsEventType.GameNewVersionDetected;
                     TargetFileHashMismatch? firstMismatch = validation.TargetFileHashMismatches.FirstOrDefault();
                     // The key hashes every input that defines this finding, so the same drift is
                     // reported once while any new file or hash produces a new key.
@@ -510,7 +509,7 @@ public sealed partial class LauncherReporting : IAsyncDisposable
                     game.PackageSha256,
                     steam,
                     knownInstalledPatch ? null : result.AnalysisResult,
-                    inspection: null,
+                    operationInspection: null,
                     playValidation,
                     observationFingerprints,
                     LauncherServices.Version).Item1;
@@ -705,8 +704,8 @@ public sealed partial class LauncherReporting : IAsyncDisposable
                 actor.Analytics.Track(new AnalyticsEvent
                 {
                     EventId = record.EventId,
-                    EventType = AnalyticsEventType.LauncherError,
-                    Result = AnalyticsResultKind.Error,
+                    EventType = AnalyticsEventType.LauncherOperationFailed,
+                    Result = AnalyticsResultKind.Failed,
                     Operation = "previous-process-termination",
                     Stage = "next-startup-recovery",
                     ErrorCode = "PROCESS_ENDED_WITHOUT_CLEAN_EXIT",

@@ -153,7 +153,7 @@ public sealed class LauncherServices : IAsyncDisposable
         Configuration.ShareCompatibilityObservations = true;
         Configuration.Validate();
         // Only isolated roots migrate from a LegacyLauncherNew folder inside the state root. The
-        // default root passes null and is treated as user-initiated.
+        // default root passes null and is treated as the default AppData root.
         IReadOnlyList<string>? migrationSources = stateRoot is null
             ? null
             : [Path.Combine(Configuration.CacheRoot, "LegacyLauncherNew")];
@@ -161,15 +161,15 @@ public sealed class LauncherServices : IAsyncDisposable
         // This way legacy data is handled before any new files are written under the cache root.
         StartupPurgeReport = LegacyAppDataPurger.PurgeAndMigrate(
             Configuration.CacheRoot,
-            userInitiated: stateRoot is null,
-            additionalMigrationSources: migrationSources);
+            isDefaultAppDataRoot: stateRoot is null,
+            additionalLegacyAppRoots: migrationSources);
         Configuration.EnsureDirectoriesExist();
         Logger = new EvvetecLogger(Configuration.LogRoot, "OfLauncher", false);
         // A null integrationApi is what selects native services. Both integration factories pass a
         // handler, so they always run the legacy backend services.
         bool native = integrationApi is null; UsesNativeServices = native;
-        Http = new EvvetecHttpClientFactory(Configuration.ApiBaseUrl, handler: isolatedNativeTransport ?? integrationApi,
-                appVersion: Version, forumProductApiMode: native ? "native" : "legacy");
+        Http = new EvvetecHttpClientFactory(Configuration.ApiBaseUrl, messageHandler: isolatedNativeTransport ?? integrationApi,
+                clientVersion: Version, clientChannel: native ? "native" : "legacy");
         var nativeOptions = isolatedNativeOptions ?? NativeClientOptions.Production();
         _nativeOptions = nativeOptions;
         GameTargetFileClassifier.RegisterTrustedPackagePins(nativeOptions.PackagePins);
@@ -181,7 +181,7 @@ public sealed class LauncherServices : IAsyncDisposable
             new TokenStorage(Configuration.CacheRoot, stateRoot is null), browser,
             isolatedNativeTransport, nativeSessionProof)
             : new BackendAuthenticationService(Configuration.Authentication,
-            new TokenStorage(Configuration.CacheRoot, persistOnlyInTestIsolation: stateRoot is null || integrationIdentity is not null),
+            new TokenStorage(Configuration.CacheRoot, persist: stateRoot is null || integrationIdentity is not null),
             Http, browser, integrationIdentity, logger: Logger);
         // Native barındırmanın gerçek doğrulamadan önce ürün ara yüzüne erişmesi engellenmez;
         // ancak yalnız çok noktadan onaylanmış delivery yapılandırmasında başlangıçtan çalışanlar güvenilir sayılır.
@@ -222,7 +222,7 @@ public sealed class LauncherServices : IAsyncDisposable
             ? Configuration.AllowedDomains.Concat(nativeOptions.DeliveryHosts)
                 .Distinct(StringComparer.OrdinalIgnoreCase).ToArray()
             : Configuration.AllowedDomains;
-        var download = DownloadTransport = new DownloadService(Http, allowedDomainSuffixes: allowedDomains);
+        var download = DownloadTransport = new DownloadService(Http, allowedHosts: allowedDomains);
         Installation = new InstallationEngine(Authentication, Access, Catalog,
             native ? new NativeGameDeliveryService(nativeMetadata,
                     new NativeEncryptedDeliveryClient(Http, nativeOptions, nativeSessionProof, PrepareProtectedSessionAsync,
@@ -232,12 +232,14 @@ public sealed class LauncherServices : IAsyncDisposable
             [new FileOverlayInstallStrategy(), new PatchworkTextInstallStrategy(), new BepInExPluginInstallStrategy(), new UnityAssetInjectionInstallStrategy()],
             Configuration, Logger,
             signatureVerifier: native ? new NativePackageSignatureVerifier(nativeOptions)
-                : new EcdsaPackageSignatureVerifier(), storeLocators: Locators);
+                : new EcdsaPackageSignatureVerifier(Configuration.UpdateManifestSigningPublicKeySpkiBase64,
+                    Configuration.UpdateManifestSigningKeyId), compatibilityLocators: Locators);
         // Both verifiers use the native artifact pins only when there are any. Otherwise they fall
         // back to their built-in keys.
         var updateVerifier = native && nativeOptions.ArtifactPins.Count > 0
             ? new EcdsaManifestSignatureVerifier(nativeOptions.ArtifactPins)
-            : new EcdsaManifestSignatureVerifier();
+            : new EcdsaManifestSignatureVerifier(Configuration.UpdateManifestSigningPublicKeySpkiBase64,
+                Configuration.UpdateManifestSigningKeyId);
         var distributionVerifier = native && nativeOptions.ArtifactPins.Count > 0
             ? new DistributionManifestVerifier(nativeOptions.ArtifactPins, allowedDomains)
             : new DistributionManifestVerifier(
@@ -250,8 +252,8 @@ public sealed class LauncherServices : IAsyncDisposable
             nativeOptions: nativeOptions);
         DistributionUpdates = new DistributionUpdateService(Http, download,
             Path.Combine(Configuration.CacheRoot, "LauncherUpdates"), distributionVerifier,
-            actorPath: native ? "updates/executable?schema_version=1&channel=private" : "launcher/version",
-            devicePublicationEvidenceRequired: native, options: nativeOptions);
+            manifestPath: native ? "updates/executable?schema_version=1&channel=private" : "launcher/version",
+            nativeChannel: native, nativeOptions: nativeOptions);
         Images = new ImageDiskCache(Path.Combine(Configuration.EphemeralRuntimeRoot, "Images"), isolatedNativeTransport);
         Settings = new SettingsStore(Configuration.CacheRoot);
         Reporting = new LauncherReporting(Http, Configuration.EphemeralRuntimeRoot, Logger);
@@ -328,7 +330,7 @@ public sealed class LauncherServices : IAsyncDisposable
             bool transient = Authentication.IsAuthenticated ||
                 Authentication is NativeAuthenticationService { HasRecoverableSession: true, LastFailureWasTransient: true };
             if (!refresh.Success) throw new AccountAccessException(transient
-                ? AccountAccessStatus.TemporarilyUnavailable : AccountAccessStatus.AuthenticationRequired);
+                ? AccountAccessStatus.BackendUnavailable : AccountAccessStatus.SessionExpired);
         }
     }
 
@@ -547,7 +549,7 @@ public sealed class LauncherServices : IAsyncDisposable
     /// and trimming the trailing separator, ignoring case. If resolving fails, only trailing
     /// slashes are trimmed. Blank input never matches.
     /// </summary>
-    private static bool SamePath(string? a, string? b)
+    internal static bool SamePath(string? a, string? b)
     {
         if (string.IsNullOrWhiteSpace(a) || string.IsNullOrWhiteSpace(b)) return false;
         try

@@ -173,6 +173,16 @@ public static class LauncherUserMessages
 /// <summary>UI'nin tam verdiği, doğrudan kullanıcı mesajına dönüşen hata.</summary>
 public sealed class LauncherUserException : Exception
 {
+    /// <summary>
+    /// Without a custom message the exception's Message is the user text for the code.
+    /// </summary>
+    public LauncherUserException(string code, string? customMessage = null)
+        : base(string.IsNullOrWhiteSpace(customMessage) ? LauncherUserMessages.ForCode(code) : customMessage)
+    {
+        Code = code;
+        CustomMessage = customMessage;
+    }
+
     public string Code { get; }
     public string? CustomMessage { get; }
 }

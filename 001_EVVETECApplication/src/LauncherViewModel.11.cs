@@ -1,4 +1,4 @@
-using System.Collections.ObjectModel; using EVVETEC.Installation.Validation; using EVVETEC.Infrastructure.Diagnostics; using EVVETEC.Infrastructure.Delivery; using EVVETEC.Shared.Models; using EVVETEC.Shared.Interfaces; using EVVETEC.Shared.Utilities; using System.Globalization; using System.Collections.Concurrent; using System.Security.Cryptography; using System.Text; using System.Text.Json; using System.Text.RegularExpressions; namespace EVVETEC.Application;
+using System.Collections.ObjectModel; using EVVETEC.Installation.Validation; using EVVETEC.Infrastructure.Diagnostics; using EVVETEC.Infrastructure.Delivery; using EVVETEC.Shared.Models; using EVVETEC.Shared.Interfaces; using System.Globalization; using System.Collections.Concurrent; using System.Security.Cryptography; using System.Text; using System.Text.Json; using System.Text.RegularExpressions; namespace EVVETEC.Application;
 public sealed partial class LauncherViewModel : ObservableObject
 {
     private void UpdateDetailAvailability(GameDefinition game, GameCard? selected = null)
@@ -6,7 +6,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         selected ??= _cards.GetValueOrDefault(game.GameId);
         // Test mode can come from the game, its release channel, the catalog card, or any of three
         // availability status strings.
-        var isTestMode = game.IsTestMode || game.ReleaseChannel == ReleaseChannel.Test || selected?.IsTestMode == true || game.AvailabilityStatus is "TEST_MODE" or "REVIEW_PENDING" or "TESTING";
+        var isTestMode = game.IsTestMode || game.ReleaseChannel == ReleaseChannel.Qa || selected?.IsTestMode == true || game.AvailabilityStatus is "TEST_MODE" or "REVIEW_PENDING" or "TESTING";
         var hasPatchPackage = (game.InstalledOutputManifest?.Files?.Count ?? 0) > 0;
         var isPatchDisabled = game.AvailabilityStatus is "MAINTENANCE" or "PATCH_DISABLED";
         // Without native services a release is always treated as published. Otherwise, a
@@ -144,13 +144,13 @@ public sealed partial class LauncherViewModel : ObservableObject
             Validation = CompatibilityWarningText;
             return Task.CompletedTask;
         }
-        return RunAsync(token => InstallCoreAsync(token, installAnyway, false), ct, requireSupported: false);
+        return RunAsync(token => InstallCoreAsync(token, installAnyway, false), ct);
     }
 
     public Task RepairPatchAsync(CancellationToken ct)
     {
         if (FocusActiveInstallation(Detail?.GameId)) return Task.CompletedTask;
-        return RunAsync(token => InstallCoreAsync(token, false, true), ct, requireSupported: false);
+        return RunAsync(token => InstallCoreAsync(token, false, true), ct);
     }
 
     private async Task InstallCoreAsync(CancellationToken token, bool installAnyway, bool forceReinstall = false)
@@ -179,7 +179,7 @@ public sealed partial class LauncherViewModel : ObservableObject
             accessDeadline.CancelAfter(TimeSpan.FromSeconds(30));
             try
             {
-                await Services.RequireAccessAsync(updating ? AccountAccessOperation.PatchUpdate : AccountAccessOperation.PatchDownload, accessDeadline.Token, game.GameId, true);
+                await Services.RequireAccessAsync(updating ? AccountAccessOperation.PatchUpdate : AccountAccessOperation.Install, accessDeadline.Token, game.GameId, true);
                 if (RequiresForumReply)
                 {
                     var forumCheck = await Services.Forum.CheckAsync(game.GameId, true, accessDeadline.Token);
@@ -197,7 +197,7 @@ public sealed partial class LauncherViewModel : ObservableObject
             }
             catch (OperationCanceledException) when (!token.IsCancellationRequested)
             {
-                throw new AccountAccessException(AccountAccessStatus.BackendTimeout, "BACKEND_TIMEOUT", null, game.GameId);
+                throw new AccountAccessException(AccountAccessStatus.BackendUnavailable, "BACKEND_TIMEOUT", null, game.GameId);
             }
             token.ThrowIfCancellationRequested();
             // A second request for the same game can slip in during the access checks, so the
@@ -216,16 +216,16 @@ public sealed partial class LauncherViewModel : ObservableObject
                 if (!downloadStarted && p.State == InstallState.Downloading && (p.DownloadedBytes ?? 0) > 0)
                 {
                     downloadStarted = true;
-                    Services.Reporting.Track(AnalyticsEventType.DownloadStarted, game, AnalyticsResultKind.Success);
+                    Services.Reporting.Track(AnalyticsEventType.PatchDownloadStarted, game, AnalyticsResultKind.Success);
                 }
                 if (downloadStarted && !downloadCompleted && p.State == InstallState.Completed)
                 {
                     downloadCompleted = true;
-                    Services.Reporting.Track(AnalyticsEventType.DownloadCompleted, game, AnalyticsResultKind.Success);
+                    Services.Reporting.Track(AnalyticsEventType.PatchDownloadCompleted, game, AnalyticsResultKind.Success);
                 }
                 op.Report(p); Status = p.Message; Indeterminate = op.IsIndeterminate; Progress = op.Percentage;
             });
-            Services.Reporting.Track(AnalyticsEventType.InstallStarted, game, AnalyticsResultKind.Success);
+            Services.Reporting.Track(AnalyticsEventType.PatchInstallStarted, game, AnalyticsResultKind.Success);
             InstallResult result;
             try
             {
@@ -284,11 +284,11 @@ public sealed partial class LauncherViewModel : ObservableObject
                     return;
                 }
                 LatestSupportDiagnostic = SupportDiagnosticReport.FromInstallFailure(game.GameId, game.PatchVersion, LatestSupportDiagnostic?.SteamBuildId, LauncherServices.Version, result, Services.Logger.GetMaskedTailLines(25));
-                // Reason codes that map to an access status other than Denied or InvalidSession
+                // Reason codes that map to an access status other than StatusUnknown or SessionExpired
                 // are rethrown as access failures, so the operation is shown as denied rather than
                 // as a generic install failure.
                 var backendAccessStatus = AccountAccessResult.FromReasonCode(result.FailureReasonCode);
-                if (backendAccessStatus is not AccountAccessStatus.Denied and not AccountAccessStatus.InvalidSession)
+                if (backendAccessStatus is not AccountAccessStatus.StatusUnknown and not AccountAccessStatus.SessionExpired)
                     throw new AccountAccessException(backendAccessStatus, result.FailureReasonCode, null, game.GameId);
                 Services.Logger.Warning("Kurulum teknik sonucu: " + JsonSerializer.Serialize(result));
                 // These three failure codes keep the installer's own message, because it tells the
@@ -395,5 +395,5 @@ public sealed partial class LauncherViewModel : ObservableObject
         RecordFailedMaintenanceOperation(targetGame, message);
         throw new LauncherUserException("PATCH_REMOVE_FAILED", message) { Data = { ["EVVETEC.Reporting"] = true } };
     }
-}, ct, requireSupported: false);
+}, ct);
 }

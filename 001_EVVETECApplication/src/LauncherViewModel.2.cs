@@ -7,15 +7,8 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using EVVETEC.Application;
-using EVVETEC.Installation.Remediation;
 using EVVETEC.Installation.Validation;
 using EVVETEC.Shared.Models;
-using SharedIntegrity = EVVETEC.Shared.Integrity;
-using EVVETEC.Infrastructure.Download;
-using EVVETEC.Infrastructure.Cache;
-using EVVETEC.Infrastructure.Watchdog;
-using EVVETEC.Application.Integrity;
-using SharedCrypto = EVVETEC.Shared.Cryptography;
 using EVVETEC.Infrastructure.Auth;
 
 namespace EVVETEC.Application
@@ -108,7 +101,7 @@ private readonly HashSet<string> _impressedSponsors = new(StringComparer.Ordinal
     private bool _heartbeatInFlight;
     private int _sessionEpoch;
     private ExperiencePhase _phase;
-    private StoreProvider _provider = StoreProvider.ManualFolder;
+    private StoreProvider _provider = StoreProvider.Manual;
     private string? _validatedExecutable;
     private bool _folderIdentityVerified;
     private string? _avatarUrl;
@@ -273,7 +266,7 @@ private readonly HashSet<string> _impressedSponsors = new(StringComparer.Ordinal
     public string TopAnnouncementScrollSpeed => _topAnnouncement?.ScrollSpeed ?? "normal";
     public string TopAnnouncementMarqueeText => !string.IsNullOrWhiteSpace(TopAnnouncementMessage) ? TopAnnouncementTitle + "  —  " + TopAnnouncementMessage : TopAnnouncementTitle;
     public string TopAnnouncementActionLabel => string.IsNullOrWhiteSpace(_topAnnouncement?.ActionLabel) ? "İncele" : _topAnnouncement!.ActionLabel;
-    public bool HasTopAnnouncementAction => _topAnnouncement is not null && (!string.IsNullOrWhiteSpace(_topAnnouncement.TargetGameId) || !string.IsNullOrWhiteSpace(_topAnnouncement.ActionUrl));
+    public bool HasTopAnnouncementAction => _topAnnouncement is not null && (!string.IsNullOrWhiteSpace(_topAnnouncement.TargetGameId) || !string.IsNullOrWhiteSpace(_topAnnouncement.TargetUrl));
 
     public SponsorCampaignDefinition? HomeHeroSponsor => _homeHeroSponsor;
     public bool HasHomeHeroSponsor => _homeHeroSponsor is not null;
@@ -321,10 +314,10 @@ private readonly HashSet<string> _impressedSponsors = new(StringComparer.Ordinal
             (_provider switch
             {
                 StoreProvider.Steam => "Steam",
-                StoreProvider.EpicGames => "Epic Games",
-                StoreProvider.Gog => "GOG",
+                StoreProvider.Epic => "Epic Games",
+                StoreProvider.GOG => "GOG",
                 StoreProvider.Microsoft => "Microsoft Store",
-                StoreProvider.ManualFolder => "Elle seçilen klasör",
+                StoreProvider.Manual => "Elle seçilen klasör",
                 _ => "Oyun klasörü"
             });
         public string? ValidatedExecutable => _validatedExecutable;
@@ -341,10 +334,10 @@ private readonly HashSet<string> _impressedSponsors = new(StringComparer.Ordinal
         /// A glyph for a detected store is shown only when a store other than a manual folder was
         /// verified; otherwise the folder glyph is used.
         /// </summary>
-        public string FolderDiscoveryGlyph => _verifiedStoreProvider is { } detectedStore && detectedStore != StoreProvider.ManualFolder
+        public string FolderDiscoveryGlyph => _verifiedStoreProvider is { } detectedStore && detectedStore != StoreProvider.Manual
             ? "\uE7FC"
             : "\uE8B7";
-        public string FolderDiscoveryHint => _verifiedStoreProvider is { } detectedStore && detectedStore != StoreProvider.ManualFolder
+        public string FolderDiscoveryHint => _verifiedStoreProvider is { } detectedStore && detectedStore != StoreProvider.Manual
             ? $"{FolderDiscoveryLabel} oyun klasörü ve mağaza kaydı doğrulandı."
             : "Seçilen oyun klasörü doğrulandı.";
         public bool CanOpenFolder => !IsBusy && !string.IsNullOrWhiteSpace(Folder);

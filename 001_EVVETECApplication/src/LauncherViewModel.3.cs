@@ -8,11 +8,11 @@ namespace EVVETEC.Application
     public sealed partial class LauncherViewModel : ObservableObject
     {
         public string StoreNames => Detail is null ? "" : string.Join(" · ", Detail.StoreDefinitions.Where(s => s.IsEnabled).Select(s => s.Provider switch {
-            StoreProvider.ManualChoice => "Elle seçim",
+            StoreProvider.Manual => "Elle seçim",
             StoreProvider.Steam => "Steam",
-            StoreProvider.EpicGames => "Epic Games",
-            StoreProvider.Gog => "GOG",
-            StoreProvider.MicrosoftStore => "Microsoft Store",
+            StoreProvider.Epic => "Epic Games",
+            StoreProvider.GOG => "GOG",
+            StoreProvider.Microsoft => "Microsoft Store",
             _ => "Diğer"
         }));
 
@@ -50,7 +50,7 @@ namespace EVVETEC.Application
         /// flag, the Test channel or one of the three status strings marks test mode.
         /// </summary>
         public bool IsDetailTestMode => Detail is { } detail
-            ? (detail.IsTestMode || detail.ReleaseChannel == ReleaseChannel.Test || detail.AvailabilityStatus is "TEST_MODE" or "REVIEW_PENDING" or "TESTING")
+            ? (detail.IsTestMode || detail.ReleaseChannel == ReleaseChannel.Qa || detail.AvailabilityStatus is "TEST_MODE" or "REVIEW_PENDING" or "TESTING")
             : _preparedCard?.IsTestMode == true;
         /// <summary>
         /// The bypass applies only while signed in, from either the session-wide flag or the
@@ -64,7 +64,7 @@ namespace EVVETEC.Application
         /// only then the server's entitlement status. While Detail is null every branch falls
         /// through to "Yükleniyor…".
         /// </summary>
-        public string CommunityParticipation => IsForumReplyBypassed && Detail is not null ? "Muaf — Doğrudan Kurulum Açık" : !RequiresForumReply && Detail is not null ? "Açık erişim" : ForumChecking ? "Denetleniyor…" : _forumCheckFailed ? "Alınamadı" : ForumConfirmed ? "Doğrulandı" : Detail?.ForumEntitlement?.Status switch { ForumReplyEntitlementStatus.ReplyRequired => "Yorum gerekli", ForumReplyEntitlementStatus.NoThread => "Konu yok", ForumReplyEntitlementStatus.Entitled or ForumReplyEntitlementStatus.Unavailable => "Alınamadı", _ => Detail is null ? "Yükleniyor…" : "Denetlenmedi" };
+        public string CommunityParticipation => IsForumReplyBypassed && Detail is not null ? "Muaf — Doğrudan Kurulum Açık" : !RequiresForumReply && Detail is not null ? "Açık erişim" : ForumChecking ? "Denetleniyor…" : _forumCheckFailed ? "Alınamadı" : ForumConfirmed ? "Doğrulandı" : Detail?.ForumEntitlement?.Status switch { ForumReplyEntitlementStatus.ReplyRequired => "Yorum gerekli", ForumReplyEntitlementStatus.ThreadNotConfigured => "Konu yok", ForumReplyEntitlementStatus.ReplyVerified or ForumReplyEntitlementStatus.CheckUnavailable => "Alınamadı", _ => Detail is null ? "Yükleniyor…" : "Denetlenmedi" };
         public string CommunityParticipationLabel => IsForumReplyBypassed && Detail is not null
             ? "Forum yorum şartı aranmıyor"
             : !RequiresForumReply && Detail is not null
@@ -78,8 +78,8 @@ namespace EVVETEC.Application
                     : Detail?.ForumEntitlement?.Status switch
                     {
                         ForumReplyEntitlementStatus.ReplyRequired => "Forum yorumu bekleniyor",
-                        ForumReplyEntitlementStatus.NoThread => "Forum konusu tanımlanmamış",
-                        ForumReplyEntitlementStatus.Entitled or ForumReplyEntitlementStatus.Unavailable => "Yeniden denetleyin",
+                        ForumReplyEntitlementStatus.ThreadNotConfigured => "Forum konusu tanımlanmamış",
+                        ForumReplyEntitlementStatus.ReplyVerified or ForumReplyEntitlementStatus.CheckUnavailable => "Yeniden denetleyin",
                         _ => "Yeniden Denetle ile kontrol edin"
                     };
 
@@ -97,13 +97,13 @@ namespace EVVETEC.Application
                 return e is
                 {
                     Verified: true,
-                    Status: ForumReplyEntitlementStatus.Entitled,
+                    Status: ForumReplyEntitlementStatus.ReplyVerified,
                     Bypass: true
                 }
                 || e is
                 {
                     Verified: true,
-                    Status: ForumReplyEntitlementStatus.Entitled,
+                    Status: ForumReplyEntitlementStatus.ReplyVerified,
                     Bypass: false
                 } && e.ForumThreadId == Detail?.ForumThreadId;
             }
@@ -121,7 +121,7 @@ namespace EVVETEC.Application
         /// up in _cards, so every entry in _all must have a card there or the lookup throws. When
         /// _all is empty the result is null.
         /// </summary>
-        public GameCard? Featured => CatalogDiscoveryOrdering.Sort(_all.Select(c => c.Entry), CatalogDiscoverySortMode.Recommended)
+        public GameCard? Featured => CatalogDiscoveryOrdering.Sort(_all.Select(c => c.Entry), CatalogDiscoverySortMode.Popularity)
             .Select(e => _cards[e.GameId]).FirstOrDefault();
         /// <summary>
         /// Global maintenance covers every game. Otherwise a loaded detail is in maintenance when

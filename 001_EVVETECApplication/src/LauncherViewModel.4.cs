@@ -2,13 +2,10 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Text.Json;
 using EVVETEC.Application.Updates;
-using EVVETEC.Installation.Backup;
-using EVVETEC.Installation.Patching;
 using EVVETEC.Installation.StoreLocators;
 using EVVETEC.Installation.Validation;
 using EVVETEC.Infrastructure.Catalog;
 using EVVETEC.Shared.Models;
-using EVVETEC.Shared.Utilities;
 
 namespace EVVETEC.Application;
 
@@ -22,7 +19,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         await Services.PrepareProtectedSessionAsync(ct);
         if (!Services.Authentication.IsAuthenticated)
         {
-            throw new AccountAccessException(AccountAccessStatus.Unavailable);
+            throw new AccountAccessException(AccountAccessStatus.BackendUnavailable);
         }
 
         // In this mode the cached version check is cleared and fetched again, so a required update
@@ -52,7 +49,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         {
             // Even in maintenance a fully verified sign-in is required before the offline catalog
             // is built.
-            await Services.RequireAccessAsync(AccountAccessOperation.SignIn, ct, requireFullyVerified: true);
+            await Services.RequireAccessAsync(AccountAccessOperation.Login, ct, forceRefresh: true);
             Allowed = true;
             Phase = ExperiencePhase.LoadingCatalog;
             catalog = await BuildOfflineMaintenanceCatalogAsync(ct);
@@ -61,7 +58,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         {
             try
             {
-                Task access = Services.RequireAccessAsync(AccountAccessOperation.ViewCatalog, ct, requireFullyVerified: true);
+                Task access = Services.RequireAccessAsync(AccountAccessOperation.Catalog, ct, forceRefresh: true);
                 Task<LauncherCatalog> catalogTask = Services.Catalog.GetCatalogAsync(ct);
                 // Access checks and the catalog fetch run together. If the access check fails, its
                 // AccountAccessException is rethrown itself, so the outer filter passes it through
@@ -112,7 +109,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         }
 
         await ReconcileCatalogAsync(catalog, ct, _sessionEpoch);
-        Services.Reporting.Track(AnalyticsEventType.CatalogOpened);
+        Services.Reporting.Track(AnalyticsEventType.CatalogViewed);
         UpdateMonitoringTargets();
         Phase = ExperiencePhase.Ready;
         RefreshTimedContent();
@@ -130,12 +127,12 @@ public sealed partial class LauncherViewModel : ObservableObject
             var entries = new List<GameCatalogEntry>();
             foreach (GameCatalogEntry entry in catalog.Games)
             {
-                InstalledPatchRecord? installed = await Services.ReadInstallationAsync(entry.GameId, token: ct, slug: entry.Slug);
+                InstalledPatchRecord? installed = await Services.ReadInstallationAsync(entry.GameId, null, ct, entry.Slug);
                 // With no install record, native services keep the server-provided state for
                 // entries that cannot be downloaded; otherwise the entry counts as not installed.
                 // With a record, an exact version match means current and anything else means an
                 // update is needed.
-                entry.ClientPatchState = installed is null ? Services.UsesNativeServices && !entry.DownloadAvailable ? entry.ClientPatchState : CatalogPatchState.NotInstalled : installed.InstalledPatchVersion == entry.PatchVersion ? CatalogPatchState.ManagedCurrent : CatalogPatchState.ManagedUpdateNeeded;
+                entry.ClientPatchState = installed is null ? Services.UsesNativeServices && !entry.DownloadAvailable ? entry.ClientPatchState : CatalogPatchState.Ready : installed.InstalledPatchVersion == entry.PatchVersion ? CatalogPatchState.Installed : CatalogPatchState.UpdateAvailable;
                 entry.InstalledPatchVersion = installed?.InstalledPatchVersion;
                 // Bootstrap stays shallow: only the cached install record, the
                 // persisted game folder setting and known store lookups are probed.
@@ -165,13 +162,13 @@ public sealed partial class LauncherViewModel : ObservableObject
                     List<StoreDefinition> knownStores = [];
                     if (!string.IsNullOrWhiteSpace(entry.SteamAppId)) knownStores.Add(new StoreDefinition { Provider = StoreProvider.Steam, IsEnabled = true, SteamAppId = entry.SteamAppId });
                     if (!string.IsNullOrWhiteSpace(entry.EpicCatalogItemId) || !string.IsNullOrWhiteSpace(entry.EpicAppName)) knownStores.Add(new StoreDefinition { Provider = StoreProvider.Epic, IsEnabled = true, EpicCatalogItemId = entry.EpicCatalogItemId, EpicAppName = entry.EpicAppName });
-                    if (!string.IsNullOrWhiteSpace(entry.GogProductId)) knownStores.Add(new StoreDefinition { Provider = StoreProvider.Gog, IsEnabled = true, GogProductId = entry.GogProductId });
+                    if (!string.IsNullOrWhiteSpace(entry.GogProductId)) knownStores.Add(new StoreDefinition { Provider = StoreProvider.GOG, IsEnabled = true, GogProductId = entry.GogProductId });
                     if (knownStores.Count > 0)
                     {
                         try
                         {
                             GameDefinition shallow = new() { GameId = entry.GameId, Slug = entry.Slug, DisplayName = entry.DisplayName, StoreDefinitions = knownStores };
-                            DetectionSessionResult session = await Services.Locators.DetectAllAsync(shallow, cancellationToken: ct);
+                            DetectionSessionResult session = await Services.Locators.DetectAllAsync(shallow, ct: ct);
                             StoreLocatorResult? foundShallow = session.AllResults.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r.InstallPath) && Directory.Exists(r.InstallPath));
                             if (foundShallow is not null) detectedLocalPath = foundShallow.InstallPath;
                         }
@@ -191,7 +188,7 @@ public sealed partial class LauncherViewModel : ObservableObject
                         if (fromDisk is not null)
                         {
                             entry.InstalledPatchVersion = fromDisk.InstalledPatchVersion;
-                            entry.ClientPatchState = fromDisk.InstalledPatchVersion == entry.PatchVersion ? CatalogPatchState.ManagedCurrent : CatalogPatchState.ManagedUpdateNeeded;
+                            entry.ClientPatchState = fromDisk.InstalledPatchVersion == entry.PatchVersion ? CatalogPatchState.Installed : CatalogPatchState.UpdateAvailable;
                         }
                     }
                 }
@@ -238,7 +235,7 @@ public sealed partial class LauncherViewModel : ObservableObject
                 Services.Settings.Value.GameFolders[entry.GameId] = entry.LocalInstallPath;
                 if (entry.Store.Equals("STEAM", StringComparison.OrdinalIgnoreCase)) Services.Settings.Value.GameFolderProviders[entry.GameId] = StoreProvider.Steam;
                 else if (entry.Store.Equals("EPIC", StringComparison.OrdinalIgnoreCase)) Services.Settings.Value.GameFolderProviders[entry.GameId] = StoreProvider.Epic;
-                else if (entry.Store.Equals("GOG", StringComparison.OrdinalIgnoreCase)) Services.Settings.Value.GameFolderProviders[entry.GameId] = StoreProvider.Gog;
+                else if (entry.Store.Equals("GOG", StringComparison.OrdinalIgnoreCase)) Services.Settings.Value.GameFolderProviders[entry.GameId] = StoreProvider.GOG;
                 migrated = true;
             }
         }
@@ -280,7 +277,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         Raise(nameof(TotalCount));
         Raise(nameof(Featured));
         RaiseCatalogSummary();
-        string[] staleSelections = staged.Where(e => e.ClientPatchState is CatalogPatchState.ManagedCurrent or CatalogPatchState.ManagedUpdateNeeded).Select(e => e.GameId).ToArray();
+        string[] staleSelections = staged.Where(e => e.ClientPatchState is CatalogPatchState.Installed or CatalogPatchState.UpdateAvailable).Select(e => e.GameId).ToArray();
         if (!_isGlobalMaintenance)
         {
             await SyncInstallationsAndRefreshQuotaAsync(staleSelections, ct);
@@ -346,9 +343,9 @@ public sealed partial class LauncherViewModel : ObservableObject
         }
     }
     /// <summary>OpenDetailAsync member.</summary>
-    public Task OpenDetailAsync(string gameId, CancellationToken ct) => RunAsync(async _ =>
+    public Task OpenDetailAsync(string gameId, CancellationToken ct) => RunAsync(async token =>
     {
-        GameDefinition? cached = _detailCache.Get(gameId);
+        GameDefinition? cached = _detailCache.Get(gameId, DateTimeOffset.UtcNow);
         if (cached is not null)
         {
             await DisplayGameAsync(cached, ct, false, true);
@@ -357,18 +354,21 @@ public sealed partial class LauncherViewModel : ObservableObject
             _ = PreloadDetailRelatedAsync(ct);
             return;
         }
-        await DisplayGameAsync(await Services.Catalog.GetGameDefinitionAsync(gameId, ct) ?? throw new InvalidOperationException("Katalogda bu oyun bulunamadı."), ct);
+        // During global maintenance the detail is built from the local install instead of the
+        // catalog.
+        await DisplayGameAsync((_isGlobalMaintenance ? await BuildLocalMaintenanceGameDefinitionAsync(gameId, ct)
+            : await Services.Catalog.GetGameDefinitionAsync(gameId, ct)) ?? throw new InvalidOperationException("Katalogda bu oyun bulunamadı."), ct);
         _ = PreloadDetailRelatedAsync(ct);
     }, ct);
     /// <summary>ResolveDetailFolderAsync member.</summary>
     public Task ResolveDetailFolderAsync(CancellationToken ct)
     {
         if (Detail is null) return DetectAsync(ct);
-        // A saved folder that still exists comes first, with its saved provider, or Unknown if
+        // A saved folder that still exists comes first, with its saved provider, or Manual if
         // none was saved.
         if (Services.Settings.Value.GameFolders.TryGetValue(Detail.GameId, out string? configured) && !string.IsNullOrWhiteSpace(configured) && Directory.Exists(configured))
         {
-            return ValidateFolderAsync(configured, Services.Settings.Value.GameFolderProviders.GetValueOrDefault(Detail.GameId, StoreProvider.Unknown), ct);
+            return ValidateFolderAsync(configured, Services.Settings.Value.GameFolderProviders.GetValueOrDefault(Detail.GameId, StoreProvider.Manual), ct);
         }
         if (!string.IsNullOrWhiteSpace(Folder) && Directory.Exists(Folder)) return ValidateFolderAsync(Folder, _provider, ct);
         return DetectAsync(ct);
@@ -378,7 +378,7 @@ public sealed partial class LauncherViewModel : ObservableObject
     {
         if (Detail is null) return;
         GameDefinition game = Detail;
-        DetectionSessionResult result = await Task.Run(() => Services.Locators.DetectAllAsync(game, cancellationToken: token), token);
+        DetectionSessionResult result = await Task.Run(() => Services.Locators.DetectAllAsync(game, ct: token), token);
         Candidates.Clear(); foreach (var candidate in result.AllResults.Where(c => !string.IsNullOrWhiteSpace(c.InstallPath))) Candidates.Add(candidate);
         // A single candidate is validated right away. With several, the user has to pick one.
         if (Candidates.Count == 1) await ValidateFolderCoreAsync(Candidates[0].InstallPath, Candidates[0].Provider, token, Candidates[0]);

@@ -27,7 +27,7 @@ public sealed partial class LauncherViewModel : ObservableObject
             // Access is confirmed before the forum is queried, so a revoked session surfaces as an
             // access denial instead of a forum result.
             await Services.RequireAccessAsync(
-                AccountAccessOperation.DownloadFinalize, deadline.Token, Detail.GameId);
+                AccountAccessOperation.DownloadAuthorization, deadline.Token, Detail.GameId);
             var result = await Services.Forum.CheckAsync(Detail.GameId, true, deadline.Token);
             SetForumResult(result);
             TrackForumResult(result);
@@ -37,7 +37,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         {
             _forumCheckFailed = true;
             throw new AccountAccessException(
-                AccountAccessStatus.Unreachable, "BACKEND_TIMEOUT", gameId: Detail.GameId);
+                AccountAccessStatus.BackendUnavailable, "BACKEND_TIMEOUT", gameId: Detail.GameId);
         }
         catch (OperationCanceledException)
         {
@@ -55,13 +55,13 @@ public sealed partial class LauncherViewModel : ObservableObject
     private void TrackForumResult(ForumReplyEntitlementResult result)
     {
         Services.Reporting.Track(
-            result.Status == ForumReplyEntitlementStatus.Verified
-                ? AnalyticsEventType.ForumCheckSucceeded
-                : result.Status == ForumReplyEntitlementStatus.Missing
-                    ? AnalyticsEventType.ForumCheckRejected
-                    : AnalyticsEventType.ForumCheckFailed,
-            Detail, result.Status == ForumReplyEntitlementStatus.Verified
-                ? AnalyticsResultKind.Success : AnalyticsResultKind.Failure);
+            result.Status == ForumReplyEntitlementStatus.ReplyVerified
+                ? AnalyticsEventType.ForumReplyVerified
+                : result.Status == ForumReplyEntitlementStatus.ReplyRequired
+                    ? AnalyticsEventType.ForumReplyRequired
+                    : AnalyticsEventType.ForumReplyCheckFailed,
+            Detail, result.Status == ForumReplyEntitlementStatus.ReplyVerified
+                ? AnalyticsResultKind.Success : AnalyticsResultKind.Failed);
     }
 
     /// <summary>
@@ -156,8 +156,8 @@ public sealed partial class LauncherViewModel : ObservableObject
 
         // Konu kimliği eşleşmeyen sonuç reddedilmiş sayılır.
         if (!result.Bypass &&
-            result.Status is ForumReplyEntitlementStatus.Missing
-                or ForumReplyEntitlementStatus.Verified &&
+            result.Status is ForumReplyEntitlementStatus.ReplyRequired
+                or ForumReplyEntitlementStatus.ReplyVerified &&
             result.ForumThreadId != Detail.ForumThreadId)
         {
             result.Status = ForumReplyEntitlementStatus.Rejected;
@@ -178,7 +178,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         if (Detail is not null)
         {
             Detail.ForumEntitlement = result;
-            if (result.Verified && result.Status == ForumReplyEntitlementStatus.Verified &&
+            if (result.Verified && result.Status == ForumReplyEntitlementStatus.ReplyVerified &&
                 (result.Bypass || result.ForumThreadId == Detail.ForumThreadId))
             {
                 // The per-game cache holds only fully verified results for the matching thread (or
@@ -215,18 +215,18 @@ public sealed partial class LauncherViewModel : ObservableObject
         ForumInfo = result switch
         {
             { Bypass: true, Verified: true } => "Muaf — Doğrudan Kurulum Açık.",
-            { Verified: true, Status: ForumReplyEntitlementStatus.Verified } =>
+            { Verified: true, Status: ForumReplyEntitlementStatus.ReplyVerified } =>
                 "Forum yorumunuz doğrulandı.",
             { Status: ForumReplyEntitlementStatus.ThreadNotConfigured } =>
                 "Bu oyun için forum konusu panelde tanımlanmamış.",
-            { Status: ForumReplyEntitlementStatus.Missing } =>
+            { Status: ForumReplyEntitlementStatus.ReplyRequired } =>
                 AccessFailurePresentation.Message(AccountAccessStatus.ForumReplyRequired),
             _ when result.HttpStatus == 429 =>
                 AccessFailurePresentation.Message(AccountAccessStatus.RateLimited),
             _ when result.DiagnosticReasonCode == "FORUM_TIMEOUT" =>
-                AccessFailurePresentation.Message(AccountAccessStatus.Unreachable, "FORUM_TIMEOUT"),
+                AccessFailurePresentation.Message(AccountAccessStatus.BackendUnavailable, "FORUM_TIMEOUT"),
             _ when result.DiagnosticReasonCode == "FORUM_NETWORK_ERROR" =>
-                AccessFailurePresentation.Message(AccountAccessStatus.Unreachable, "FORUM_NETWORK_ERROR"),
+                AccessFailurePresentation.Message(AccountAccessStatus.BackendUnavailable, "FORUM_NETWORK_ERROR"),
             _ => "Sunucudan geçerli bir yorum denetimi sonucu alınamadı. Yeniden denetleyin."
         };
     }
@@ -239,15 +239,15 @@ public sealed partial class LauncherViewModel : ObservableObject
     private static (AccountAccessStatus Status, string Reason) ForumReplyFailure(
         ForumReplyEntitlementResult result) => result switch
     {
-        { Status: ForumReplyEntitlementStatus.Missing } =>
+        { Status: ForumReplyEntitlementStatus.ReplyRequired } =>
             (AccountAccessStatus.ForumReplyRequired, "FORUM_REPLY_REQUIRED"),
         { HttpStatus: 429 } => (AccountAccessStatus.RateLimited, "RATE_LIMITED"),
         { Status: ForumReplyEntitlementStatus.ThreadNotConfigured } =>
             (AccountAccessStatus.ForumConfigurationError, "FORUM_THREAD_NOT_CONFIGURED"),
         { DiagnosticReasonCode: "FORUM_TIMEOUT" or "FORUM_NETWORK_ERROR"
             or "FORUM_BACKEND_UNAVAILABLE" } =>
-            (AccountAccessStatus.Unreachable, result.DiagnosticReasonCode),
-        { HttpStatus: >= 500 } => (AccountAccessStatus.Unreachable, "BACKEND_UNAVAILABLE"),
+            (AccountAccessStatus.BackendUnavailable, result.DiagnosticReasonCode),
+        { HttpStatus: >= 500 } => (AccountAccessStatus.BackendUnavailable, "BACKEND_UNAVAILABLE"),
         _ => (AccountAccessStatus.ForumConfigurationError, result.DiagnosticReasonCode)
     };
 
@@ -306,13 +306,13 @@ public sealed partial class LauncherViewModel : ObservableObject
         var updateCheckSuccess = verified || (
             !result.IsConfigured &&
             string.IsNullOrWhiteSpace(result.ErrorMessage) &&
-            Distribution.Stage == DistributionStage.Idle &&
+            Distribution.Stage == DistributionStage.NotConfigured &&
             (!Services.UsesNativeServices || Services.Authentication.IsAuthenticated));
         Services.Reporting.Track(
-            AnalyticsEventType.LauncherUpdateChecked, null,
+            AnalyticsEventType.UpdateCheckCompleted, null,
             verified
                 ? AnalyticsResultKind.Success
-                : AnalyticsResultKind.Failure);
+                : AnalyticsResultKind.Failed);
         if (verified) VerifiedLauncherUpdate = result.Manifest;
         LastUpdateCheck = DateTimeOffset.Now;
         Raise(nameof(VerifiedLauncherUpdate));
@@ -413,7 +413,7 @@ public sealed partial class LauncherViewModel : ObservableObject
             }
         }
         catch (AccountAccessException access) when (access.Status is AccountAccessStatus.Unauthorized
-            or AccountAccessStatus.Forbidden or AccountAccessStatus.Banned
+            or AccountAccessStatus.Forbidden or AccountAccessStatus.AccountBanned
             or AccountAccessStatus.SessionCapacity)
         {
             // The running operation is cancelled first so it releases the mutation gate; the
@@ -453,7 +453,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         Status = AccessFailurePresentation.Message(ex.Status, ex.ReasonCode);
         // Oturumu bitirmeyen red durumlarında yalnız forum durumu sıfırlanır ve kullanıcı bilgilendirilir.
         if (ex.Status is not (AccountAccessStatus.Unauthorized
-            or AccountAccessStatus.Forbidden or AccountAccessStatus.Banned
+            or AccountAccessStatus.Forbidden or AccountAccessStatus.AccountBanned
             or AccountAccessStatus.SessionCapacity))
         {
             if (Detail is not null && (ex.GameId is null || ex.GameId == Detail.GameId))
@@ -468,7 +468,7 @@ public sealed partial class LauncherViewModel : ObservableObject
                     {
                         GameId = Detail.GameId,
                         ForumThreadId = Detail.ForumThreadId,
-                        Status = ForumReplyEntitlementStatus.Missing,
+                        Status = ForumReplyEntitlementStatus.ReplyRequired,
                         Verified = false
                     });
                 }
@@ -480,7 +480,7 @@ public sealed partial class LauncherViewModel : ObservableObject
             }
             else if (Phase is ExperiencePhase.Authorizing or ExperiencePhase.LoadingCatalog)
             {
-                Phase = _cards.Count > 0 ? ExperiencePhase.SignedIn : ExperiencePhase.CatalogError;
+                Phase = _cards.Count > 0 ? ExperiencePhase.Ready : ExperiencePhase.CatalogError;
             }
             return;
         }
@@ -504,7 +504,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         SessionTerminatedExternally?.Invoke(Status);
         // Hesap kısıtlamasında yüklü yamalar geri alınır.
         if (ex.Status is AccountAccessStatus.Unauthorized
-            or AccountAccessStatus.Forbidden or AccountAccessStatus.Banned)
+            or AccountAccessStatus.Forbidden or AccountAccessStatus.AccountBanned)
         {
             try
             {
@@ -575,8 +575,8 @@ public sealed partial class LauncherViewModel : ObservableObject
             {
                 GameNotFoundException => LauncherFailureKind.GameNotFound,
                 HttpRequestException => LauncherFailureKind.Network,
-                InvalidDataException => LauncherFailureKind.Catalog,
-                _ => LauncherFailureKind.Unexpected
+                InvalidDataException => LauncherFailureKind.InvalidData,
+                _ => LauncherFailureKind.Other
             };
             if (exception is CatalogLoadException || Phase == ExperiencePhase.LoadingCatalog)
                 Phase = ExperiencePhase.CatalogError;
@@ -597,7 +597,7 @@ public sealed partial class LauncherViewModel : ObservableObject
 
     /// <summary>
     /// Only folders for games present in the current catalog are monitored; a missing provider
-    /// entry is treated as Unknown.
+    /// entry is treated as Manual.
     /// </summary>
     private void UpdateMonitoringTargets()
     {
@@ -609,7 +609,7 @@ public sealed partial class LauncherViewModel : ObservableObject
                     pair.Value,
                     Services.Settings.Value.GameFolderProviders.GetValueOrDefault(
                         pair.Key,
-                        StoreProvider.Unknown))));
+                        StoreProvider.Manual))));
     }
 
     public void Cancel() => _operation?.Cancel();

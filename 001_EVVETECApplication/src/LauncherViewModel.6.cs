@@ -1,4 +1,4 @@
-using System.Diagnostics; using System.Collections.Specialized; using EVVETEC.Services; using EVVETEC.Shared; using EVVETEC.Shared.Interfaces; using EVVETEC.Shared.Models; using EVVETEC.Installation;
+using System.Diagnostics; using System.Collections.Specialized; using EVVETEC.Shared; using EVVETEC.Shared.Interfaces; using EVVETEC.Shared.Models; using EVVETEC.Installation;
 namespace EVVETEC.Application;
 
 public sealed partial class LauncherViewModel : ObservableObject
@@ -205,7 +205,7 @@ public sealed partial class LauncherViewModel : ObservableObject
             Status = !string.IsNullOrWhiteSpace(message)
                 ? message
                 : string.Equals(reasonCode, "ACCOUNT_BANNED", StringComparison.OrdinalIgnoreCase)
-                    ? AccessFailurePresentation.Message(AccountAccessStatus.Banned)
+                    ? AccessFailurePresentation.Message(AccountAccessStatus.AccountBanned)
                     : "Oturumunuz sona erdi. Devam etmek için yeniden giriş yapın.";
             SessionTerminatedExternally?.Invoke(Status);
         }
@@ -258,7 +258,7 @@ public sealed partial class LauncherViewModel : ObservableObject
 
         // 2. Native Sponsors
         var homeSponsor = _catalogSponsors
-            .Where(s => s is not null && s.Placement == SponsorPlacement.Home && s.IsActiveAt(now))
+            .Where(s => s is not null && s.Placement == SponsorPlacement.HomeHeroSecondary && s.IsActiveAt(now))
             .OrderByDescending(s => s.Priority)
             .FirstOrDefault();
         // Only the Id is compared, so edits to the same campaign do not re-raise. Impressions for
@@ -296,9 +296,9 @@ public sealed partial class LauncherViewModel : ObservableObject
         // Campaigns attached to the detail take precedence. Otherwise a catalog GameDetail
         // campaign is used when its GameId is empty or matches the detail's GameId or Slug,
         // ignoring case.
-        var detailSponsor = (Detail?.SponsorCampaigns.Where(s => s is not null && s.Placement == SponsorPlacement.GameDetail && s.IsActiveAt(now)).OrderByDescending(s => s.Priority).FirstOrDefault())
+        var detailSponsor = (Detail?.SponsorCampaigns.Where(s => s is not null && s.Placement == SponsorPlacement.GameDetailSponsor && s.IsActiveAt(now)).OrderByDescending(s => s.Priority).FirstOrDefault())
             ?? (Detail is null ? null : _catalogSponsors
-                .Where(s => s is not null && s.Placement == SponsorPlacement.GameDetail && s.IsActiveAt(now) &&
+                .Where(s => s is not null && s.Placement == SponsorPlacement.GameDetailSponsor && s.IsActiveAt(now) &&
                            (string.IsNullOrEmpty(s.GameId) || string.Equals(s.GameId, Detail.GameId, StringComparison.OrdinalIgnoreCase) || string.Equals(s.GameId, Detail.Slug, StringComparison.OrdinalIgnoreCase)))
                 .OrderByDescending(s => s.Priority)
                 .FirstOrDefault());
@@ -346,8 +346,8 @@ public sealed partial class LauncherViewModel : ObservableObject
                 Title = ann.Title,
                 Subtitle = ann.Message,
                 TargetGameId = ann.TargetGameId,
-                ActionUrl = ann.ActionUrl,
-                ActionLabel = !string.IsNullOrWhiteSpace(ann.ActionLabel) ? ann.ActionLabel : (!string.IsNullOrWhiteSpace(ann.TargetGameId) || !string.IsNullOrWhiteSpace(ann.ActionUrl) ? "İncele" : null),
+                ActionUrl = ann.TargetUrl,
+                ActionLabel = !string.IsNullOrWhiteSpace(ann.ActionLabel) ? ann.ActionLabel : (!string.IsNullOrWhiteSpace(ann.TargetGameId) || !string.IsNullOrWhiteSpace(ann.TargetUrl) ? "İncele" : null),
                 CanDismiss = true,
                 IsUnread = !seenNotifs.Contains(id, StringComparer.Ordinal)
             });
@@ -478,7 +478,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         if (campaign is null || string.IsNullOrWhiteSpace(campaign.Id)) return;
         Services.Reporting.Track(new AnalyticsEvent
         {
-            EventType = AnalyticsEventType.SponsorButtonClick,
+            EventType = AnalyticsEventType.SponsorClick,
             CampaignId = campaign.Id,
             Placement = campaign.Placement,
             GameId = Detail?.GameId,
@@ -500,7 +500,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         {
             StoreProvider.Steam => "steam",
             StoreProvider.Epic => "epic",
-            StoreProvider.Gog => "gog",
+            StoreProvider.GOG => "gog",
             StoreProvider.Microsoft => "microsoft",
             _ => "manual"
         };

@@ -112,7 +112,7 @@ public sealed partial class LauncherViewModel : ObservableObject
             else if (card.IsInstalled)
             {
                 // Installation card state is stale; clear UI flag so the user can retry install.
-                card.Entry.ClientPatchState = card.Entry.DownloadAvailable ? CatalogPatchState.UpdatePatch : CatalogPatchState.UnsupportedGame;
+                card.Entry.ClientPatchState = card.Entry.DownloadAvailable ? CatalogPatchState.Ready : CatalogPatchState.UnsupportedGame;
                 card.Entry.InstalledPatchVersion = null;
                 card.Update(card.Entry);
             }
@@ -188,14 +188,14 @@ public sealed partial class LauncherViewModel : ObservableObject
                     // The record is synthesized only when the folder shows the add-only files as
                     // present and there is at least one target path; otherwise there is nothing to
                     // remove and the old game is left alone.
-                    if ((evaluation.Presence is GameFolderPatchPresence.Complete or GameFolderPatchPresence.NoExpectedOriginalTargetsButModifiedAddOnlyTargets)
+                    if ((evaluation.Presence is GameFolderPatchPresence.FullyPatched or GameFolderPatchPresence.NoExpectedOriginalTargetsButModifiedAddOnlyTargets)
                         && addOnlyTargets.Count > 0)
                     {
                         otherRecord = new InstalledPatchRecord
                         {
                             GameId = swap.ActiveGameId,
                             GamePath = otherFolder,
-                            StoreProvider = Services.Settings.Value.GameFolderProviders.GetValueOrDefault(swap.ActiveGameId, StoreProvider.Unknown),
+                            StoreProvider = Services.Settings.Value.GameFolderProviders.GetValueOrDefault(swap.ActiveGameId, StoreProvider.Manual),
                             InstalledPatchVersion = evaluation.MatchedPatchVersion ?? otherDef.PatchVersion,
                             InstalledAt = DateTimeOffset.UtcNow,
                             BackupId = "__evvetec_add_only_direct_remove__",
@@ -234,12 +234,12 @@ public sealed partial class LauncherViewModel : ObservableObject
                     Services.VersionMonitoring.Invalidate(otherRecord.GameId, otherRecord.GamePath);
                 }
                 Services.Reporting.SetPatchState(otherRecord.GameId, otherRecord.InstalledPatchVersion, "REMOVED");
-                Services.Reporting.Track(AnalyticsEventType.Uninstall, otherDef, AnalyticsResultKind.Success);
+                Services.Reporting.Track(AnalyticsEventType.PatchRemoved, otherDef, AnalyticsResultKind.Success);
                 
                 // Update the dashboard card for the rolled-back game (clear installed flag and unlock Install button)
                 if (otherCard is not null)
                 {
-                    otherCard.Entry.ClientPatchState = otherCard.Entry.DownloadAvailable ? CatalogPatchState.UpdatePatch : CatalogPatchState.UnsupportedGame;
+                    otherCard.Entry.ClientPatchState = otherCard.Entry.DownloadAvailable ? CatalogPatchState.Ready : CatalogPatchState.UnsupportedGame;
                     otherCard.Entry.InstalledPatchVersion = null;
                     otherCard.Update(otherCard.Entry);
                     RaiseCatalogSummary();
@@ -261,7 +261,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         // 2) Install the new game using the same path as a normal install request
         if (Detail is not null && string.Equals(Detail.GameId, swap.TargetGameId, StringComparison.OrdinalIgnoreCase))
         {
-            await InstallCoreAsync(token, swapQuotaAndInstall: swap.InstallAnyway);
+            await InstallCoreAsync(token, installAnyway: swap.InstallAnyway);
         }
     }, ct);
 
@@ -305,7 +305,7 @@ public sealed partial class LauncherViewModel : ObservableObject
                 AvailabilityStatus = "MAINTENANCE",
                 AvailabilityLabel = GlobalMaintenanceTitle,
                 AvailabilityReason = GlobalMaintenanceMessage,
-                ClientPatchState = CatalogPatchState.UserUpToDate,
+                ClientPatchState = CatalogPatchState.Installed,
                 Store = record.StoreProvider.ToString().ToUpperInvariant(),
             });
         }
@@ -330,7 +330,7 @@ public sealed partial class LauncherViewModel : ObservableObject
                 AvailabilityLabel = GlobalMaintenanceTitle,
                 AvailabilityReason = GlobalMaintenanceMessage,
                 ClientPatchState = CatalogPatchState.UnsupportedGame,
-                Store = Services.Settings.Value.GameFolderProviders.GetValueOrDefault(gameId, StoreProvider.Unknown).ToString().ToUpperInvariant(),
+                Store = Services.Settings.Value.GameFolderProviders.GetValueOrDefault(gameId, StoreProvider.Manual).ToString().ToUpperInvariant(),
             });
         }
 
@@ -361,7 +361,7 @@ public sealed partial class LauncherViewModel : ObservableObject
             executable = exe is null ? null : Path.GetFileName(exe);
         }
 
-        var provider = record?.StoreProvider ?? Services.Settings.Value.GameFolderProviders.GetValueOrDefault(gameId, StoreProvider.Unknown);
+        var provider = record?.StoreProvider ?? Services.Settings.Value.GameFolderProviders.GetValueOrDefault(gameId, StoreProvider.Manual);
 
         return new GameDefinition
         {
@@ -381,7 +381,7 @@ public sealed partial class LauncherViewModel : ObservableObject
             StoreDefinitions =
             [
                 new StoreDefinition { Provider = provider, IsEnabled = true, SteamAppId = card?.Entry.SteamAppId, ExpectedExecutable = executable },
-                new StoreDefinition { Provider = StoreProvider.Unknown, IsEnabled = true, ExpectedExecutable = executable }
+                new StoreDefinition { Provider = StoreProvider.Manual, IsEnabled = true, ExpectedExecutable = executable }
             ]
         };
     }

@@ -31,14 +31,14 @@ public sealed partial class LauncherViewModel : ObservableObject
             // validation throws.
             LastPatchVerification = patchState;
             await ValidateFolderCoreAsync(record.GamePath, record.StoreProvider, token);
-            if (patchState == GameTargetFileState.MatchingInstalled) { Services.Reporting.Track(AnalyticsEventType.PatchVerified, game, AnalyticsResultKind.Success); Validation = "Yama dosyalarının tamamı beklenen bütünlük değerleriyle eşleşiyor."; Status = Validation; return; }
+            if (patchState == GameTargetFileState.VerifiedTurkishPatched) { Services.Reporting.Track(AnalyticsEventType.PatchVerifyCompleted, game, AnalyticsResultKind.Success); Validation = "Yama dosyalarının tamamı beklenen bütünlük değerleriyle eşleşiyor."; Status = Validation; return; }
             // Original files count as "reverted by store" only when a repair was already pending.
             // Otherwise the patch was never applied or was removed.
-            var code = patchState is GameTargetFileState.MatchingOriginal ? (_patchRepairRequired ? "PATCH_VERIFY_REVERTED_BY_STORE" : "PATCH_VERIFY_ORIGINAL_FILES") : patchState is GameTargetFileState.UnexpectedModification ? "PATCH_VERIFY_UNEXPECTED_MODIFICATION" : "PATCH_VERIFY_MISSING_OR_UNVERIFIED";
+            var code = patchState is GameTargetFileState.CleanOriginal ? (_patchRepairRequired ? "PATCH_VERIFY_REVERTED_BY_STORE" : "PATCH_VERIFY_ORIGINAL_FILES") : patchState is GameTargetFileState.UnexpectedModification ? "PATCH_VERIFY_UNEXPECTED_MODIFICATION" : "PATCH_VERIFY_MISSING_OR_UNVERIFIED";
             var diag = NativeDeliveryDiagnostics.NewShortCorrelationId();
             Services.Reporting.TrackVerifyFailure(game, record.InstalledPatchVersion, code, diag);
             RecordFailedMaintenanceOperation(game, LauncherUserMessages.FormatOperationFailure("Doğrulama", "Verify", null, code, null, diag));
-            Validation = patchState is GameTargetFileState.MatchingOriginal ? (_patchRepairRequired ? "Yama dosyalarında kısmi değişiklik algılandı. Onar ile Türkçe yamayı onarabilirsiniz." : "Dosyalar özgün oyun sürümüne dönmüş. Yamayı Kur ile Türkçe yamayı temiz şekilde kurabilirsiniz.") : patchState is GameTargetFileState.UnexpectedModification ? "Yama dosyalarında beklenmeyen değişiklik bulundu." : "Eksik dosya veya doğrulanabilir çıktı bilgisi nedeniyle yama bütünlüğü doğrulanamadı.";
+            Validation = patchState is GameTargetFileState.CleanOriginal ? (_patchRepairRequired ? "Yama dosyalarında kısmi değişiklik algılandı. Onar ile Türkçe yamayı onarabilirsiniz." : "Dosyalar özgün oyun sürümüne dönmüş. Yamayı Kur ile Türkçe yamayı temiz şekilde kurabilirsiniz.") : patchState is GameTargetFileState.UnexpectedModification ? "Yama dosyalarında beklenmeyen değişiklik bulundu." : "Eksik dosya veya doğrulanabilir çıktı bilgisi nedeniyle yama bütünlüğü doğrulanamadı.";
             Status = Validation;
         }
         catch (Exception ex) when (ex is not OperationCanceledException and not AccountAccessException)

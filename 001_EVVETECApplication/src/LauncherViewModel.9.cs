@@ -6,14 +6,8 @@ using System.Text.Json;
 using System.Runtime.InteropServices;
 using System.Threading;
 using EVVETEC.Shared.Models;
-using EVVETEC.Shared.Observability;
-using EVVETEC.Shared.Constants;
-using EVVETEC.Infrastructure.Settings;
 using EVVETEC.Infrastructure.Diagnostics;
 using EVVETEC.Infrastructure.Logging;
-using EVVETEC.Installation.Backups;
-using EVVETEC.Installation.Catalog;
-using EVVETEC.Installation.Detection;
 using EVVETEC.Installation.StoreLocators;
 using EVVETEC.Installation.Validation;
 
@@ -73,9 +67,9 @@ public sealed partial class LauncherViewModel : ObservableObject
         _provider = provider;
         Validation = "Oyun kimliği, sürüm ve dosya bütünlüğü inceleniyor…";
         GameCompatibilityDecision decision = await Task.Run(
-            () => GameCompatibilityService.Evaluate(game, Folder, provider), ct);
+            () => Services.Compatibility.Inspect(game, Folder, provider, Services.Locators, _targetHashCache, ct: ct), ct);
         // An incompatible verdict gets one retry against the exact catalog definition, and only
-        // when the user is signed in. A network failure turns the verdict into CatalogUnavailable
+        // when the user is signed in. A network failure turns the verdict into MetadataUnavailable
         // instead of leaving a plain incompatibility.
         if (!decision.IsCompatible && Services.Authentication.IsAuthenticated)
         {
@@ -99,14 +93,14 @@ public sealed partial class LauncherViewModel : ObservableObject
                     _targetHashCache.BeginGeneration(
                         Guid.NewGuid().ToString("N"), game.GameId, Folder);
                     decision = await Task.Run(
-                        () => GameCompatibilityService.Evaluate(game, Folder, provider), ct);
+                        () => Services.Compatibility.Inspect(game, Folder, provider, Services.Locators, _targetHashCache, ct: ct), ct);
                 }
             }
             catch (HttpRequestException)
             {
                 decision = decision with
                 {
-                    State = GameCompatibilityState.CatalogUnavailable,
+                    State = GameCompatibilityState.MetadataUnavailable,
                     ReasonCode = "COMPATIBILITY_METADATA_UNAVAILABLE",
                     Message = "Güncel uyumluluk bilgisi alınamadı; kurulum uyumluluğu doğrulanmadı."
                 };
@@ -156,7 +150,7 @@ public sealed partial class LauncherViewModel : ObservableObject
                             _targetHashCache.BeginGeneration(
                                 Guid.NewGuid().ToString("N"), game.GameId, Folder);
                             decision = await Task.Run(
-                                () => GameCompatibilityService.Evaluate(game, Folder, provider), ct);
+                                () => Services.Compatibility.Inspect(game, Folder, provider, Services.Locators, _targetHashCache, ct: ct), ct);
                         }
                     }
                     catch (HttpRequestException)
@@ -179,11 +173,11 @@ public sealed partial class LauncherViewModel : ObservableObject
         var selection = decision.Selection;
         // For Epic without a caller-supplied candidate and without high detection confidence, a
         // full store scan runs. The first store-accepted result supplies the manifest version.
-        if (provider == StoreProvider.EPIC_GAMES_STORE && detectedCandidate is null &&
+        if (provider == StoreProvider.Epic && detectedCandidate is null &&
             observation.DetectionConfidence != "HIGH")
         {
             var sessionResult = await Task.Run(
-                () => StoreInstallationDetector.DetectAllAsync(game), ct);
+                () => Services.Locators.DetectAllAsync(game, null, ct), ct);
             detectedCandidate = sessionResult.AllResults.FirstOrDefault(static r => r.StoreAccepted);
         }
         EpicManifestVersionPropagation.Apply(detectedCandidate, observation);
@@ -219,14 +213,14 @@ public sealed partial class LauncherViewModel : ObservableObject
             }
             : null;
         var evaluation = await Task.Run(
-            () => GameFolderPatchInspector.EvaluateInstalledPatch(
-                Folder, game, candidateRecord), ct);
+            () => GameFolderPatchInspector.EvaluateGameFolder(
+                game, Folder, candidateRecord, discoveredBackupMeta, _targetHashCache, ct), ct);
 
         // An add-only patch can be present with no backup at all. A record is then built from its
         // target files. The fixed BackupId marks it for removal by deleting those files directly,
         // since there is no backup to restore.
         if (candidateRecord is null &&
-            evaluation.Presence is GameFolderPatchPresence.ActiveReleaseMatch or GameFolderPatchPresence.CompatibleHistoricalMatch &&
+            evaluation.Presence is GameFolderPatchPresence.FullyPatched or GameFolderPatchPresence.CompatibleHistoricalMatch &&
             GameFolderPatchInspector.IsAddOnlyPatch(game))
         {
             var addOnlyTargets = GameFolderPatchInspector.GetAddOnlyTargetRelativePaths(game);
@@ -340,8 +334,8 @@ public sealed partial class LauncherViewModel : ObservableObject
         // True when the patch is current but the store is unknown, a Steam build was detected, and
         // the game lists build constraints that do not include that build.
         var patchCurrentForBuild = PatchIsCurrent &&
-            (_provider == StoreProvider.UNKNOWN ||
-             _verifiedStoreProvider == StoreProvider.UNKNOWN) &&
+            (_provider == StoreProvider.Manual ||
+             _verifiedStoreProvider == StoreProvider.Manual) &&
             !string.IsNullOrWhiteSpace(_detectedSteamBuildId) &&
             GameVersionIdentity.HasSteamBuildConstraints(game.SupportedGameVersions, game.DetectionDefinition) &&
             !GameVersionIdentity.SupportsSteamBuild(game.SupportedGameVersions, game.DetectionDefinition, _detectedSteamBuildId);
@@ -355,7 +349,7 @@ public sealed partial class LauncherViewModel : ObservableObject
                 or GameCompatibilityState.UnknownVersion &&
             decision.Observation.ValidationResult?.Errors?.Count == 0 &&
             decision.Observation.Status is
-                StoreLocatorStatus.Detected or StoreLocatorStatus.PathOnly &&
+                StoreLocatorStatus.FoundValid or StoreLocatorStatus.FoundUnsupportedVersion &&
             (decision.Observation.CanInstallAfterCompatibilityWarning ||
              unsupportedHistoricalProfile ||
              decision.State == GameCompatibilityState.CompatibleProfile ||
@@ -431,11 +425,11 @@ public sealed partial class LauncherViewModel : ObservableObject
             // showing not installed.
             current.Entry.ClientPatchState = !_patchRepairRequired && (_installed is not null || selection.IsKnownInstalledPatch)
                 ? (selection.IsUpdateAvailable
-                    ? CatalogPatchState.LocalUpdateAvailable
-                    : CatalogPatchState.LocalInstalled)
+                    ? CatalogPatchState.UpdateAvailable
+                    : CatalogPatchState.Installed)
                 : Services.UsesNativeServices && !current.Entry.DownloadAvailable
                     ? current.Entry.ClientPatchState
-                    : CatalogPatchState.LocalNotInstalled;
+                    : CatalogPatchState.Ready;
             current.Entry.InstalledPatchVersion =
                 selection.InstalledRelease?.PatchVersion ?? _installed?.InstalledPatchVersion;
             current.Update(current.Entry);

@@ -44,7 +44,7 @@ public sealed class GameCard : ObservableObject
     /// An outdated install still counts as installed, so cards offer play or update rather than a
     /// fresh install.
     /// </summary>
-    public bool IsInstalled => Entry.ClientPatchState is CatalogPatchState.Installed or CatalogPatchState.InstalledOutdated;
+    public bool IsInstalled => Entry.ClientPatchState is CatalogPatchState.Installed or CatalogPatchState.UpdateAvailable;
 
     /// <summary>True when launcher detected a local game folder (catalog flag or known install).</summary>
     public bool IsLocallyInstalled => Entry.IsLocallyInstalled || IsInstalled;
@@ -55,9 +55,9 @@ public sealed class GameCard : ObservableObject
     /// Any one of the flag, review-pending channel or the listed status strings marks the card as
     /// test mode.
     /// </summary>
-    public bool IsTestMode => Entry.IsTestMode || Entry.ReleaseChannel == ReleaseChannel.ReviewPending || Entry.AvailabilityStatus is "TEST_MODE" or "REVIEW_PENDING" or "TESTING";
+    public bool IsTestMode => Entry.IsTestMode || Entry.ReleaseChannel == ReleaseChannel.Qa || Entry.AvailabilityStatus is "TEST_MODE" or "REVIEW_PENDING" or "TESTING";
     public bool IsInMaintenance => !Entry.DownloadAvailable || Entry.AvailabilityStatus is "MAINTENANCE" or "PATCH_DISABLED";
-    public bool HasPatchUpdate => Entry.ClientPatchState == CatalogPatchState.InstalledOutdated;
+    public bool HasPatchUpdate => Entry.ClientPatchState == CatalogPatchState.UpdateAvailable;
     /// <summary>
     /// Falls back to "1.0" when no installed version is recorded, e.g. "v1.0 → v1.2".
     /// </summary>
@@ -66,13 +66,13 @@ public sealed class GameCard : ObservableObject
         : $"Kurulu Yamanıza Güncelleme Geldi (v{Entry.InstalledPatchVersion ?? "1.0"} → v{Entry.PatchVersion})";
     public string InstallState => IsInstalled ? "Kurulu" : Availability;
     public string LibraryState =>
-        Entry.ClientPatchState == CatalogPatchState.InstalledOutdated
+        Entry.ClientPatchState == CatalogPatchState.UpdateAvailable
             ? $"↻ Kurulu Yamanıza Güncelleme Geldi (v{Entry.InstalledPatchVersion ?? "1.0"} → v{Entry.PatchVersion})"
             : IsInstalled
                 ? "✓ Yama kurulu · " + Entry.InstalledPatchVersion
                 : "▱ Oyun klasörü kayıtlı · Yama kurulu değil";
     public string LibraryAction =>
-        Entry.ClientPatchState == CatalogPatchState.InstalledOutdated ? "↻  Güncelle" :
+        Entry.ClientPatchState == CatalogPatchState.UpdateAvailable ? "↻  Güncelle" :
         IsInstalled ? "▶  Oyna" : "↓  Yamayı Kur";
     /// <summary>
     /// Installed takes precedence; otherwise unavailable download or no access shows the warning

@@ -375,7 +375,7 @@ public static class LegacyAppDataPurger
 
             // Directory existence check: if the game folder is gone or not a real game-folder, this backup is useless.
             if (!Directory.Exists(normalizedGameFolder)
-                || !GameFolderPatchInspector.HasAnyGameExecutable(normalizedGameFolder, installMarker: null))
+                || !GameFolderPatchInspector.HasAnyGameExecutable(normalizedGameFolder, game: null))
             {
                 invalidatedCount++;
                 continue;

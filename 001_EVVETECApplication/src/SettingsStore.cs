@@ -52,7 +52,7 @@ public static class VerifiedFolderPresentation
     {
         StoreProvider.Steam => "Steam",
         StoreProvider.Epic => "Epic Games",
-        StoreProvider.Gog => "GOG",
+        StoreProvider.GOG => "GOG",
         StoreProvider.Microsoft => "Microsoft Store",
         _ => "Oyun klasörü"
     };

@@ -77,7 +77,7 @@ public sealed class NativeEncryptedDeliveryClient
                     // and scope set, and expire no more than 330 seconds past the current server
                     // time; any mismatch aborts rather than retries.
                     if(subject.GetProperty("schemaVersion").GetInt32()!=1
-                        || subject.GetProperty("issuer").GetString()!="https://launcher.evvetec.com"
+                        || subject.GetProperty("issuer").GetString()!="https://launcher.evvetec.example"
                         || subject.GetProperty("audience").GetString()!="of-launcher-native-v1"
                         || subject.GetProperty("clientId").GetString()!=_options.PublicClientId
                         || subject.GetProperty("scope").GetString()

@@ -20,7 +20,7 @@ public sealed class DistributionUpdateModel(DistributionUpdateService service,
     readonly Action<Exception, string>? _reportFailure = reportFailure;
     CancellationTokenSource? _operation;
     readonly object _progressGate = new();
-    DistributionStage _stage = DistributionStage.Unavailable;
+    DistributionStage _stage = DistributionStage.NotConfigured;
     string _message = "Bu dağıtım için doğrulanmış tam paket kaynağı henüz sunulmadı.";
     double? _percentage;
     LauncherDistributionManifest? _manifest;
@@ -114,7 +114,7 @@ public sealed class DistributionUpdateModel(DistributionUpdateService service,
                 }
             }
             await ReadOutcomeAsync(ct);
-            Stage = !result.Configured ? DistributionStage.Unavailable
+            Stage = !result.Configured ? DistributionStage.NotConfigured
                 : result.Available ? DistributionStage.Available
                 : DistributionStage.UpToDate;
             Message = Stage switch

@@ -15,6 +15,7 @@ namespace EVVETEC.Application.Updates;
 public sealed class DistributionUpdateService
 {
     private sealed record PreparedRecord(string Path);
+    private sealed record OutcomeRecord(string Outcome);
     public const string ManifestMediaType = "application/vnd.evvetec.launcher-new.distribution.v2+json";
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
     private sealed class ForwardProgress<T>(Action<T> report) : IProgress<T> { public void Report(T value) => report(value); }
@@ -448,6 +449,24 @@ public sealed class DistributionUpdateService
         if (Version.Parse(prepared.Manifest.LauncherVersion) <= Version.Parse(currentVersion) ||
             (expected is not null && !SameManifest(prepared.Manifest, expected))) return null;
         return prepared;
+    }
+
+    /// <summary>
+    /// Reads how the last activated release ended, as the start-up health check recorded it in
+    /// outcome.json ("rolled-back" or "last-good-retained"). A missing, oversized or unreadable
+    /// record reads as "", meaning nothing to report.
+    /// </summary>
+    public async Task<string> ReadOutcomeAsync(CancellationToken ct = default)
+    {
+        string state = Path.Combine(Root, "outcome.json");
+        Owned(state);
+        if (!File.Exists(state) || new FileInfo(state).Length > 4096) return "";
+        try
+        {
+            string text = await File.ReadAllTextAsync(state, ct).ConfigureAwait(false);
+            return JsonSerializer.Deserialize<OutcomeRecord>(text, Json)?.Outcome ?? "";
+        }
+        catch (Exception ex) when (ex is IOException or JsonException) { return ""; }
     }
 
     private static bool ValidPreparedPath(string relative)
