@@ -1,0 +1,38 @@
+// Stand-in for the EVVETEC launcher's backend: the switches a test sets and the requests it received.
+using System.Collections.Concurrent;
+using System.Text.Json;
+using EVVETEC.Shared.Models;
+
+namespace EVVETEC.Stubs.Backend;
+
+/// <summary>What the stand-in knows about its one signed-in user and what it has been sent.</summary>
+public sealed class StandInState
+{
+    // The account the portal signs in, as a signed-in browser would.
+    public long XfId { get; set; } = 1001;
+    public string Username { get; set; } = "Deneme Oyuncu";
+    public string Subject { get; } = Guid.NewGuid().ToString("D");
+    public bool ForumReplyBypass { get; set; }
+    public bool Banned { get; set; }
+
+    /// <summary>Active-patch quota; null means unlimited.</summary>
+    public int? MaxActive { get; set; } = 1;
+    /// <summary>Game ids that hold an active patch slot, in install order. Lock it when changing it during a run.</summary>
+    public List<string> ActiveGameIds { get; } = new();
+    /// <summary>Game id to the time the user's forum reply was seen.</summary>
+    public ConcurrentDictionary<string, DateTimeOffset> ForumReplies { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+    public bool Maintenance { get; set; }
+    /// <summary>While set, every connection is dropped, as if the servers were unreachable.</summary>
+    public bool Offline { get; set; }
+    /// <summary>Follows the portal's sign-in page whenever the launcher opens it (see StandInBackend).</summary>
+    public bool AutoBrowserSignIn { get; set; } = true;
+
+    public ConcurrentQueue<AnalyticsBatchRequest> AnalyticsBatches { get; } = new();
+    public ConcurrentQueue<GameFeedbackSubmissionRequest> Feedback { get; } = new();
+    public ConcurrentQueue<(string CampaignId, string? GameId)> SponsorClicks { get; } = new();
+    public ConcurrentQueue<JsonElement> SupportReports { get; } = new();
+    public ConcurrentQueue<string> RevokedTokens { get; } = new();
+    public ConcurrentQueue<PatchQuotaSyncRequest> Syncs { get; } = new();
+    public ConcurrentQueue<string> KeyReleases { get; } = new();
+}
