@@ -43,4 +43,22 @@ public sealed partial class LauncherReporting
             directory,
             Path.Combine(directory, $"active-process-{Environment.ProcessId}.json"));
     }
+
+    /// <summary>
+    /// Writes the shutdown reason on this process's marker, so a process that ends before its clean
+    /// exit is marked (at dispose) is reported at the next start as an interrupted shutdown.
+    /// </summary>
+    public void BeginShutdown(string reason)
+    {
+        Actor? actor = Volatile.Read(ref _actor);
+        if (actor is null) return;
+        try
+        {
+            ProcessRecord? record = JsonSerializer.Deserialize<ProcessRecord>(File.ReadAllText(actor.MarkerPath));
+            if (record is not null && record.ProcessId == Environment.ProcessId)
+                EVVETEC.Infrastructure.Config.AtomicStateFile.WriteText(actor.MarkerPath,
+                    JsonSerializer.Serialize(record with { ShutdownReason = reason }));
+        }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { }
+    }
 }

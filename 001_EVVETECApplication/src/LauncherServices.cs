@@ -164,7 +164,7 @@ public sealed class LauncherServices : IAsyncDisposable
             isDefaultAppDataRoot: stateRoot is null,
             additionalLegacyAppRoots: migrationSources);
         Configuration.EnsureDirectoriesExist();
-        Logger = new EvvetecLogger(Configuration.LogRoot, "OfLauncher", false);
+        Logger = new EvvetecLogger(Configuration.LogRoot, "OfLauncher", true);
         // A null integrationApi is what selects native services. Both integration factories pass a
         // handler, so they always run the legacy backend services.
         bool native = integrationApi is null; UsesNativeServices = native;
@@ -418,7 +418,10 @@ public sealed class LauncherServices : IAsyncDisposable
         Status = "INSTALLED"
     };
 
-    /// <summary>Refuses while the game is running, otherwise restores the original files.</summary>
+    /// <summary>
+    /// Refuses while the game is running, otherwise restores the original files and marks the
+    /// game's install record removed.
+    /// </summary>
     public async Task RemoveAsync(InstalledPatchRecord record, IProgress<string>? progress, CancellationToken ct,
         GameDefinition? game = null)
     {
@@ -426,6 +429,11 @@ public sealed class LauncherServices : IAsyncDisposable
         if (InstallationEngine.FindRunningGameProcesses(game, record.GamePath).Count > 0)
             throw new LauncherUserException("GAME_PROCESS_RUNNING", "Lütfen devam etmeden önce açık olan oyunu kapatın.");
         await RestoreInstallationAsync(record, progress, ct, game?.Slug).ConfigureAwait(false);
+        // The record the install wrote is replaced through a temporary file, so it is never left half written.
+        var recordPath = Path.Combine(Configuration.StateRoot, $"{record.GameId}-install.json");
+        if (!File.Exists(recordPath)) return;
+        await File.WriteAllTextAsync(recordPath + ".tmp", JsonSerializer.Serialize(record, AppJsonContext.Default.InstalledPatchRecord), ct).ConfigureAwait(false);
+        File.Move(recordPath + ".tmp", recordPath, true);
     }
 
     /// <summary>Kullanıcının oyun hakkındaki geri bildirimini arka uç DTO kontratıyla sunucuya iletir.</summary>

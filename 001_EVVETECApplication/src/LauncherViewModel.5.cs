@@ -505,26 +505,33 @@ public sealed partial class LauncherViewModel : ObservableObject
         // Hesap kısıtlamasında yüklü yamalar geri alınır.
         if (ex.Status is AccountAccessStatus.Unauthorized
             or AccountAccessStatus.Forbidden or AccountAccessStatus.AccountBanned)
+            await RemovePatchesAfterAccountRestrictionAsync(lifetime);
+    }
+
+    /// <summary>
+    /// Rolls back every installed patch from its backup after an account restriction. The caller
+    /// holds the mutation gate.
+    /// </summary>
+    private async Task RemovePatchesAfterAccountRestrictionAsync(CancellationToken lifetime)
+    {
+        try
         {
-            try
-            {
-                var remover = new AccountRestrictionPatchRemovalService(
-                    Services.Configuration.StateRoot,
-                    Services.Configuration.TempRoot,
-                    Services.Backups,
-                    Services.Settings.Value.GameFolders);
-                // Rollback runs after the workspace is cleared, and a failure only extends the
-                // status message, so sign-out is not undone by a cleanup error.
-                var removed = await Task.Run(() => remover.RemoveInstalledPatchesAsync(
-                    null, lifetime), lifetime);
-                if (!removed.Success)
-                    Status += " Bazı yamalar geri alınamadı; özgün yedekleri koruyarak destek isteyin.";
-            }
-            catch (Exception cleanupFailure)
-            {
-                Services.Logger.Error("Hesap kısıtlamasında geri yükleme tamamlanamadı", cleanupFailure);
-                Status += " Geri yükleme tamamlanamadı; özgün yedekleri koruyun.";
-            }
+            var remover = new AccountRestrictionPatchRemovalService(
+                Services.Configuration.StateRoot,
+                Services.Configuration.TempRoot,
+                Services.Backups,
+                Services.Settings.Value.GameFolders);
+            // Rollback runs after the workspace is cleared, and a failure only extends the
+            // status message, so sign-out is not undone by a cleanup error.
+            var removed = await Task.Run(() => remover.RemoveInstalledPatchesAsync(
+                null, lifetime), lifetime);
+            if (!removed.Success)
+                Status += " Bazı yamalar geri alınamadı; özgün yedekleri koruyarak destek isteyin.";
+        }
+        catch (Exception cleanupFailure)
+        {
+            Services.Logger.Error("Hesap kısıtlamasında geri yükleme tamamlanamadı", cleanupFailure);
+            Status += " Geri yükleme tamamlanamadı; özgün yedekleri koruyun.";
         }
     }
 

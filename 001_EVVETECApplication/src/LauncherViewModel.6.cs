@@ -208,11 +208,21 @@ public sealed partial class LauncherViewModel : ObservableObject
                     ? AccessFailurePresentation.Message(AccountAccessStatus.AccountBanned)
                     : "Oturumunuz sona erdi. Devam etmek için yeniden giriş yapın.";
             SessionTerminatedExternally?.Invoke(Status);
+            // A ban the server reports here rolls the installed patches back as a denied access
+            // check does, once the cancelled operation has released the mutation gate.
+            if (banned) _ = RemovePatchesAfterBanAsync();
         }
         finally
         {
             System.Threading.Interlocked.Exchange(ref _externalTerminationHandling, 0);
         }
+    }
+
+    private async Task RemovePatchesAfterBanAsync()
+    {
+        await Services.MutationGate.WaitAsync();
+        try { await RemovePatchesAfterAccountRestrictionAsync(CancellationToken.None); }
+        finally { Services.MutationGate.Release(); }
     }
 
     /// <summary>

@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 
 namespace EVVETEC.Launcher.WinUI;
 
-public partial class App : Application
+public partial class App : Microsoft.UI.Xaml.Application
 {
     private ShellWindow? _window;
     public static LauncherServices? Services { get; private set; }

@@ -38,8 +38,8 @@ internal static class AuthVerification
             if (!model.Services.Authentication.IsAuthenticated || !model.Allowed) return;
 
             var access = await model.Services.Access.CheckAccessAsync(
-                AccountAccessOperation.Heartbeat,
-                cancellationToken: ct);
+                AccountAccessOperation.SessionHeartbeat,
+                ct: ct);
             report["hesap_durumu"] = access.Status.ToString();
             report["katalog_izni"] = access.CanViewCatalog;
             report["indirme_izni"] = access.CanDownload;
@@ -99,7 +99,7 @@ internal static class AuthVerification
             report["benzersiz_kuran_oyuncu"] = game.Discovery.UniqueSuccessfulInstallerCount ??
                 game.Discovery.UniqueInstallCount;
             report["arayuz_kurulum_sayisi"] = CommunityInstallMetric.Count(game.Discovery);
-            var topic = await model.Services.Forum.CheckAsync(game.GameId, cancellationToken: ct);
+            var topic = await model.Services.Forum.CheckAsync(game.GameId, ct: ct);
             report["konu_katilimi"] = topic.Status.ToString();
             var delivery = new EVVETEC.Infrastructure.Delivery.HttpGameDeliveryService(
                 model.Services.Http, LauncherServices.Version);

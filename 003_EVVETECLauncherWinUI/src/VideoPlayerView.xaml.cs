@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.Web.WebView2.Core;
 using EVVETEC.Application;
 using EVVETEC.Launcher.WinUI.Presentation;
-using EVVETEC.Launcher.WinUI.Presentation.UI;
 
 namespace EVVETEC.Launcher.WinUI;
 

@@ -72,7 +72,7 @@ public sealed partial class StandInBackend
             if (_updateManifest is null) return Error(404, "UPDATE_NOT_PUBLISHED");
             var now = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             // The update document carries the signed manifest itself plus the kind of manifest it is.
-            var data = JsonNode.Parse(_updateManifest)!.AsObject();
+            var data = JsonNode.Parse(State.UnpinnedUpdateKey ? SignUpdate(_data.Update!, RoleKeys.UnpinnedCatalog) : _updateManifest)!.AsObject();
             data["kind"] = "executable";
             return Results.Bytes(_keys.Envelope("update", RoleKeys.Update, data, Guid.NewGuid().ToString("D"), now, now.AddSeconds(300)),
                 "application/json");
@@ -139,6 +139,13 @@ public sealed partial class StandInBackend
                 ["id"] = report.RootElement.TryGetProperty("reportId", out var id) && id.ValueKind == JsonValueKind.String
                     ? id.GetString() : Guid.NewGuid().ToString("D")
             });
+        });
+        app.MapPost(Api + "intelligence/observations-off", async (HttpContext context) =>
+        {
+            if (Authenticate(context).Refusal is { } refusal) return refusal;
+            using var observation = await JsonDocument.ParseAsync(context.Request.Body);
+            State.Observations.Enqueue(observation.RootElement.Clone());
+            return Json(new JsonObject { ["ok"] = true, ["code"] = "OBSERVATION_ACCEPTED", ["message"] = "", ["id"] = Guid.NewGuid().ToString("D") });
         });
 
         // Host-absolute on the API host: whether the user's reply on the game's forum thread has been seen.
@@ -272,11 +279,21 @@ public sealed partial class StandInBackend
     void MapHosts(WebApplication app)
     {
         // Delivery host: presigned, anonymous object reads with Range support, as an object store serves them.
-        app.MapGet("/__host/{host}/packages/{**key}", (HttpContext context, string host, string key) =>
+        app.MapGet("/__host/{host}/packages/{**key}", async (HttpContext context, string host, string key) =>
         {
             var package = _packages.Values.FirstOrDefault(p => p.Descriptor.ObjectKey == "packages/" + key);
             if (host != DeliveryHost || package is null) return Error(404, "NoSuchKey");
             if (context.Request.Headers.Authorization.Count > 0 || !PresignedValid(context, "packages/" + key)) return Error(403, "AccessDenied");
+            if (State.HoldDeliveries)
+            {
+                // Half the package, then nothing more until the launcher gives the download up.
+                var bytes = await File.ReadAllBytesAsync(package.CiphertextPath);
+                context.Response.ContentLength = bytes.Length;
+                await context.Response.Body.WriteAsync(bytes.AsMemory(0, bytes.Length / 2));
+                await context.Response.Body.FlushAsync();
+                try { await Task.Delay(Timeout.Infinite, context.RequestAborted); } catch (OperationCanceledException) { }
+                return Results.Empty;
+            }
             return Results.File(package.CiphertextPath, "application/octet-stream", enableRangeProcessing: true);
         });
         app.MapGet("/__host/{host}/launcher/{version}/{file}", (string host, string version, string file) =>

@@ -31,6 +31,8 @@ public sealed partial class StandInBackend
             GameId = g.GameId, Slug = g.Slug, DisplayName = g.Name, Description = g.Description ?? "", PatchVersion = g.PatchVersion,
             SupportedGameVersions = g.SupportedGameVersions.ToList(), ForumUrl = g.ForumUrl, ForumThreadId = g.ForumThreadId > 0 ? g.ForumThreadId : null,
             LastPublishedAt = package.Manifest.CreatedAt, PackageSha256 = package.Manifest.PackageSha256,
+            // The signed manifest also names the files the patch leaves in the game folder, which verify checks.
+            InstalledOutputManifest = package.Manifest,
             InstallDefinition = new InstallDefinition { Strategy = package.Manifest.InstallStrategy },
             StoreDefinitions = g.SteamAppId is null ? [new StoreDefinition { Provider = StoreProvider.Manual, IsEnabled = true }]
                 : [new StoreDefinition { Provider = StoreProvider.Steam, IsEnabled = true, SteamAppId = g.SteamAppId },

@@ -9,9 +9,9 @@ namespace EVVETEC.Stubs.Backend;
 sealed class RoleKeys : IDisposable
 {
     public const string Catalog = "native-catalog-standin", Delivery = "native-delivery-standin", Update = "native-update-standin",
-        Artifact = "native-artifact-standin", Package = "staging-standin";
+        Artifact = "native-artifact-standin", Package = "staging-standin", UnpinnedCatalog = "native-catalog-unpinned";
     public const string Issuer = "https://launcher.evvetec.example", Audience = "of-launcher-native-v1";
-    readonly Dictionary<string, ECDsa> _keys = new[] { Catalog, Delivery, Update, Artifact, Package }
+    readonly Dictionary<string, ECDsa> _keys = new[] { Catalog, Delivery, Update, Artifact, Package, UnpinnedCatalog }
         .ToDictionary(id => id, _ => ECDsa.Create(ECCurve.NamedCurves.nistP256));
 
     public ECDsa this[string keyId] => _keys[keyId];

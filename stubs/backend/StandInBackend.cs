@@ -189,7 +189,7 @@ public sealed partial class StandInBackend : IAsyncDisposable
                     ["payloadSha256"] = (string?)JsonNode.Parse(release)!["payloadSha256"]
                 });
             }
-            var catalog = _keys.Envelope("catalog", RoleKeys.Catalog, new JsonObject
+            var catalog = _keys.Envelope("catalog", State.UnpinnedCatalogKey ? RoleKeys.UnpinnedCatalog : RoleKeys.Catalog, new JsonObject
             {
                 ["games"] = new JsonArray(_data.Games.Select(CatalogGame).ToArray()), ["releases"] = rows,
                 ["announcements"] = _data.Announcements.DeepClone(), ["sponsorCampaigns"] = _data.SponsorCampaigns.DeepClone()
@@ -245,7 +245,7 @@ public sealed partial class StandInBackend : IAsyncDisposable
             {
                 ["packageId"] = d.KeyId, ["transportSha256"] = d.CiphertextSha256, ["transportSize"] = d.CiphertextSize,
                 ["contentSha256"] = d.PlaintextSha256, ["contentSize"] = d.PlaintextSize,
-                ["ciphertextSha256"] = d.CiphertextSha256, ["ciphertextSize"] = d.CiphertextSize,
+                ["ciphertextSha256"] = State.ReleaseHashMismatch ? Hex(32) : d.CiphertextSha256, ["ciphertextSize"] = d.CiphertextSize,
                 ["sourceProfileSha256"] = d.HeaderSha256, ["manifestPayloadSha256"] = d.ManifestPayloadSha256
             }
         };
@@ -272,7 +272,7 @@ public sealed partial class StandInBackend : IAsyncDisposable
     }
 
     // ── Launcher update (only when the data folder has an update build) ──────────────────────────
-    byte[] SignUpdate(UpdateEntry update)
+    byte[] SignUpdate(UpdateEntry update, string keyId = RoleKeys.Artifact)
     {
         var bytes = File.ReadAllBytes(update.FilePath);
         var manifest = new LauncherUpdateManifest
@@ -281,9 +281,9 @@ public sealed partial class StandInBackend : IAsyncDisposable
             DownloadUrl = $"https://{DeliveryHost}/launcher/{update.LauncherVersion}/{Uri.EscapeDataString(update.FileName)}",
             FileSize = bytes.Length, Sha256 = Convert.ToHexString(SHA256.HashData(bytes)), ReleaseNotesUrl = update.ReleaseNotesUrl,
             PublishedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()),
-            SignatureAlgorithm = ManifestSigningPayload.EcdsaP256Sha256, SigningKeyId = RoleKeys.Artifact
+            SignatureAlgorithm = ManifestSigningPayload.EcdsaP256Sha256, SigningKeyId = keyId
         };
-        manifest.Signature = Convert.ToBase64String(_keys[RoleKeys.Artifact].SignData(
+        manifest.Signature = Convert.ToBase64String(_keys[keyId].SignData(
             Encoding.UTF8.GetBytes(ManifestSigningPayload.ForLauncherUpdate(manifest)), HashAlgorithmName.SHA256));
         return JsonSerializer.SerializeToUtf8Bytes(manifest, JsonSerializerOptions.Web);
     }

@@ -25,13 +25,22 @@ public sealed class StandInState
     public bool Maintenance { get; set; }
     /// <summary>While set, every connection is dropped, as if the servers were unreachable.</summary>
     public bool Offline { get; set; }
+    /// <summary>While set, a package download gets half the package and then waits until the launcher stops it.</summary>
+    public bool HoldDeliveries { get; set; }
     /// <summary>Follows the portal's sign-in page whenever the launcher opens it (see StandInBackend).</summary>
     public bool AutoBrowserSignIn { get; set; } = true;
+    /// <summary>Signs the catalog with a catalog key the launcher has not pinned. Read when a catalog is published.</summary>
+    public bool UnpinnedCatalogKey { get; set; }
+    /// <summary>Signs releases that name a package hash other than their installation document's. Read when a catalog is published.</summary>
+    public bool ReleaseHashMismatch { get; set; }
+    /// <summary>Signs the launcher update manifest with a key the launcher has not pinned as an artifact key. Read on each update request.</summary>
+    public bool UnpinnedUpdateKey { get; set; }
 
     public ConcurrentQueue<AnalyticsBatchRequest> AnalyticsBatches { get; } = new();
     public ConcurrentQueue<GameFeedbackSubmissionRequest> Feedback { get; } = new();
     public ConcurrentQueue<(string CampaignId, string? GameId)> SponsorClicks { get; } = new();
     public ConcurrentQueue<JsonElement> SupportReports { get; } = new();
+    public ConcurrentQueue<JsonElement> Observations { get; } = new();
     public ConcurrentQueue<string> RevokedTokens { get; } = new();
     public ConcurrentQueue<PatchQuotaSyncRequest> Syncs { get; } = new();
     public ConcurrentQueue<string> KeyReleases { get; } = new();

@@ -2,7 +2,8 @@ namespace EVVETEC.Application.Updates;
 
 /// <summary>
 /// Stages of an update, from not configured through checking, download and verify to apply, ending
-/// in Completed, Cancelled or Failed.
+/// in Completed, Cancelled or Failed; RollbackAvailable and RolledBack tell of a return to the
+/// previous release.
 /// </summary>
 public enum DistributionStage
 {
@@ -16,5 +17,7 @@ public enum DistributionStage
     Applying,
     Completed,
     Cancelled,
-    Failed
+    Failed,
+    RollbackAvailable,
+    RolledBack
 }

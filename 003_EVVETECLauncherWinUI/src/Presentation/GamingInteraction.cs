@@ -63,7 +63,7 @@ public static class GamingNotice
             _ => "GpBlue",
         };
         // The cast throws when a brush key is missing from the application resources.
-        bar.Background = (Brush)Application.Current.Resources[brush];
+        bar.Background = (Brush)Microsoft.UI.Xaml.Application.Current.Resources[brush];
         SetIcon(bar, bar.Severity switch
         {
             InfoBarSeverity.Success => "\uE73E",
@@ -233,9 +233,9 @@ public sealed partial class GamingNotification : Control
     protected override AutomationPeer OnCreateAutomationPeer()
         => new NotificationPeer(this);
 
-    private sealed partial class NotificationPeer : FrameworkElementAutomationPeer
+    private sealed partial class NotificationPeer(GamingNotification control) : FrameworkElementAutomationPeer(control)
     {
-        private readonly GamingNotification _control;
+        private readonly GamingNotification _control = control;
         protected override string GetClassNameCore() => nameof(GamingNotification);
         protected override AutomationControlType GetAutomationControlTypeCore()
             => AutomationControlType.Pane;
@@ -304,7 +304,7 @@ public static class GamingDialog
     /// </summary>
     internal static void Apply(ContentDialog dialog, InfoBarSeverity severity)
     {
-        var resources = Application.Current.Resources;
+        var resources = Microsoft.UI.Xaml.Application.Current.Resources;
         string iconBgKey = severity switch
         {
             InfoBarSeverity.Success => "GpGreen", InfoBarSeverity.Warning => "GpGold",

@@ -14,7 +14,7 @@ public sealed partial class ShellWindow
     /// Renders the shared controls in fixed states, takes a screenshot of each, and writes which
     /// visual states resolved to control-states.json.
     /// </summary>
-    private async Task RunControlStatesSmoke(TextBlock label)
+    private async Task CaptureCommonControlsAsync(TextBlock label)
     {
         Root.Children.Add(label);
         _scenarioLabel = "Ortak native kontrollerin görünüm senaryosu";
@@ -102,7 +102,7 @@ public sealed partial class ShellWindow
     /// <summary>
     /// Shows each sample dialog in turn on the catalog page and takes a screenshot of each one.
     /// </summary>
-    private async Task RunDialogScenariosSmoke(TextBlock label)
+    private async Task CaptureDialogFamiliesAsync(TextBlock label)
     {
         Navigate("catalog");
         Root.Children.Add(label);

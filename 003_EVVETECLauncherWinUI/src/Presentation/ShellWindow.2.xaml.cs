@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using EVVETEC.Launcher.WinUI.Models;
 using EVVETEC.Launcher.WinUI.Presentation.Views;
 using EVVETEC.Shared;
 using EVVETEC.Shared.Models;
@@ -32,7 +31,7 @@ public sealed partial class ShellWindow : Window
         rows["oyun_alanlari"] = catalog.RootElement.GetProperty("games").EnumerateArray().First().EnumerateObject().Select(p => p.Name).ToArray();
         // Download access is requested for the first game that has a forum before its detail is
         // fetched; First throws if no game has a forum.
-        var discussed = Model.AllGames.First(c => c.HasForum); await Model.Services.RequireAccessAsync(AccountAccessOperation.Download, Lifetime, discussed.Id, false);
+        var discussed = Model.AllGames.First(c => c.HasForum); await Model.Services.RequireAccessAsync(AccountAccessOperation.DownloadAuthorization, Lifetime, discussed.Id, false);
         using var detailResponse = await Model.Services.Http.Client.GetAsync("games/" + Uri.EscapeDataString(discussed.Id), Lifetime);
         detailResponse.EnsureSuccessStatusCode();
         using var detailDocument = System.Text.Json.JsonDocument.Parse(await detailResponse.Content.ReadAsStringAsync(Lifetime));

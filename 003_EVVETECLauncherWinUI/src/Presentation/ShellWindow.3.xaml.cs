@@ -249,20 +249,20 @@ public sealed partial class ShellWindow
         {
             foreach (var stage in new[]
             {
-                DistributionStage.Searching, DistributionStage.UpToDate, DistributionStage.Idle,
+                DistributionStage.Checking, DistributionStage.UpToDate, DistributionStage.NotConfigured,
                 DistributionStage.Available, DistributionStage.Downloading, DistributionStage.Ready,
                 DistributionStage.Failed, DistributionStage.Applying, DistributionStage.RollbackAvailable,
                 DistributionStage.RolledBack
             })
             {
-                // Only Downloading carries a percentage. Idle and UpToDate get no manifest, so
+                // Only Downloading carries a percentage. NotConfigured and UpToDate get no manifest, so
                 // their views render without version details.
                 var presentation = new UpdatePresentation(
                     stage, "Kontrollü güncelleme görünümü; gerçek dağıtım işlemi yapılmadı.",
                     stage is DistributionStage.Downloading ? 57 : null,
-                    stage is DistributionStage.Idle or DistributionStage.UpToDate ? null : sample,
+                    stage is DistributionStage.NotConfigured or DistributionStage.UpToDate ? null : sample,
                     false,
-                    stage is DistributionStage.Searching or DistributionStage.Downloading or DistributionStage.Ready or DistributionStage.Applying,
+                    stage is DistributionStage.Checking or DistributionStage.Downloading or DistributionStage.Ready or DistributionStage.Applying,
                     stage is DistributionStage.Failed,
                     DateTimeOffset.Now,
                     stage is DistributionStage.RolledBack ? "Kontrollü kurtarma: önceki sürüm korundu." : null);

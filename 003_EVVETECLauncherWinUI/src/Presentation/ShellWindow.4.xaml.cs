@@ -64,7 +64,7 @@ public sealed partial class ShellWindow:Window
         {
             // The heartbeat does its work only in a signed-in workspace and only for the
             // background jobs that settings enable. It ticks every 5 minutes.
-            if (!_closing && Model is { SignedIn: true, Phase: ExperiencePhase.Workspace })
+            if (!_closing && Model is { SignedIn: true, Phase: ExperiencePhase.Ready })
             {
                 if (Model.Services.Settings.Value.BackgroundCatalogRefresh)
                     Run(Model.HeartbeatAsync(Lifetime));
@@ -77,7 +77,7 @@ public sealed partial class ShellWindow:Window
         _clockTimer.Interval = TimeSpan.FromSeconds(1);
         _clockTimer.Tick += (_, _) =>
         {
-            if (_closing || Model is not { SignedIn: true, Phase: ExperiencePhase.Workspace }) return;
+            if (_closing || Model is not { SignedIn: true, Phase: ExperiencePhase.Ready }) return;
             Model.RefreshTimedContent();
             // When the maintenance countdown reports that it has finished, the catalog is
             // reloaded, unless another operation is already in progress.
@@ -94,7 +94,7 @@ public sealed partial class ShellWindow:Window
     {
         if (_closing) return;
         State();
-        if (s == Model && e.PropertyName == nameof(LauncherViewModel.AvatarUrl) && Model.Phase == ExperiencePhase.Workspace)
+        if (s == Model && e.PropertyName == nameof(LauncherViewModel.AvatarUrl) && Model.Phase == ExperiencePhase.Ready)
             Run(UpdateAvatarAsync());
         // Automatic update is attempted each time the model becomes idle, so it never overlaps a
         // running operation.
@@ -106,7 +106,7 @@ public sealed partial class ShellWindow:Window
     {
         if (Model is null) return;
         var p = Model.Phase;
-        var work = p == ExperiencePhase.Workspace;
+        var work = p == ExperiencePhase.Ready;
         TitleRow.Height = new GridLength(work ? 44 : 56);
         Landing.Visibility = ExperiencePresentation.ShowsLogin(p) ? Visibility.Visible : Visibility.Collapsed;
         Gate.Visibility = ExperiencePresentation.ShowsGate(p) ? Visibility.Visible : Visibility.Collapsed;
@@ -138,9 +138,9 @@ public sealed partial class ShellWindow:Window
         }
         BusyLine.Visibility = Model.IsBusy ? Visibility.Visible : Visibility.Collapsed;
         BusyLine.IsIndeterminate = Model.IsBusy;
-        var terminal = p is ExperiencePhase.AccessDenied or ExperiencePhase.Failed;
+        var terminal = p is ExperiencePhase.AccessDenied or ExperiencePhase.CatalogError;
         GateTitle.Text = _initialUpdateCheckPending ? "Launcher hazırlanıyor"
-            : p == ExperiencePhase.Failed ? "Katalog yüklenemedi"
+            : p == ExperiencePhase.CatalogError ? "Katalog yüklenemedi"
             : p == ExperiencePhase.AccessDenied ? "Hesap erişimini denetle"
             : "Kütüphanen hazırlanıyor";
         GateStatus.Text = _initialUpdateCheckPending ? "Güncel sürüm güvenli biçimde denetleniyor…" : Model.Status;
@@ -149,7 +149,7 @@ public sealed partial class ShellWindow:Window
         // The spinner runs only while the gate is actually visible and the phase is not terminal,
         // so it does not animate behind other screens.
         GateProgress.IsIndeterminate = Gate.Visibility == Visibility.Visible && !terminal;
-        var failure = p == ExperiencePhase.Failed;
+        var failure = p == ExperiencePhase.CatalogError;
         GateMessage.Visibility = failure ? Visibility.Collapsed : Visibility.Visible;
         GateFailure.Visibility = failure ? Visibility.Visible : Visibility.Collapsed;
         if (failure)
@@ -169,6 +169,7 @@ public sealed partial class ShellWindow:Window
         {
             if (!_heartbeat!.IsRunning) _heartbeat.Start();
             if (!_clockTimer!.IsRunning) _clockTimer.Start();
+            TopAnnouncementStrip.Visibility = Model.HasTopAnnouncement ? Visibility.Visible : Visibility.Collapsed;
             SyncMarqueeState();
             UpdateNotificationEmptyState();
         }
@@ -179,14 +180,14 @@ public sealed partial class ShellWindow:Window
             _marqueeTimer!.Stop();
         }
         // On entering the workspace the window always lands on the catalog and reloads the avatar.
-        if (work && _lastPhase != ExperiencePhase.Workspace)
+        if (work && _lastPhase != ExperiencePhase.Ready)
         {
             Navigate("catalog");
             Run(UpdateAvatarAsync());
         }
         // On leaving the workspace, cached pages are disposed and dropped so a later sign-in
         // builds them fresh for the new session.
-        if (!work && _lastPhase == ExperiencePhase.Workspace)
+        if (!work && _lastPhase == ExperiencePhase.Ready)
         {
             StopMedia();
             PageHost.Content = null;
@@ -208,7 +209,7 @@ public sealed partial class ShellWindow:Window
             if (!DispatcherQueue.TryEnqueue(() =>
             {
                 _modelErrorQueued = false;
-                if (_closing || Model.Phase != ExperiencePhase.Workspace ||
+                if (_closing || Model.Phase != ExperiencePhase.Ready ||
                     !Model.HasError || Model.IsBusy || _modelErrorShown)
                     return;
                 _modelErrorShown = true;
@@ -218,7 +219,7 @@ public sealed partial class ShellWindow:Window
                     && DetailView?.DisplayedGameId == Model.Detail?.GameId
                     && Model.ForumFeedbackVisible
                     && Model.ForumInfo == Model.Status
-                    && Model.LastFailure == LauncherFailureKind.Validation;
+                    && Model.LastFailure == LauncherFailureKind.InvalidData;
                 if (!alreadyShownInDetail)
                 {
                     Notice.Severity = InfoBarSeverity.Error;
@@ -261,7 +262,7 @@ public sealed partial class ShellWindow:Window
 
     internal void Navigate(string key)
     {
-        if (Model is not { Phase: ExperiencePhase.Workspace } || UpdateBlocksWorkspace) return;
+        if (Model is not { Phase: ExperiencePhase.Ready } || UpdateBlocksWorkspace) return;
         NotificationFlyout?.Hide();
         // Leaving the detail page while it is still loading bumps the request counter and cancels
         // the model, so the late result is discarded instead of opening the detail page after all.

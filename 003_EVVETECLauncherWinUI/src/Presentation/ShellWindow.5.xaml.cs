@@ -7,11 +7,9 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using EVVETEC.Infrastructure.Diagnostics;
-using EVVETEC.Launcher.WinUI.Presentation.Dialogs;
 using EVVETEC.Launcher.WinUI.Presentation.Views;
 using EVVETEC.Application;
 using EVVETEC.Shared.Models;
-using EVVETEC.Shared.Native;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -43,14 +41,14 @@ public sealed partial class ShellWindow:Window{
  void TopAnnouncementMarqueeText_SizeChanged(object sender,SizeChangedEventArgs e){SyncMarqueeState();}
  void SyncMarqueeState(){
   if(_closing||Model is null||TopAnnouncementMarqueeViewport is null||TopAnnouncementMarqueeTransform is null)return;
-  if(!Model.SignedIn||Model.Phase!=EPhase.Workspace||!Model.IsTopAnnouncementMarquee){if(_marqueeTimer.IsRunning)_marqueeTimer.Stop();return;}
+  if(!Model.SignedIn||Model.Phase!=EPhase.Ready||!Model.IsTopAnnouncementMarquee){if(_marqueeTimer.IsRunning)_marqueeTimer.Stop();return;}
   if(IsMarqueePaused){if(_marqueeTimer.IsRunning)_marqueeTimer.Stop();return;}
   // The timestamp is reset before starting so the first tick after a pause does not count the
   // paused time.
   if(!_marqueeTimer.IsRunning){_lastMarqueeTickTimestamp=Stopwatch.GetTimestamp();_marqueeTimer.Start();}
  }
  void AdvanceMarqueeTick(){
-  if(_closing||IsMarqueePaused||Model is not{SignedIn:true,Phase:EPhase.Workspace,IsTopAnnouncementMarquee:true}){_marqueeTimer.Stop();return;}
+  if(_closing||IsMarqueePaused||Model is not{SignedIn:true,Phase:EPhase.Ready,IsTopAnnouncementMarquee:true}){_marqueeTimer.Stop();return;}
   var now=Stopwatch.GetTimestamp();var elapsed=Stopwatch.GetElapsedTime(_lastMarqueeTickTimestamp,now).TotalSeconds;
   // Clamping the frame step to between 1/200 and 1/10 of a second keeps a stalled or resumed timer
   // from making the text jump; after a pause the step is at most 0.1 s, so at the normal speed of
@@ -171,8 +169,8 @@ Model.InstallationFocusRequested-=InstallationFocusRequested;
   for(var i=0;i<Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(node);i++)r+=CountPendingCovers(Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(node,i));
   return r;
  }
- internal static string? BrushHex(Brush brush)=>brush is SolidColorBrush b?$"#{b.Color.A:X2}{b.Color.R:X2}{b.Color.G:X2}{b.Color.B:X2}":null;
- async Task<JsonElement> WaitForPlayerStatusAsync(VideoPlayerView player,bool playing=false)
+ internal static string? Rgba(Brush brush)=>brush is SolidColorBrush b?$"#{b.Color.A:X2}{b.Color.R:X2}{b.Color.G:X2}{b.Color.B:X2}":null;
+ async Task<JsonElement> Video(VideoPlayerView player,bool playing=false)
  {
   // The status is polled up to 60 times, 250 ms apart, so the wait takes about 15 s before it
   // fails. Closing the window cancels the delay.
@@ -190,10 +188,10 @@ Model.InstallationFocusRequested-=InstallationFocusRequested;
   }
   throw new InvalidOperationException("Gerçek oynatıcı durumu alınamadı.");
  }
- internal static void Ensure(bool ok,string why){if(!ok)throw new InvalidOperationException(why);}
+ internal static void Ok(bool ok,string why){if(!ok)throw new InvalidOperationException(why);}
  /// <summary>
  /// The URL, the hash and the revision are joined with "|" and hashed, so a change in any of them
  /// gives a new cache file name.
  /// </summary>
- string ImageCachePath(string url,string sha,string revision)=>Path.Combine(Model.Services.Configuration.CacheRoot,"Images",Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(url+"|"+sha+"|"+revision)))+".img");
+ string CoverCachePath(string url,string sha,string revision)=>Path.Combine(Model.Services.Configuration.CacheRoot,"Images",Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(url+"|"+sha+"|"+revision)))+".img");
 }

@@ -12,7 +12,7 @@ using Windows.Graphics;
 namespace EVVETEC.Launcher.WinUI.Presentation;
 public sealed partial class ShellWindow : Window
 {
- async Task QaRoutes(string target)
+ async Task CaptureTargetAsync(string target)
  {
   // Each capture target runs only its own branch, and every branch, including "all", falls through
   // to the final delay and "-hedef" screenshot.
@@ -23,7 +23,7 @@ public sealed partial class ShellWindow : Window
   // with cancellation if Lifetime is cancelled.
   await Task.Delay(1000,Lifetime);await ShotAsync(target+"-hedef");return;
  }
- async Task InitializeAsync(LauncherServices services)
+ internal async Task InitializeAsync(LauncherServices services)
  {
   // The window may have started closing before services arrived; the services are then disposed
   // here because no Closed handler exists yet to do it.

@@ -131,7 +131,7 @@ public sealed partial class ShellWindow : Window
             foreach (var entry in Model.AllGames.Where(c => c.Entry.IsAccessible))
             {
                 await Model.Services.RequireAccessAsync(
-                    AccountAccessOperation.Download, Lifetime, entry.Id);
+                    AccountAccessOperation.DownloadAuthorization, Lifetime, entry.Id);
                 var d = await Model.Services.Catalog.GetGameDefinitionAsync(
                     entry.Id, Lifetime);
                 if (d is null || d.GameId != entry.Id)
@@ -253,7 +253,7 @@ public sealed partial class ShellWindow : Window
             var old = await EntryAsync(Path.Combine(lab, "catalog-old.json"));
             void Write(string url, string hash, string revision, bool gateway)
             {
-                var path = CachedContentService.Path(url, hash, revision);
+                var path = CoverCachePath(url, hash, revision);
                 File.WriteAllBytes(path, File.ReadAllBytes(Path.Combine(
                     gateway ? lab : task, "native-dual-cover-images",
                     Path.GetFileName(path))));
@@ -369,9 +369,9 @@ public sealed partial class ShellWindow : Window
                 "Görsel genişliği ve DPI için yeniden çözülür");
             catalog.Width = 230;
             await Task.Delay(400, Lifetime);
-            await CoverShotAsync("dual-cover-dark");
+            await ShotAsync("dual-cover-dark");
             ApplyCaptureTheme("Light");
-            await CoverShotAsync("dual-cover-light");
+            await ShotAsync("dual-cover-light");
 
             card.Update(old);
             await WaitImageAsync(catalog,

@@ -16,13 +16,13 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.Web.WebView2.Core;
 using Windows.Storage.Streams;
 using Windows.System;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 using Microsoft.UI.Text;
 using EVVETEC.Application;
 using EVVETEC.Infrastructure.Security;
 using EVVETEC.Infrastructure.Diagnostics;
 using EVVETEC.Launcher.WinUI.Presentation.Components;
 using EVVETEC.Launcher.WinUI.Presentation.Views;
-using EVVETEC.Launcher.WinUI.Presentation.Services;
 using EVVETEC.Installation;
 using EVVETEC.Shared;
 
@@ -87,8 +87,9 @@ public sealed partial class ShellWindow : Window
         // The fixed half-second wait lets the resize, theme change or newly added element finish
         // layout and rendering before anything is checked or captured.
         await Task.Delay(500, Lifetime);
-        // Do not replace visible text with animation-frame pixels.
-        for (var attempt = 0; attempt < 20 && PendingAnimationCount(Root) > 0; attempt++)
+        // Waits up to two seconds for visible covers that are still decoding, so the capture does
+        // not show empty cover frames.
+        for (var attempt = 0; attempt < 20 && CountPendingCovers(Root) > 0; attempt++)
             await Task.Delay(100, Lifetime);
         var startInfo = new System.Diagnostics.ProcessStartInfo("python")
         {

@@ -79,7 +79,8 @@ public sealed class GogGameLocator : IGameStoreLocator
         {
             try
             {
-                using var key = Registry.LocalMachine.OpenSubKey(keyPath);
+                // Without a registry (the hive is null off Windows) there is no key, as for a missing one.
+                using var key = Registry.LocalMachine?.OpenSubKey(keyPath);
                 if (key == null)
                     continue;
 

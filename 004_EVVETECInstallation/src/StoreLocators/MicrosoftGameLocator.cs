@@ -108,7 +108,8 @@ public sealed class MicrosoftGameLocator(IGameFolderValidator validator) : IGame
                 string? root = null;
                 try
                 {
-                    using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(repoKeyPath);
+                    // Without a registry (the hive is null off Windows) there is no key, as for a missing one.
+                    using var key = Microsoft.Win32.Registry.LocalMachine?.OpenSubKey(repoKeyPath);
                     root = key?.GetValue("Root") as string;
                 }
                 catch (Exception exc) when (exc is IOException or UnauthorizedAccessException or System.Security.SecurityException)

@@ -74,12 +74,10 @@ public sealed class PatchOperationInspector
                 // Directories, reparse points and sizes beyond the remaining hash budget are
                 // rejected before any bytes are read.
                 if ((state.Attributes & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0 ||
-                    entry.Size < 0 || entry.Size > state.Length || entry.Size > remaining)
+                    entry.Size < 0 || state.Length > remaining)
                 {
                     return Reject("PATCH_DESTINATION_BOUND_EXCEEDED");
                 }
-                if (state.Length != entry.Size)
-                    return Reject("PATCH_DESTINATION_SIZE_CONFLICT");
                 string? hash;
                 try
                 {
@@ -102,7 +100,7 @@ public sealed class PatchOperationInspector
                 {
                     return Reject("PATCH_DESTINATION_UNREADABLE");
                 }
-                remaining -= entry.Size;
+                remaining -= state.Length;
                 observations.Add(new(entry.RelativePath,
                     string.Equals(hash, entry.Sha256, StringComparison.OrdinalIgnoreCase)
                         ? PatchDestinationState.MatchesPayload

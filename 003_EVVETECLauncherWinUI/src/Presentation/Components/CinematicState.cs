@@ -78,7 +78,7 @@ public sealed partial class CinematicState : UserControl
         Heading = content.Item1; Description = content.Item2; PrimaryText = content.Item3; SecondaryText = "";
         // The style key must exist in the application resources. A missing key makes the indexer
         // throw.
-        PrimaryButton.Style = (Style)Application.Current.Resources[content.Item4];
+        PrimaryButton.Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources[content.Item4];
         GamingAction.SetIcon(PrimaryButton, System.Text.RegularExpressions.Regex.Unescape(content.Item5));
         var artwork = _kind switch { CinematicStateKind.SearchNotFound => "search-empty.png", CinematicStateKind.GameMissing => "game-missing.png", CinematicStateKind.PatchUnavailable => "patch-unavailable.png", CinematicStateKind.EmptyDownloads => "downloads-empty.png", CinematicStateKind.ConnectionFailure => "connection-failure.png", _ => "empty-catalog.png" };
         // Decoding at 640 pixels wide keeps memory low for the art column. The file name comes

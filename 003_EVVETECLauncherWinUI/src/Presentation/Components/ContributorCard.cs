@@ -34,11 +34,11 @@ public sealed partial class ContributorCard : UserControl
         _profile = EvvetecBranding.IsAllowedUrl(person.ForumProfileUrl) ? person.ForumProfileUrl : null; NameLink.IsEnabled = _profile is not null;
         AutomationProperties.SetName(NameLink, person.DisplayName); AutomationProperties.SetHelpText(NameLink, _profile is null ? "Profil bağlantısı paylaşılmadı" : "Forum profilini aç");
 
-        Windows.UI.Color accent = person.Accent switch { SupporterAccent.Green or SupporterAccent.DalvotixGreenStyle => Colors.MediumSpringGreen, SupporterAccent.Purple or SupporterAccent.DalvotixPurpleStyle => ColorHelper.FromArgb(255, 164, 119, 255), SupporterAccent.Gold or SupporterAccent.DalvotixGoldStyle => ColorHelper.FromArgb(255, 255, 190, 62), SupporterAccent.Pink or SupporterAccent.DalvotixPinkStyle => ColorHelper.FromArgb(255, 255, 128, 175), _ => ColorHelper.FromArgb(255, 0, 191, 255) };
+        Windows.UI.Color accent = person.Accent switch { SupporterAccent.Emerald or SupporterAccent.LegacyGreen => Colors.MediumSpringGreen, SupporterAccent.Violet or SupporterAccent.LegacyPurple => ColorHelper.FromArgb(255, 164, 119, 255), SupporterAccent.Amber or SupporterAccent.LegacyGold => ColorHelper.FromArgb(255, 255, 190, 62), SupporterAccent.Rose or SupporterAccent.LegacyRose => ColorHelper.FromArgb(255, 255, 128, 175), _ => ColorHelper.FromArgb(255, 0, 191, 255) };
         // The ring is purple for purple accents and for odd ordinals, otherwise blue, so cards
         // alternate colours in a list. Example: ordinal 3 with a green accent still gets the
         // purple ring.
-        Windows.UI.Color ring = person.Accent is SupporterAccent.Purple or SupporterAccent.DalvotixPurpleStyle || ordinal % 2 == 1 ? ColorHelper.FromArgb(255, 159, 77, 255) : ColorHelper.FromArgb(255, 0, 194, 255);
+        Windows.UI.Color ring = person.Accent is SupporterAccent.Violet or SupporterAccent.LegacyPurple || ordinal % 2 == 1 ? ColorHelper.FromArgb(255, 159, 77, 255) : ColorHelper.FromArgb(255, 0, 194, 255);
         // The outer ring keeps red and blue and scales green to 65 percent; for the blue ring,
         // green 194 becomes 126.
         var frame = new SolidColorBrush(ring); CardFace.BorderBrush = HoverGlow.BorderBrush = RingInner.Stroke = frame; RingOuter.Stroke = new SolidColorBrush(ColorHelper.FromArgb(255, ring.R, (byte)(ring.G * .65), ring.B));

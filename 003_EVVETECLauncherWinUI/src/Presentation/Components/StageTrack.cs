@@ -60,7 +60,7 @@ public sealed class StageTrack : Grid
             // 4 or more also marks all four done.
             var done = Completed || i < Step;
             var active = !Completed && i == Step;
-            Brush color = (Brush)Application.Current.Resources[done ? "GpSuccessBrush" : active ? "GpAccentBrush" : "GpMutedBrush"];
+            Brush color = (Brush)Microsoft.UI.Xaml.Application.Current.Resources[done ? "GpSuccessBrush" : active ? "GpAccentBrush" : "GpMutedBrush"];
             var stack = new StackPanel { Spacing = 7, HorizontalAlignment = HorizontalAlignment.Stretch };
             stack.Children.Add(new Border
             {
@@ -69,7 +69,7 @@ public sealed class StageTrack : Grid
                 CornerRadius = new(16),
                 BorderBrush = color,
                 BorderThickness = new Thickness(1),
-                Background = (Brush)Application.Current.Resources[done ? "GpGreen" : active ? "GpBlue" : "GpFieldBrush"],
+                Background = (Brush)Microsoft.UI.Xaml.Application.Current.Resources[done ? "GpGreen" : active ? "GpBlue" : "GpFieldBrush"],
                 Child = new TextBlock
                 {
                     Text = done ? "✓" : (i + 1).ToString(),

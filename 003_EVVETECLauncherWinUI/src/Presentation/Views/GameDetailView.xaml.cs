@@ -101,7 +101,7 @@ public sealed partial class GameDetailView :
         // never called.
         DetailFailure.PrimaryRequested += () =>
         {
-            if (_model.LastFailure == LauncherFailureKind.NotFound) _shell.Navigate("catalog");
+            if (_model.LastFailure == LauncherFailureKind.GameNotFound) _shell.Navigate("catalog");
             else if (_prepared is not null) _shell.Run(_shell.OpenGameAsync(_prepared));
         };
         DetailFailure.SecondaryRequested += () => _shell.OpenUrl("https://evvetec.com");
@@ -230,7 +230,7 @@ public sealed partial class GameDetailView :
         // When the entitlement service reports its configuration as unavailable, the notice is
         // titled as a support request instead of a check result.
         ForumNotice.Title = _model.Detail?.ForumEntitlement?.Status ==
-ForumReplyEntitlementStatus.ConfigurationUnavailable
+ForumReplyEntitlementStatus.ThreadNotConfigured
 ? "Çeviri ekibine destek olun"
 : "Forum yorum denetimi";
         PublishForumQa();
@@ -338,10 +338,10 @@ ForumReplyEntitlementStatus.ConfigurationUnavailable
         StopVideo();
         DetailLoading.IsActive = false;
         DetailScroll.Visibility = Visibility.Collapsed;
-        var notFound = _model.LastFailure == LauncherFailureKind.NotFound;
+        var notFound = _model.LastFailure == LauncherFailureKind.GameNotFound;
         DetailFailure.Kind = notFound
-            ? CinematicStateKind.NotFound
-            : CinematicStateKind.NetworkError;
+            ? CinematicStateKind.GameMissing
+            : CinematicStateKind.ConnectionFailure;
         if (!notFound) { DetailFailure.Heading = "Oyun bilgisi alınamadı"; DetailFailure.Description = _model.Status; }
         DetailFailure.PrimaryText = notFound ? "Oyunlara Dön" : "Tekrar Dene";
         DetailFailure.SecondaryText = "EVVETEC Forumu";
@@ -653,9 +653,9 @@ private void Verify_Click(object s,RoutedEventArgs e){if(_model.CanVerify)_shell
 private async Task VerifyWithFeedbackAsync()
 {
 ShowPatchNotice("Yama doğrulanıyor",InfoBarSeverity.Informational,"");
-await _model.VerifyPatchAsync(_shell.Lifetime);
+await _model.VerifyAsync(_shell.Lifetime);
 if(!IsLoaded||_shell.CurrentPage!="detail")return;
-bool verified=_model.LastPatchVerification==GameTargetFileState.Verified
+bool verified=_model.LastPatchVerification==GameTargetFileState.VerifiedTurkishPatched
  &&!_model.HasError;
 ShowPatchNotice(
  verified?"Yama dosyaları doğrulandı":"Yama doğrulanamadı",
@@ -690,7 +690,7 @@ internal void LaunchSelected()=>Launch_Click(this,new RoutedEventArgs());
 /// exist. A successful start moves the game to the front of the recent launches list, with no
 /// duplicates, capped at 20 entries.
 /// </summary>
-private async void Launch_Click(object s,RoutedEventArgs e){if(!_model.CanLaunch)return;var target=_model.GetLaunchTarget();if(string.IsNullOrWhiteSpace(target.Target))return;try{if(IsolatedUiTestRuntime.Current is not null)IsolatedUiTestRuntime.TryRecordExternalLaunch(target.UsesSteam?"steam_launch":"exe_launch",target.Target);else if(target.UsesSteam)Process.Start(new ProcessStartInfo(target.Target){UseShellExecute=true});else{ProtectedPaths.Reject(target.Target);if(!File.Exists(target.Target))throw new FileNotFoundException("Doğrulanmış oyun uygulaması bulunamadı.");Process.Start(new ProcessStartInfo(target.Target){UseShellExecute=true,WorkingDirectory=target.WorkingDirectory??_model.Folder});}GameDefinition? game=_model.Detail;if(game is not null){var settingsStore=_model.Services.Settings;settingsStore.Value.RecentLaunches.RemoveAll(x=>x.GameId==game.GameId);settingsStore.Value.RecentLaunches.Insert(0,new GameLaunchEntry(game.GameId,System.DateTimeOffset.UtcNow));settingsStore.Value.RecentLaunches=settingsStore.Value.RecentLaunches.Take(20).ToList();await settingsStore.SaveAsync();}}catch(System.Exception ex){await _shell.MessageAsync("Oyun başlatılamadı",ex.Message,InfoBarSeverity.Error);}}
+private async void Launch_Click(object s,RoutedEventArgs e){if(!_model.CanLaunch)return;(bool UsesSteam,string? Target,string? WorkingDirectory) target=_model.GetLaunchTarget();if(string.IsNullOrWhiteSpace(target.Target))return;try{if(IsolatedUiTestRuntime.Current is not null)IsolatedUiTestRuntime.TryRecordExternalLaunch(target.UsesSteam?"steam_launch":"exe_launch",target.Target);else if(target.UsesSteam)Process.Start(new ProcessStartInfo(target.Target){UseShellExecute=true});else{ProtectedPaths.Reject(target.Target);if(!File.Exists(target.Target))throw new FileNotFoundException("Doğrulanmış oyun uygulaması bulunamadı.");Process.Start(new ProcessStartInfo(target.Target){UseShellExecute=true,WorkingDirectory=target.WorkingDirectory??_model.Folder});}GameDefinition? game=_model.Detail;if(game is not null){var settingsStore=_model.Services.Settings;settingsStore.Value.RecentLaunches.RemoveAll(x=>x.GameId==game.GameId);settingsStore.Value.RecentLaunches.Insert(0,new GameLaunchEntry(game.GameId,System.DateTimeOffset.UtcNow));settingsStore.Value.RecentLaunches=settingsStore.Value.RecentLaunches.Take(20).ToList();await settingsStore.SaveAsync();}}catch(System.Exception ex){await _shell.MessageAsync("Oyun başlatılamadı",ex.Message,InfoBarSeverity.Error);}}
 
     private static bool HasPlayableVideo(GameDefinition? game) =>
         GPVID.GetId(game?.GameplayVideoUrl) is not null;
@@ -1001,7 +1001,7 @@ private async void Launch_Click(object s,RoutedEventArgs e){if(!_model.CanLaunch
         NotesLoadStatus.Visibility = Visibility.Visible;
         try
         {
-            await _model.Services.RequireAccessAsync(AccountAccessOperation.ViewGameDetails, _shell.Lifetime, id, true);
+            await _model.Services.RequireAccessAsync(AccountAccessOperation.GameDetail, _shell.Lifetime, id, true);
             GameDefinition? game = await _model.Services.Catalog.GetGameDefinitionAsync(id, _shell.Lifetime);
             if (generation != _notesGeneration || id != _gameId) return;
             // A response for another id counts as invalid data and is caught below as a load

@@ -11,7 +11,7 @@ public sealed class LibraryRow(GameCard card)
     /// An available client patch takes precedence over the install state, so an installed game with
     /// an update shows the update action.
     /// </summary>
-    private bool Update => Card.Entry.ClientPatchState == Shared.Models.CatalogPatchState.Available;
+    private bool Update => Card.Entry.ClientPatchState == Shared.Models.CatalogPatchState.UpdateAvailable;
     public string Status => Update ? "Güncelleme var" : Card.IsInstalled ? "Kurulu" : "Yama hazır";
     public string Version => $"v{Card.PatchVersion}";
     public string Action => Update ? "Güncelle" : Card.IsInstalled ? "Oyna" : "Yamayı Kur";

@@ -24,15 +24,15 @@ public sealed partial class LibraryView : UserControl
         var all = _model.AllGames.Where(c => c.IsInstalled || c.IsLocallyInstalled || _model.Services.Settings.Value.GameFolders.ContainsKey(c.Id)).ToArray();
         AllFilter.Content = $"Tümü ({all.Length})";
         InstalledFilter.Content = $"Kurulu ({all.Count(c => c.IsInstalled)})";
-        UpdateFilter.Content = $"Güncelleme var ({all.Count(c => c.Entry.ClientPatchState == CatalogPatchState.ArtifactUpdateAvailable)})";
+        UpdateFilter.Content = $"Güncelleme var ({all.Count(c => c.Entry.ClientPatchState == CatalogPatchState.UpdateAvailable)})";
         ReadyFilter.Content = $"Yama hazır ({all.Count(c => !c.IsInstalled && c.Entry.DownloadAvailable)})";
         // An empty search box matches every title, because Contains("") is true. Sort index 1 puts
         // games with an update first, then orders by title.
         var filtered = all.Where(c => c.Title.Contains(LibrarySearch.Text, StringComparison.CurrentCultureIgnoreCase))
-            .Where(c => _filter switch { "installed" => c.IsInstalled, "update" => c.Entry.ClientPatchState == CatalogPatchState.ArtifactUpdateAvailable, "ready" => !c.IsInstalled && c.Entry.DownloadAvailable, _ => true }); filtered = Sort.SelectedIndex == 1 ? filtered.OrderByDescending(c=>c.Entry.ClientPatchState == CatalogPatchState.ArtifactUpdateAvailable).ThenBy(c=>c.Title) : filtered.OrderBy(c => c.Title, StringComparer.CurrentCultureIgnoreCase);
+            .Where(c => _filter switch { "installed" => c.IsInstalled, "update" => c.Entry.ClientPatchState == CatalogPatchState.UpdateAvailable, "ready" => !c.IsInstalled && c.Entry.DownloadAvailable, _ => true }); filtered = Sort.SelectedIndex == 1 ? filtered.OrderByDescending(c=>c.Entry.ClientPatchState == CatalogPatchState.UpdateAvailable).ThenBy(c=>c.Title) : filtered.OrderBy(c => c.Title, StringComparer.CurrentCultureIgnoreCase);
         var rows = filtered.Select(c => new LibraryRow(c)).ToArray();
         Games.ItemsSource = rows; Empty.Visibility = rows.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
-        TotalCount.Text = all.Length.ToString(); InstalledCount.Text = all.Count(c => c.IsInstalled).ToString(); UpdateCount.Text = all.Count(c => c.Entry.ClientPatchState == CatalogPatchState.ArtifactUpdateAvailable).ToString(); ReadyCount.Text = all.Count(c => !c.IsInstalled && c.Entry.DownloadAvailable).ToString();
+        TotalCount.Text = all.Length.ToString(); InstalledCount.Text = all.Count(c => c.IsInstalled).ToString(); UpdateCount.Text = all.Count(c => c.Entry.ClientPatchState == CatalogPatchState.UpdateAvailable).ToString(); ReadyCount.Text = all.Count(c => !c.IsInstalled && c.Entry.DownloadAvailable).ToString();
         // Launch entries whose game is no longer in AllGames are dropped before Take(5), so up to
         // five shown entries can all be resolved.
         var recent = _model.Services.Settings.Value.RecentLaunches.Select(x => new { Entry = x, Card = _model.AllGames.FirstOrDefault(c => c.Id == x.GameId) }).Where(x => x.Card is not null).Take(5).ToArray();
@@ -85,7 +85,7 @@ public sealed partial class LibraryView : UserControl
             return;
         // Launch only an installed game with no pending update. An installed game with an update
         // goes to the install path instead.
-        if (card.IsInstalled && card.Entry.ClientPatchState != CatalogPatchState.ArtifactUpdateAvailable)
+        if (card.IsInstalled && card.Entry.ClientPatchState != CatalogPatchState.UpdateAvailable)
             _shell.LaunchSelectedGame();
         else if (_model.CanInstall)
             await _shell.StartSelectedInstallationAsync();

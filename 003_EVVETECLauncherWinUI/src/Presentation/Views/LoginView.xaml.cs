@@ -80,9 +80,9 @@ public sealed partial class LoginView : UserControl
         if (_model is null) return;
         // Sign-in stays disabled while busy, already signed in, blocked by a mandatory update, or
         // launching.
-        LoginButton.IsEnabled = !_model.IsBusy && !_model.SignedIn && !_model.MandatoryUpdate && _model.Phase != ExperiencePhase.Launching;
+        LoginButton.IsEnabled = !_model.IsBusy && !_model.SignedIn && !_model.MandatoryUpdate && _model.Phase != ExperiencePhase.Starting;
         LoginProgress.Visibility = _model.IsBusy ? Visibility.Visible : Visibility.Collapsed;
-        LoginCancel.Visibility = _model.Phase == ExperiencePhase.Installing ? Visibility.Visible : Visibility.Collapsed;
+        LoginCancel.Visibility = _model.Phase == ExperiencePhase.Authenticating ? Visibility.Visible : Visibility.Collapsed;
         // The session-ended notice shows only when there is no real error and no work in progress,
         // so an error always takes precedence over it.
         var notice = _model.SessionEndedNotice && !_model.HasError && !_model.IsBusy;
