@@ -140,7 +140,7 @@ public sealed partial class StandInBackend
                     ? id.GetString() : Guid.NewGuid().ToString("D")
             });
         });
-        app.MapPost(Api + "intelligence/observations-off", async (HttpContext context) =>
+        app.MapPost(Api + "intelligence/observations", async (HttpContext context) =>
         {
             if (Authenticate(context).Refusal is { } refusal) return refusal;
             using var observation = await JsonDocument.ParseAsync(context.Request.Body);

@@ -50,7 +50,11 @@ public sealed class JobHarness : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        if (Services is not null) await Services.DisposeAsync();
+        if (Services is not null)
+        {
+            await Services.DisposeAsync();
+            if (Directory.Exists(Services.Configuration.EphemeralRuntimeRoot)) Directory.Delete(Services.Configuration.EphemeralRuntimeRoot, true);
+        }
         await Backend.DisposeAsync();
         _timeout.Dispose();
     }

@@ -1,0 +1,223 @@
+using System.Text.Json.Nodes;
+using EVVETEC.Shared.Models;
+
+namespace EVVETEC.Tests;
+
+/// <summary>Forum gate, timed content, feedback, reporting, settings, background work and access loss.</summary>
+public class AccountJobTests
+{
+    [Fact]
+    public async Task ForumReplyGateHoldsTheInstallUntilTheStandInRecordsTheReply()
+    {
+        await using var h = await JobHarness.StartAsync();
+        var folder = GameFolder();
+        try
+        {
+            await InstallAsync(h, JobHarness.GatedGameId, folder);
+            Assert.False(h.Model.ForumConfirmed);
+            Assert.Empty(h.Backend.State.KeyReleases);
+
+            h.Backend.State.ForumReplies[JobHarness.GatedGameId] = DateTimeOffset.UtcNow;
+            await h.Model.CheckForumAsync(h.Ct);
+            Assert.True(h.Model.ForumConfirmed, h.Model.ForumInfo);
+            await h.Model.InstallAsync(h.Ct);
+            Assert.True(File.Exists(Path.Combine(folder, "Localization", "tr.txt")), h.Model.Status);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public async Task TimedContentShowsActiveSponsorsPostsTheClickAndKeepsADismissedAnnouncementAfterARestart()
+    {
+        var later = DateTimeOffset.UtcNow.AddDays(3).ToString("O");
+        var data = DataFolder(catalog =>
+        {
+            catalog["announcements"] = JsonNode.Parse($$"""
+                [{ "id": "ann-later", "title": "Yakında", "startsAt": "{{later}}" },
+                 { "id": "ann-now", "title": "Duyuru" }, { "id": "ann-next", "title": "Sonraki duyuru" }]
+                """);
+            catalog["sponsorCampaigns"] = JsonNode.Parse($$"""
+                [{ "id": "home-later", "title": "Ana", "placement": "HOME_HERO_SECONDARY", "priority": 9, "startAt": "{{later}}" },
+                 { "id": "home", "title": "Ana", "placement": "HOME_HERO_SECONDARY" },
+                 { "id": "banner", "title": "Katalog", "placement": "CATALOG_BANNER" },
+                 { "id": "detail", "title": "Detay", "placement": "GAME_DETAIL_SPONSOR", "gameId": "{{JobHarness.OpenGameId}}" }]
+                """);
+        });
+        try
+        {
+            await using var h = await JobHarness.StartAsync(dataFolder: data);
+            Assert.Equal(("home", "banner", "ann-now"), (h.Model.HomeHeroSponsor?.Id, h.Model.CatalogSponsor?.Id, h.Model.TopAnnouncement?.Id));
+            await h.Model.OpenDetailAsync(JobHarness.OpenGameId, h.Ct);
+            await h.Model.ClickSponsorAsync(h.Model.DetailSponsor!, h.Ct);
+            Assert.Equal(("detail", JobHarness.OpenGameId), Assert.Single(h.Backend.State.SponsorClicks));
+
+            await h.Model.DismissAnnouncementAsync(h.Model.TopAnnouncement!.Id);
+            await RestartAsync(h);
+            Assert.Equal("ann-next", h.Model.TopAnnouncement?.Id);
+        }
+        finally { Directory.Delete(data, true); }
+    }
+
+    [Fact]
+    public async Task FeedbackReachesTheStandInWithItsScreenshotAndAnUnsafeGameIdIsRefused()
+    {
+        await using var h = await JobHarness.StartAsync();
+        await h.Model.OpenDetailAsync(JobHarness.OpenGameId, h.Ct);
+
+        Assert.True(await h.Model.SubmitFeedbackAsync("FONT", "Font / Karakter", "Menüde ğ harfi görünmüyor.", [1, 2, 3], "image/png", h.Ct));
+        var sent = Assert.Single(h.Backend.State.Feedback);
+        Assert.Equal(("FONT", "Menüde ğ harfi görünmüyor.", "AQID"), (sent.Category, sent.Message, sent.ScreenshotBase64));
+        Assert.True(Guid.TryParse(h.Model.LastSubmittedFeedbackId, out _));
+
+        var refused = await h.Services.SubmitGameFeedbackWithReceiptAsync(
+            new GameFeedbackSubmissionRequest { GameId = "../catalog", Message = "Menüde ğ harfi görünmüyor." }, h.Ct);
+        Assert.False(refused.Accepted);
+        Assert.Single(h.Backend.State.Feedback);
+    }
+
+    [Fact]
+    public async Task CrashReportQueuedWhileOfflineIsSentAfterARestartAndTheLogAndSupportReportAreWritten()
+    {
+        await using var h = await JobHarness.StartAsync();
+        Assert.Contains(h.Backend.State.AnalyticsBatches.SelectMany(b => b.Events), e => e.EventType == AnalyticsEventType.LauncherSessionStarted);
+
+        // As the crash handlers do: log, report as fatal, keep the queue and flush the log.
+        h.Backend.State.Offline = true;
+        var crash = new InvalidOperationException("Beklenmeyen hata");
+        h.Services.Logger.Error("Beklenmeyen arayüz hatası", crash);
+        var correlation = h.Services.Reporting.Failure(crash, "ui-unhandled", fatal: true);
+        await h.Services.Reporting.PersistPendingAsync();
+        await h.Services.Logger.FlushAsync();
+        Assert.Contains("Beklenmeyen arayüz hatası",
+            string.Concat(Directory.GetFiles(h.Services.Configuration.LogRoot, "*.log").Select(File.ReadAllText)));
+
+        await h.StartLauncherAsync();
+        h.Backend.State.Offline = false;
+        await h.SignInAsync();
+        Assert.Contains(h.Backend.State.AnalyticsBatches.SelectMany(b => b.Events),
+            e => e.EventType == AnalyticsEventType.LauncherOperationFailed && e.CorrelationId == correlation);
+
+        await h.Model.OpenDetailAsync(JobHarness.OpenGameId, h.Ct);
+        var receipt = await h.Model.SubmitSupportDiagnosticAsync(h.Ct);
+        var report = Assert.Single(h.Backend.State.SupportReports);
+        Assert.Equal((JobHarness.OpenGameId, receipt), (report.GetProperty("gameId").GetString(), report.GetProperty("reportId").GetString()));
+    }
+
+    [Fact]
+    public async Task SettingsAreSavedReloadedAndTheDownloadFolderAndLimitReachTheTransport()
+    {
+        await using var h = await JobHarness.StartAsync();
+        var parent = Directory.CreateTempSubdirectory("evvetec-downloads-").FullName;
+        var packages = Path.Combine(parent, "EVVETEC-Paketler");
+        try
+        {
+            // As the settings view saves its choices, then applies the download preferences.
+            var settings = h.Services.Settings.Value;
+            (settings.StartWithWindows, settings.StartInTray, settings.CloseBehavior) = (true, true, "Tepsiye küçült");
+            (settings.DownloadDirectory, settings.DownloadLimitMbps) = (packages, 10);
+            await h.Services.Settings.SaveAsync();
+
+            await RestartAsync(h);
+            settings = h.Services.Settings.Value;
+            Assert.Equal((true, true, "Tepsiye küçült", 10), (settings.StartWithWindows, settings.StartInTray, settings.CloseBehavior, settings.DownloadLimitMbps));
+            Assert.Equal((packages, 10L * 1024 * 1024), (h.Services.Configuration.PackageCacheRoot, h.Services.DownloadTransport.MaximumBytesPerSecond));
+        }
+        finally { Directory.Delete(parent, true); }
+    }
+
+    [Fact]
+    public async Task StartMigratesTheLegacyFolderMonitoringReportsTheSteamGameAndHeartbeatAppliesMaintenance()
+    {
+        var data = DataFolder();
+        var steam = Path.Combine(data, "steam", "steamapps");
+        Directory.CreateDirectory(Path.Combine(steam, "common", "Ornek Macera"));
+        File.WriteAllText(Path.Combine(steam, "common", "Ornek Macera", "Game.exe"), "exe");
+        File.WriteAllText(Path.Combine(steam, "appmanifest_480.acf"), "\"AppState\" { \"appid\" \"480\" \"installdir\" \"Ornek Macera\" \"buildid\" \"777\" }");
+        try
+        {
+            await using var h = await JobHarness.StartAsync(signIn: false, dataFolder: data);
+            var legacy = Path.Combine(h.Services.Configuration.CacheRoot, "LegacyLauncherNew");
+            Directory.CreateDirectory(legacy);
+            File.WriteAllText(Path.Combine(legacy, "preferences.json"), """{ "Theme": "Dark" }""");
+            await RestartAsync(h);
+            Assert.False(Directory.Exists(legacy));
+            Assert.Equal("Dark", h.Services.Settings.Value.Theme);
+
+            // The catalog load saved the Steam folder it found; one monitoring round reports it.
+            Assert.Equal(1, await h.Services.VersionMonitoring.ScanOnceAsync(h.Ct));
+            var observation = Assert.Single(h.Backend.State.Observations);
+            Assert.Equal(("480", "777"), (observation.GetProperty("steamAppId").GetString(), observation.GetProperty("registeredBuildId").GetString()));
+
+            await h.Model.OpenDetailAsync(JobHarness.GatedGameId, h.Ct);
+            await h.Model.ResolveDetailFolderAsync(h.Ct);
+            Assert.True(h.Model.CanInstall, h.Model.Status);
+            h.Backend.State.Maintenance = true;
+            await h.Model.HeartbeatAsync(h.Ct);
+            Assert.True(h.Model.IsGlobalMaintenance);
+            Assert.False(h.Model.CanInstall);
+        }
+        finally { Directory.Delete(data, true); }
+    }
+
+    [Fact]
+    public async Task BanSignsOutAndRollsTheInstalledPatchBackFromItsBackup()
+    {
+        await using var h = await JobHarness.StartAsync();
+        var folder = GameFolder();
+        try
+        {
+            await InstallAsync(h, JobHarness.OpenGameId, folder);
+            var patched = Path.Combine(folder, "Data", "strings_tr.txt");
+            Assert.True(File.Exists(patched), h.Model.Status);
+
+            h.Backend.State.Banned = true;
+            await h.Model.HeartbeatAsync(h.Ct);
+            // The rollback runs in the background once the ban has signed the user out.
+            for (var wait = 0; wait < 200 && File.Exists(patched); wait++) await Task.Delay(50, h.Ct);
+            Assert.False(h.Model.SignedIn);
+            Assert.Equal(["Game.exe"], Directory.EnumerateFileSystemEntries(folder).Select(Path.GetFileName));
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    /// <summary>As the detail view does: open the game, pick its folder by hand, install.</summary>
+    private static async Task InstallAsync(JobHarness h, string gameId, string folder)
+    {
+        await h.Model.OpenDetailAsync(gameId, h.Ct);
+        await h.Model.ValidateFolderAsync(folder, StoreProvider.Manual, h.Ct);
+        await h.Model.InstallAsync(h.Ct);
+    }
+
+    /// <summary>A restart as the window starts: services, saved settings and download preferences, then sign-in.</summary>
+    private static async Task RestartAsync(JobHarness h)
+    {
+        await h.StartLauncherAsync();
+        await h.Services.Settings.LoadAsync(h.Ct);
+        h.Services.ApplyDownloadPreferences();
+        await h.SignInAsync();
+    }
+
+    private static string GameFolder()
+    {
+        var folder = Directory.CreateTempSubdirectory("evvetec-game-").FullName;
+        File.WriteAllText(Path.Combine(folder, "Game.exe"), "exe");
+        return folder;
+    }
+
+    /// <summary>A copy of the example data with its catalog changed.</summary>
+    private static string DataFolder(Action<JsonObject>? change = null)
+    {
+        var folder = Directory.CreateTempSubdirectory("evvetec-data-").FullName;
+        foreach (var file in Directory.GetFiles(JobHarness.ExampleData, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(folder, Path.GetRelativePath(JobHarness.ExampleData, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+        var path = Path.Combine(folder, "catalog.json");
+        var catalog = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
+        change?.Invoke(catalog);
+        File.WriteAllText(path, catalog.ToJsonString());
+        return folder;
+    }
+}
