@@ -1,0 +1,276 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using EVVETEC.Application;
+using EVVETEC.Installation.Validation;
+using EVVETEC.Shared;
+using EVVETEC.Shared.Models;
+using EVVETEC.Stubs.Backend;
+
+namespace EVVETEC.Tests;
+
+/// <summary>
+/// The patch jobs, driven as GameDetailView, LibraryView, DownloadsView and the shell drive the view model, on the
+/// example data with Sessiz Vadi published as Steam app 620 (also listed on Epic, GOG and the Microsoft Store) whose
+/// patch replaces data/strings_tr.txt over its approved original. Each test makes the Steam library and game folder.
+/// </summary>
+public class PatchJobTests
+{
+    const string GameId = JobHarness.OpenGameId, AppId = "620", Target = "data/strings_tr.txt";
+    const string Original = "title=Silent Valley\nsubtitle=A journey\n", Patched = "title=Sessiz Vadi\nsubtitle=Bir yolculuk\n";
+
+    [Fact]
+    public async Task FindGameFolderDetectsTheSteamInstallAndTakesAManualFolder()
+    {
+        await using var h = await StartAsync();
+        var folder = SteamGame(h, AppId, "Sessiz Vadi");
+
+        var m = await OpenAsync(h, GameId);
+
+        var candidate = Assert.Single(m.Candidates);
+        Assert.Equal((StoreProvider.Steam, StoreLocatorStatus.FoundValid, folder), (candidate.Provider, candidate.Status, candidate.InstallPath));
+        Assert.Equal((folder, "Steam", true), (m.Folder, m.StoreSource, m.CanInstall));
+        var others = (await h.Services.Locators.DetectAllAsync(m.Detail!, ct: h.Ct)).AllResults
+            .Where(r => r.Provider is StoreProvider.Epic or StoreProvider.GOG or StoreProvider.Microsoft).ToList();
+        Assert.Equal(3, others.Count);
+        Assert.All(others, r => Assert.Equal(StoreLocatorStatus.NotFound, r.Status));
+
+        var manual = GameFolder(Path.Combine(Root(h), "Oyunlar", "Sessiz Vadi"));
+        await m.ValidateFolderAsync(manual, StoreProvider.Manual, h.Ct);
+        Assert.Equal((manual, "Elle seçilen klasör", true), (m.Folder, m.StoreSource, m.CanInstall));
+    }
+
+    [Fact]
+    public async Task ValidateFolderRefusesAnotherGamesFolderAndSavesTheChosenFolder()
+    {
+        await using var h = await StartAsync();
+        var other = SteamGame(h, "999", "Baska Oyun");
+        var folder = SteamGame(h, AppId, "Sessiz Vadi");
+        await h.Model.OpenDetailAsync(GameId, h.Ct);
+        var m = h.Model;
+
+        await m.ValidateFolderAsync(other, StoreProvider.Manual, h.Ct);
+        Assert.False(m.CanInstall);
+        Assert.Equal("Seçilen klasördeki oyun dosyaları bu yama sürümüyle eşleşmiyor.", m.Validation);
+        Assert.Equal("999", m.LastCompatibilityDecision.Observation.ConflictingSteamAppId);
+
+        await m.ValidateFolderAsync(folder, StoreProvider.Manual, h.Ct);
+        Assert.True(m.CanInstall, m.LastCompatibilityDecision.ReasonCode);
+        var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(h.Services.Configuration.CacheRoot, "preferences.json")))!;
+        Assert.Equal(folder, (string?)saved["GameFolders"]![GameId]);
+    }
+
+    [Fact]
+    public async Task InstallReleasesTheKeyAppliesThePatchKeepsTheOriginalAndSyncsTheQuota()
+    {
+        await using var h = await StartAsync();
+
+        var folder = await InstallAsync(h);
+
+        Assert.Equal(Patched, File.ReadAllText(Path.Combine(folder, Target)));
+        var backup = await h.Services.Backups.DiscoverGameFolderBackupAsync(GameId, folder);
+        Assert.Equal(Original, File.ReadAllText(Path.Combine(backup!.BackupRoot, Assert.Single(backup.Files).BackupRelativePath)));
+        Assert.Equal(("INSTALLED", backup.BackupId), (Record(h).Status, Record(h).BackupId));
+        Assert.Equal(h.Model.Detail!.SelectedReleaseId, Assert.Single(h.Backend.State.KeyReleases));
+        Assert.Contains(h.Backend.State.Syncs, s => s is { Action: "install", GameId: GameId });
+        Assert.Equal([GameId], h.Backend.State.ActiveGameIds);
+    }
+
+    [Fact]
+    public async Task VerifyFindsAChangedPatchFileAndRepairPutsItRight()
+    {
+        await using var h = await StartAsync();
+        var folder = await InstallAsync(h);
+        var m = h.Model;
+
+        await m.VerifyAsync(h.Ct);
+        Assert.Equal(GameTargetFileState.VerifiedTurkishPatched, m.LastPatchVerification);
+        // Steam's file check puts the original back over the patched file.
+        File.WriteAllText(Path.Combine(folder, Target), Original);
+        await m.VerifyAsync(h.Ct);
+        Assert.NotEqual(GameTargetFileState.VerifiedTurkishPatched, m.LastPatchVerification);
+        Assert.StartsWith("Doğrulama tamamlanamadı", m.Operations[0].Message);
+
+        await m.RepairPatchAsync(h.Ct);
+        Assert.False(m.HasError, m.Status);
+        Assert.Equal(Patched, File.ReadAllText(Path.Combine(folder, Target)));
+        await m.VerifyAsync(h.Ct);
+        Assert.Equal(GameTargetFileState.VerifiedTurkishPatched, m.LastPatchVerification);
+    }
+
+    [Fact]
+    public async Task RemoveRestoresTheOriginalAndMarksTheRecordRemoved()
+    {
+        await using var h = await StartAsync();
+        var folder = await InstallAsync(h);
+
+        await h.Model.RemoveAsync(h.Ct);
+
+        Assert.False(h.Model.HasError, h.Model.Status);
+        Assert.Equal(Original, File.ReadAllText(Path.Combine(folder, Target)));
+        Assert.Equal("REMOVED", Record(h).Status);
+        Assert.Contains(h.Backend.State.Syncs, s => s is { Action: "uninstall", GameId: GameId });
+        Assert.Empty(h.Backend.State.ActiveGameIds);
+    }
+
+    [Fact]
+    public async Task InstalledGameIsInTheLibraryAndLaunchesThroughSteam()
+    {
+        await using var h = await StartAsync();
+        await InstallAsync(h);
+        var m = h.Model;
+
+        // LibraryView's rows: installed games, games found on this computer and games with a saved folder.
+        var row = Assert.Single(m.AllGames, c => c.IsInstalled || c.IsLocallyInstalled || h.Services.Settings.Value.GameFolders.ContainsKey(c.Id));
+        Assert.Equal((GameId, true), (row.Id, row.IsInstalled));
+        Assert.True(m.CanLaunch);
+        Assert.Equal((true, $"steam://rungameid/{AppId}", null), m.GetLaunchTarget());
+    }
+
+    [Fact]
+    public async Task DownloadShowsInOperationsWithItsProgressAndCancelStopsIt()
+    {
+        await using var h = await StartAsync(s => s.HoldDeliveries = true);
+        var folder = SteamGame(h, AppId, "Sessiz Vadi");
+        var m = await OpenAsync(h, GameId);
+
+        var install = m.InstallAsync(h.Ct);
+        var operation = await Until(() => m.Operations.FirstOrDefault(o => o.DownloadedBytes > 0));
+        Assert.Equal((GameId, "İndiriliyor", true), (operation.GameId, operation.StageText, operation.Active));
+        Assert.InRange(operation.Percentage, 1, 99);
+        m.Cancel();
+        await install;
+
+        Assert.True(operation.Cancelled, operation.StageText);
+        Assert.Equal(Original, File.ReadAllText(Path.Combine(folder, Target)));
+        Assert.False(File.Exists(Path.Combine(h.Services.Configuration.StateRoot, GameId + "-install.json")));
+        Assert.Empty(h.Backend.State.ActiveGameIds);
+    }
+
+    [Fact]
+    public async Task FullQuotaOffersTheSwapWhichRemovesTheOtherPatchAndInstallsThisOne()
+    {
+        await using var h = await StartAsync(s => { s.MaxActive = 1; s.ForumReplies[JobHarness.GatedGameId] = DateTimeOffset.UtcNow; });
+        var first = await InstallAsync(h);
+        var second = Directory.CreateDirectory(Path.Combine(Root(h), "Oyunlar", "Ornek Macera")).FullName;
+        File.WriteAllText(Path.Combine(second, "OrnekMacera.exe"), "exe");
+        var m = h.Model;
+        await m.OpenDetailAsync(JobHarness.GatedGameId, h.Ct);
+        await m.ValidateFolderAsync(second, StoreProvider.Manual, h.Ct);
+
+        // ShellWindow.StartSelectedInstallationAsync: install, then the swap the dialog accepts.
+        await m.InstallAsync(h.Ct);
+        var swap = m.PendingQuotaSwap;
+        Assert.False(m.HasError, m.Status);
+        Assert.Equal((GameId, JobHarness.GatedGameId), (swap?.ActiveGameId, swap?.TargetGameId));
+        Assert.False(File.Exists(Path.Combine(second, "BENIOKU.txt")));
+        await m.SwapQuotaAndInstallAsync(swap!, h.Ct);
+
+        Assert.False(m.HasError, m.Status);
+        Assert.Equal(Original, File.ReadAllText(Path.Combine(first, Target)));
+        Assert.True(File.Exists(Path.Combine(second, "BENIOKU.txt")));
+        Assert.Contains(h.Backend.State.Syncs, s => s is { Action: "uninstall", GameId: GameId });
+        Assert.Equal([JobHarness.GatedGameId], h.Backend.State.ActiveGameIds);
+    }
+
+    /// <summary>Starts on a copy of the example data that makes Sessiz Vadi the Steam game described above.</summary>
+    static async Task<JobHarness> StartAsync(Action<StandInState>? arrange = null)
+    {
+        var data = Directory.CreateTempSubdirectory("evvetec-patchjobs-").FullName;
+        try
+        {
+            foreach (var file in Directory.GetFiles(JobHarness.ExampleData, "*", SearchOption.AllDirectories))
+            {
+                var copy = Path.Combine(data, Path.GetRelativePath(JobHarness.ExampleData, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+                File.Copy(file, copy);
+            }
+            // The launcher compares patch paths in lower case, which a Linux file system does not fold.
+            var patch = Path.Combine(data, "patches", "sessiz-vadi");
+            Directory.Delete(patch, true);
+            Directory.CreateDirectory(Path.Combine(patch, "data"));
+            File.WriteAllText(Path.Combine(patch, Target), Patched);
+            var catalog = JsonNode.Parse(File.ReadAllText(Path.Combine(data, "catalog.json")))!;
+            var game = catalog["games"]!.AsArray().Single(g => (string?)g!["gameId"] == GameId)!;
+            game["steamAppId"] = AppId;
+            var original = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Original)));
+            game["installation"] = JsonNode.Parse($$"""
+                { "storeDefinitions": [
+                    { "provider": "Steam", "isEnabled": true, "steamAppId": "{{AppId}}" },
+                    { "provider": "Epic", "isEnabled": true, "epicAppName": "SessizVadi" },
+                    { "provider": "GOG", "isEnabled": true, "gogProductId": "1620620620" },
+                    { "provider": "Microsoft", "isEnabled": true, "microsoftPackageFamilyName": "Evvetec.SessizVadi_8wekyb3d8bbwe" },
+                    { "provider": "Manual", "isEnabled": true } ],
+                  "detectionDefinition": { "supportedFileSha256": { "{{Target}}": ["{{original}}"] },
+                    "steamBuildIdGameVersions": { "1000": "2.1" } } }
+                """);
+            File.WriteAllText(Path.Combine(data, "catalog.json"), catalog.ToJsonString());
+            // The stand-in reads its data folder only while it starts.
+            return await JobHarness.StartAsync(dataFolder: data, arrange: arrange);
+        }
+        finally { Directory.Delete(data, true); }
+    }
+
+    /// <summary>The stand-in's temp folder, which holds the bootstrap's Steam root and is deleted with it.</summary>
+    static string Root(JobHarness h) => Path.GetDirectoryName(h.Backend.BootstrapPath)!;
+
+    /// <summary>
+    /// A game installed by Steam: the bootstrap's Steam root lists a library in libraryfolders.vdf, and the library's
+    /// appmanifest_&lt;appid&gt;.acf names the game folder under steamapps/common.
+    /// </summary>
+    static string SteamGame(JobHarness h, string appId, string installDir)
+    {
+        var steam = (string)JsonNode.Parse(File.ReadAllText(h.Backend.BootstrapPath))!["steamRoot"]!;
+        var library = Path.Combine(Root(h), "SteamLibrary");
+        Directory.CreateDirectory(Path.Combine(steam, "steamapps"));
+        File.WriteAllText(Path.Combine(steam, "steamapps", "libraryfolders.vdf"),
+            $"\"libraryfolders\" {{ \"1\" {{ \"path\" \"{library.Replace("\\", "\\\\")}\" }} }}");
+        var folder = GameFolder(Path.Combine(library, "steamapps", "common", installDir));
+        File.WriteAllText(Path.Combine(library, "steamapps", $"appmanifest_{appId}.acf"),
+            $"\"AppState\" {{ \"appid\" \"{appId}\" \"installdir\" \"{installDir}\" \"buildid\" \"1000\" }}");
+        return folder;
+    }
+
+    /// <summary>The game's executable and its original English strings.</summary>
+    static string GameFolder(string folder)
+    {
+        Directory.CreateDirectory(Path.Combine(folder, "data"));
+        File.WriteAllText(Path.Combine(folder, "SessizVadi.exe"), "exe");
+        File.WriteAllText(Path.Combine(folder, Target), Original);
+        return folder;
+    }
+
+    /// <summary>Opens the game's detail and resolves its folder, as ShellWindow.OpenGameAsync does.</summary>
+    static async Task<LauncherViewModel> OpenAsync(JobHarness h, string gameId)
+    {
+        await h.Model.OpenDetailAsync(gameId, h.Ct);
+        await h.Model.ResolveDetailFolderAsync(h.Ct);
+        return h.Model;
+    }
+
+    /// <summary>Installs the patch on the detected Steam folder, as the detail's install button does.</summary>
+    static async Task<string> InstallAsync(JobHarness h)
+    {
+        var folder = SteamGame(h, AppId, "Sessiz Vadi");
+        var m = await OpenAsync(h, GameId);
+        Assert.True(m.CanInstall, m.LastCompatibilityDecision.ReasonCode);
+        await m.InstallAsync(h.Ct);
+        Assert.False(m.HasError, m.Status);
+        Assert.True(m.PatchIsCurrent, m.LastCompatibilityDecision.ReasonCode);
+        return folder;
+    }
+
+    static InstalledPatchRecord Record(JobHarness h) => JsonSerializer.Deserialize(
+        File.ReadAllText(Path.Combine(h.Services.Configuration.StateRoot, GameId + "-install.json")), AppJsonContext.Default.InstalledPatchRecord)!;
+
+    static async Task<T> Until<T>(Func<T?> probe) where T : class
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            if (probe() is { } value) return value;
+            await Task.Delay(50);
+        }
+        throw new TimeoutException();
+    }
+}
