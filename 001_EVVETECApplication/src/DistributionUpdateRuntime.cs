@@ -11,8 +11,8 @@ namespace EVVETEC.Application;
 /// <summary>
 /// The self-update steps a launcher process takes before its window opens. State lives in the
 /// LauncherUpdates folder of the default state root, or of the `--isolated-ui-test` state root:
-/// active.json and previous.json as DistributionActivation writes them, outcome.json as
-/// DistributionUpdateService.ReadOutcomeAsync reads it, and health.json, the start of the activated
+/// active.json and previous.json as DistributionActivation writes them, the outcome record (beside
+/// that folder) as DistributionUpdateService.ReadOutcomeAsync reads it, and health.json, the start of the activated
 /// build that active.json names ("pending" until it confirms, then "confirmed").
 /// </summary>
 public static class DistributionUpdateRuntime
@@ -137,7 +137,7 @@ public static class DistributionUpdateRuntime
             throw new InvalidOperationException("Yeni sürümün sağlık denetimi kaydı bulunamadı.");
         await AtomicStateFile.WriteTextAsync(health, JsonSerializer.Serialize(
             record with { State = "confirmed" }, DistributionUpdateService.Json));
-        File.Delete(Path.Combine(root, "outcome.json"));
+        File.Delete(DistributionUpdateService.OutcomePath(root));
     }
 
     /// <summary>
@@ -153,7 +153,7 @@ public static class DistributionUpdateRuntime
         else
             File.Delete(active);
         File.Delete(previous);
-        AtomicStateFile.WriteText(Path.Combine(root, "outcome.json"),
+        AtomicStateFile.WriteText(DistributionUpdateService.OutcomePath(root),
             JsonSerializer.Serialize(new { outcome }, DistributionUpdateService.Json));
     }
 

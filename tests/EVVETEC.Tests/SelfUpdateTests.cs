@@ -96,6 +96,8 @@ public sealed class SelfUpdateTests : IDisposable
         DistributionUpdateRuntime.BeginHealthCheck(Args(h, "--distribution-health"));
 
         Assert.False(await LaunchAsync(h));
+        // The installed launcher's start-up purge then removes LauncherUpdates whole.
+        await h.StartLauncherAsync();
         var root = h.Services.DistributionUpdates.Root;
         Assert.False(File.Exists(Path.Combine(root, "active.json")));
         Assert.False(File.Exists(Path.Combine(root, "previous.json")));

@@ -452,14 +452,19 @@ public sealed class DistributionUpdateService
     }
 
     /// <summary>
-    /// Reads how the last activated release ended, as the start-up health check recorded it in
-    /// outcome.json ("rolled-back" or "last-good-retained"). A missing, oversized or unreadable
-    /// record reads as "", meaning nothing to report.
+    /// Where the start-up health check records how the last activated release ended. It sits beside
+    /// LauncherUpdates, because the start-up purge removes that folder whole when the launcher runs
+    /// from outside it, as it does after a rollback to the installed launcher.
+    /// </summary>
+    public static string OutcomePath(string root) => Path.Combine(Path.GetDirectoryName(root)!, "distribution-outcome.json");
+
+    /// <summary>
+    /// Reads how the last activated release ended ("rolled-back" or "last-good-retained"). A
+    /// missing, oversized or unreadable record reads as "", meaning nothing to report.
     /// </summary>
     public async Task<string> ReadOutcomeAsync(CancellationToken ct = default)
     {
-        string state = Path.Combine(Root, "outcome.json");
-        Owned(state);
+        string state = OutcomePath(Root);
         if (!File.Exists(state) || new FileInfo(state).Length > 4096) return "";
         try
         {
