@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using EVVETEC.Application;
 using EVVETEC.Shared.Models;
@@ -31,6 +32,10 @@ public sealed class CatalogJobTests : IDisposable
         m.Query = "eşleşmeyen oyun";
         Assert.Empty(m.Games);
         Assert.True(m.IsEmptySearchResult);
+
+        // The card's signed cover is fetched through the image cache from the launcher's artwork path.
+        var open = m.AllGames.Single(c => c.Id == JobHarness.OpenGameId).Entry;
+        Assert.NotNull(await h.Services.Images.GetAsync(open.CatalogCoverUrl!, open.CatalogCoverSha256, null, h.Ct));
     }
 
     [Fact]
@@ -92,6 +97,15 @@ public sealed class CatalogJobTests : IDisposable
         var open = Game(JobHarness.OpenGameId);
         open["catalogOrderId"] = 2;
         open["releaseNotesMarkdown"] = "## 2.1.0\n\nVadi çevirisi.";
+        var cover = "cover"u8.ToArray();
+        var coverSha = Convert.ToHexStringLower(SHA256.HashData(cover));
+        var artwork = Path.Combine(_data, "images", "launcher.evvetec.example", "api", "native", "v1", "artwork");
+        Directory.CreateDirectory(artwork);
+        File.WriteAllBytes(Path.Combine(artwork, coverSha), cover);
+        open["presentation"] = new JsonObject
+        {
+            ["cover_url"] = "https://launcher.evvetec.example/api/native/v1/artwork/" + coverSha, ["cover_sha256"] = coverSha
+        };
         open["supporters"] = JsonNode.Parse("""
             [{ "displayName": "Ayşe Çevirmen", "roleOrTier": "Çeviri", "displayOrder": 2 },
              { "displayName": "Mert Düzelti", "roleOrTier": "Düzelti", "displayOrder": 1 },

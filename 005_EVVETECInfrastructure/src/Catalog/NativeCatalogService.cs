@@ -1271,7 +1271,7 @@ public sealed class NativeCatalogService : ICatalogService
         if (string.IsNullOrEmpty(url) && string.IsNullOrEmpty(sha)) return (null, null);
         if (!Uri.TryCreate(url, UriKind.Absolute, out var parsed) || parsed.Scheme != "https" || !parsed.IsDefaultPort ||
             !string.IsNullOrEmpty(parsed.UserInfo) || !string.IsNullOrEmpty(parsed.Query) || !string.IsNullOrEmpty(parsed.Fragment) ||
-            parsed.Host != "launcher.forum.example" || parsed.AbsolutePath != "/api/native/v1/artwork/" + sha ||
+            parsed.Host != "launcher.evvetec.example" || parsed.AbsolutePath != "/api/native/v1/artwork/" + sha ||
             sha is null || !Regex.IsMatch(sha, "^[a-f0-9]{64}$"))
             throw new InvalidDataException("Native görsel kimliği geçersiz.");
         return (url, sha);
