@@ -40,7 +40,10 @@ public static class EvvetecBranding
         "ceviri.evvetec.example",
         "launcher.evvetec.example",
         "portal.evvetec.example",
-        "yama.evvetec.example"
+        "yama.evvetec.example",
+        // The forum hosts that the catalog accepts for a game's forum thread link.
+        "forum.example",
+        "www.forum.example"
     };
 
     /// <summary>
