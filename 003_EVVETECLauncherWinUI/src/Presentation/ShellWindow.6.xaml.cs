@@ -56,6 +56,8 @@ public sealed partial class ShellWindow : Window
   // Closing may begin while updates refresh; stop here so no tray or test action runs on a closing
   // window.
   if(_closing)return;
+  // A stored session resumes silently, unless a mandatory update keeps the workspace closed.
+  if(!UpdateBlocksWorkspace)await Model.InitializeAsync(Lifetime);
   State();
   // Both the "--background" switch and the StartInTray setting are required to start hidden in the
   // tray.
