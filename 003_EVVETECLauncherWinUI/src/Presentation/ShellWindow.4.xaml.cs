@@ -42,7 +42,7 @@ public sealed partial class ShellWindow:Window
         ExtendsContentIntoTitleBar = true;
         SetTitleBar(DragRegion);
         GateFailure.PrimaryRequested += Refresh;
-        GateFailure.SecondaryRequested += () => OpenUrl("https://evvetec.com");
+        GateFailure.SecondaryRequested += () => OpenUrl(Shared.Branding.EvvetecBranding.SiteUrl);
         _sizePolicy = new(WindowNative.GetWindowHandle(this));
         AppWindow.Resize(new SizeInt32(1536, 1024));
         DisplayPlacement.ApplyRequestedDisplay(this);

@@ -104,7 +104,7 @@ public sealed partial class GameDetailView :
             if (_model.LastFailure == LauncherFailureKind.GameNotFound) _shell.Navigate("catalog");
             else if (_prepared is not null) _shell.Run(_shell.OpenGameAsync(_prepared));
         };
-        DetailFailure.SecondaryRequested += () => _shell.OpenUrl("https://evvetec.com");
+        DetailFailure.SecondaryRequested += () => _shell.OpenUrl(EvvetecBranding.SiteUrl);
         NoPatch.PrimaryRequested += () => _shell.OpenUrl(_model.Detail?.ForumUrl);
     }
 

@@ -94,6 +94,6 @@ public sealed partial class LoginView : UserControl
     }
 
     private void Login_Click(object sender, RoutedEventArgs e) => _shell?.Login();
-    private void Register_Click(object sender, RoutedEventArgs e) => _shell?.OpenUrl("https://portal.example/register");
+    private void Register_Click(object sender, RoutedEventArgs e) => _shell?.OpenUrl(Shared.Branding.EvvetecBranding.RegisterUrl);
     private void Cancel_Click(object sender, RoutedEventArgs e) => _model?.Cancel();
 }
