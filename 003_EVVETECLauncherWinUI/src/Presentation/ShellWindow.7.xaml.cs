@@ -42,6 +42,7 @@ public sealed partial class ShellWindow
     /// </summary>
     internal async Task OpenGameAsync(GameCard card)
     {
+        if (!Model.CanAct) return;
         Navigate("detail");
         if (DetailView is not { } detail || CurrentPage != "detail") return;
         var request = ++_detailRequest;
