@@ -119,8 +119,15 @@ public sealed partial class ShellWindow:Window{
    return;
   }
   finally{_closePrompt=false;}
-  // From here the teardown is committed. _closing stops the marquee and makes later close events
-  // pass straight through.
+  await TeardownAsync();
+  Close();
+ }
+ // Runs once, from Closing or, for a close from code (which raises no Closing), from Closed. From
+ // here the teardown is committed. _closing stops the marquee and makes later close events pass
+ // straight through.
+ async Task TeardownAsync()
+ {
+  if(_closing)return;
   _closing=true;
   Dialogs.CloseAll();
   _tray?.Dispose();
@@ -154,10 +161,7 @@ Model.InstallationFocusRequested-=InstallationFocusRequested;
    });
   }
   catch(Exception){}
-  finally{
-   _lifetime.Dispose();
-   Close();
-  }
+  finally{_lifetime.Dispose();}
  }
  internal static int CountPendingCovers(DependencyObject node)
  {

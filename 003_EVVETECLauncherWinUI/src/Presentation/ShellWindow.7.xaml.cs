@@ -274,7 +274,11 @@ public sealed partial class ShellWindow
         services.Logger.FlushAsync().Wait(TimeSpan.FromSeconds(1));
     }
 
-    private void WindowClosed(LauncherServices services, WindowsSessionObserver windowsSession) => windowsSession.Dispose();
+    private async void WindowClosed(LauncherServices services, WindowsSessionObserver windowsSession)
+    {
+        windowsSession.Dispose();
+        await TeardownAsync();
+    }
 
     private void DiagnosticPointerPressed(LauncherServices services, PointerRoutedEventArgs e)
     {
