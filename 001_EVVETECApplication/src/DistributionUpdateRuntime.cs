@@ -103,7 +103,16 @@ public static class DistributionUpdateRuntime
             && health.Path == active.Path;
         string[] arguments = confirmed
             ? [StubFlag, Environment.ProcessPath!, .. commandLine.Skip(1)] : [HealthFlag, .. commandLine.Skip(1)];
-        // Under the isolated UI test runtime the start is recorded instead of performed.
+        Start(executable, arguments);
+        return true;
+    }
+
+    /// <summary>
+    /// Starts a launcher build with these arguments. Under the isolated UI test runtime the start is
+    /// recorded instead of performed.
+    /// </summary>
+    public static void Start(string executable, string[] arguments)
+    {
         if (IsolatedUiTestRuntime.Current is not null)
             IsolatedUiTestRuntime.TryRecordExternalLaunch("distribution_start", executable + " " + string.Join(' ', arguments));
         else
@@ -112,7 +121,6 @@ public static class DistributionUpdateRuntime
             foreach (string argument in arguments) start.ArgumentList.Add(argument);
             Process.Start(start)?.Dispose();
         }
-        return true;
     }
 
     public static bool IsStandaloneHealthProbe(string[] commandLine) => commandLine.Contains(HealthProbeFlag);

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.UI.Input;
 using Microsoft.UI.Windowing;
@@ -142,13 +141,18 @@ public sealed partial class ShellWindow
     }
 
     /// <summary>
-    /// Activates the prepared release and starts the launcher again, which opens the activated
-    /// version; this window then closes without the close prompt.
+    /// Activates the prepared release and starts the launcher again with its arguments, which opens
+    /// the activated version; this window then closes without the close prompt.
     /// </summary>
     internal async Task ApplyDistributionAsync()
     {
         if (await Model.Distribution.PromoteAsync(Lifetime) is null) return;
-        Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false });
+        try { DistributionUpdateRuntime.Start(Environment.ProcessPath!, [.. Environment.GetCommandLineArgs().Skip(1)]); }
+        catch (Exception error)
+        {
+            Model.Distribution.ApplyFailed($"Güncellenen launcher başlatılamadı: {LauncherUserMessages.FromException(error)}");
+            return;
+        }
         _forceExit = true;
         Close();
     }
