@@ -10,16 +10,20 @@ using EVVETEC.Shared.Models;
 namespace EVVETEC.Stubs.Backend;
 
 sealed record GameEntry(string GameId, string Name, string Slug, string? SteamAppId, int ForumThreadId, string ReleaseId,
-    string PatchVersion, string[] SupportedGameVersions, string? Description, string PatchFolder, JsonObject Source)
+    string PatchVersion, string[] SupportedGameVersions, string? Description, string PatchFolder, JsonObject Source,
+    string VariantKey = "primary", string? VariantLabel = null)
 {
     public string? ForumUrl => ForumThreadId > 0 ? $"https://forum.example/konular/{Slug}.{ForumThreadId}/" : null;
+    /// <summary>The game's releases, one for each variant, the primary first.</summary>
+    public List<GameEntry> Variants { get; init; } = [];
 }
 
 sealed record UpdateEntry(string LauncherVersion, string MinimumSupportedVersion, string FilePath, string FileName, bool Mandatory, string? ReleaseNotesUrl);
 
 /// <summary>
 /// catalog.json holds "games" (gameId, name, slug, steamAppId, forumThreadId, releaseId, patchVersion,
-/// supportedGameVersions, description, patchFolder; an "installation" object is laid over the release's game
+/// supportedGameVersions, description, patchFolder; optional "variants" (key, label, patchVersion, releaseId, patchFolder),
+/// each its own release, in place of the game's one; an "installation" object is laid over the release's game
 /// definition, any other field is published in the catalog row as given) and optionally "user" (xfId, username),
 /// "announcements", "sponsorCampaigns" and "update" (launcherVersion, minimumSupportedVersion, file, mandatory,
 /// releaseNotesUrl). Files under images/&lt;host&gt;/&lt;path&gt; are served on image hosts; steam/ is copied to the
@@ -33,23 +37,34 @@ sealed class DataFolder
     public required JsonArray SponsorCampaigns { get; init; }
     public UpdateEntry? Update { get; init; }
     public JsonObject? User { get; init; }
+    /// <summary>The folder's files as they were read (see <see cref="StampOf"/>).</summary>
+    public string? Stamp { get; init; }
+
+    /// <summary>Each file's path, size and last write time: it changes when a file is written, added or removed.</summary>
+    public static string? StampOf(string folder) => !Directory.Exists(folder) ? null : string.Join('\n',
+        Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal)
+            .Select(path => new FileInfo(path)).Select(file => $"{file.FullName}|{file.Length}|{file.LastWriteTimeUtc.Ticks}"));
 
     public static DataFolder Read(string folder)
     {
         folder = Path.GetFullPath(folder);
+        var stamp = StampOf(folder);
         var root = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "catalog.json")))!.AsObject();
         var games = new List<GameEntry>();
         foreach (var node in root["games"]!.AsArray())
         {
             var game = node!.AsObject();
-            string Text(string name) => (string?)game[name] ?? throw new InvalidDataException($"catalog.json: games[].{name} eksik.");
-            var entry = new GameEntry(Text("gameId").ToLowerInvariant(), Text("name"), Text("slug"), (string?)game["steamAppId"],
-                (int?)game["forumThreadId"] ?? 0, Text("releaseId").ToLowerInvariant(), Text("patchVersion"),
+            string Text(JsonObject row, string name) => (string?)row[name] ?? throw new InvalidDataException($"catalog.json: games[].{name} eksik.");
+            // Without a variants list the game itself is its one ("primary") release.
+            var variants = (game["variants"]?.AsArray().Select(v => v!.AsObject()) ?? [game]).Select(row => new GameEntry(
+                Text(game, "gameId").ToLowerInvariant(), Text(game, "name"), Text(game, "slug"), (string?)game["steamAppId"],
+                (int?)game["forumThreadId"] ?? 0, Text(row, "releaseId").ToLowerInvariant(), (string?)row["patchVersion"] ?? Text(game, "patchVersion"),
                 game["supportedGameVersions"]?.AsArray().Select(v => (string)v!).ToArray() ?? [], (string?)game["description"],
-                Path.GetFullPath(Path.Combine(folder, Text("patchFolder"))), game);
-            if (!Guid.TryParseExact(entry.GameId, "D", out _) || !Guid.TryParseExact(entry.ReleaseId, "D", out _) || !Directory.Exists(entry.PatchFolder))
-                throw new InvalidDataException($"catalog.json: {entry.Slug} kimlikleri veya yama klasörü geçersiz.");
-            games.Add(entry);
+                Path.GetFullPath(Path.Combine(folder, Text(row, "patchFolder"))), game, (string?)row["key"] ?? "primary", (string?)row["label"])).ToList();
+            foreach (var entry in variants)
+                if (!Guid.TryParseExact(entry.GameId, "D", out _) || !Guid.TryParseExact(entry.ReleaseId, "D", out _) || !Directory.Exists(entry.PatchFolder))
+                    throw new InvalidDataException($"catalog.json: {entry.Slug} kimlikleri veya yama klasörü geçersiz.");
+            games.Add(variants[0] with { Variants = variants });
         }
         UpdateEntry? update = null;
         if (root["update"] is JsonObject u)
@@ -60,7 +75,7 @@ sealed class DataFolder
         }
         return new DataFolder
         {
-            Folder = folder, Games = games, Update = update, User = root["user"] as JsonObject,
+            Folder = folder, Stamp = stamp, Games = games, Update = update, User = root["user"] as JsonObject,
             Announcements = root["announcements"]?.DeepClone().AsArray() ?? [],
             SponsorCampaigns = root["sponsorCampaigns"]?.DeepClone().AsArray() ?? []
         };
@@ -80,7 +95,7 @@ sealed class PatchPackage
     public static PatchPackage Build(GameEntry game, string work, ECDsa packageKey, string packageKeyId)
     {
         Directory.CreateDirectory(work);
-        var zipPath = Path.Combine(work, game.Slug + ".zip");
+        var zipPath = Path.Combine(work, game.ReleaseId + ".zip");
         var files = new List<PackageFileDefinition>();
         using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
         {
@@ -110,7 +125,7 @@ sealed class PatchPackage
         var key = RandomNumberGenerator.GetBytes(32);
         var keyId = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
         var header = Header(manifest, keyId, RandomNumberGenerator.GetBytes(8));
-        var cipherPath = Path.Combine(work, game.Slug + ".oynpkg");
+        var cipherPath = Path.Combine(work, game.ReleaseId + ".oynpkg");
         using (var output = File.Create(cipherPath))
         using (var aes = new AesGcm(key, 16))
         {

@@ -28,7 +28,7 @@ public sealed partial class StandInBackend
             });
         });
         app.MapGet(Api + "catalog", (HttpContext context) =>
-            Authenticate(context).Refusal ?? Results.Bytes(Current().Catalog, "application/json"));
+            Authenticate(context).Refusal ?? Results.Bytes(Current(reread: true).Catalog, "application/json"));
         app.MapGet(Api + "releases/{id}", (HttpContext context, string id) =>
             Authenticate(context).Refusal ?? (Current().Releases.TryGetValue(id, out var release)
                 ? Results.Bytes(release, "application/json") : Error(404, "RELEASE_NOT_FOUND")));

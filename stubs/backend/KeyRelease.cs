@@ -41,10 +41,21 @@ public sealed partial class StandInBackend
         var node = JsonSerializer.SerializeToNode(game, EnumJson)!.AsObject();
         if (g.Source["installation"] is JsonObject overlay)
             foreach (var (name, value) in overlay) node[name] = value?.DeepClone();
+        var definition = node.Deserialize<GameDefinition>(EnumJson)!;
+        // Each release of the game (variant) built so far names the approved originals it applies to and the files it
+        // leaves, so the launcher knows an earlier release in the folder as one this release updates.
+        if (definition.PatchReleases.Count == 0 && definition.DetectionDefinition.SupportedFileSha256.Count > 0)
+            definition.PatchReleases = [.. _history.Where(p => p.Game.GameId == g.GameId && p.Game.VariantKey == g.VariantKey).Select(p => new GamePatchReleaseDefinition
+            {
+                PatchVersion = p.Game.PatchVersion, SupportedGameVersions = [.. p.Game.SupportedGameVersions], PackageSha256 = p.Manifest.PackageSha256,
+                IsDefault = p == package, DetectionDefinition = definition.DetectionDefinition,
+                SourceFileSha256 = definition.DetectionDefinition.SupportedFileSha256.ToDictionary(f => f.Key, f => f.Value.ToList()),
+                InstalledFileSha256 = p.Manifest.Files.ToDictionary(f => f.RelativePath, f => new List<string> { f.Sha256 })
+            })];
         return JsonSerializer.SerializeToUtf8Bytes(new JsonObject
         {
             ["schemaVersion"] = 1, ["releaseId"] = g.ReleaseId, ["gameId"] = g.GameId,
-            ["game"] = JsonSerializer.SerializeToNode(node.Deserialize<GameDefinition>(EnumJson), EnumJson),
+            ["game"] = JsonSerializer.SerializeToNode(definition, EnumJson),
             ["manifest"] = JsonSerializer.SerializeToNode(package.Manifest, EnumJson),
             ["encryptedPackage"] = JsonSerializer.SerializeToNode(package.Descriptor, EnumJson)
         });

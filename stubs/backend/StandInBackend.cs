@@ -27,12 +27,13 @@ public sealed partial class StandInBackend : IAsyncDisposable
     sealed record Token(string Access, string Refresh, string DeviceSpki, DateTimeOffset Expires);
     sealed record Publication(byte[] Catalog, Dictionary<string, byte[]> Releases, DateTimeOffset Issued, DateTimeOffset Expires);
 
-    readonly DataFolder _data;
+    DataFolder _data;
     readonly RoleKeys _keys = new();
     readonly string _root, _clientId = Guid.NewGuid().ToString("D");
     readonly byte[] _urlSecret = RandomNumberGenerator.GetBytes(32);
-    readonly Dictionary<string, PatchPackage> _packages = new(StringComparer.Ordinal);
-    readonly Dictionary<string, byte[]> _installations = new(StringComparer.Ordinal);
+    Dictionary<string, PatchPackage> _packages = new(StringComparer.Ordinal);
+    readonly List<PatchPackage> _history = new();
+    readonly ConcurrentDictionary<string, byte[]> _installations = new(StringComparer.Ordinal);
     readonly List<DateTimeOffset> _publishedExpiries = new();
     readonly ConcurrentDictionary<string, Grant> _codes = new();
     readonly ConcurrentDictionary<string, Token> _access = new(), _refresh = new();
@@ -69,11 +70,7 @@ public sealed partial class StandInBackend : IAsyncDisposable
 
     async Task StartCoreAsync(int port, CancellationToken ct)
     {
-        foreach (var game in _data.Games)
-        {
-            _packages[game.ReleaseId] = PatchPackage.Build(game, Path.Combine(_root, "packages"), _keys[RoleKeys.Package], RoleKeys.Package);
-            _installations[game.ReleaseId] = InstallationDocument(_packages[game.ReleaseId]);
-        }
+        Publish(_data);
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port));
@@ -94,7 +91,6 @@ public sealed partial class StandInBackend : IAsyncDisposable
         MapHosts(_app);
         await _app.StartAsync(ct).ConfigureAwait(false);
         Port = new Uri(_app.Urls.First()).Port;
-        if (_data.Update is { } update) _updateManifest = SignUpdate(update);
         WriteBootstrap();
         _browser = FollowSignInPagesAsync(_stopping.Token);
     }
@@ -164,15 +160,36 @@ public sealed partial class StandInBackend : IAsyncDisposable
         return (token, null);
     }
 
+    /// <summary>
+    /// Publishes what <paramref name="data"/> holds: every release it names gets its package and installation document,
+    /// made with the keys the stand-in started with; a release already built keeps its own, one no longer named is withdrawn.
+    /// </summary>
+    void Publish(DataFolder data)
+    {
+        var packages = new Dictionary<string, PatchPackage>(StringComparer.Ordinal);
+        foreach (var release in data.Games.SelectMany(game => game.Variants))
+        {
+            var package = packages[release.ReleaseId] = _history.FirstOrDefault(built => built.Game.ReleaseId == release.ReleaseId)
+                ?? PatchPackage.Build(release, Path.Combine(_root, "packages"), _keys[RoleKeys.Package], RoleKeys.Package);
+            if (_installations.ContainsKey(release.ReleaseId)) continue;
+            _history.Add(package);
+            _installations[release.ReleaseId] = InstallationDocument(package);
+        }
+        _updateManifest = data.Update is { } update ? SignUpdate(update) : null;
+        (_data, _packages, _publication) = (data, packages, null);
+    }
+
     // ── Signed documents ─────────────────────────────────────────────────────────────────────────
     /// <summary>
     /// The catalog and the release documents it names are signed together; a set is reissued once it is two minutes
-    /// old, so a release read after its catalog still matches it and still has three minutes to live.
+    /// old, so a release read after its catalog still matches it and still has three minutes to live. A catalog
+    /// request first rereads the data folder when its files changed (a folder since deleted leaves what was read).
     /// </summary>
-    Publication Current()
+    Publication Current(bool reread = false)
     {
         lock (_publishLock)
         {
+            if (reread && DataFolder.StampOf(_data.Folder) is { } stamp && stamp != _data.Stamp) Publish(DataFolder.Read(_data.Folder));
             var now = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             if (_publication is { } current && now - current.Issued < TimeSpan.FromMinutes(2)) return current;
             var expires = now.AddSeconds(300);
@@ -212,12 +229,12 @@ public sealed partial class StandInBackend : IAsyncDisposable
         var row = new JsonObject
         {
             ["gameId"] = game.GameId, ["name"] = game.Name, ["slug"] = game.Slug,
-            ["variants"] = new JsonArray(new JsonObject
+            ["variants"] = new JsonArray(game.Variants.Select(variant => (JsonNode)new JsonObject
             {
-                ["variantKey"] = "primary", ["label"] = game.SteamAppId is null ? "Standart" : "Steam",
-                ["storefront"] = game.SteamAppId is null ? "manual" : "steam", ["patchVersion"] = game.PatchVersion,
-                ["releaseId"] = game.ReleaseId, ["isPrimary"] = true
-            }),
+                ["variantKey"] = variant.VariantKey, ["label"] = variant.VariantLabel ?? (game.SteamAppId is null ? "Standart" : "Steam"),
+                ["storefront"] = game.SteamAppId is null ? "manual" : "steam", ["patchVersion"] = variant.PatchVersion,
+                ["releaseId"] = variant.ReleaseId, ["isPrimary"] = variant == game.Variants[0]
+            }).ToArray()),
             ["runtime"] = new JsonObject
             {
                 ["patchVersion"] = game.PatchVersion, ["supportedGameVersions"] = new JsonArray(game.SupportedGameVersions.Select(v => (JsonNode)v!).ToArray())
