@@ -327,7 +327,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         }
 
         // 3. Patch Updates for Downloaded Games
-        var downloadedGames = _all.Where(c => c.Entry.ClientPatchState == CatalogPatchState.Installed).ToList();
+        var downloadedGames = _all.Where(c => c.Entry.ClientPatchState == CatalogPatchState.UpdateAvailable).ToList();
         int oldUpdatesCount = PatchUpdateGames.Count;
         Reconcile(PatchUpdateGames, downloadedGames);
         // The alert is raised when the count changed or any entry exists. Contents can change

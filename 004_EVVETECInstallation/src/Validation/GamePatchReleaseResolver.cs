@@ -358,10 +358,11 @@ public static class GamePatchReleaseResolver
 
         var supportedHashes = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
         AddHashes(supportedHashes, targetRelease.SourceFileSha256);
-        // With no installed release, only installed hashes for paths that also have source hashes
-        // are added. Patched outputs for other files are therefore not accepted.
+        // With no installed release, or an older one being updated, only installed hashes for paths
+        // that also have source hashes are added. Patched outputs for other files are therefore
+        // not accepted, and files the update adds are not required before they land.
         AddHashes(supportedHashes,
-            installedRelease is null
+            installedRelease is null || !string.Equals(installedRelease.PatchVersion, targetRelease.PatchVersion, StringComparison.OrdinalIgnoreCase)
                 ? targetRelease.InstalledFileSha256
                     .Where(pair => targetRelease.SourceFileSha256.Keys.Contains(pair.Key, StringComparer.OrdinalIgnoreCase))
                     .ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase)
