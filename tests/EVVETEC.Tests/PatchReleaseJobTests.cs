@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using EVVETEC.Application;
 using EVVETEC.Shared;
 using EVVETEC.Shared.Models;
 
@@ -51,14 +52,51 @@ public sealed class PatchReleaseJobTests : IDisposable
         Assert.False(File.Exists(Path.Combine(_game, Credits)));
     }
 
-    /// <summary>Installs the published patch on the game folder, as the detail's folder choice and install button do.</summary>
-    async Task<EVVETEC.Application.LauncherViewModel> InstallAsync(JobHarness h)
+    [Fact]
+    public async Task ChoosingTheSecondVariantLoadsItsReleaseAndInstallsItsFiles()
+    {
+        const string release = "2e8f4b6a-1c3d-4e5f-9a7b-8c6d5e4f3a2b", Interface = "title=Sessiz Vadi\nsubtitle=A journey\n";
+        Directory.CreateDirectory(Path.Combine(_data, "patches", "vadi-arayuz", "data"));
+        File.WriteAllText(Path.Combine(_data, "patches", "vadi-arayuz", Target), Interface);
+        await using var h = await JobHarness.StartAsync(dataFolder: Data(game => game["variants"] = JsonNode.Parse($$"""
+            [{ "key": "tam", "label": "Tam çeviri", "releaseId": "{{game["releaseId"]}}", "patchFolder": "patches/vadi" },
+             { "key": "arayuz", "label": "Yalnız arayüz", "releaseId": "{{release}}", "patchFolder": "patches/vadi-arayuz" }]
+            """)));
+        var m = await FolderAsync(h);
+        Assert.True(m.HasMultipleVariants);
+        Assert.Equal(["Tam çeviri (2.1.0)", "Yalnız arayüz (2.1.0)"], m.Variants.Select(v => v.DisplayLabel));
+        Assert.Equal("tam", m.SelectedVariant?.VariantKey);
+        var primary = m.Detail!.PackageSha256;
+
+        await m.SelectVariantAsync(m.Variants[1], h.Ct);
+        Assert.Equal(("arayuz", release), (m.SelectedVariant?.VariantKey, m.Detail!.SelectedReleaseId));
+        Assert.NotEqual(primary, m.Detail.PackageSha256);
+        Assert.Equal(m.Detail.PackageSha256, m.LastCompatibilityDecision.Game.PackageSha256);
+        Assert.True(m.CanInstall, m.LastCompatibilityDecision.ReasonCode);
+        await m.InstallAsync(h.Ct);
+
+        Assert.False(m.HasError, m.Status);
+        Assert.Equal(Interface, File.ReadAllText(Path.Combine(_game, Target)));
+        Assert.Equal(m.Detail.PackageSha256, Record(h).ManifestHash);
+        Assert.Equal(release, Assert.Single(h.Backend.State.KeyReleases));
+        Assert.Contains(h.Backend.State.Syncs, s => s is { Action: "install", VariantKey: "arayuz", ReleaseId: release });
+    }
+
+    /// <summary>Opens the detail and chooses the game folder, as the detail's folder choice does.</summary>
+    async Task<LauncherViewModel> FolderAsync(JobHarness h)
     {
         Directory.CreateDirectory(Path.Combine(_game, "data"));
         File.WriteAllText(Path.Combine(_game, "SessizVadi.exe"), "exe");
         File.WriteAllText(Path.Combine(_game, Target), Original);
         await h.Model.OpenDetailAsync(GameId, h.Ct);
         await h.Model.ValidateFolderAsync(_game, StoreProvider.Manual, h.Ct);
+        return h.Model;
+    }
+
+    /// <summary>Installs the published patch on the game folder, as the detail's folder choice and install button do.</summary>
+    async Task<LauncherViewModel> InstallAsync(JobHarness h)
+    {
+        await FolderAsync(h);
         Assert.True(h.Model.CanInstall, h.Model.LastCompatibilityDecision.ReasonCode);
         await h.Model.InstallAsync(h.Ct);
         Assert.False(h.Model.HasError, h.Model.Status);
@@ -66,7 +104,7 @@ public sealed class PatchReleaseJobTests : IDisposable
     }
 
     /// <summary>The example data with Sessiz Vadi's patch folder holding the patched strings and its original approved.</summary>
-    string Data()
+    string Data(Action<JsonNode>? edit = null)
     {
         foreach (var file in Directory.GetFiles(JobHarness.ExampleData, "*", SearchOption.AllDirectories))
         {
@@ -81,6 +119,7 @@ public sealed class PatchReleaseJobTests : IDisposable
         {
             game["patchFolder"] = "patches/vadi";
             game["installation"] = JsonNode.Parse($$"""{ "detectionDefinition": { "supportedFileSha256": { "{{Target}}": ["{{Sha(Original)}}"] } } }""");
+            edit?.Invoke(game);
         });
         return _data;
     }
