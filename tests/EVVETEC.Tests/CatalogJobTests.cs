@@ -21,6 +21,9 @@ public sealed class CatalogJobTests : IDisposable
         Assert.False(m.HasError, m.Status);
         // Popularity, the default order, puts the pinned game first.
         Assert.Equal(JobHarness.GatedGameId, m.Games[0].Id);
+        // CatalogView's "Ada göre".
+        m.Sort = CatalogDiscoverySortMode.Alphabetical;
+        Assert.Equal(["Kapalı Kale", "Örnek Macera", "Sessiz Vadi"], m.Games.Select(c => c.Title));
         m.Sort = CatalogDiscoverySortMode.NewlyAdded;
         Assert.Equal([ClosedGameId, JobHarness.OpenGameId, JobHarness.GatedGameId], m.Games.Select(c => c.Id));
 

@@ -14,6 +14,9 @@ namespace EVVETEC.Launcher.WinUI.Presentation.Views {
 
         private double _lastWidth;
 
+        // SortBox's items in order: Önerilen, Ada göre, Son güncellenen.
+        private static readonly EVVETEC.Shared.Models.CatalogDiscoverySortMode[] SortModes=[EVVETEC.Shared.Models.CatalogDiscoverySortMode.Popularity,EVVETEC.Shared.Models.CatalogDiscoverySortMode.Alphabetical,EVVETEC.Shared.Models.CatalogDiscoverySortMode.RecentlyUpdated];
+
         public void Dispose()
         {
             _model.PropertyChanged-=Changed;
@@ -27,7 +30,7 @@ namespace EVVETEC.Launcher.WinUI.Presentation.Views {
             _shell=shell;
             _model=model;
             DataContext=model;
-            SortBox.SelectedIndex=(int)_model.Sort;
+            SortBox.SelectedIndex=Math.Max(0,Array.IndexOf(SortModes,_model.Sort));
             var grid=GameGrid;var list=GameList;
             list.ItemsSource=model.Games;grid.ItemsSource=model.Games;
             _model.PropertyChanged+=Changed;
@@ -52,7 +55,7 @@ namespace EVVETEC.Launcher.WinUI.Presentation.Views {
         {var card=_model.CatalogSponsor;if(card is null)return;_shell.Run(_model.ClickSponsorAsync(card,_shell.Lifetime));_shell.OpenUrl(card.TargetUrl);}
         void Search_Changed(object s,Microsoft.UI.Xaml.Controls.TextChangedEventArgs e){if(_model!=null)_model.Query=SearchBox.Text;}
         void Filter_Click(object s,Microsoft.UI.Xaml.RoutedEventArgs e){_model.AvailabilityFilter=((Microsoft.UI.Xaml.Controls.Primitives.ToggleButton)s).Tag.ToString()!;AllFilter.IsChecked=_model.AvailabilityFilter=="Tümü";LocalInstalledFilter.IsChecked=_model.AvailabilityFilter=="Yüklü";InstalledFilter.IsChecked=_model.AvailabilityFilter=="Kurulu";ReadyFilter.IsChecked=_model.AvailabilityFilter=="İndirilebilir";}
-        void Sort_Changed(object s,Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs e){if(_model!=null)_model.Sort=(EVVETEC.Shared.Models.CatalogDiscoverySortMode)Math.Max(0,SortBox.SelectedIndex);}
+        void Sort_Changed(object s,Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs e){if(_model!=null)_model.Sort=SortModes[Math.Max(0,SortBox.SelectedIndex)];}
         void View_Click(object s,Microsoft.UI.Xaml.RoutedEventArgs e){bool list=((FrameworkElement)s).Tag.ToString()=="list";GameGrid.Visibility=list?Microsoft.UI.Xaml.Visibility.Collapsed:Microsoft.UI.Xaml.Visibility.Visible;GameList.Visibility=list?Microsoft.UI.Xaml.Visibility.Visible:Microsoft.UI.Xaml.Visibility.Collapsed;ListMode.IsChecked=list;GridMode.IsChecked=!list;}
         void Grid_Loaded(object s,Microsoft.UI.Xaml.RoutedEventArgs e){MeasureCards();
             if(!_shell.NativeDiagnosticsEnabled)return;DispatcherQueue.TryEnqueue(()=>{_scrollProbe=FindScrollViewer(GameGrid);
