@@ -373,7 +373,7 @@ namespace EVVETEC.Application
                     if (bestFullGuid is null || string.Equals(targetVersion, game.PatchVersion, StringComparison.OrdinalIgnoreCase))
                         bestFullGuid = candidate;
                 }
-                else if (corruptedMatched >= 1 || addFilesExisting >= 1)
+                else if (matched >= 1 || addFilesExisting >= 1)
                 {
                     // The reported count is the larger of matched and corrupted-matched, so a
                     // candidate with only add-files present reports zero.

@@ -13,11 +13,12 @@ namespace EVVETEC.Tests;
 /// <summary>
 /// The patch jobs, driven as GameDetailView, LibraryView, DownloadsView and the shell drive the view model, on the
 /// example data with Sessiz Vadi published as Steam app 620 (also listed on Epic, GOG and the Microsoft Store) whose
-/// patch replaces data/strings_tr.txt over its approved original. Each test makes the Steam library and game folder.
+/// patch replaces data/strings_tr.txt over its approved original and adds data/fonts_tr.txt. Each test makes the Steam
+/// library and game folder.
 /// </summary>
 public class PatchJobTests
 {
-    const string GameId = JobHarness.OpenGameId, AppId = "620", Target = "data/strings_tr.txt";
+    const string GameId = JobHarness.OpenGameId, AppId = "620", Target = "data/strings_tr.txt", Added = "data/fonts_tr.txt";
     const string Original = "title=Silent Valley\nsubtitle=A journey\n", Patched = "title=Sessiz Vadi\nsubtitle=Bir yolculuk\n";
 
     [Fact]
@@ -78,7 +79,7 @@ public class PatchJobTests
     }
 
     [Fact]
-    public async Task VerifyFindsAChangedPatchFileAndRepairPutsItRight()
+    public async Task VerifyFindsAChangedOrMissingPatchFileKeepsTheBackupAndRepairPutsItRight()
     {
         await using var h = await StartAsync();
         var folder = await InstallAsync(h);
@@ -97,6 +98,20 @@ public class PatchJobTests
         Assert.Equal(Patched, File.ReadAllText(Path.Combine(folder, Target)));
         await m.VerifyAsync(h.Ct);
         Assert.Equal(GameTargetFileState.VerifiedTurkishPatched, m.LastPatchVerification);
+
+        // Part of the patch gone, or a patched file changed by hand: the backup stays and repair and remove are offered.
+        File.Delete(Path.Combine(folder, Added));
+        await m.VerifyAsync(h.Ct);
+        Assert.True(m.CanRepairPatch && m.CanRemoveAction, m.Validation);
+        Assert.NotNull(await h.Services.Backups.DiscoverGameFolderBackupAsync(GameId, folder));
+        await m.RepairPatchAsync(h.Ct);
+        Assert.False(m.HasError, m.Status);
+        Assert.Equal((Patched, true), (File.ReadAllText(Path.Combine(folder, Target)), File.Exists(Path.Combine(folder, Added))));
+        File.WriteAllText(Path.Combine(folder, Target), "elle değiştirildi");
+        await m.VerifyAsync(h.Ct);
+        Assert.True(m.CanRepairPatch && m.CanRemoveAction, m.Validation);
+        await m.RemoveAsync(h.Ct);
+        Assert.Equal((Original, false), (File.ReadAllText(Path.Combine(folder, Target)), File.Exists(Path.Combine(folder, Added))));
     }
 
     [Fact]
@@ -191,6 +206,7 @@ public class PatchJobTests
             Directory.Delete(patch, true);
             Directory.CreateDirectory(Path.Combine(patch, "data"));
             File.WriteAllText(Path.Combine(patch, Target), Patched);
+            File.WriteAllText(Path.Combine(patch, Added), "font=tr\n");
             var catalog = JsonNode.Parse(File.ReadAllText(Path.Combine(data, "catalog.json")))!;
             var game = catalog["games"]!.AsArray().Single(g => (string?)g!["gameId"] == GameId)!;
             game["steamAppId"] = AppId;
