@@ -280,11 +280,12 @@ public sealed partial class LauncherViewModel : ObservableObject
         }
         else
         {
-            // Any other presence keeps the record but requires a repair.
+            // Any other presence keeps the record; all but a folder without this game's executable
+            // require a repair.
             _installed = candidateRecord;
             _installedOutputsVerified = false;
             _patchUpdateAvailable = false;
-            _patchRepairRequired = true;
+            _patchRepairRequired = evaluation.Presence != GameFolderPatchPresence.MissingFolderOrExecutable;
         }
 
         _detectedVersion = DetectedVersionText(

@@ -47,12 +47,13 @@ public class PatchJobTests
     {
         await using var h = await StartAsync();
         var other = SteamGame(h, "999", "Baska Oyun");
+        File.Move(Path.Combine(other, "SessizVadi.exe"), Path.Combine(other, "BaskaOyun.exe"));
         var folder = SteamGame(h, AppId, "Sessiz Vadi");
         await h.Model.OpenDetailAsync(GameId, h.Ct);
         var m = h.Model;
 
         await m.ValidateFolderAsync(other, StoreProvider.Manual, h.Ct);
-        Assert.False(m.CanInstall);
+        Assert.False(m.CanInstall || m.PrimaryButtonReinstalls);
         Assert.Equal("Seçilen klasördeki oyun dosyaları bu yama sürümüyle eşleşmiyor.", m.Validation);
         Assert.Equal("999", m.LastCompatibilityDecision.Observation.ConflictingSteamAppId);
 
@@ -213,7 +214,7 @@ public class PatchJobTests
             var original = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Original)));
             game["installation"] = JsonNode.Parse($$"""
                 { "storeDefinitions": [
-                    { "provider": "Steam", "isEnabled": true, "steamAppId": "{{AppId}}" },
+                    { "provider": "Steam", "isEnabled": true, "steamAppId": "{{AppId}}", "expectedExecutable": "SessizVadi.exe" },
                     { "provider": "Epic", "isEnabled": true, "epicAppName": "SessizVadi" },
                     { "provider": "GOG", "isEnabled": true, "gogProductId": "1620620620" },
                     { "provider": "Microsoft", "isEnabled": true, "microsoftPackageFamilyName": "Evvetec.SessizVadi_8wekyb3d8bbwe" },
