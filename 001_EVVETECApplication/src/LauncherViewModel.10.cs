@@ -15,9 +15,9 @@ public sealed partial class LauncherViewModel : ObservableObject
     /// <summary>
     /// Shows a game definition as the open detail. A definition fetched from the catalog is stored
     /// in the detail cache; one taken from that cache is not stored again. Opening another game
-    /// clears the previous game's folder verdicts, so ResolveDetailFolderAsync starts clean. For the
-    /// game already shown, a fresh definition revalidates the chosen folder, while a cached one
-    /// keeps the verdict it already has.
+    /// clears the previous game's folder verdicts, storefront and forum result, so
+    /// ResolveDetailFolderAsync starts clean. For the game already shown, a fresh definition
+    /// revalidates the chosen folder, while a cached one keeps the verdict it already has.
     /// </summary>
     private async Task DisplayGameAsync(GameDefinition game, CancellationToken ct, bool store = true, bool fromCache = false)
     {
@@ -42,6 +42,11 @@ public sealed partial class LauncherViewModel : ObservableObject
             _verifiedStoreProvider = null;
             _folderIdentityVerified = false;
             _validatedExecutable = null;
+            _provider = StoreProvider.Manual;
+            _compatibilityReason = "";
+            _forumCheckFailed = false;
+            ForumFeedbackVisible = false;
+            ForumInfo = "Konu katılımı henüz denetlenmedi.";
             _detectedVersion = "Henüz denetlenmedi";
             _compatibility = "Oyun klasörü seçilmedi";
             Validation = "Oyun klasörünü bulun veya kendiniz seçin.";

@@ -59,14 +59,22 @@ public class AccountJobTests
     }
 
     [Fact]
-    public async Task FeedbackReachesTheStandInWithItsScreenshotAndAnUnsafeGameIdIsRefused()
+    public async Task FeedbackReachesTheStandInWithThisGamesStorefrontAndScreenshotAndAnUnsafeGameIdIsRefused()
     {
-        await using var h = await JobHarness.StartAsync();
+        var data = SteamData();
+        await using var h = await JobHarness.StartAsync(dataFolder: data, arrange: s => s.ForumReplies[JobHarness.GatedGameId] = DateTimeOffset.UtcNow);
+        Directory.Delete(data, true);
+        // The game shown before: found on Steam, its forum reply verified.
+        await h.Model.OpenDetailAsync(JobHarness.GatedGameId, h.Ct);
+        await h.Model.ResolveDetailFolderAsync(h.Ct);
+        await h.Model.CheckForumAsync(h.Ct);
+        Assert.Equal("Forum yorumunuz doğrulandı.", h.Model.ForumInfo);
         await h.Model.OpenDetailAsync(JobHarness.OpenGameId, h.Ct);
+        Assert.Equal("Konu katılımı henüz denetlenmedi.", h.Model.ForumInfo);
 
         Assert.True(await h.Model.SubmitFeedbackAsync("FONT", "Font / Karakter", "Menüde ğ harfi görünmüyor.", [1, 2, 3], "image/png", h.Ct));
         var sent = Assert.Single(h.Backend.State.Feedback);
-        Assert.Equal(("FONT", "Menüde ğ harfi görünmüyor.", "AQID"), (sent.Category, sent.Message, sent.ScreenshotBase64));
+        Assert.Equal(("FONT", "Menüde ğ harfi görünmüyor.", "AQID", "manual"), (sent.Category, sent.Message, sent.ScreenshotBase64, sent.Storefront));
         Assert.True(Guid.TryParse(h.Model.LastSubmittedFeedbackId, out _));
 
         var refused = await h.Services.SubmitGameFeedbackWithReceiptAsync(
@@ -128,11 +136,7 @@ public class AccountJobTests
     [Fact]
     public async Task StartMigratesTheLegacyFolderMonitoringReportsTheSteamGameAndHeartbeatAppliesMaintenance()
     {
-        var data = DataFolder();
-        var steam = Path.Combine(data, "steam", "steamapps");
-        Directory.CreateDirectory(Path.Combine(steam, "common", "Ornek Macera"));
-        File.WriteAllText(Path.Combine(steam, "common", "Ornek Macera", "Game.exe"), "exe");
-        File.WriteAllText(Path.Combine(steam, "appmanifest_480.acf"), "\"AppState\" { \"appid\" \"480\" \"installdir\" \"Ornek Macera\" \"buildid\" \"777\" }");
+        var data = SteamData();
         try
         {
             await using var h = await JobHarness.StartAsync(signIn: false, dataFolder: data);
@@ -195,6 +199,17 @@ public class AccountJobTests
         await h.Services.Settings.LoadAsync(h.Ct);
         h.Services.ApplyDownloadPreferences();
         await h.SignInAsync();
+    }
+
+    /// <summary>A copy of the example data whose Steam root holds Örnek Macera (app 480, build 777).</summary>
+    private static string SteamData()
+    {
+        var data = DataFolder();
+        var steam = Path.Combine(data, "steam", "steamapps");
+        Directory.CreateDirectory(Path.Combine(steam, "common", "Ornek Macera"));
+        File.WriteAllText(Path.Combine(steam, "common", "Ornek Macera", "Game.exe"), "exe");
+        File.WriteAllText(Path.Combine(steam, "appmanifest_480.acf"), "\"AppState\" { \"appid\" \"480\" \"installdir\" \"Ornek Macera\" \"buildid\" \"777\" }");
+        return data;
     }
 
     private static string GameFolder()
