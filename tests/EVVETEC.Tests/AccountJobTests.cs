@@ -16,6 +16,10 @@ public class AccountJobTests
             await InstallAsync(h, JobHarness.GatedGameId, folder);
             Assert.False(h.Model.ForumConfirmed);
             Assert.Empty(h.Backend.State.KeyReleases);
+            // The page's recheck before the reply: the server's answer asks for the reply on this game's thread.
+            await h.Model.CheckForumAsync(h.Ct);
+            Assert.Equal(("Yorum gerekli", 4242), (h.Model.CommunityParticipation, h.Model.Detail!.ForumEntitlement?.ForumThreadId));
+            Assert.StartsWith("Yamayı indirmek için forum konusuna", h.Model.ForumInfo);
 
             h.Backend.State.ForumReplies[JobHarness.GatedGameId] = DateTimeOffset.UtcNow;
             await h.Model.CheckForumAsync(h.Ct);
