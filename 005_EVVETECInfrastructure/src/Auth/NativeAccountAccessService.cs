@@ -41,11 +41,14 @@ public sealed class NativeAccountAccessService : IAccountAccessService
         try
         {
             var user = await _authentication.GetCurrentUserAsync(ct).ConfigureAwait(false);
+            // A session kept through a transient failure means the service is unreachable, not that
+            // the session expired.
+            var unreachable = _authentication is NativeAuthenticationService { HasRecoverableSession: true, LastFailureWasTransient: true };
             if (user is null)
                 return new AccountAccessResult
                 {
-                    Status = AccountAccessStatus.SessionExpired,
-                    ReasonCode = "SESSION_EXPIRED"
+                    Status = unreachable ? AccountAccessStatus.BackendUnavailable : AccountAccessStatus.SessionExpired,
+                    ReasonCode = unreachable ? "BACKEND_UNAVAILABLE" : "SESSION_EXPIRED"
                 };
 
             return new AccountAccessResult
