@@ -81,9 +81,9 @@ public sealed partial class InstallationEngine
             var installRecord = await LoadInstallRecordAsync(game.GameId, gameFolderPath, ct, game.Slug);
             var decision = _compatibilityEngine.Inspect(game, gameFolderPath, storeProvider, _compatibilityLocators,
                 snapshot.HashProvider, installRecord is not null, ct);
-            // A repair of this folder's recorded install first puts the originals back from its backup, which stays, so
-            // a partly patched or hand-changed folder is checked as the folder the patch was installed on.
-            if (!decision.IsCompatible && options?.ForceReinstall == true && installRecord?.BackupId is { } repairBackupId
+            // A repair of this folder's recorded install whose patch files are partly gone first puts the originals back
+            // from its backup, which stays, so the folder is checked as the folder the patch was installed on.
+            if (decision.State == GameCompatibilityState.MissingFiles && options?.ForceReinstall == true && installRecord?.BackupId is { } repairBackupId
                 && _backupEngine.BackupExists(repairBackupId) && (await _backupEngine.RestoreWithoutDeletingBackupAsync(repairBackupId, log, ct)).Success)
                 decision = _compatibilityEngine.Inspect(game, gameFolderPath, storeProvider, _compatibilityLocators, null, true, ct);
             // The user's "install anyway" after a compatibility warning lets an incompatible folder
