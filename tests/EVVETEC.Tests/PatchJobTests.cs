@@ -223,7 +223,7 @@ public class PatchJobTests
                     "steamBuildIdGameVersions": { "1000": "2.1" } } }
                 """);
             File.WriteAllText(Path.Combine(data, "catalog.json"), catalog.ToJsonString());
-            // The stand-in reads its data folder only while it starts.
+            // The stand-in keeps serving what it last read once its data folder is gone.
             return await JobHarness.StartAsync(dataFolder: data, arrange: arrange);
         }
         finally { Directory.Delete(data, true); }
