@@ -125,13 +125,13 @@ public class AccountJobTests
         {
             // As the settings view saves its choices, then applies the download preferences.
             var settings = h.Services.Settings.Value;
-            (settings.StartWithWindows, settings.StartInTray, settings.CloseBehavior) = (true, true, "Tepsiye küçült");
+            (settings.StartWithWindows, settings.StartInTray, settings.CloseBehavior) = (true, true, "Tepsi");
             (settings.DownloadDirectory, settings.DownloadLimitMbps) = (packages, 10);
             await h.Services.Settings.SaveAsync();
 
             await RestartAsync(h);
             settings = h.Services.Settings.Value;
-            Assert.Equal((true, true, "Tepsiye küçült", 10), (settings.StartWithWindows, settings.StartInTray, settings.CloseBehavior, settings.DownloadLimitMbps));
+            Assert.Equal((true, true, "Tepsi", 10), (settings.StartWithWindows, settings.StartInTray, settings.CloseBehavior, settings.DownloadLimitMbps));
             Assert.Equal((packages, 10L * 1024 * 1024), (h.Services.Configuration.PackageCacheRoot, h.Services.DownloadTransport.MaximumBytesPerSecond));
         }
         finally { Directory.Delete(parent, true); }

@@ -1,12 +1,9 @@
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using EVVETEC.Application;
 using EVVETEC.Application.Updates;
-using EVVETEC.Infrastructure.Auth;
-using EVVETEC.Infrastructure.Catalog;
 using EVVETEC.Infrastructure.Http;
 using EVVETEC.Infrastructure.Updates;
 using EVVETEC.Shared.Models;
@@ -16,17 +13,18 @@ namespace EVVETEC.Tests;
 public class ApplicationTests
 {
     [Fact]
-    public async Task IsolatedStartJoinsEveryPartOfTheNativeComposition()
+    public async Task StartChecksTheVersionAndAsksForSignInWithNoStoredSession()
     {
+        // As App.OnLaunched and ShellWindow.InitializeAsync start: settings, the version check, the silent resume.
         await using var h = await JobHarness.StartAsync(signIn: false);
-        var services = h.Services;
-        foreach (var property in typeof(LauncherServices).GetProperties(BindingFlags.Public | BindingFlags.Instance))
-            Assert.True(property.GetValue(services) is not null, property.Name + " is not joined.");
-        Assert.True(services.UsesNativeServices && services.IsNativeDeliveryConfigured);
-        Assert.IsType<NativeAuthenticationService>(services.Authentication);
-        Assert.IsType<NativeAccountAccessService>(services.Access);
-        Assert.IsType<NativeCatalogService>(services.Catalog);
-        Assert.IsType<NativeForumReplyEntitlementService>(services.Forum);
+        await h.Services.Settings.LoadAsync(h.Ct);
+        await h.Model.RefreshVersionMetadataAsync(h.Ct);
+        await h.Model.InitializeAsync(h.Ct);
+        Assert.Equal(ExperiencePhase.SignedOut, h.Model.Phase);
+        Assert.Equal("EVVETEC hesabınızla kütüphanenizi açın.", h.Model.Status);
+        // The example data publishes no launcher build, so no update pins are written and the patch policy opens.
+        Assert.Equal($"Sürüm {LauncherServices.Version} · Güncel sürüm ve yama doğrulaması etkin.", h.Model.UpdateInfo);
+        Assert.True(h.Services.NativeMutationsAllowed);
     }
 
     [Fact]

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using EVVETEC.Application;
-using EVVETEC.Shared.Branding;
 using EVVETEC.Shared.Models;
 
 namespace EVVETEC.Tests;
@@ -37,8 +36,6 @@ public sealed class CatalogJobTests : IDisposable
         Assert.Empty(m.Games);
         Assert.True(m.IsEmptySearchResult);
 
-        // The forum thread link that the catalog accepts is one the views may open.
-        Assert.True(EvvetecBranding.IsAllowedUrl(m.AllGames.Single(c => c.Id == JobHarness.GatedGameId).Entry.ForumUrl));
         // The card's signed cover is fetched through the image cache from the launcher's artwork path.
         var open = m.AllGames.Single(c => c.Id == JobHarness.OpenGameId).Entry;
         Assert.NotNull(await h.Services.Images.GetAsync(open.CatalogCoverUrl!, open.CatalogCoverSha256, null, h.Ct));

@@ -5,7 +5,7 @@ using EVVETEC.Application.Updates;
 namespace EVVETEC.Tests;
 
 /// <summary>
-/// Job 12, the launcher updating itself, on the stand-in. The stand-in offers a build generated here: a PE32+ AMD64
+/// The launcher updating itself, on the stand-in. The stand-in offers a build generated here: a PE32+ AMD64
 /// header padded to the 50 MiB a single-file build must have. A "start" of the activated build is what
 /// DistributionUpdateRuntime records in the isolated start's launch log, as that start records every program it
 /// would run.

@@ -73,7 +73,7 @@ public sealed class HttpAnalyticsClient : IAnalyticsClient
     /// <summary>
     /// Opens the analytics session of one signed-in account: its id must be the same plain
     /// positive number in both forms, otherwise no event could be attributed to it. The session then
-    /// starts (heartbeat and LauncherStarted) and its first batch is sent before this returns. The
+    /// starts (heartbeat and LauncherSessionStarted) and its first batch is sent before this returns. The
     /// account kind is not sent, because the batch format has no field for it.
     /// </summary>
     public async Task EstablishSessionAsync(string userId, string id, string? parentKind, CancellationToken ct = default)
