@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using EVVETEC.Infrastructure.Config;
 using EVVETEC.Infrastructure.Logging;
 using EVVETEC.Infrastructure.Security;
@@ -10,7 +9,6 @@ using EVVETEC.Installation.InstallStrategies;
 using EVVETEC.Installation.Security;
 using EVVETEC.Installation.StoreLocators;
 using EVVETEC.Installation.Validation;
-using EVVETEC.Shared;
 using EVVETEC.Shared.Interfaces;
 using EVVETEC.Shared.Models;
 
@@ -27,26 +25,6 @@ public sealed class InstallationTests : IDisposable
     {
         Directory.Delete(_root, true);
         if (Directory.Exists(_config.EphemeralRuntimeRoot)) Directory.Delete(_config.EphemeralRuntimeRoot, true);
-    }
-
-    [Fact]
-    public async Task InstallReplacesAndAddsFilesKeepsTheOriginalInTheBackupAndWritesTheRecord()
-    {
-        var (engine, game, folder) = await PrepareInstallAsync();
-
-        var result = await engine.InstallAsync(game, folder, StoreProvider.Manual, new Progress<InstallationProgress>());
-
-        Assert.True(result.Success, result.FailureReasonCode + ": " + result.ErrorMessage);
-        Assert.Equal("türkçe", File.ReadAllText(Path.Combine(folder, "data.txt")));
-        Assert.Equal("font", File.ReadAllText(Path.Combine(folder, "tr", "font.txt")));
-        var backup = await new BackupEngine(_config.BackupRoot).DiscoverGameFolderBackupAsync(game.GameId, folder);
-        var original = Assert.Single(backup!.Files);
-        Assert.Equal("english", File.ReadAllText(Path.Combine(backup.BackupRoot, original.BackupRelativePath)));
-        Assert.Equal(["tr/font.txt"], backup.NewFiles);
-        var record = JsonSerializer.Deserialize(File.ReadAllText(Path.Combine(_config.StateRoot, "test-game-install.json")),
-            AppJsonContext.Default.InstalledPatchRecord)!;
-        Assert.Equal(("1.0.0", result.BackupPathIdentifier), (record.InstalledPatchVersion, record.BackupId));
-        Assert.Equal(["data.txt", "tr/font.txt"], record.Files.Order());
     }
 
     [Fact]
@@ -99,25 +77,6 @@ public sealed class InstallationTests : IDisposable
         var destination = Path.Combine(_root, "out", "extract");
         await Assert.ThrowsAsync<InvalidDataException>(() => ZipSecurity.SafeExtractAsync(zipPath, destination, null, default));
         Assert.False(Directory.Exists(Path.Combine(_root, "out")));
-    }
-
-    [Fact]
-    public async Task RestoreBringsBackTheOriginalsDeletesAddedFilesAndDropsTheBackup()
-    {
-        var folder = Dir("Game");
-        File.WriteAllText(Path.Combine(folder, "data.txt"), "english");
-        var before = Contents(folder);
-        var backups = new BackupEngine(_config.BackupRoot);
-        var log = new Progress<string>();
-        var backup = await backups.BackupFilesAsync("test-game", folder, StoreProvider.Manual, "1.0.0", ["data.txt", "tr/font.txt"], log);
-        File.WriteAllText(Path.Combine(folder, "data.txt"), "türkçe");
-        File.WriteAllText(Path.Combine(Dir("Game", "tr"), "font.txt"), "font");
-
-        var restore = await backups.RestoreAsync(backup.BackupId!, log);
-
-        Assert.True(restore.Success, restore.ErrorMessage);
-        Assert.Equal(before, Contents(folder));
-        Assert.False(backups.BackupExists(backup.BackupId!));
     }
 
     /// <summary>

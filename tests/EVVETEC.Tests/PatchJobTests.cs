@@ -70,10 +70,13 @@ public class PatchJobTests
 
         var folder = await InstallAsync(h);
 
-        Assert.Equal(Patched, File.ReadAllText(Path.Combine(folder, Target)));
+        Assert.Equal((Patched, "font=tr\n"), (File.ReadAllText(Path.Combine(folder, Target)), File.ReadAllText(Path.Combine(folder, Added))));
         var backup = await h.Services.Backups.DiscoverGameFolderBackupAsync(GameId, folder);
         Assert.Equal(Original, File.ReadAllText(Path.Combine(backup!.BackupRoot, Assert.Single(backup.Files).BackupRelativePath)));
-        Assert.Equal(("INSTALLED", backup.BackupId), (Record(h).Status, Record(h).BackupId));
+        Assert.Equal([Added], backup.NewFiles);
+        var record = Record(h);
+        Assert.Equal(("INSTALLED", backup.BackupId, "2.1.0"), (record.Status, record.BackupId, record.InstalledPatchVersion));
+        Assert.Equal([Added, Target], record.Files.Order());
         Assert.Equal(h.Model.Detail!.SelectedReleaseId, Assert.Single(h.Backend.State.KeyReleases));
         Assert.Contains(h.Backend.State.Syncs, s => s is { Action: "install", GameId: GameId });
         Assert.Equal([GameId], h.Backend.State.ActiveGameIds);
@@ -120,12 +123,14 @@ public class PatchJobTests
     {
         await using var h = await StartAsync();
         var folder = await InstallAsync(h);
+        var backupId = Record(h).BackupId!;
 
         await h.Model.RemoveAsync(h.Ct);
 
         Assert.False(h.Model.HasError, h.Model.Status);
-        Assert.Equal(Original, File.ReadAllText(Path.Combine(folder, Target)));
+        Assert.Equal((Original, false), (File.ReadAllText(Path.Combine(folder, Target)), File.Exists(Path.Combine(folder, Added))));
         Assert.Equal("REMOVED", Record(h).Status);
+        Assert.False(h.Services.Backups.BackupExists(backupId));
         Assert.Contains(h.Backend.State.Syncs, s => s is { Action: "uninstall", GameId: GameId });
         Assert.Empty(h.Backend.State.ActiveGameIds);
     }
