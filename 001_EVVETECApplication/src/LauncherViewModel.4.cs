@@ -285,7 +285,9 @@ public sealed partial class LauncherViewModel : ObservableObject
         RefreshTimedContent();
         if (!_isGlobalMaintenance && Detail is { } selected && seen.Contains(selected.GameId))
         {
-            GameDefinition? fresh = await Services.Catalog.GetGameDefinitionAsync(selected.GameId, ct);
+            // The fresh definition is the release of the variant shown, not the primary one.
+            string? variantRelease = staged.First(e => e.GameId == selected.GameId).Variants.FirstOrDefault(v => string.Equals(v.VariantKey, selected.SelectedVariantKey, StringComparison.OrdinalIgnoreCase))?.ReleaseId;
+            GameDefinition? fresh = await Services.Catalog.GetGameDefinitionForReleaseAsync(selected.GameId, variantRelease, ct);
             // The detail view is replaced only if the same game is still selected in the same
             // session and its metadata fingerprint actually changed.
             if (fresh is not null && epoch == _sessionEpoch && Detail?.GameId == selected.GameId && GameCompatibilityEngine.MetadataFingerprint(fresh) != GameCompatibilityEngine.MetadataFingerprint(selected))

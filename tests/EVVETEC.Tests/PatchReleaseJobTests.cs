@@ -71,6 +71,8 @@ public sealed class PatchReleaseJobTests : IDisposable
         await m.SelectVariantAsync(m.Variants[1], h.Ct);
         Assert.Equal(("arayuz", release), (m.SelectedVariant?.VariantKey, m.Detail!.SelectedReleaseId));
         Assert.NotEqual(primary, m.Detail.PackageSha256);
+        // The window's five-minute catalog refresh keeps the chosen variant's release.
+        await m.HeartbeatAsync(h.Ct);
         Assert.Equal(m.Detail.PackageSha256, m.LastCompatibilityDecision.Game.PackageSha256);
         Assert.True(m.CanInstall, m.LastCompatibilityDecision.ReasonCode);
         await m.InstallAsync(h.Ct);
