@@ -91,9 +91,9 @@ public sealed class SettingsStore
         settings.GameFolders ??= new();
         settings.GameFolderProviders ??= new();
         // Blank or overlong ids are dropped and duplicates removed before the cap, so up to 100
-        // distinct ids are kept.
-        settings.DismissedAnnouncementIds = (settings.DismissedAnnouncementIds ?? new()).Where(x => !string.IsNullOrWhiteSpace(x) && x.Length <= 120).Distinct(StringComparer.Ordinal).Take(100).ToList();
-        settings.SeenNotificationIds = (settings.SeenNotificationIds ?? new()).Where(x => !string.IsNullOrWhiteSpace(x) && x.Length <= 160).Distinct(StringComparer.Ordinal).Take(200).ToList();
+        // distinct ids are kept, the latest ones, since new ids are appended.
+        settings.DismissedAnnouncementIds = (settings.DismissedAnnouncementIds ?? new()).Where(x => !string.IsNullOrWhiteSpace(x) && x.Length <= 120).Distinct(StringComparer.Ordinal).TakeLast(100).ToList();
+        settings.SeenNotificationIds = (settings.SeenNotificationIds ?? new()).Where(x => !string.IsNullOrWhiteSpace(x) && x.Length <= 160).Distinct(StringComparer.Ordinal).TakeLast(200).ToList();
         // Only safe slugs survive a malformed or tampered preferences file.
         settings.RecentLaunches = (settings.RecentLaunches ?? new())
             .Where(x => x is not null && !string.IsNullOrEmpty(x.GameId) && LauncherServices.IsSafeGameId(x.GameId))

@@ -55,9 +55,14 @@ public class AccountJobTests
             await h.Model.ClickSponsorAsync(h.Model.DetailSponsor!, h.Ct);
             Assert.Equal(("detail", JobHarness.OpenGameId), Assert.Single(h.Backend.State.SponsorClicks));
 
+            // A long-time user: a hundred announcements dismissed and two hundred notifications seen before these.
+            h.Services.Settings.Value.DismissedAnnouncementIds.AddRange(Enumerable.Range(1, 100).Select(i => $"eski-{i}"));
+            h.Services.Settings.Value.SeenNotificationIds.AddRange(Enumerable.Range(1, 200).Select(i => $"ann:eski-{i}"));
             await h.Model.DismissAnnouncementAsync(h.Model.TopAnnouncement!.Id);
+            await h.Model.MarkNotificationsSeenAsync();
             await RestartAsync(h);
             Assert.Equal("ann-next", h.Model.TopAnnouncement?.Id);
+            Assert.False(h.Model.HasUnreadNotifications);
         }
         finally { Directory.Delete(data, true); }
     }
