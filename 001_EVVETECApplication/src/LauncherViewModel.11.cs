@@ -205,7 +205,7 @@ public sealed partial class LauncherViewModel : ObservableObject
             if (FocusActiveInstallation(game.GameId)) return;
             Operations.Insert(0, op); while (Operations.Count > 50) Operations.RemoveAt(Operations.Count - 1);
             RaiseInstallation();
-            InstallationFocusRequested?.Invoke(op);
+            if (Services.Settings.Value.OpenDownloadsOnTransfer) InstallationFocusRequested?.Invoke(op);
             var downloadStarted = false;
             var downloadCompleted = false;
             var progress = new Progress<InstallationProgress>(p =>

@@ -155,11 +155,16 @@ public class PatchJobTests
         await using var h = await StartAsync(s => s.HoldDeliveries = true);
         var folder = SteamGame(h, AppId, "Sessiz Vadi");
         var m = await OpenAsync(h, GameId);
+        // Settings: "Aktarım başlayınca indirmeleri aç" turned off, so the window stays on the detail.
+        h.Services.Settings.Value.OpenDownloadsOnTransfer = false;
+        var focused = 0;
+        m.InstallationFocusRequested += _ => focused++;
 
         var install = m.InstallAsync(h.Ct);
         var operation = await Until(() => m.Operations.FirstOrDefault(o => o.DownloadedBytes > 0));
         Assert.Equal((GameId, "İndiriliyor", true), (operation.GameId, operation.StageText, operation.Active));
         Assert.InRange(operation.Percentage, 1, 99);
+        Assert.Equal(0, focused);
         m.Cancel();
         await install;
 
