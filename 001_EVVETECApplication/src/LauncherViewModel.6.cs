@@ -382,7 +382,8 @@ public sealed partial class LauncherViewModel : ObservableObject
             });
         }
 
-        var recentOps = Operations.Take(10).ToList();
+        // The "İşlem bildirimleri" setting turned off leaves operations out of the list.
+        var recentOps = Operations.Take(Services.Settings.Value.OperationNotifications ? 10 : 0).ToList();
         foreach (var op in recentOps)
         {
             // The Active flag is part of the Id, so an operation that finishes becomes a different

@@ -155,8 +155,9 @@ public class PatchJobTests
         await using var h = await StartAsync(s => s.HoldDeliveries = true);
         var folder = SteamGame(h, AppId, "Sessiz Vadi");
         var m = await OpenAsync(h, GameId);
-        // Settings: "Aktarım başlayınca indirmeleri aç" turned off, so the window stays on the detail.
-        h.Services.Settings.Value.OpenDownloadsOnTransfer = false;
+        // Settings: "Aktarım başlayınca indirmeleri aç" and "İşlem bildirimleri" turned off, so the window stays on the
+        // detail and the notifications leave the transfer out.
+        (h.Services.Settings.Value.OpenDownloadsOnTransfer, h.Services.Settings.Value.OperationNotifications) = (false, false);
         var focused = 0;
         m.InstallationFocusRequested += _ => focused++;
 
@@ -169,6 +170,7 @@ public class PatchJobTests
         await install;
 
         Assert.True(operation.Cancelled, operation.StageText);
+        Assert.DoesNotContain(m.Notifications, n => n.Kind == LauncherNotificationKind.Operation);
         Assert.Equal(Original, File.ReadAllText(Path.Combine(folder, Target)));
         Assert.False(File.Exists(Path.Combine(h.Services.Configuration.StateRoot, GameId + "-install.json")));
         Assert.Empty(h.Backend.State.ActiveGameIds);
