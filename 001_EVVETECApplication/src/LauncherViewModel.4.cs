@@ -289,8 +289,9 @@ public sealed partial class LauncherViewModel : ObservableObject
             string? variantRelease = staged.First(e => e.GameId == selected.GameId).Variants.FirstOrDefault(v => string.Equals(v.VariantKey, selected.SelectedVariantKey, StringComparison.OrdinalIgnoreCase))?.ReleaseId;
             GameDefinition? fresh = await Services.Catalog.GetGameDefinitionForReleaseAsync(selected.GameId, variantRelease, ct);
             // The detail view is replaced only if the same game is still selected in the same
-            // session and its metadata fingerprint actually changed.
-            if (fresh is not null && epoch == _sessionEpoch && Detail?.GameId == selected.GameId && GameCompatibilityEngine.MetadataFingerprint(fresh) != GameCompatibilityEngine.MetadataFingerprint(selected))
+            // session and its metadata fingerprint actually changed, or its folder verdict was
+            // given during a global maintenance that has since ended.
+            if (fresh is not null && epoch == _sessionEpoch && Detail?.GameId == selected.GameId && (GameCompatibilityEngine.MetadataFingerprint(fresh) != GameCompatibilityEngine.MetadataFingerprint(selected) || Validation == GlobalMaintenanceMessage))
             {
                 // A forum entitlement already on screen is kept. Otherwise a verified one is
                 // reused only if it is for the same forum thread.

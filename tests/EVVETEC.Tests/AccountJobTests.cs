@@ -168,6 +168,11 @@ public class AccountJobTests
             await h.Model.HeartbeatAsync(h.Ct);
             Assert.True(h.Model.IsGlobalMaintenance);
             Assert.False(h.Model.CanInstall);
+            // The folder checked again during maintenance, as opening the game does; maintenance then ends.
+            await h.Model.ResolveDetailFolderAsync(h.Ct);
+            h.Backend.State.Maintenance = false;
+            await h.Model.HeartbeatAsync(h.Ct);
+            Assert.True(h.Model.CanInstall, h.Model.Validation);
         }
         finally { Directory.Delete(data, true); }
     }
