@@ -456,6 +456,8 @@ public sealed partial class ShellWindow:Window
         // The flyout closes before any action, including when the item turns out to be unusable.
         NotificationFlyout!.Hide();
         if ((sender as FrameworkElement)?.Tag is not LauncherNotificationItem item || Model is null) return;
+        // A running operation is shown on the downloads page, since no detail opens while it runs.
+        if (item.Operation is { Active: true } && Model.FocusActiveInstallation(item.TargetGameId!)) return;
         // A target game is tried first. The action URL is the fallback when no target game is set
         // or the game is not in the loaded catalog.
         if (!string.IsNullOrWhiteSpace(item.TargetGameId))
