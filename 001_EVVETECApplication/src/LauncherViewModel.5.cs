@@ -449,6 +449,8 @@ public sealed partial class LauncherViewModel : ObservableObject
     /// </summary>
     private async Task ApplyAccessDenialAsync(AccountAccessException ex, CancellationToken lifetime)
     {
+        // The server already ended the session while this ran; its message stays.
+        if (!SignedIn && Phase == ExperiencePhase.SignedOut) return;
         HasError = true;
         Status = AccessFailurePresentation.Message(ex.Status, ex.ReasonCode);
         // Oturumu bitirmeyen red durumlarında yalnız forum durumu sıfırlanır ve kullanıcı bilgilendirilir.
@@ -565,11 +567,12 @@ public sealed partial class LauncherViewModel : ObservableObject
         {
             // A cancel during sign-in returns to the signed-out screen, and a cancel during
             // catalog loading goes to the catalog error screen, so the UI never stays on a loading
-            // phase.
+            // phase. A session the server ended meanwhile keeps the message shown for its end.
+            var ended = !SignedIn && Phase == ExperiencePhase.SignedOut;
             if (Phase is default(ExperiencePhase) or ExperiencePhase.Authenticating) Phase = ExperiencePhase.SignedOut;
             else if (Phase is ExperiencePhase.Authorizing or ExperiencePhase.LoadingCatalog)
                 Phase = SignedIn ? ExperiencePhase.CatalogError : ExperiencePhase.SignedOut;
-            if (!quiet) Status = "İşlem iptal edildi. Hazır olduğunuzda yeniden deneyebilirsiniz.";
+            if (!quiet && !ended) Status = "İşlem iptal edildi. Hazır olduğunuzda yeniden deneyebilirsiniz.";
         }
         catch (AccountAccessException ex)
         {

@@ -1,7 +1,11 @@
+using EVVETEC.Application;
+
 namespace EVVETEC.Tests;
 
 public class SessionJobTests
 {
+    const string Banned = "Hesabınızın erişimi kısıtlandığı için oturumunuz güvenli şekilde kapatıldı.";
+
     [Fact]
     public async Task SignInLoadsTheSignedCatalogAndSignOutRevokes()
     {
@@ -19,5 +23,20 @@ public class SessionJobTests
         await harness.Model.LogoutAsync(harness.Ct);
         Assert.False(harness.Model.SignedIn);
         Assert.NotEmpty(harness.Backend.State.RevokedTokens);
+    }
+
+    [Fact]
+    public async Task ABanAtSignInOrAtACatalogRefreshSaysWhyOnTheSignInScreen()
+    {
+        await using var harness = await JobHarness.StartAsync(signIn: false, arrange: s => s.Banned = true);
+        await harness.Model.LoginAsync(harness.Ct);
+        Assert.Equal((false, true, Banned), (harness.Model.SignedIn, harness.Model.HasError, harness.Model.Status));
+
+        // Once the ban is lifted, a ban that a catalog refresh finds signs out with the same message.
+        harness.Backend.State.Banned = false;
+        await harness.SignInAsync();
+        harness.Backend.State.Banned = true;
+        await harness.Model.RefreshCatalogAsync(harness.Ct);
+        Assert.Equal((ExperiencePhase.SignedOut, Banned), (harness.Model.Phase, harness.Model.Status));
     }
 }
