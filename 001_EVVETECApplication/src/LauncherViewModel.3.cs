@@ -322,6 +322,8 @@ namespace EVVETEC.Application
                 var native = Services.Authentication as EVVETEC.Infrastructure.Auth.NativeAuthenticationService;
                 if (user is null)
                 {
+                    // A stored session the server ended meanwhile keeps the message shown for its end.
+                    if (Phase == ExperiencePhase.SignedOut) return;
                     Phase = ExperiencePhase.SignedOut;
                     // A transient failure with a recoverable session keeps the session and asks
                     // the user to wait, rather than prompting a fresh sign-in.

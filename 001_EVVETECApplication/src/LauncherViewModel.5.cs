@@ -449,8 +449,7 @@ public sealed partial class LauncherViewModel : ObservableObject
     /// </summary>
     private async Task ApplyAccessDenialAsync(AccountAccessException ex, CancellationToken lifetime)
     {
-        // The server already ended the session while this ran; its message stays.
-        if (!SignedIn && Phase == ExperiencePhase.SignedOut) return;
+        if (SessionEndedByServer) return;
         HasError = true;
         Status = AccessFailurePresentation.Message(ex.Status, ex.ReasonCode);
         // Oturumu bitirmeyen red durumlarında yalnız forum durumu sıfırlanır ve kullanıcı bilgilendirilir.
@@ -538,6 +537,12 @@ public sealed partial class LauncherViewModel : ObservableObject
     }
 
     /// <summary>
+    /// The server ended the session while an operation ran: ExecuteExternalSessionTermination signed out and showed
+    /// its error or notice, which the operation's own outcome then leaves in place.
+    /// </summary>
+    private bool SessionEndedByServer => !SignedIn && Phase == ExperiencePhase.SignedOut && (HasError || SessionEndedNotice);
+
+    /// <summary>
     /// At most one operation runs at a time: a call made while busy, or while a distribution is
     /// being applied, returns immediately and does nothing. The gate is released only if it was
     /// actually acquired.
@@ -567,8 +572,8 @@ public sealed partial class LauncherViewModel : ObservableObject
         {
             // A cancel during sign-in returns to the signed-out screen, and a cancel during
             // catalog loading goes to the catalog error screen, so the UI never stays on a loading
-            // phase. A session the server ended meanwhile keeps the message shown for its end.
-            var ended = !SignedIn && Phase == ExperiencePhase.SignedOut;
+            // phase.
+            var ended = SessionEndedByServer;
             if (Phase is default(ExperiencePhase) or ExperiencePhase.Authenticating) Phase = ExperiencePhase.SignedOut;
             else if (Phase is ExperiencePhase.Authorizing or ExperiencePhase.LoadingCatalog)
                 Phase = SignedIn ? ExperiencePhase.CatalogError : ExperiencePhase.SignedOut;
@@ -580,6 +585,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         }
         catch (Exception exception)
         {
+            if (SessionEndedByServer) return;
             HasError = true;
             LastFailure = exception switch
             {

@@ -25,18 +25,26 @@ public class SessionJobTests
         Assert.NotEmpty(harness.Backend.State.RevokedTokens);
     }
 
-    [Fact]
-    public async Task ABanAtSignInOrAtACatalogRefreshSaysWhyOnTheSignInScreen()
+    /// <summary>
+    /// A ban found at sign-in, by a catalog refresh or by the silent resume of a stored session at start
+    /// (ShellWindow.InitializeAsync; an isolated start keeps the session in memory, so that start is a new view model
+    /// on the same services) signs out and says why on the sign-in screen.
+    /// </summary>
+    [Theory]
+    [InlineData("sign-in")]
+    [InlineData("refresh")]
+    [InlineData("resume")]
+    public async Task ABanSaysWhyOnTheSignInScreen(string when)
     {
-        await using var harness = await JobHarness.StartAsync(signIn: false, arrange: s => s.Banned = true);
-        await harness.Model.LoginAsync(harness.Ct);
-        Assert.Equal((false, true, Banned), (harness.Model.SignedIn, harness.Model.HasError, harness.Model.Status));
-
-        // Once the ban is lifted, a ban that a catalog refresh finds signs out with the same message.
-        harness.Backend.State.Banned = false;
-        await harness.SignInAsync();
+        await using var harness = await JobHarness.StartAsync(signIn: when != "sign-in");
         harness.Backend.State.Banned = true;
-        await harness.Model.RefreshCatalogAsync(harness.Ct);
-        Assert.Equal((ExperiencePhase.SignedOut, Banned), (harness.Model.Phase, harness.Model.Status));
+        var model = when == "resume" ? new LauncherViewModel(harness.Services) : harness.Model;
+        await (when switch
+        {
+            "sign-in" => model.LoginAsync(harness.Ct),
+            "refresh" => model.RefreshCatalogAsync(harness.Ct),
+            _ => model.InitializeAsync(harness.Ct)
+        });
+        Assert.Equal((false, ExperiencePhase.SignedOut, Banned), (model.SignedIn, model.Phase, model.Status));
     }
 }
