@@ -365,7 +365,7 @@ namespace EVVETEC.Application
             // Cancellation is checked again after the background login returns, so a cancelled
             // browser sign-in does not go on to sign the user in.
             token.ThrowIfCancellationRequested();
-            if (!result.Success) throw new InvalidOperationException(result.ErrorMessage);
+            if (!result.Success) throw new LauncherUserException("LOGIN_FAILED", result.ErrorMessage);
             SignedIn = true; Username = result.User.DisplayName; AvatarUrl = result.User.AvatarUrl;
             ApplyUserCapabilities(result.User);
             await Services.Reporting.ActivateAsync(result.User, token);

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using EVVETEC.Application;
 
 namespace EVVETEC.Tests;
@@ -23,6 +26,21 @@ public class SessionJobTests
         await harness.Model.LogoutAsync(harness.Ct);
         Assert.False(harness.Model.SignedIn);
         Assert.NotEmpty(harness.Backend.State.RevokedTokens);
+    }
+
+    [Fact]
+    public async Task ASignInWhoseCallbackPortIsTakenSaysSo()
+    {
+        await using var harness = await JobHarness.StartAsync(signIn: false);
+        var port = (int)JsonNode.Parse(File.ReadAllText(harness.Backend.BootstrapPath))!["oauthLoopbackPort"]!;
+        var other = new TcpListener(IPAddress.Loopback, port);
+        other.Start();
+        try { await harness.Model.LoginAsync(harness.Ct); }
+        finally { other.Stop(); }
+        Assert.Equal((false, true), (harness.Model.SignedIn, harness.Model.HasError));
+        Assert.Equal($"Launcher giriş portu ({port}) başka bir uygulama tarafından kullanılıyor. İlgili uygulamayı kapatıp yeniden deneyin.",
+            harness.Model.Status);
+        await harness.SignInAsync();
     }
 
     /// <summary>
