@@ -75,11 +75,17 @@ public sealed partial class ShellWindow
             installAnyway = true;
         }
         await Model.InstallAsync(Lifetime, installAnyway);
-        if (Model.PendingQuotaSwap is not { } swap) return;
-        if (await Dialogs.ShowQuotaSwapDialogAsync(Root, swap.ActiveGameTitle, swap.TargetGameTitle, swap.MaxActive))
+        if (Model.PendingQuotaSwap is { } swap)
+        {
+            if (!await Dialogs.ShowQuotaSwapDialogAsync(Root, swap.ActiveGameTitle, swap.TargetGameTitle, swap.MaxActive))
+            {
+                Model.ClearPendingQuotaSwap();
+                return;
+            }
             await Model.SwapQuotaAndInstallAsync(swap, Lifetime);
-        else
-            Model.ClearPendingQuotaSwap();
+        }
+        // "Kurulumdan sonra başlat" starts the game once the install succeeded.
+        if (Model.Services.Settings.Value.LaunchAfterInstall && !Model.HasError) LaunchSelectedGame();
     }
 
     internal void Logout() => Logout_Click(this, new RoutedEventArgs());

@@ -458,10 +458,10 @@ private void Video_Click(object s,RoutedEventArgs e)=>_shell.Run(StartVideoAsync
 private void FullScreen_Click(object s,RoutedEventArgs e){if(Player is not null)_shell.SetVideoFullScreen(true);}
 
 /// <summary>
-/// The tag decides the tab. Video starts without autoplay only when no player exists yet; the notes
+/// The tag decides the tab. Video starts only when no player exists yet, and autoplays when the settings ask; the notes
 /// tab refreshes from the catalog each time it is opened.
 /// </summary>
-private void Tab_Click(object s,RoutedEventArgs e){string key=((FrameworkElement)s).Tag.ToString()!;SwitchTab(key);if(key=="video"&&VideoTabButton.Visibility==Visibility.Visible&&Player is null)_shell.Run(StartVideoAsync(false));if(key=="notes")_shell.Run(RefreshNotesAsync());}
+private void Tab_Click(object s,RoutedEventArgs e){string key=((FrameworkElement)s).Tag.ToString()!;SwitchTab(key);if(key=="video"&&VideoTabButton.Visibility==Visibility.Visible&&Player is null)_shell.Run(StartVideoAsync(_model.Services.Settings.Value.DetailVideoAutoplay));if(key=="notes")_shell.Run(RefreshNotesAsync());}
 /// <summary>
 /// Hidden tabs fall back to overview, so callers may pass any key. Leaving the video tab always
 /// shuts the player down rather than leaving it playing hidden.
