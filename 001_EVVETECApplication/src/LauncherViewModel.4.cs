@@ -296,6 +296,7 @@ public sealed partial class LauncherViewModel : ObservableObject
                 // A forum entitlement already on screen is kept. Otherwise a verified one is
                 // reused only if it is for the same forum thread.
                 fresh.ForumEntitlement ??= Detail?.ForumEntitlement is not null ? Detail.ForumEntitlement : (_verifiedForumByGame.TryGetValue(fresh.GameId, out ForumReplyEntitlementResult? verified) && verified.ForumThreadId == fresh.ForumThreadId ? verified : null);
+                UpdateDetailAvailability(fresh);
                 Detail = fresh;
                 _detailCache.Store(fresh, DateTimeOffset.UtcNow);
                 if (!string.IsNullOrWhiteSpace(Folder) && Directory.Exists(Folder)) await ValidateFolderCoreAsync(Folder, _provider, ct, null);

@@ -59,6 +59,29 @@ public sealed class CatalogJobTests : IDisposable
     }
 
     [Fact]
+    public async Task RefreshReopeningAClosedGameWhileItsDetailIsShownOffersItsInstall()
+    {
+        await using var h = await JobHarness.StartAsync(dataFolder: OwnData());
+        var m = h.Model;
+        var folder = Directory.CreateDirectory(Path.Combine(_data, "Kapali Kale")).FullName;
+        File.WriteAllText(Path.Combine(folder, "Game.exe"), "exe");
+        m.PrepareDetail(m.AllGames.Single(c => c.Id == ClosedGameId));
+        await m.OpenDetailAsync(ClosedGameId, h.Ct);
+        await m.ValidateFolderAsync(folder, StoreProvider.Manual, h.Ct);
+        Assert.False(m.CanPrimaryAction);
+        Assert.Equal("Yama hazır (2)", m.ReadyFilterText);
+
+        var path = Path.Combine(_data, "catalog.json");
+        File.WriteAllText(path, File.ReadAllText(path).Replace("\"downloadAvailable\":false", "\"downloadAvailable\":true"));
+        File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddSeconds(5));
+        await m.RefreshCatalogAsync(h.Ct);
+
+        Assert.Equal(("Yayında", "Yama hazır (3)"), (m.AllGames.Single(c => c.Id == ClosedGameId).Availability, m.ReadyFilterText));
+        Assert.Equal(("Yayında", "Yamayı Kur", true), (m.DetailAvailability, m.PrimaryActionButtonLabel, m.CanPrimaryAction));
+        Assert.Equal("Oyun klasörü doğrulandı, Türkçe yamayı tek tıkla kurabilirsiniz.", m.Validation);
+    }
+
+    [Fact]
     public async Task OpenDetailRefusesInstallationMetadataWhoseHashDoesNotMatchTheSignedRelease()
     {
         await using var h = await JobHarness.StartAsync(arrange: s => s.ReleaseHashMismatch = true);
