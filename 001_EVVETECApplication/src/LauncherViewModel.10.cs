@@ -45,6 +45,7 @@ public sealed partial class LauncherViewModel : ObservableObject
             _provider = StoreProvider.Manual;
             _compatibilityReason = "";
             _forumCheckFailed = false;
+            ForumChecking = false;
             ForumFeedbackVisible = false;
             ForumInfo = "Konu katılımı henüz denetlenmedi.";
             _detectedVersion = "Henüz denetlenmedi";

@@ -31,6 +31,27 @@ public class AccountJobTests
     }
 
     [Fact]
+    public async Task LeavingAGameWhoseForumCheckIsRunningForOneAlreadyConfirmedShowsItConfirmed()
+    {
+        var data = DataFolder(catalog => catalog["games"]![1]!["forumThreadId"] = 5151);
+        try
+        {
+            await using var h = await JobHarness.StartAsync(arrange: s => s.ForumReplies[JobHarness.GatedGameId] = DateTimeOffset.UtcNow, dataFolder: data);
+            var m = h.Model;
+            await m.OpenDetailAsync(JobHarness.GatedGameId, h.Ct);
+            await m.CheckForumAsync(h.Ct);
+            Assert.True(m.ForumConfirmed, m.ForumInfo);
+
+            // The other game's reply check starts as its detail opens; the user goes back before it answers.
+            await m.OpenDetailAsync(JobHarness.OpenGameId, h.Ct);
+            await m.OpenDetailAsync(JobHarness.GatedGameId, h.Ct);
+            for (var wait = 0; wait < 40 && m.ForumChecking; wait++) await Task.Delay(50, h.Ct);
+            Assert.Equal(("Doğrulandı", false), (m.CommunityParticipation, m.ForumChecking));
+        }
+        finally { Directory.Delete(data, true); }
+    }
+
+    [Fact]
     public async Task TimedContentShowsActiveSponsorsPostsTheClickAndKeepsADismissedAnnouncementAfterARestart()
     {
         var later = DateTimeOffset.UtcNow.AddDays(3).ToString("O");
