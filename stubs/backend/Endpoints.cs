@@ -153,6 +153,7 @@ public sealed partial class StandInBackend
         {
             if (Authenticate(context).Refusal is { } refusal) return refusal;
             if (Game(gameId) is not { } game) return Error(404, "GAME_NOT_FOUND");
+            if (State.ForumUnavailable) return Error(503, "FORUM_UNAVAILABLE");
             var replied = State.ForumReplies.TryGetValue(game.GameId, out var at);
             return Json(new JsonObject
             {

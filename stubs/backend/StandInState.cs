@@ -21,6 +21,8 @@ public sealed class StandInState
     public List<string> ActiveGameIds { get; } = new();
     /// <summary>Game id to the time the user's forum reply was seen.</summary>
     public ConcurrentDictionary<string, DateTimeOffset> ForumReplies { get; } = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>While set, the forum reply check answers 503, as during a forum outage.</summary>
+    public bool ForumUnavailable { get; set; }
 
     public bool Maintenance { get; set; }
     /// <summary>While set, every connection is dropped, as if the servers were unreachable.</summary>

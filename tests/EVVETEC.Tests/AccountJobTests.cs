@@ -20,6 +20,11 @@ public class AccountJobTests
             await h.Model.CheckForumAsync(h.Ct);
             Assert.Equal(("Yorum gerekli", 4242), (h.Model.CommunityParticipation, h.Model.Detail!.ForumEntitlement?.ForumThreadId));
             Assert.StartsWith("Yamayı indirmek için forum konusuna", h.Model.ForumInfo);
+            // A forum outage during the recheck says the check failed instead of leaving it running.
+            h.Backend.State.ForumUnavailable = true;
+            await h.Model.CheckForumAsync(h.Ct);
+            Assert.Equal(("Alınamadı", "Sunucudan geçerli bir yorum denetimi sonucu alınamadı. Yeniden denetleyin."), (h.Model.CommunityParticipation, h.Model.ForumInfo));
+            h.Backend.State.ForumUnavailable = false;
 
             h.Backend.State.ForumReplies[JobHarness.GatedGameId] = DateTimeOffset.UtcNow;
             await h.Model.CheckForumAsync(h.Ct);
