@@ -58,6 +58,8 @@ public sealed partial class LauncherViewModel : ObservableObject
         }
         UpdateDetailAvailability(game);
         Detail = game;
+        // A forum result this session already has for the game is shown with its own message.
+        if (!sameGame && game.ForumEntitlement is { } known) SetForumResult(known);
         if (store) _detailCache.Store(game, DateTimeOffset.UtcNow);
         SyncDetailVariants(game);
         if (sameGame && !fromCache && !string.IsNullOrWhiteSpace(Folder) && Directory.Exists(Folder))

@@ -51,7 +51,7 @@ public class AccountJobTests
             await m.OpenDetailAsync(JobHarness.OpenGameId, h.Ct);
             await m.OpenDetailAsync(JobHarness.GatedGameId, h.Ct);
             for (var wait = 0; wait < 40 && m.ForumChecking; wait++) await Task.Delay(50, h.Ct);
-            Assert.Equal(("Doğrulandı", false), (m.CommunityParticipation, m.ForumChecking));
+            Assert.Equal(("Doğrulandı", false, "Forum yorumunuz doğrulandı."), (m.CommunityParticipation, m.ForumChecking, m.ForumInfo));
         }
         finally { Directory.Delete(data, true); }
     }
