@@ -64,6 +64,25 @@ public class PatchJobTests
     }
 
     [Fact]
+    public async Task SteamBuildOfAnUnsupportedGameVersionWarnsAndInstallsOnlyAfterTheUserAccepts()
+    {
+        await using var h = await StartAsync();
+        // Steam build 900 is game version 2.0; the patch supports 2.1.
+        var folder = SteamGame(h, AppId, "Sessiz Vadi", "900");
+        var m = await OpenAsync(h, GameId);
+        Assert.True(m.CanInstall && m.RequiresCompatibilityWarning, m.LastCompatibilityDecision.ReasonCode);
+        Assert.StartsWith("Bu Türkçe yama, oyunun mevcut sürümünde doğrulanmadı.", m.CompatibilityWarningText);
+        Assert.Equal(m.CompatibilityWarningText, m.Validation);
+
+        // ShellWindow.StartSelectedInstallationAsync: "Yine de kur" in the warning dialog.
+        await m.InstallAsync(h.Ct);
+        Assert.Equal(Original, File.ReadAllText(Path.Combine(folder, Target)));
+        await m.InstallAsync(h.Ct, installAnyway: true);
+        Assert.False(m.HasError, m.Status);
+        Assert.Equal(Patched, File.ReadAllText(Path.Combine(folder, Target)));
+    }
+
+    [Fact]
     public async Task InstallReleasesTheKeyAppliesThePatchKeepsTheOriginalAndSyncsTheQuota()
     {
         await using var h = await StartAsync();
@@ -232,7 +251,7 @@ public class PatchJobTests
                     { "provider": "Microsoft", "isEnabled": true, "microsoftPackageFamilyName": "Evvetec.SessizVadi_8wekyb3d8bbwe" },
                     { "provider": "Manual", "isEnabled": true } ],
                   "detectionDefinition": { "supportedFileSha256": { "{{Target}}": ["{{original}}"] },
-                    "steamBuildIdGameVersions": { "1000": "2.1" } } }
+                    "steamBuildIdGameVersions": { "1000": "2.1", "900": "2.0" }, "supportedGameVersionMarkers": ["2.1"] } }
                 """);
             File.WriteAllText(Path.Combine(data, "catalog.json"), catalog.ToJsonString());
             // The stand-in keeps serving what it last read once its data folder is gone.
@@ -248,7 +267,7 @@ public class PatchJobTests
     /// A game installed by Steam: the bootstrap's Steam root lists a library in libraryfolders.vdf, and the library's
     /// appmanifest_&lt;appid&gt;.acf names the game folder under steamapps/common.
     /// </summary>
-    static string SteamGame(JobHarness h, string appId, string installDir)
+    static string SteamGame(JobHarness h, string appId, string installDir, string buildId = "1000")
     {
         var steam = (string)JsonNode.Parse(File.ReadAllText(h.Backend.BootstrapPath))!["steamRoot"]!;
         var library = Path.Combine(Root(h), "SteamLibrary");
@@ -257,7 +276,7 @@ public class PatchJobTests
             $"\"libraryfolders\" {{ \"1\" {{ \"path\" \"{library.Replace("\\", "\\\\")}\" }} }}");
         var folder = GameFolder(Path.Combine(library, "steamapps", "common", installDir));
         File.WriteAllText(Path.Combine(library, "steamapps", $"appmanifest_{appId}.acf"),
-            $"\"AppState\" {{ \"appid\" \"{appId}\" \"installdir\" \"{installDir}\" \"buildid\" \"1000\" }}");
+            $"\"AppState\" {{ \"appid\" \"{appId}\" \"installdir\" \"{installDir}\" \"buildid\" \"{buildId}\" }}");
         return folder;
     }
 

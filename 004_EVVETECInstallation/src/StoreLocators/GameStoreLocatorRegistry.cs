@@ -222,7 +222,7 @@ public sealed class GameStoreLocatorRegistry
                         validation.IsVersionSupported = validation.IsVersionSupported && supported;
                         validation.Status = validation.IsVersionSupported ? FolderValidationStatus.Valid : FolderValidationStatus.Mismatched;
                         validation.IsPatchCompatibilityVerified = validation.Status == FolderValidationStatus.Valid;
-                        result.Status = validation.Status == FolderValidationStatus.Valid ? StoreLocatorStatus.FoundValid : StoreLocatorStatus.FoundInvalid;
+                        result.Status = validation.Status == FolderValidationStatus.Valid ? StoreLocatorStatus.FoundValid : StoreLocatorStatus.FoundUnsupportedVersion;
                         result.DetectedGameVersion = validation.DetectedGameVersion;
                         result.DetectedGameVersionSource = validation.DetectedGameVersionSource;
                         result.DetectionConfidence = validation.DetectionConfidence;
