@@ -15,9 +15,9 @@ public class ApplicationTests
     [Fact]
     public async Task StartChecksTheVersionAndAsksForSignInWithNoStoredSession()
     {
-        // As App.OnLaunched and ShellWindow.InitializeAsync start: settings, the version check, the silent resume.
+        // As App.OnLaunched and ShellWindow.InitializeAsync start: settings (the harness loads them), the version
+        // check, the silent resume.
         await using var h = await JobHarness.StartAsync(signIn: false);
-        await h.Services.Settings.LoadAsync(h.Ct);
         await h.Model.RefreshVersionMetadataAsync(h.Ct);
         await h.Model.InitializeAsync(h.Ct);
         Assert.Equal(ExperiencePhase.SignedOut, h.Model.Phase);

@@ -40,6 +40,8 @@ public sealed class JobHarness : IAsyncDisposable
         if (Services is not null) await Services.DisposeAsync();
         Services = await LauncherServices.CreateIsolatedUiTestAsync(Backend.BootstrapPath);
         Model = new LauncherViewModel(Services);
+        // The window loads the saved settings before anything else (ShellWindow.InitializeAsync).
+        await Services.Settings.LoadAsync(Ct);
     }
 
     public async Task SignInAsync()
