@@ -74,6 +74,7 @@ public sealed partial class ShellWindow
             if (!await Dialogs.ConfirmAsync(Root, "Uyumluluk uyarısı", Model.CompatibilityWarningText, "Yine de kur")) return;
             installAnyway = true;
         }
+        var earlier = Model.Operations.FirstOrDefault();
         await Model.InstallAsync(Lifetime, installAnyway);
         if (Model.PendingQuotaSwap is { } swap)
         {
@@ -85,7 +86,7 @@ public sealed partial class ShellWindow
             await Model.SwapQuotaAndInstallAsync(swap, Lifetime);
         }
         // "Kurulumdan sonra başlat" starts the game once the install succeeded.
-        if (Model.Services.Settings.Value.LaunchAfterInstall && !Model.HasError) LaunchSelectedGame();
+        if (Model.Services.Settings.Value.LaunchAfterInstall && Model.Operations.FirstOrDefault() is { Successful: true } done && done != earlier) LaunchSelectedGame();
     }
 
     internal void Logout() => Logout_Click(this, new RoutedEventArgs());
@@ -178,7 +179,8 @@ public sealed partial class ShellWindow
     }
 
     /// <summary>
-    /// Returns true when the close is turned into hiding in the tray. "Sor" asks each time.
+    /// Returns true when the close is turned into hiding in the tray. "Sor" asks each time; declining
+    /// the close keeps the launcher running in the tray, unless the window is already closing.
     /// </summary>
     private async Task<bool> KeepWindowOpenAsync()
     {
@@ -186,7 +188,7 @@ public sealed partial class ShellWindow
         var behavior = Model.Services.Settings.Value.CloseBehavior;
         if (behavior == "Sor")
             behavior = await Dialogs.ConfirmAsync(Root, "Launcher kapatılsın mı?",
-                "EVVETEC Launcher sistem tepsisinde çalışmaya devam edebilir.", "Tepsiye küçült") ? "Tepsi" : "Çık";
+                "EVVETEC Launcher sistem tepsisinde çalışmaya devam edebilir.", "Çık") || _closing ? "Çık" : "Tepsi";
         if (behavior != "Tepsi") return false;
         MinimizeToTray();
         return _tray is not null;

@@ -34,6 +34,8 @@ public sealed partial class UpdatesView
             DistributionStage.Completed => "Tamamlandı",
             DistributionStage.Cancelled => "İptal edildi",
             DistributionStage.Failed => "Başarısız",
+            DistributionStage.RollbackAvailable => "Geri dönüş hazır",
+            DistributionStage.RolledBack => "Önceki sürüme dönüldü",
             _ => "Güncelleme kaynağı yok"
         };
         StateText.Text = state.Message;
