@@ -277,11 +277,12 @@ public sealed partial class ShellWindow
     }
 
     /// <summary>
-    /// Windows is ending the session: pending reports and the log are written before the process
-    /// is stopped.
+    /// Windows is ending the session: the shutdown reason, pending reports and the log are written
+    /// before the process is stopped.
     /// </summary>
     private void SessionEndConfirmed(LauncherServices services)
     {
+        services.Reporting.BeginShutdown("WINDOWS_SESSION_END");
         services.Reporting.PersistPendingAsync().Wait(TimeSpan.FromSeconds(1));
         services.Logger.FlushAsync().Wait(TimeSpan.FromSeconds(1));
     }
