@@ -101,8 +101,11 @@ public static class DistributionUpdateRuntime
         string executable = Path.Combine(directory, "payload", active.EntryPoint);
         bool confirmed = Read<HealthRecord>(Path.Combine(root, "health.json")) is { State: "confirmed" } health
             && health.Path == active.Path;
-        string[] arguments = confirmed
-            ? [StubFlag, Environment.ProcessPath!, .. commandLine.Skip(1)] : [HealthFlag, .. commandLine.Skip(1)];
+        // A stub path this launcher was itself started with (a restart after an update keeps its
+        // arguments) is not passed on, so only a confirmed build takes the installed launcher's place.
+        int stub = Array.IndexOf(commandLine, StubFlag);
+        string[] rest = [.. commandLine.Skip(1).Where((_, i) => stub < 0 || i != stub - 1 && i != stub)];
+        string[] arguments = confirmed ? [StubFlag, Environment.ProcessPath!, .. rest] : [HealthFlag, .. rest];
         Start(executable, arguments);
         return true;
     }

@@ -73,8 +73,10 @@ public sealed class SelfUpdateTests : IDisposable
         var executable = Path.Combine(active!.Directory, "payload", "OFLauncher.exe");
         Assert.True(File.Exists(executable));
 
-        Assert.True(await LaunchAsync(h));
-        Assert.StartsWith(executable + " --distribution-health", Starts(h).Last());
+        // Restarted with the arguments of a launcher the installed one started, it still starts the unconfirmed build
+        // only under the health check, never to take the installed launcher's place.
+        Assert.True(await LaunchAsync(h, "--launched-from-stub", "OFLauncher.exe"));
+        Assert.Equal($"{executable} --distribution-health --isolated-ui-test {h.Backend.BootstrapPath}", Starts(h).Last());
         // The activated build's own start, confirmed once its window is ready.
         DistributionUpdateRuntime.BeginHealthCheck(Args(h, "--distribution-health"));
         await DistributionUpdateRuntime.ConfirmStartupAsync(Args(h, "--distribution-health"));
@@ -186,11 +188,11 @@ public sealed class SelfUpdateTests : IDisposable
     static string[] Args(JobHarness h, params string[] flags) => ["OFLauncher.exe", .. flags, "--isolated-ui-test", h.Backend.BootstrapPath];
 
     /// <summary>A plain start of the installed launcher up to its window, as App.OnLaunched runs the update steps.</summary>
-    static async Task<bool> LaunchAsync(JobHarness h)
+    static async Task<bool> LaunchAsync(JobHarness h, params string[] flags)
     {
-        DistributionUpdateRuntime.BeginHealthCheck(Args(h));
-        Assert.False(await DistributionUpdateRuntime.TryRunHelperAsync(Args(h)));
-        return await DistributionUpdateRuntime.TryStartActiveAsync(Args(h));
+        DistributionUpdateRuntime.BeginHealthCheck(Args(h, flags));
+        Assert.False(await DistributionUpdateRuntime.TryRunHelperAsync(Args(h, flags)));
+        return await DistributionUpdateRuntime.TryStartActiveAsync(Args(h, flags));
     }
 
     static string[] Starts(JobHarness h) => File.Exists(h.Backend.ExternalLaunchLogPath)
