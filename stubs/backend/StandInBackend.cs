@@ -330,7 +330,7 @@ public sealed partial class StandInBackend : IAsyncDisposable
             foreach (var line in Encoding.UTF8.GetString(bytes, 0, complete).Split('\n', StringSplitOptions.RemoveEmptyEntries))
             {
                 var entry = JsonNode.Parse(line.TrimStart('\uFEFF'))!; // the launcher writes the log with a byte-order mark
-                if ((string?)entry["kind"] != "oauth_browser" || !State.AutoBrowserSignIn) continue;
+                if ((string?)entry["kind"] != "oauth_browser") continue;
                 try
                 {
                     using var bridge = await http.GetAsync((string)entry["target"]!, ct).ConfigureAwait(false);

@@ -29,8 +29,6 @@ public sealed class StandInState
     public bool Offline { get; set; }
     /// <summary>While set, a package download gets half the package and then waits until the launcher stops it.</summary>
     public bool HoldDeliveries { get; set; }
-    /// <summary>Follows the portal's sign-in page whenever the launcher opens it (see StandInBackend).</summary>
-    public bool AutoBrowserSignIn { get; set; } = true;
     /// <summary>Signs the catalog with a catalog key the launcher has not pinned. Read when a catalog is published.</summary>
     public bool UnpinnedCatalogKey { get; set; }
     /// <summary>Signs releases that name a package hash other than their installation document's. Read when a catalog is published.</summary>
