@@ -226,7 +226,7 @@ public sealed class LauncherServices : IAsyncDisposable
         Installation = new InstallationEngine(Authentication, Access, Catalog,
             native ? new NativeGameDeliveryService(nativeMetadata,
                     new NativeEncryptedDeliveryClient(Http, nativeOptions, nativeSessionProof, PrepareProtectedSessionAsync,
-                        Quota is null ? null : Quota.RecordQuotaExceeded))
+                        Quota is null ? null : Quota.RecordQuotaExceeded, () => download.MaximumBytesPerSecond))
                 : new HttpGameDeliveryService(Http, Version),
             download, new PackageBuilder(), Backups, validator,
             [new FileOverlayInstallStrategy(), new PatchworkTextInstallStrategy(), new BepInExPluginInstallStrategy(), new UnityAssetInjectionInstallStrategy()],

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using EVVETEC.Shared.Models;
 
@@ -147,25 +148,35 @@ public class AccountJobTests
     }
 
     [Fact]
-    public async Task SettingsAreSavedReloadedAndTheDownloadFolderAndLimitReachTheTransport()
+    public async Task SettingsAreSavedReloadedAndTheDownloadFolderAndLimitReachTheTransfer()
     {
-        await using var h = await JobHarness.StartAsync();
+        // Sessiz Vadi's patch carries 6 MiB of data that does not compress.
+        var data = DataFolder();
+        File.WriteAllBytes(Path.Combine(data, "patches", "sessiz-vadi", "Data", "video_tr.bin"), RandomNumberGenerator.GetBytes(6 << 20));
+        await using var h = await JobHarness.StartAsync(dataFolder: data);
         var parent = Directory.CreateTempSubdirectory("evvetec-downloads-").FullName;
         var packages = Path.Combine(parent, "EVVETEC-Paketler");
+        var folder = GameFolder();
         try
         {
             // As the settings view saves its choices, then applies the download preferences.
             var settings = h.Services.Settings.Value;
             (settings.StartWithWindows, settings.StartInTray, settings.CloseBehavior) = (true, true, "Tepsi");
-            (settings.DownloadDirectory, settings.DownloadLimitMbps) = (packages, 10);
+            (settings.DownloadDirectory, settings.DownloadLimitMbps) = (packages, 5);
             await h.Services.Settings.SaveAsync();
 
             await RestartAsync(h);
             settings = h.Services.Settings.Value;
-            Assert.Equal((true, true, "Tepsi", 10), (settings.StartWithWindows, settings.StartInTray, settings.CloseBehavior, settings.DownloadLimitMbps));
-            Assert.Equal((packages, 10L * 1024 * 1024), (h.Services.Configuration.PackageCacheRoot, h.Services.DownloadTransport.MaximumBytesPerSecond));
+            Assert.Equal((true, true, "Tepsi", 5), (settings.StartWithWindows, settings.StartInTray, settings.CloseBehavior, settings.DownloadLimitMbps));
+            Assert.Equal((packages, 5L * 1024 * 1024), (h.Services.Configuration.PackageCacheRoot, h.Services.DownloadTransport.MaximumBytesPerSecond));
+            // The patch download, from its start to its check, keeps to 5 MiB a second.
+            await InstallAsync(h, JobHarness.OpenGameId, folder);
+            Assert.True(File.Exists(Path.Combine(folder, "Data", "video_tr.bin")), h.Model.Status);
+            var events = h.Model.Operations[0].Events;
+            var download = events.First(e => e.Message == "Şifreli yama paketi doğrulanıyor ve çözülüyor...").At - events.First(e => e.Message == "Yama paketi indiriliyor...").At;
+            Assert.True(download > TimeSpan.FromSeconds(1), download.ToString());
         }
-        finally { Directory.Delete(parent, true); }
+        finally { Directory.Delete(parent, true); Directory.Delete(folder, true); Directory.Delete(data, true); }
     }
 
     [Fact]

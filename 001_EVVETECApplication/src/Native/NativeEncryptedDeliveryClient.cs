@@ -21,11 +21,14 @@ public sealed class NativeEncryptedDeliveryClient
     private readonly NativeSessionProof? _session;
     private readonly Func<CancellationToken, Task>? _ensureFreshSession;
     private readonly Action<PatchQuotaExceededException>? _onQuotaExceeded;
+    private readonly Func<long>? _maximumBytesPerSecond;
     internal const int MaximumAttempts = 5;
     public NativeEncryptedDeliveryClient(EvvetecHttpClientFactory http, NativeClientOptions options, NativeSessionProof? session=null,
-        Func<CancellationToken,Task>? ensureFreshSession=null,Action<PatchQuotaExceededException>? onQuotaExceeded=null)
+        Func<CancellationToken,Task>? ensureFreshSession=null,Action<PatchQuotaExceededException>? onQuotaExceeded=null,
+        Func<long>? maximumBytesPerSecond=null)
     {
         _http=http; _options=options; _session=session; _ensureFreshSession=ensureFreshSession; _onQuotaExceeded=onQuotaExceeded;
+        _maximumBytesPerSecond=maximumBytesPerSecond;
     }
     public bool IsConfigured => _options.IsDeliveryConfigured && _session is not null;
     internal static bool IsTransient(HttpStatusCode status)
@@ -166,7 +169,7 @@ public sealed class NativeEncryptedDeliveryClient
         try{
             (var lease,material)=await AcquireAsync(plan,ct).ConfigureAwait(false);
             await NativeCiphertextTransfer.DownloadAsync(
-                _http,lease,cipher,ct,null,ReissueAsync,progress)
+                _http,lease,cipher,ct,null,ReissueAsync,progress,_maximumBytesPerSecond?.Invoke()??0)
                 .ConfigureAwait(false);
             progress?.Report(new InstallationProgress{State=InstallState.Verifying,
                 Message="Şifreli yama paketi doğrulanıyor ve çözülüyor...",DownloadedBytes=descriptor.CiphertextSize,TotalBytes=descriptor.CiphertextSize,DownloadProgress=100});

@@ -172,7 +172,7 @@ public static class NativeCiphertextTransfer
     public static async Task DownloadAsync(EvvetecHttpClientFactory transport, NativeCiphertextLease lease,
         string destination, CancellationToken ct = default, TimeProvider? timeProvider = null,
         Func<CancellationToken, Task<NativeCiphertextLease>>? renew = null,
-        IProgress<InstallationProgress>? progress = null)
+        IProgress<InstallationProgress>? progress = null, long maximumBytesPerSecond = 0)
     {
         var clock = timeProvider ?? ServerClock.TimeProvider;
         var anonymousTransport = transport.ObjectStoreClient;
@@ -312,6 +312,10 @@ public static class NativeCiphertextTransfer
                             await output.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
                             sha.AppendData(buffer, 0, read);
                             total += read;
+                            // The settings' speed limit holds the transfer to total / limit seconds since it started.
+                            if (maximumBytesPerSecond > 0 && TimeSpan.FromSeconds((double)total / maximumBytesPerSecond)
+                                    - Stopwatch.GetElapsedTime(startedTicks) is { Ticks: > 0 } due)
+                                await Task.Delay(due, ct).ConfigureAwait(false);
                             if (progress is null)
                                 continue;
                             var nowTicks = Stopwatch.GetTimestamp();
