@@ -31,7 +31,7 @@ public class AccountJobTests
             await h.Model.CheckForumAsync(h.Ct);
             Assert.True(h.Model.ForumConfirmed, h.Model.ForumInfo);
             await h.Model.InstallAsync(h.Ct);
-            Assert.True(File.Exists(Path.Combine(folder, "Localization", "tr.txt")), h.Model.Status);
+            Assert.True(File.Exists(Path.Combine(folder, "localization", "tr.txt")), h.Model.Status);
         }
         finally { Directory.Delete(folder, true); }
     }
@@ -152,7 +152,7 @@ public class AccountJobTests
     {
         // Sessiz Vadi's patch carries 6 MiB of data that does not compress.
         var data = DataFolder();
-        File.WriteAllBytes(Path.Combine(data, "patches", "sessiz-vadi", "Data", "video_tr.bin"), RandomNumberGenerator.GetBytes(6 << 20));
+        File.WriteAllBytes(Path.Combine(data, "patches", "sessiz-vadi", "data", "video_tr.bin"), RandomNumberGenerator.GetBytes(6 << 20));
         await using var h = await JobHarness.StartAsync(dataFolder: data);
         var parent = Directory.CreateTempSubdirectory("evvetec-downloads-").FullName;
         var packages = Path.Combine(parent, "EVVETEC-Paketler");
@@ -171,7 +171,7 @@ public class AccountJobTests
             Assert.Equal((packages, 5L * 1024 * 1024), (h.Services.Configuration.PackageCacheRoot, h.Services.DownloadTransport.MaximumBytesPerSecond));
             // The patch download, from its start to its check, keeps to 5 MiB a second.
             await InstallAsync(h, JobHarness.OpenGameId, folder);
-            Assert.True(File.Exists(Path.Combine(folder, "Data", "video_tr.bin")), h.Model.Status);
+            Assert.True(File.Exists(Path.Combine(folder, "data", "video_tr.bin")), h.Model.Status);
             var events = h.Model.Operations[0].Events;
             var download = events.First(e => e.Message == "Şifreli yama paketi doğrulanıyor ve çözülüyor...").At - events.First(e => e.Message == "Yama paketi indiriliyor...").At;
             Assert.True(download > TimeSpan.FromSeconds(1), download.ToString());
@@ -222,7 +222,7 @@ public class AccountJobTests
         try
         {
             await InstallAsync(h, JobHarness.OpenGameId, folder);
-            var patched = Path.Combine(folder, "Data", "strings_tr.txt");
+            var patched = Path.Combine(folder, "data", "strings_tr.txt");
             Assert.True(File.Exists(patched), h.Model.Status);
 
             h.Backend.State.Banned = true;

@@ -211,12 +211,12 @@ public class PatchJobTests
         var swap = m.PendingQuotaSwap;
         Assert.False(m.HasError, m.Status);
         Assert.Equal((GameId, JobHarness.GatedGameId), (swap?.ActiveGameId, swap?.TargetGameId));
-        Assert.False(File.Exists(Path.Combine(second, "BENIOKU.txt")));
+        Assert.False(File.Exists(Path.Combine(second, "benioku.txt")));
         await m.SwapQuotaAndInstallAsync(swap!, h.Ct);
 
         Assert.False(m.HasError, m.Status);
         Assert.Equal(Original, File.ReadAllText(Path.Combine(first, Target)));
-        Assert.True(File.Exists(Path.Combine(second, "BENIOKU.txt")));
+        Assert.True(File.Exists(Path.Combine(second, "benioku.txt")));
         Assert.Contains(h.Backend.State.Syncs, s => s is { Action: "uninstall", GameId: GameId });
         Assert.Equal([JobHarness.GatedGameId], h.Backend.State.ActiveGameIds);
     }
@@ -233,7 +233,7 @@ public class PatchJobTests
                 Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
                 File.Copy(file, copy);
             }
-            // The launcher compares patch paths in lower case, which a Linux file system does not fold.
+            // Sessiz Vadi's patch: the patched strings and one added file.
             var patch = Path.Combine(data, "patches", "sessiz-vadi");
             Directory.Delete(patch, true);
             Directory.CreateDirectory(Path.Combine(patch, "data"));

@@ -114,7 +114,7 @@ public sealed class PatchReleaseJobTests : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
             File.Copy(file, copy);
         }
-        // The launcher compares patch paths in lower case, which a Linux file system does not fold.
+        // Sessiz Vadi's patch in a folder of its own, holding the patched strings.
         Directory.CreateDirectory(Path.Combine(_data, "patches", "vadi", "data"));
         File.WriteAllText(Path.Combine(_data, "patches", "vadi", Target), Patched);
         EditGame(game =>
