@@ -98,7 +98,10 @@ public static class LegacyAppDataPurger
         // ------------------------------------------------------------
         // 3) SAFETY: Before nuking the parent tree, rescue active EVVETEC patches from legacy Backups.
         // ------------------------------------------------------------
-        var (rescuedCount, invalidatedBackups) = RescueActivePatchedBackups(allAppRoots, stateHints);
+        // Roots that still hold the only copy of a backup for an active patch that could not be
+        // copied into its game folder. These roots are kept on disk.
+        var retainedBackupRoots = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var (rescuedCount, invalidatedBackups) = RescueActivePatchedBackups(allAppRoots, stateHints, retainedBackupRoots);
 
         var removedTotal = 0;
 
@@ -109,6 +112,11 @@ public static class LegacyAppDataPurger
         foreach (var subDirName in PurgeSubdirectoriesInOfLauncher)
         {
             var subDir = Path.Combine(targetCacheRoot, subDirName);
+            if (string.Equals(subDirName, "Backups", StringComparison.Ordinal)
+                && retainedBackupRoots.Contains(targetCacheRoot))
+            {
+                continue;
+            }
             if (TryForceDeleteDirectory(subDir))
             {
                 removedTotal++;
@@ -158,7 +166,8 @@ public static class LegacyAppDataPurger
         // ------------------------------------------------------------
         foreach (var legacyRoot in legacyAppRoots)
         {
-            if (TryForceDeleteDirectory(legacyRoot))
+            if (!retainedBackupRoots.Contains(legacyRoot)
+                && TryForceDeleteDirectory(legacyRoot))
             {
                 removedTotal++;
             }
@@ -287,7 +296,8 @@ public static class LegacyAppDataPurger
     /// </summary>
     private static (int rescuedCount, int invalidatedCount) RescueActivePatchedBackups(
         IReadOnlyList<string> allAppRoots,
-        IReadOnlyList<InstalledPatchRecord> stateHints)
+        IReadOnlyList<InstalledPatchRecord> stateHints,
+        HashSet<string> retainedBackupRoots)
     {
         var candidates = new List<(BackupMetadata meta, string sourceBackupRoot)>();
 
@@ -420,6 +430,8 @@ public static class LegacyAppDataPurger
             else
             {
                 invalidatedCount++;
+                // sourceDir is <root>/Backups/<id>; its root keeps the only copy.
+                retainedBackupRoots.Add(Path.GetDirectoryName(Path.GetDirectoryName(sourceDir))!);
             }
         }
 
