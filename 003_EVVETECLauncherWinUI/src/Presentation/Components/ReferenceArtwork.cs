@@ -75,7 +75,7 @@ public sealed class ReferenceArtwork : UserControl
         {
             // Rebuilds the composition path after an unload disposed it, but only when feathering
             // needs it. The size may not change, so SizeChanged may not fire.
-            if (_surface is null && Feather != default) ArrangeArt();
+            if (_surface is null && (Feather != default || TextExclusion is not null)) ArrangeArt();
         };
         // Everything created by ArrangeArt is released here. The Image is shown again so the
         // control still draws before composition is rebuilt.
@@ -157,7 +157,14 @@ public sealed class ReferenceArtwork : UserControl
         _canvas.Clip = new RectangleGeometry { Rect = new(0, 0, ActualWidth, ActualHeight) };
         // Parsed as (no feather and no exclusion) || no source. In that case only the XAML Image
         // with its clip is drawn.
-        if (Feather == default && TextExclusion is null || _source is null) return;
+        if (Feather == default && TextExclusion is null || _source is null)
+        {
+            ElementCompositionPreview.SetElementChildVisual(_canvas, null);
+            _visual?.Dispose();
+            _visual = null;
+            _image.Visibility = Visibility.Visible;
+            return;
+        }
         _surface ??= LoadedImageSurface.StartLoadFromUri(_source);
         // Old masks stay alive until the new brush is assigned below, so the visual never points
         // at a disposed brush.
