@@ -754,14 +754,22 @@ internal static class Dialogs
         };
 
         // Drops of a file with an unsupported extension show the inline notice. Errors from
-        // decoding inside this async void handler are not caught here.
+        // reading or decoding inside this async void handler also show the inline notice.
         dropZone.Drop += async (_, e) =>
         {
-            if (e.DataView.Contains(StandardDataFormats.StorageItems))
+            try
             {
-                var items = await e.DataView.GetStorageItemsAsync();
-                if (items.OfType<Windows.Storage.StorageFile>().FirstOrDefault() is { } file)
-                    await AttachScreenshotFromFileAsync(file);
+                if (e.DataView.Contains(StandardDataFormats.StorageItems))
+                {
+                    var items = await e.DataView.GetStorageItemsAsync();
+                    if (items.OfType<Windows.Storage.StorageFile>().FirstOrDefault() is { } file)
+                        await AttachScreenshotFromFileAsync(file);
+                }
+            }
+            catch (Exception ex)
+            {
+                inlineNotice.Text = "Görsel seçilemedi: " + LauncherUserMessages.FromException(ex);
+                inlineNotice.Visibility = Visibility.Visible;
             }
         };
 
