@@ -18,7 +18,7 @@ internal static class QaOutput
             // The trailing separator stops a sibling such as a longer version name from passing
             // the prefix check.
             var required = Path.Combine(Path.Combine(DevelopmentPaths.ModuleRoot, "artifacts"), "verification-" + LauncherServices.Version) + Path.DirectorySeparatorChar;
-            if (!full.StartsWith(required, StringComparison.OrdinalIgnoreCase))
+            if (!(full + Path.DirectorySeparatorChar).StartsWith(required, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Kabul çıktısı yalnız " + LauncherServices.Version + " doğrulama dizinine yazılır.");
             // The folder is created only after the path check passes.
             Directory.CreateDirectory(full);
