@@ -227,8 +227,12 @@ public class AccountJobTests
 
             h.Backend.State.Banned = true;
             await h.Model.HeartbeatAsync(h.Ct);
-            // The rollback runs in the background once the ban has signed the user out.
-            for (var wait = 0; wait < 200 && File.Exists(patched); wait++) await Task.Delay(50, h.Ct);
+            // The rollback runs in the background once the ban has signed the user out; the install
+            // record of the folder the launcher tracks is marked last.
+            var record = Path.Combine(h.Services.Configuration.StateRoot, JobHarness.OpenGameId + "-install.json");
+            bool Marked() => File.ReadAllText(record).Contains("REMOVED_DUE_TO_ACCOUNT_RESTRICTION");
+            for (var wait = 0; wait < 200 && !Marked(); wait++) await Task.Delay(50, h.Ct);
+            Assert.True(Marked());
             Assert.False(h.Model.SignedIn);
             Assert.Equal(["Game.exe"], Directory.EnumerateFileSystemEntries(folder).Select(Path.GetFileName));
         }

@@ -66,9 +66,13 @@ public sealed class AccountRestrictionPatchRemovalService
                 try { await using var input=File.OpenRead(recordPath);
                     var record=await JsonSerializer.DeserializeAsync(input, AppJsonContext.Default.InstalledPatchRecord, ct);
                     if (record is not null && string.Equals(record.Status,"INSTALLED",StringComparison.Ordinal)
-                        && !string.IsNullOrWhiteSpace(record.GamePath)
-                        && seenFolders.Add(Path.GetFullPath(record.GamePath).TrimEnd(Path.DirectorySeparatorChar)))
-                        records.Add((recordPath, record));
+                        && !string.IsNullOrWhiteSpace(record.GamePath))
+                    {
+                        var trackedIndex=records.FindIndex(r=>r.RecordPath is null && PathsEqual(r.Record.GamePath,record.GamePath));
+                        if (trackedIndex>=0) records[trackedIndex]=(recordPath, records[trackedIndex].Record);
+                        else if (seenFolders.Add(Path.GetFullPath(record.GamePath).TrimEnd(Path.DirectorySeparatorChar)))
+                            records.Add((recordPath, record));
+                    }
                 } catch(Exception ex){ errors.Add($"Kurulum kaydı okunamadı ({Path.GetFileName(recordPath)}): {ex.Message}"); }
             }
 
@@ -112,6 +116,8 @@ public sealed class AccountRestrictionPatchRemovalService
         var presentBefore=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         try
         {
+            foreach(var relativePath in trackedPaths)
+                if(File.Exists(GetSafePath(record.GamePath,relativePath))) presentBefore.Add(relativePath);
             // Current files are snapshotted before the restore, because the restore overwrites
             // them and rollback has no other copy to return to.
             foreach(var relativePath in trackedPaths)
