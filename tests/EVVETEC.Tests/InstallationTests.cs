@@ -63,6 +63,19 @@ public sealed class InstallationTests : IDisposable
     }
 
     [Fact]
+    public async Task DeletingABackupFoundAtTheGameFolderRootRemovesOnlyItsMetadata()
+    {
+        var folder = Dir("Game");
+        File.WriteAllText(Path.Combine(folder, "Game.exe"), "exe");
+        File.WriteAllText(Path.Combine(folder, "backup-metadata.json"), """{ "backupId": "old-backup", "gameId": "game", "patchVersion": "1.0" }""");
+        var backups = new BackupEngine(Dir("Backups"));
+        Assert.NotNull(await backups.DiscoverGameFolderBackupAsync("game", folder));
+
+        Assert.True(backups.TryDeleteBackup("old-backup"));
+        Assert.Equal(["Game.exe"], Directory.EnumerateFileSystemEntries(folder).Select(Path.GetFileName));
+    }
+
+    [Fact]
     public async Task ZipEntryClimbingOutOfItsFolderIsRefusedBeforeAnythingIsWritten()
     {
         var zipPath = Path.Combine(_root, "evil.zip");

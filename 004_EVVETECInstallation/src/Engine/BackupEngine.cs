@@ -988,8 +988,9 @@ public sealed class BackupEngine : IBackupService
             }
         }
 
-        // The cached metadata's whole directory is deleted, so a backup cached from the hidden
-        // game-folder directory takes that entire directory with it.
+        // The cached metadata's whole directory is deleted when it is a dedicated backup directory,
+        // so a backup cached from the hidden game-folder directory takes that entire directory with
+        // it; any other metadata file, such as one at the game folder root, is removed on its own.
         if (!string.IsNullOrWhiteSpace(externalMetadataPath))
         {
             var externalDir = Path.GetDirectoryName(externalMetadataPath);
@@ -997,6 +998,13 @@ public sealed class BackupEngine : IBackupService
             {
                 try
                 {
+                    if (!IsDedicatedBackupDirectory(externalDir, backupId))
+                    {
+                        ClearReadOnlyAndHidden(externalMetadataPath);
+                        File.Delete(externalMetadataPath);
+                        return true;
+                    }
+
                     ClearAttributesRecursively(externalDir);
                     Directory.Delete(externalDir, recursive: true);
                     return true;
@@ -1037,6 +1045,20 @@ public sealed class BackupEngine : IBackupService
         }
 
         return false;
+    }
+
+    private bool IsDedicatedBackupDirectory(string directory, string backupId)
+    {
+        var full = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var leaf = Path.GetFileName(full);
+        var parent = Path.GetDirectoryName(full);
+        var parentLeaf = parent is null ? null : Path.GetFileName(parent);
+        return string.Equals(leaf, ".evvetec-backup", StringComparison.OrdinalIgnoreCase) ||
+               string.Equals(leaf, "EVVETEC_Backup", StringComparison.OrdinalIgnoreCase) ||
+               string.Equals(leaf, backupId, StringComparison.OrdinalIgnoreCase) ||
+               string.Equals(parentLeaf, ".evvetec-backup", StringComparison.OrdinalIgnoreCase) ||
+               string.Equals(parentLeaf, "EVVETEC_Backup", StringComparison.OrdinalIgnoreCase) ||
+               (parent is not null && _readRoots.Any(r => SameGameFolder(r, parent)));
     }
 
     /// <summary>
@@ -1618,11 +1640,17 @@ public sealed class BackupEngine : IBackupService
         var mergedEntries = new List<BackupFileEntry>();
         var seenRel = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        // Entries of the base backup whose copy is missing or fails its hash are dropped from the
-        // merged metadata instead of being carried over.
+        // Entries of the base backup whose copy is missing, fails its hash or differs from a
+        // verified clean copy are dropped from the merged metadata instead of being carried over.
         foreach (var existing in baseMeta.Files)
         {
             var norm = NormalizeRelativePath(existing.RelativePath);
+            if (verifiedFromBackups.TryGetValue(norm, out var verifiedCopy) &&
+                !string.Equals(verifiedCopy.Hash, existing.OriginalHash, StringComparison.OrdinalIgnoreCase))
+            {
+                continue;
+            }
+
             if (!TryGetSafeGamePath(baseMeta.BackupRoot, existing.BackupRelativePath, out var existingSrc) ||
                 !File.Exists(existingSrc))
             {
