@@ -133,7 +133,7 @@ public sealed class GameCompatibilityEngine
             return D(GameCompatibilityState.UnsupportedBuild, "UNSUPPORTED_BUILD", "Algılanan oyun sürümü için onaylı yama eşlemesi yok.");
         if (expectsVersionedRelease && !selection.IsSupported)
             return D(GameCompatibilityState.SourceMismatch, "SOURCE_SHA256_MISMATCH", "Kaynak dosyalar onaylı yama sürümlerinden biriyle eşleşmiyor.");
-        if (!observation.IsUsable && observation.ValidationResult?.DetectedGameVersion is not null)
+        if (!observation.IsUsable)
             return D(GameCompatibilityState.UnknownVersion, "GAME_VERSION_UNVERIFIED", "Oyun sürümü veya dosya uyumluluğu henüz doğrulanamadı.");
         if (selection.IsUpdateAvailable)
             return D(GameCompatibilityState.UpdateAvailable, "COMPATIBLE", "Doğrulanmış Türkçe yama güncellemesi mevcut.");
