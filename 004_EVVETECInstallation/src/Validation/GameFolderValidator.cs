@@ -292,6 +292,7 @@ public sealed class GameFolderValidator : IGameFolderValidator
         }
 
         var hashValidationPassed = true;
+        var versionConflict = false;
 
         // Every entry is checked even after a failure, so all problems are reported in one pass.
         foreach (var (relativePath, supportedHashes) in detectionDefinition.SupportedFileSha256)
@@ -372,9 +373,10 @@ public sealed class GameFolderValidator : IGameFolderValidator
                 }
 
                 // If files map to different versions, the version is cleared rather than choosing
-                // one. A later file cannot restore it, because a null version simply accepts the
-                // next mapping.
-                if (TryResolveHashMappedVersion(detectionDefinition, relativePath, actualHash, out var mappedVersion))
+                // one. A later file cannot restore it, because the conflict is remembered for the
+                // rest of the pass.
+                if (TryResolveHashMappedVersion(detectionDefinition, relativePath, actualHash, out var mappedVersion) &&
+                    !versionConflict)
                 {
                     if (detectedGameVersion is null)
                     {
@@ -383,6 +385,7 @@ public sealed class GameFolderValidator : IGameFolderValidator
                     else if (!string.Equals(detectedGameVersion, mappedVersion, StringComparison.OrdinalIgnoreCase))
                     {
                         detectedGameVersion = null;
+                        versionConflict = true;
                     }
                 }
             }
