@@ -427,7 +427,7 @@ public sealed class NativeCatalogService : ICatalogService
         bool canReadSignedMetadata =
             (_installationMetadataForRelease is not null || _installationMetadataWithCatalog is not null || _installationMetadata is not null) &&
             _options.PackagePins.Count > 0 &&
-            (match.IsTestMode ||
+            ((match.IsTestMode && match.AvailabilityStatus is not ("MAINTENANCE" or "PATCH_DISABLED")) ||
              match.AvailabilityStatus is "PUBLISHED" or "AVAILABLE" or "PUBLISHED_ACCESS_PENDING" or "TEST_MODE" or "REVIEW_PENDING" or "TESTING");
         if (canReadSignedMetadata)
         {
