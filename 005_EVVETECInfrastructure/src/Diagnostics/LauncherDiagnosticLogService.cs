@@ -117,7 +117,7 @@ public sealed class LauncherDiagnosticLogService : ILauncherDiagnosticService
         AddTextEntry(archive, "summary.txt", summary);
         // Takes the newest _maxFiles logs by write time, so with the default of 10 only ten files
         // are packed even when older ones remain on disk.
-        foreach (var file in Directory.EnumerateFiles(LogDirectory, "*.log", SearchOption.TopDirectoryOnly).OrderByDescending(File.GetLastWriteTimeUtc).Take(_maxFiles))
+        foreach (var file in Directory.EnumerateFiles(LogDirectory, "*.log*", SearchOption.TopDirectoryOnly).OrderByDescending(File.GetLastWriteTimeUtc).Take(_maxFiles))
         {
             var name = Path.GetFileName(file);
             // Log content is redacted a second time with path sanitizing on, because the files on
@@ -250,10 +250,12 @@ public sealed class LauncherDiagnosticLogService : ILauncherDiagnosticService
     private static bool IsSecretKey(string key)
     {
         // Folds '-' and '.' into '_' and lowercases, so "Access-Token" and "access.token" both
-        // match "access_token". Camel-case fragments such as "grantToken" never match after
-        // lowercasing; their lower-case or underscore forms do.
+        // match "access_token". Keys and fragments are also compared with underscores removed, so
+        // camel-case keys such as "grantToken" match "grant_token".
         var normalized = key.Replace("-", "_", StringComparison.Ordinal).Replace(".", "_", StringComparison.Ordinal).ToLowerInvariant();
-        return SecretKeyFragments.Any(fragment => normalized.Contains(fragment, StringComparison.Ordinal));
+        var compact = normalized.Replace("_", "", StringComparison.Ordinal);
+        return SecretKeyFragments.Any(fragment => normalized.Contains(fragment, StringComparison.Ordinal)
+            || compact.Contains(fragment.Replace("_", "", StringComparison.Ordinal).ToLowerInvariant(), StringComparison.Ordinal));
     }
 
     private static void AddTextEntry(ZipArchive archive, string name, string content)
