@@ -158,6 +158,7 @@ public sealed class InfrastructureTests : IDisposable
         var content = RandomNumberGenerator.GetBytes(300_000);
         var ranges = new List<long?>();
         var serveOther = false;
+        var ignoreRange = false;
         using var http = new EvvetecHttpClientFactory(messageHandler: new Handler(request =>
         {
             var from = request.Headers.Range?.Ranges.Single().From;
@@ -166,6 +167,8 @@ public sealed class InfrastructureTests : IDisposable
             // The first transfer breaks after 100,000 bytes; a range request gets the rest.
             if (from is not { } offset)
                 return Task.FromResult(Bytes(HttpStatusCode.OK, new BreakingStream(body, 100_000), body.Length));
+            if (ignoreRange)
+                return Task.FromResult(Bytes(HttpStatusCode.OK, new MemoryStream(body), body.Length));
             var rest = Bytes(HttpStatusCode.PartialContent, new MemoryStream(body, (int)offset, body.Length - (int)offset), body.Length - offset);
             rest.Content.Headers.ContentRange = new ContentRangeHeaderValue(offset, body.Length - 1, body.Length);
             return Task.FromResult(rest);
@@ -178,6 +181,14 @@ public sealed class InfrastructureTests : IDisposable
             Quiet, NoRenewal);
         Assert.True(result.Success, result.FailureReasonCode);
         Assert.Equal([null, 100_000L], ranges);
+        Assert.Equal(content, File.ReadAllBytes(destination));
+
+        // A server that ignores the range sends the whole package again, which replaces the part.
+        ignoreRange = true;
+        File.Delete(destination);
+        result = await download.DownloadAuthorizedPackageAsync(Grant(content, "https://download.example/pkg"), destination,
+            Quiet, NoRenewal);
+        Assert.True(result.Success, result.FailureReasonCode);
         Assert.Equal(content, File.ReadAllBytes(destination));
 
         serveOther = true;

@@ -293,8 +293,8 @@ public sealed class DownloadService : IDownloadService
             }
 
             var resuming = false;
-            // A 200 to a Range request carries the whole body, so resuming stays false and the
-            // file below is opened with CreateNew.
+            // A 200 to a Range request carries the whole body, so resuming stays false, the stored
+            // partial is discarded and the file below is opened with CreateNew.
             if (resumeOffset > 0 && response.StatusCode == HttpStatusCode.PartialContent)
             {
                 var contentRange = response.Content.Headers.ContentRange;
@@ -328,6 +328,7 @@ public sealed class DownloadService : IDownloadService
             }
             else
             {
+                TryDeleteFile(tempPath);
                 expectedBytes = response.Content.Headers.ContentLength ?? -1;
             }
 
@@ -408,13 +409,12 @@ public sealed class DownloadService : IDownloadService
                         receivedBytes += read;
                         if (transferCeiling > 0)
                         {
-                            // Throttle by schedule, not per chunk: the total received so far is
-                            // due at receivedBytes / ceiling seconds since the attempt began.
+                            // Throttle by schedule, not per chunk: the bytes received in this
+                            // attempt are due at that count / ceiling seconds since it began.
                             // Example: a 1,048,576 B/s ceiling and 2,097,152 bytes received after
-                            // 1.5 s gives a 0.5 s delay. On a resumed attempt receivedBytes starts
-                            // at the resume offset, so the first chunks run ahead of schedule and
-                            // get delayed.
-                            var due = TimeSpan.FromSeconds((double)receivedBytes / transferCeiling) - stopwatch.Elapsed;
+                            // 1.5 s gives a 0.5 s delay. On a resumed attempt the resume offset is
+                            // left out of the count.
+                            var due = TimeSpan.FromSeconds((double)(receivedBytes - (resuming ? resumeOffset : 0)) / transferCeiling) - stopwatch.Elapsed;
                             if (due > TimeSpan.Zero)
                             {
                                 await Task.Delay(due, ct);
