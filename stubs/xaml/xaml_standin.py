@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 # STAND-IN, NOT PART OF THE PRODUCT. The WinUI XAML compiler (XamlCompiler.exe) runs only on
-# Windows. On other systems 003_EVVETECLauncherWinUI imports XamlStandIn.targets, which runs this
+# Windows. On other systems EVVETEC.Launcher.WinUI imports XamlStandIn.targets, which runs this
 # script before CoreCompile to write what that compiler would write for each .xaml with x:Class:
 # the partial class with its base type, one field per x:Name outside templates, InitializeComponent
 # loading the XAML, a subscription of each event handler that the XAML names (so a missing or
