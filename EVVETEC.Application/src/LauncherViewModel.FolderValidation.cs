@@ -299,10 +299,10 @@ public sealed partial class LauncherViewModel : ObservableObject
         if (observation.IsIdentityVerified || observation.ValidationResult?.IsIdentityVerified == true)
             foreach (var store in game.StoreDefinitions.Where(s => s.IsEnabled && !string.IsNullOrWhiteSpace(s.ExpectedExecutable)))
         {
-            var size = Path.GetFullPath(Path.Combine(Folder, store.ExpectedExecutable));
-            if (size.StartsWith(Path.TrimEndingDirectorySeparator(Folder) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) &&
-                Path.GetExtension(size).Equals(".exe", StringComparison.OrdinalIgnoreCase) && File.Exists(size))
-            { ProtectedPaths.Reject(size); _validatedExecutable = size; break; }
+            var executablePath = Path.GetFullPath(Path.Combine(Folder, store.ExpectedExecutable));
+            if (executablePath.StartsWith(Path.TrimEndingDirectorySeparator(Folder) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) &&
+                Path.GetExtension(executablePath).Equals(".exe", StringComparison.OrdinalIgnoreCase) && File.Exists(executablePath))
+            { ProtectedPaths.Reject(executablePath); _validatedExecutable = executablePath; break; }
         }
 
         // In maintenance, the first top-level .exe that is neither a Unity crash handler nor an
