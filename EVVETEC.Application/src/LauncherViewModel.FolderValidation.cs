@@ -334,7 +334,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         var nativeSupported = decision.IsCompatible;
         // True when the patch is current but the store is unknown, a Steam build was detected, and
         // the game lists build constraints that do not include that build.
-        var patchCurrentForBuild = PatchIsCurrent &&
+        var patchCurrentOnUnsupportedBuild = PatchIsCurrent &&
             (_provider == StoreProvider.Manual ||
              _verifiedStoreProvider == StoreProvider.Manual) &&
             !string.IsNullOrWhiteSpace(_detectedSteamBuildId) &&
@@ -356,13 +356,13 @@ public sealed partial class LauncherViewModel : ObservableObject
              decision.State == GameCompatibilityState.CompatibleProfile ||
              !decision.Selection.IsSupported);
         _canInstallAfterCompatibilityWarning = compatibilityWarningCanInstall;
-        _folderValidationSupported = nativeSupported && !patchCurrentForBuild;
+        _folderValidationSupported = nativeSupported && !patchCurrentOnUnsupportedBuild;
         // Updates are offered only for natively supported folders.
         _patchUpdateAvailable = _patchUpdateAvailable && nativeSupported;
         _compatibility = IsPatchInMaintenance
             ? MaintenanceBadgeText
             : PatchIsCurrent
-                ? patchCurrentForBuild || !nativeSupported
+                ? patchCurrentOnUnsupportedBuild || !nativeSupported
                     ? "Yama güncel · Oyun sürümü doğrulanmadı"
                     : "Türkçe yama kurulu ve doğrulandı"
             : nativeSupported ? "Bu oyun sürümü destekleniyor" :
