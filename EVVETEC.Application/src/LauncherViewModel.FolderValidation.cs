@@ -326,10 +326,9 @@ public sealed partial class LauncherViewModel : ObservableObject
         Validation = "";
         _detectedSteamBuildId = observation.DetectedSteamBuildId;
         LastCompatibilityDecision = decision;
-        var (complianceReason, complianceMessage) = (decision.ReasonCode, decision.Message);
-        _compatibilityReason = complianceMessage;
+        _compatibilityReason = decision.Message;
         Services.Logger.Info(
-            $"Oyun uyumluluk kararı gameId={game.GameId} patchVersion={game.PatchVersion} buildId={_detectedSteamBuildId ?? "UNKNOWN"} reason={complianceReason} releaseSelected={selection.TargetRelease?.PatchVersion ?? "NONE"} locatorStatus={observation.Status}.");
+            $"Oyun uyumluluk kararı gameId={game.GameId} patchVersion={game.PatchVersion} buildId={_detectedSteamBuildId ?? "UNKNOWN"} reason={decision.ReasonCode} releaseSelected={selection.TargetRelease?.PatchVersion ?? "NONE"} locatorStatus={observation.Status}.");
         var unsupportedHistoricalProfile = decision.State == GameCompatibilityState.CompatibleHistoricalProfile;
         var nativeSupported = decision.IsCompatible;
         // True when the patch is current but the store is unknown, a Steam build was detected, and
