@@ -308,7 +308,7 @@ public sealed partial class LauncherViewModel : ObservableObject
         // In maintenance, the first top-level .exe that is neither a Unity crash handler nor an
         // uninstaller is taken, and the folder identity is treated as verified.
         if (_isGlobalMaintenance
-            && !_validatedExecutable.HasValueOrExists()
+            && !_validatedExecutable.IsExistingFile()
             && !string.IsNullOrWhiteSpace(Folder)
             && Directory.Exists(Folder))
         {

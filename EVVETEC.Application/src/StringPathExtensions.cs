@@ -5,7 +5,7 @@ internal static class StringPathExtensions
     /// <summary>
     /// True only when the path is non-blank and names an existing file; directories give false.
     /// </summary>
-    public static bool HasValueOrExists(this string? path) => !string.IsNullOrWhiteSpace(path) && File.Exists(path);
+    public static bool IsExistingFile(this string? path) => !string.IsNullOrWhiteSpace(path) && File.Exists(path);
 
     /// <summary>
     /// Compares two paths by the rule of LauncherServices.SamePath; blank input never matches.
