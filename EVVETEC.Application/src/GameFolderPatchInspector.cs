@@ -489,14 +489,14 @@ namespace EVVETEC.Application
         private static int CountExistingAddFilesFromBackup(string fullFolder, BackupMetadata? backupMeta)
         {
             if (backupMeta is null || backupMeta.NewFiles.Count == 0) return 0;
-            var missing = 0;
+            var existing = 0;
             foreach (var rel in backupMeta.NewFiles)
             {
                 if (string.IsNullOrWhiteSpace(rel)) continue;
                 if (TryResolveSafeGamePath(fullFolder, rel, out var full) && File.Exists(full))
-                    missing++;
+                    existing++;
             }
-            return missing;
+            return existing;
         }
 
         private static bool TryResolveSafeGamePath(string gameFolderPath, string relativePath, out string fullPath)
