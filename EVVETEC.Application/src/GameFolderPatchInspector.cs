@@ -227,7 +227,7 @@ namespace EVVETEC.Application
 
             // Without installed hashes, any backed-up file whose current hash differs from its
             // original, or any added file still present, counts as a patch trace.
-            var matchesOriginal = 0;
+            var differsFromOriginal = 0;
             foreach (var file in meta.Files)
             {
                 if (!TryResolveSafeGamePath(gameFolderPath, file.RelativePath, out var fileFull) || !File.Exists(fileFull))
@@ -237,11 +237,11 @@ namespace EVVETEC.Application
                 if (currentHash is not null &&
                     !string.Equals(currentHash, file.OriginalHash, StringComparison.OrdinalIgnoreCase))
                 {
-                    matchesOriginal++;
+                    differsFromOriginal++;
                 }
             }
 
-            return matchesOriginal >= 1 || hasNewFile;
+            return differsFromOriginal >= 1 || hasNewFile;
         }
 
         /// <summary>Öncelik: yerel <see cref="InstalledPatchRecord"/> → remote manifest klasör sağlığı → yedek JSON.</summary>
