@@ -324,7 +324,7 @@ namespace EVVETEC.Application
                     GameFolderPatchPresence.CleanUnpatched, 0, 0, 0, null);
             }
 
-            GameFolderPatchEvaluation? bestFullGuid = null;
+            GameFolderPatchEvaluation? bestFullMatch = null;
             GameFolderPatchEvaluation? bestPartial = null;
             var maxOptCount = 0;
 
@@ -370,8 +370,8 @@ namespace EVVETEC.Application
                     var candidate = new GameFolderPatchEvaluation(GameFolderPatchPresence.FullyPatched, matched, optCount, addFilesExisting, targetVersion);
                     // The first fully matching version is kept, but a full match for the game's
                     // current patch version replaces it regardless of order.
-                    if (bestFullGuid is null || string.Equals(targetVersion, game.PatchVersion, StringComparison.OrdinalIgnoreCase))
-                        bestFullGuid = candidate;
+                    if (bestFullMatch is null || string.Equals(targetVersion, game.PatchVersion, StringComparison.OrdinalIgnoreCase))
+                        bestFullMatch = candidate;
                 }
                 else if (matched >= 1 || addFilesExisting >= 1)
                 {
@@ -385,7 +385,7 @@ namespace EVVETEC.Application
                 }
             }
 
-            if (bestFullGuid is not null) return bestFullGuid;
+            if (bestFullMatch is not null) return bestFullMatch;
             if (bestPartial is not null) return bestPartial;
 
             // If hashes changed but don't match any known patch signatures → partial damage detected (file-level comparison).
