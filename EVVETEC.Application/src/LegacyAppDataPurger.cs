@@ -732,23 +732,23 @@ public static class LegacyAppDataPurger
         var updatesRootPrefix = Path.TrimEndingDirectorySeparator(Path.GetFullPath(updatesRoot))
                                 + Path.DirectorySeparatorChar;
 
-        string? currentDir = null;
+        string? currentExecutable = null;
         if (!string.IsNullOrWhiteSpace(currentProcessPath))
         {
             try
             {
-                currentDir = Path.GetFullPath(currentProcessPath);
+                currentExecutable = Path.GetFullPath(currentProcessPath);
             }
             catch
             {
-                currentDir = null;
+                currentExecutable = null;
             }
         }
 
         // The process path is compared against the LauncherUpdates root with a trailing separator,
         // so a sibling folder such as "LauncherUpdatesOld" never counts as inside the cache.
-        var insideCache = currentDir is not null
-                          && currentDir.StartsWith(updatesRootPrefix, StringComparison.OrdinalIgnoreCase);
+        var insideCache = currentExecutable is not null
+                          && currentExecutable.StartsWith(updatesRootPrefix, StringComparison.OrdinalIgnoreCase);
 
         if (!insideCache)
         {
@@ -781,11 +781,11 @@ public static class LegacyAppDataPurger
             {
                 var normalizedDir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(dir))
                                     + Path.DirectorySeparatorChar;
-                // currentDir holds the full executable path, not a folder, so this prefix test is
+                // currentExecutable holds the full executable path, not a folder, so this prefix test is
                 // true only when the running binary sits somewhere under this version folder. The
                 // trailing separator appended above keeps a version "1" from matching a sibling
                 // named "10".
-                if (currentDir!.StartsWith(normalizedDir, StringComparison.OrdinalIgnoreCase))
+                if (currentExecutable!.StartsWith(normalizedDir, StringComparison.OrdinalIgnoreCase))
                 {
                     // Active stub (or future launcher) — defer: locked by this process on Windows.
                     continue;
