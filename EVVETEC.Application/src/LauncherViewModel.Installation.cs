@@ -257,8 +257,7 @@ public sealed partial class LauncherViewModel : ObservableObject
                     }
                     else if (Services.Quota is not null)
                     {
-                        var q = await Services.Quota.GetQuotaAsync(token);
-                        ApplyQuotaSnapshot(q);
+                        ApplyQuotaSnapshot(await Services.Quota.GetQuotaAsync(token));
                     }
 
                     var blocking = FindQuotaBlockingGame(game.GameId);
