@@ -252,9 +252,9 @@ public sealed partial class LauncherViewModel : ObservableObject
             // is only a fallback.
             if (Services.Quota is not null)
             {
-                var unSnap = await Services.Quota.SyncUninstallAsync(swap.ActiveGameId, token);
+                var uninstallSnap = await Services.Quota.SyncUninstallAsync(swap.ActiveGameId, token);
                 var fresh = await Services.Quota.GetQuotaAsync(token);
-                ApplyQuotaSnapshot(fresh ?? unSnap!);
+                ApplyQuotaSnapshot(fresh ?? uninstallSnap!);
             }
         }
 
