@@ -62,7 +62,7 @@ public sealed class NativeGameDeliveryService(NativeInstallationClient client, N
         var plan = await CurrentMatchAsync(game, manifest, true, ct).ConfigureAwait(false) ?? throw new InvalidDataException("Native paket seçimi veya anahtar hizmeti geçersiz.");
         // The callback refetches metadata for the same release id, letting the downloader obtain
         // fresh metadata without repeating release selection.
-        return await encrypted!.DownloadAsync(plan, cacheDirectory, _ => client.GetAsync(plan.ReleaseId, _), ct, progress).ConfigureAwait(false);
+        return await encrypted!.DownloadAsync(plan, cacheDirectory, token => client.GetAsync(plan.ReleaseId, token), ct, progress).ConfigureAwait(false);
     }
     public Task<DownloadAuthorization> AuthorizeDownloadAsync(GameDefinition game, PatchManifest manifest, CancellationToken ct = default) => throw new InvalidOperationException("Normal paket anahtarı ve alıcıya bağlı güvenli teslim hizmeti henüz etkin değil.");
 }
