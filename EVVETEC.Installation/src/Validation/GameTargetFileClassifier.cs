@@ -258,7 +258,7 @@ public static class GameTargetFileClassifier
                 : outputs.Keys.ToList();
 
         var allExpectedOutputsPresent = true;
-        var noTargetsClearlyMatchSource = true;
+        var allTargetsMatchSource = true;
         foreach (var relativePath in filesToVerify)
         {
             try
@@ -281,7 +281,7 @@ public static class GameTargetFileClassifier
                 var classification = Classify(
                     game, relativePath, actual, record.InstalledPatchVersion);
                 allExpectedOutputsPresent &= exactOutput;
-                noTargetsClearlyMatchSource &=
+                allTargetsMatchSource &=
                     classification is GameTargetFileState.CleanOriginal;
 
                 // A file that is neither the expected output nor a known original stops the check
@@ -301,7 +301,7 @@ public static class GameTargetFileClassifier
         // to count as clean, and any mix counts as a modification.
         return allExpectedOutputsPresent
             ? GameTargetFileState.VerifiedTurkishPatched
-            : noTargetsClearlyMatchSource
+            : allTargetsMatchSource
                 ? GameTargetFileState.CleanOriginal
                 : GameTargetFileState.UnexpectedModification;
     }
@@ -321,7 +321,7 @@ public static class GameTargetFileClassifier
         }
 
         var allLocalOutputsPresent = true;
-        var noTargetsClearlyMatchSource = true;
+        var allTargetsMatchSource = true;
         foreach (var relativePath in filesToVerify)
         {
             try
@@ -344,7 +344,7 @@ public static class GameTargetFileClassifier
                 var classification = Classify(
                     game, relativePath, actual, record.InstalledPatchVersion);
                 allLocalOutputsPresent &= exactLocalOutput;
-                noTargetsClearlyMatchSource &=
+                allTargetsMatchSource &=
                     classification is GameTargetFileState.CleanOriginal;
 
                 if (!exactLocalOutput && classification is not GameTargetFileState.CleanOriginal)
@@ -360,7 +360,7 @@ public static class GameTargetFileClassifier
 
         return allLocalOutputsPresent
             ? GameTargetFileState.VerifiedTurkishPatched
-            : noTargetsClearlyMatchSource
+            : allTargetsMatchSource
                 ? GameTargetFileState.CleanOriginal
                 : GameTargetFileState.UnexpectedModification;
     }
