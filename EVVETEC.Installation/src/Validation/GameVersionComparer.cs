@@ -84,22 +84,22 @@ public static class GameVersionComparer
         if (IsSupported(detectedVersion, supported))
             return GameVersionRelation.Current;
 
-        // Despite its name, this loop keeps the greatest supported version; one incomparable pair
-        // makes the whole relation Unknown.
-        var oldest = supported[0];
+        // This loop keeps the greatest supported version; one incomparable pair makes the whole
+        // relation Unknown.
+        var newest = supported[0];
         for (var index = 1; index < supported.Length; index++)
         {
-            if (!TryCompare(supported[index], oldest, out var comparison))
+            if (!TryCompare(supported[index], newest, out var comparison))
                 return GameVersionRelation.Unknown;
             if (comparison > 0)
-                oldest = supported[index];
+                newest = supported[index];
         }
-        if (!TryCompare(detectedVersion, oldest, out var behindOldest))
+        if (!TryCompare(detectedVersion, newest, out var comparisonToNewest))
             return GameVersionRelation.Unknown;
         // Older means below the newest supported version, Newer above it; equality after
         // zero-completion, such as "1.10" against "1.10.0", counts as Current.
-        return behindOldest < 0 ? GameVersionRelation.Older :
-            behindOldest > 0 ? GameVersionRelation.Newer : GameVersionRelation.Current;
+        return comparisonToNewest < 0 ? GameVersionRelation.Older :
+            comparisonToNewest > 0 ? GameVersionRelation.Newer : GameVersionRelation.Current;
     }
 
     /// <summary>
