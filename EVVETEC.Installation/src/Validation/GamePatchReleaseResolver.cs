@@ -266,11 +266,11 @@ public static class GamePatchReleaseResolver
             var selectedPatchVer = patchSelection?.TargetRelease?.PatchVersion;
             if (selectedPatchVer is { Length: > 0 })
             {
-                var matchById = storeScoped.FirstOrDefault(v =>
+                var matchByPatchVersion = storeScoped.FirstOrDefault(v =>
                     string.Equals(v.PatchVersion, selectedPatchVer, StringComparison.OrdinalIgnoreCase));
-                if (matchById is not null)
+                if (matchByPatchVersion is not null)
                 {
-                    return matchById;
+                    return matchByPatchVersion;
                 }
             }
 
@@ -281,11 +281,11 @@ public static class GamePatchReleaseResolver
 
         // With no variant for the store, selection falls back to all variants, so a variant from
         // another store can be returned.
-        var targetPv = patchSelection?.TargetRelease?.PatchVersion;
-        if (targetPv is { Length: > 0 })
+        var targetPatchVersion = patchSelection?.TargetRelease?.PatchVersion;
+        if (targetPatchVersion is { Length: > 0 })
         {
             var pinned = variants.FirstOrDefault(v =>
-                string.Equals(v.PatchVersion, targetPv, StringComparison.OrdinalIgnoreCase));
+                string.Equals(v.PatchVersion, targetPatchVersion, StringComparison.OrdinalIgnoreCase));
             if (pinned is not null)
             {
                 return pinned;
