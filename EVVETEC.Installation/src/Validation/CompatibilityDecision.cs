@@ -124,10 +124,10 @@ public sealed class GameCompatibilityEngine
             return D(GameCompatibilityState.SourceMismatch, "SOURCE_SHA256_MISMATCH", "Oyun dosyaları onaylı orijinal kaynaklarla eşleşmiyor.");
 
         var buildId = observation.DetectedSteamBuildId;
-        bool providerKnown = provider == StoreProvider.Manual || observation.VerifiedStoreProvider == StoreProvider.Manual;
+        bool storeUnverified = provider == StoreProvider.Manual || observation.VerifiedStoreProvider == StoreProvider.Manual;
         // Build constraints are also applied when no release was selected, so an unmatched folder
         // with a build ID is reported as UnsupportedBuild rather than a plain mismatch.
-        if (providerKnown && !string.IsNullOrWhiteSpace(buildId) && (GameVersionIdentity.HasSteamBuildConstraints(game.SupportedGameVersions,
+        if (storeUnverified && !string.IsNullOrWhiteSpace(buildId) && (GameVersionIdentity.HasSteamBuildConstraints(game.SupportedGameVersions,
             game.DetectionDefinition) || !selection.IsSupported) &&
             !GameVersionIdentity.SupportsSteamBuild(game.SupportedGameVersions, game.DetectionDefinition, buildId!))
             return D(GameCompatibilityState.UnsupportedBuild, "UNSUPPORTED_BUILD", "Algılanan oyun sürümü için onaylı yama eşlemesi yok.");
