@@ -60,7 +60,7 @@ public sealed partial class BoundedGameAnalyzer
             .FirstOrDefault(probe.File);
         if (unityMarker is not null)
             return Found(GameEngineKind.Unity, unityMarker);
-        var unrealDirectory = directories.FirstOrDefault(probe.HasPrefix);
+        var unrealDirectory = directories.FirstOrDefault(probe.HasUnrealPaks);
         if (unrealDirectory is not null)
             return Found(GameEngineKind.Unreal, Path.GetFileName(unrealDirectory) + "/Content/Paks");
         foreach (var pack in Directory.EnumerateFiles(root, "*.pck", SearchOption.TopDirectoryOnly).Order(StringComparer.OrdinalIgnoreCase).Take(8))

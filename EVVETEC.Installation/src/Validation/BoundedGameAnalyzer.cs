@@ -249,7 +249,7 @@ public sealed partial class BoundedGameAnalyzer
             _ct = ct;
         }
 
-        public bool HasPrefix(string path) => Directory(Path.GetFileName(path) + "/Content/Paks");
+        public bool HasUnrealPaks(string path) => Directory(Path.GetFileName(path) + "/Content/Paks");
         public bool File(string relative) => TryResolve(relative, out var path) && System.IO.File.Exists(path);
         public bool Directory(string relative) => TryResolve(relative, out var path) && System.IO.Directory.Exists(path);
         public bool TryResolve(string relative, out string path) => ReadOnlyGamePathPolicy.TryResolve(_root, relative, out path);
