@@ -11,7 +11,7 @@ public static class DeltaPackagePlan
     {
         // A manifest with no delta entries is returned unchanged and skips every check below.
         if (!manifest.Files.Any(file => file.Delta is not null)) return manifest.Files;
-        if (manifest.InstallStrategy != InstallStrategyKind.FileOverlay || manifest.Files.Count > 20_000 || manifest.TargetRules.Count != 0) throw new System.IO.InvalidDataException("Delta paketi yalnızca doğrudan dosya yerleşimini destekler.");
+        if (manifest.InstallStrategy != InstallStrategyKind.FileOverlay || manifest.Files.Count > Validation.PatchManifestValidator.DefaultMaximumFiles || manifest.TargetRules.Count != 0) throw new System.IO.InvalidDataException("Delta paketi yalnızca doğrudan dosya yerleşimini destekler.");
         var targetPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var payloads = new List<PackageFileDefinition>();
         foreach (var file in manifest.Files)
