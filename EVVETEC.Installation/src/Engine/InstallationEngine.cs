@@ -596,24 +596,24 @@ public sealed partial class InstallationEngine : IInstallationService
     private static InstalledPatchRecord BuildInstallRecordFromBackupMetadata(
         string gameId,
         string gameFolderPath,
-        BackupMetadata discovered)
+        BackupMetadata metadata)
     {
-        var files = discovered.InstalledStrategyFilesOrTrackedFiles();
+        var files = metadata.InstalledStrategyFilesOrTrackedFiles();
         return new InstalledPatchRecord
         {
             GameId = gameId,
             GamePath = gameFolderPath,
-            StoreProvider = discovered.StoreProvider,
-            InstalledPatchVersion = string.IsNullOrWhiteSpace(discovered.PatchVersion) ? "1.0.0" : discovered.PatchVersion,
-            InstalledAt = discovered.Timestamp,
-            ManifestHash = discovered.ManifestHash ?? string.Empty,
-            BackupId = discovered.BackupId,
+            StoreProvider = metadata.StoreProvider,
+            InstalledPatchVersion = string.IsNullOrWhiteSpace(metadata.PatchVersion) ? "1.0.0" : metadata.PatchVersion,
+            InstalledAt = metadata.Timestamp,
+            ManifestHash = metadata.ManifestHash ?? string.Empty,
+            BackupId = metadata.BackupId,
             Files = files,
-            InstalledFileHashes = discovered.InstalledFileHashes,
-            InstallStrategy = discovered.InstallStrategy,
-            InstalledSteamBuildId = discovered.InstalledSteamBuildId,
-            PreviousPatchVersion = discovered.PreviousPatchVersion,
-            PreviousPatchBackupId = discovered.PreviousPatchBackupId,
+            InstalledFileHashes = metadata.InstalledFileHashes,
+            InstallStrategy = metadata.InstallStrategy,
+            InstalledSteamBuildId = metadata.InstalledSteamBuildId,
+            PreviousPatchVersion = metadata.PreviousPatchVersion,
+            PreviousPatchBackupId = metadata.PreviousPatchBackupId,
             Status = "INSTALLED"
         };
     }
