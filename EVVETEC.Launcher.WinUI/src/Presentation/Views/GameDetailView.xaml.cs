@@ -26,7 +26,6 @@ using System.Threading.Tasks;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using GPVID = EVVETEC.Application.YouTubeVideo;
 
 namespace EVVETEC.Launcher.WinUI.Presentation.Views;
 
@@ -298,7 +297,7 @@ ForumReplyEntitlementStatus.ThreadNotConfigured
         Cover.Hash = game.CoverImageSha256;
         Cover.Revision = game.CoverImageRevision;
         SetMediaPresentation(
-            GPVID.GetId(game.GameplayVideoUrl) is null
+            YouTubeVideo.GetId(game.GameplayVideoUrl) is null
                 ? VideoPlaybackState.Unavailable
                 : VideoPlaybackState.Loading);
         ForumButton.IsEnabled = EvvetecBranding.IsAllowedUrl(game.ForumUrl);
@@ -391,7 +390,7 @@ ForumReplyEntitlementStatus.ThreadNotConfigured
     {
         GameDefinition? game = _model.Detail;
         if (game is null || game.GameId != _gameId) return;
-        string? id = GPVID.GetId(game.GameplayVideoUrl);
+        string? id = YouTubeVideo.GetId(game.GameplayVideoUrl);
         if (id is null)
         {
             StopVideo();
@@ -437,7 +436,7 @@ ForumReplyEntitlementStatus.ThreadNotConfigured
     /// state is Unavailable when the detail has no parseable video id and Stopped otherwise.
     /// </summary>
     internal void StopVideo()
-    { _mediaGeneration++; Player?.Shutdown(); Player = null; MediaHost.Content = null; SetMediaPresentation(GPVID.GetId(_model.Detail?.GameplayVideoUrl) is null ? VideoPlaybackState.Unavailable : VideoPlaybackState.Stopped); }
+    { _mediaGeneration++; Player?.Shutdown(); Player = null; MediaHost.Content = null; SetMediaPresentation(YouTubeVideo.GetId(_model.Detail?.GameplayVideoUrl) is null ? VideoPlaybackState.Unavailable : VideoPlaybackState.Stopped); }
 
     /// <summary>
     /// Removes the player from the inline host without shutting it down, so it can be shown
@@ -693,7 +692,7 @@ internal void LaunchSelected()=>Launch_Click(this,new RoutedEventArgs());
 private async void Launch_Click(object s,RoutedEventArgs e){if(!_model.CanLaunch)return;(bool UsesSteam,string? Target,string? WorkingDirectory) target=_model.GetLaunchTarget();if(string.IsNullOrWhiteSpace(target.Target))return;try{if(IsolatedUiTestRuntime.Current is not null)IsolatedUiTestRuntime.TryRecordExternalLaunch(target.UsesSteam?"steam_launch":"exe_launch",target.Target);else if(target.UsesSteam)Process.Start(new ProcessStartInfo(target.Target){UseShellExecute=true});else{ProtectedPaths.Reject(target.Target);if(!File.Exists(target.Target))throw new FileNotFoundException("Doğrulanmış oyun uygulaması bulunamadı.");Process.Start(new ProcessStartInfo(target.Target){UseShellExecute=true,WorkingDirectory=target.WorkingDirectory??_model.Folder});}GameDefinition? game=_model.Detail;if(game is not null){var settingsStore=_model.Services.Settings;settingsStore.Value.RecentLaunches.RemoveAll(x=>x.GameId==game.GameId);settingsStore.Value.RecentLaunches.Insert(0,new GameLaunchEntry(game.GameId,System.DateTimeOffset.UtcNow));settingsStore.Value.RecentLaunches=settingsStore.Value.RecentLaunches.Take(20).ToList();await settingsStore.SaveAsync();}}catch(System.Exception ex){await _shell.MessageAsync("Oyun başlatılamadı",ex.Message,InfoBarSeverity.Error);}}
 
     private static bool HasPlayableVideo(GameDefinition? game) =>
-        GPVID.GetId(game?.GameplayVideoUrl) is not null;
+        YouTubeVideo.GetId(game?.GameplayVideoUrl) is not null;
 
     private void SetVideoTabAvailability(bool available)
     {
