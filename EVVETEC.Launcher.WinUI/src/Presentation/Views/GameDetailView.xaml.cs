@@ -495,7 +495,7 @@ private void DetailSponsor_Click(object s,RoutedEventArgs e){var sponsor=_model.
 /// </summary>
 private void ArrangeDetailActionButtons()
 {
- bool showInstall=
+ bool showPostInstall=
 _model?.ShowPostInstallActions==true;
  bool uninstallPrimary=
 _model?.ShowUninstallPrimaryButton==true;
@@ -506,12 +506,12 @@ _model?.IsPatchInMaintenance==true
  // columns and takes the combined "Onar / Doğrula" label.
  Grid.SetColumn(
 VerifyButton,
-showInstall?1:0);
+showPostInstall?1:0);
  Grid.SetColumnSpan(
 VerifyButton,
-showInstall?1:2);
+showPostInstall?1:2);
  VerifyButton.Content=
-showInstall?"Doğrula":"Onar / Doğrula";
+showPostInstall?"Doğrula":"Onar / Doğrula";
  if(uninstallPrimary||!restoreUtility)
  {
   if(!DetailActions.Children.Contains(
