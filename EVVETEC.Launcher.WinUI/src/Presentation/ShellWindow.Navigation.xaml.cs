@@ -46,7 +46,7 @@ public sealed partial class ShellWindow:Window
         _sizePolicy = new(WindowNative.GetWindowHandle(this));
         AppWindow.Resize(new SizeInt32(1536, 1024));
         DisplayPlacement.ApplyRequestedDisplay(this);
-        ((FrameworkElement)Root).ActualThemeChanged += (_, _) =>
+        Root.ActualThemeChanged += (_, _) =>
         {
             Caption();
             UpdateThemeToggleVisual();
@@ -423,9 +423,9 @@ public sealed partial class ShellWindow:Window
         if (TopThemeToggleLabel is null || TopThemeToggleIcon is null) return;
         // An explicit Dark request counts as dark. Default counts as dark only when the actual
         // inherited theme is dark.
-        var dark = ((FrameworkElement)Root).RequestedTheme == ElementTheme.Dark
-            || (((FrameworkElement)Root).RequestedTheme == ElementTheme.Default
-            && ((FrameworkElement)Root).ActualTheme == ElementTheme.Dark);
+        var dark = Root.RequestedTheme == ElementTheme.Dark
+            || (Root.RequestedTheme == ElementTheme.Default
+            && Root.ActualTheme == ElementTheme.Dark);
         TopThemeToggleIcon.Glyph = dark ? "\uE708" : "\uE706";
         TopThemeToggleLabel.Text = dark ? "Gece" : "Gündüz";
         ToolTipService.SetToolTip(TopThemeToggleButton, dark ? "Gündüz temasına geç" : "Gece temasına geç");

@@ -58,8 +58,8 @@ public sealed partial class LibraryView : UserControl
     /// the chosen Tag here. This keeps exactly one filter checked, even when the same button is
     /// clicked twice.
     /// </summary>
-    private void Filter_Click(object s, RoutedEventArgs e){ _filter=((FrameworkElement)s).Tag!.ToString()!; foreach(var b in Filters.Children.OfType<Primitives.ToggleButton>()) b.IsChecked=((FrameworkElement)b).Tag?.ToString()==_filter; RefreshRows(); }
-    private void ShowUpdatesFilter_Click(object s, RoutedEventArgs e){ _filter="update"; foreach(var b in Filters.Children.OfType<Primitives.ToggleButton>()) b.IsChecked=((FrameworkElement)b).Tag?.ToString()==_filter; RefreshRows(); }
+    private void Filter_Click(object s, RoutedEventArgs e){ _filter=((FrameworkElement)s).Tag!.ToString()!; foreach(var b in Filters.Children.OfType<Primitives.ToggleButton>()) b.IsChecked=b.Tag?.ToString()==_filter; RefreshRows(); }
+    private void ShowUpdatesFilter_Click(object s, RoutedEventArgs e){ _filter="update"; foreach(var b in Filters.Children.OfType<Primitives.ToggleButton>()) b.IsChecked=b.Tag?.ToString()==_filter; RefreshRows(); }
     private void Game_Click(object s, ItemClickEventArgs e){ if(e.ClickedItem is LibraryRow r) _shell.Run(_shell.OpenGameAsync(r.Card)); }
     private void Details_Click(object s, RoutedEventArgs e){ if(((FrameworkElement)s).Tag is GameCard c) _shell.Run(_shell.OpenGameAsync(c)); }
     private void Action_Click(object s, RoutedEventArgs e){ if(((FrameworkElement)s).Tag is GameCard c) _shell.Run(ActionAsync(c)); }
