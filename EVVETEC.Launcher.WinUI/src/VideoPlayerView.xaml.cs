@@ -239,8 +239,8 @@ public sealed partial class VideoPlayerView : UserControl
                 // other code gets the general retry message.
                 case "error":
                     var code = root.GetProperty("code").GetInt32();
-                    var fourXx = code is 101 or 150;
-                    Fail(fourXx
+                    var embeddingForbidden = code is 101 or 150;
+                    Fail(embeddingForbidden
                         ? "Bu videonun sahibi Launcher içinde oynatmaya izin vermiyor."
                         : code == 100
                             ? "Video kaldırılmış veya erişime kapatılmış."
