@@ -135,9 +135,9 @@ public partial class App : Microsoft.UI.Xaml.Application
                 : null;
             var pipe = Environment.GetEnvironmentVariable("EVVETEC_TEST_OAUTH_PIPE");
             // The test browser is used only when a test flag is given and the pipe name is the
-            // expected prefix followed by a parseable GUID. Otherwise premium is null and normal
+            // expected prefix followed by a parseable GUID. Otherwise testBrowser is null and normal
             // sign-in is used.
-            var premium = commandLine.Any(value =>
+            var testBrowser = commandLine.Any(value =>
                     value is "--capture-premium" or "--desktop-premium-test") &&
                 pipe is not null &&
                 pipe.StartsWith("EVVETEC.New.Test.", StringComparison.Ordinal) &&
@@ -150,7 +150,7 @@ public partial class App : Microsoft.UI.Xaml.Application
                 ? await LauncherServices.CreateIsolatedUiTestAsync(isolatedRoot)
                 : await LauncherServices.CreateAsync(standaloneHealthRoot ?? (smoke
                     ? Path.Combine(QaOutput.Root, "smoke-state")
-                    : null), premium);
+                    : null), testBrowser);
             if (Services.Authentication is NativeAuthenticationService nativeAuthentication)
             {
                 nativeAuthentication.ForegroundActivationRequested +=
