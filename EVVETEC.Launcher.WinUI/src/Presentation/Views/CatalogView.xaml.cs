@@ -31,8 +31,7 @@ namespace EVVETEC.Launcher.WinUI.Presentation.Views {
             _model=model;
             DataContext=model;
             SortBox.SelectedIndex=Math.Max(0,Array.IndexOf(SortModes,_model.Sort));
-            var grid=GameGrid;var list=GameList;
-            list.ItemsSource=model.Games;grid.ItemsSource=model.Games;
+            GameList.ItemsSource=model.Games;GameGrid.ItemsSource=model.Games;
             _model.PropertyChanged+=Changed;
             NoResults.PrimaryRequested+=EmptyAction;
             NoResults.SecondaryRequested+=()=>_shell.OpenUrl("https://evvetec.example");
