@@ -307,10 +307,10 @@ public sealed partial class ShellWindow
     private static bool NativeQa => Environment.GetCommandLineArgs().Contains("--desktop-premium-test");
     internal bool NativeDiagnosticsEnabled => NativeQa && !_closing;
     /// <summary>
-    /// Synchronous despite the Async suffix. It rewrites the file on every call, so only the latest
+    /// Synchronous. It rewrites the file on every call, so only the latest
     /// owner's thumbs remain.
     /// </summary>
-    internal void PublishScrollBoundsForQaAsync(FrameworkElement owner)
+    internal void PublishScrollBoundsForQa(FrameworkElement owner)
     {
         if (!NativeQa || _closing) return;
         var rows = new List<object>();

@@ -59,11 +59,11 @@ namespace EVVETEC.Launcher.WinUI.Presentation.Views {
         void Grid_Loaded(object s,Microsoft.UI.Xaml.RoutedEventArgs e){MeasureCards();
             if(!_shell.NativeDiagnosticsEnabled)return;DispatcherQueue.TryEnqueue(()=>{_scrollProbe=FindScrollViewer(GameGrid);
                 if(_scrollProbe!=null)_scrollProbe.ViewChanged+=ScrollProbeChanged;
-                _shell.PublishScrollBoundsForQaAsync(GameGrid);});
+                _shell.PublishScrollBoundsForQa(GameGrid);});
         }
         async void ScrollProbeChanged(object sender,Microsoft.UI.Xaml.Controls.ScrollViewerViewChangedEventArgs e){
             await System.Threading.Tasks.Task.Delay(100);
-            if(_shell.NativeDiagnosticsEnabled)_shell.PublishScrollBoundsForQaAsync(GameGrid);
+            if(_shell.NativeDiagnosticsEnabled)_shell.PublishScrollBoundsForQa(GameGrid);
         }
         void Grid_SizeChanged(object s,Microsoft.UI.Xaml.SizeChangedEventArgs e){if(Math.Abs(e.NewSize.Width-e.PreviousSize.Width)>1)MeasureCards();}
         void MeasureCards(){var width=GameGrid.ActualWidth;
