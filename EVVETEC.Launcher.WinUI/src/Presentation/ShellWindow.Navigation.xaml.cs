@@ -123,7 +123,7 @@ public sealed partial class ShellWindow:Window
             Landing.Visibility = WorkspaceArea.Visibility = AccountHeader.Visibility = Footer.Visibility = Visibility.Collapsed;
             Gate.Visibility = Visibility.Visible;
         }
-        _sizePolicy.UpdateLayout = forceUpdateGate;
+        _sizePolicy.UpdateGateShown = forceUpdateGate;
         UpdateGate.Visibility = forceUpdateGate ? Visibility.Visible : Visibility.Collapsed;
         if (forceUpdateGate)
         {

@@ -12,7 +12,7 @@ internal sealed class WindowSizePolicy : IDisposable
     readonly nint _window;
     readonly Subclass _callback;
     bool _installed;
-    internal bool UpdateLayout { get; set; }
+    internal bool UpdateGateShown { get; set; }
 
     internal WindowSizePolicy(nint window)
     {
@@ -27,8 +27,8 @@ internal sealed class WindowSizePolicy : IDisposable
         if (message == 0x0024)
         {
             var scale = GetDpiForWindow(window) / 96d;
-            Marshal.WriteInt32(lp, 24, (int)((UpdateLayout ? 980 : 860) * scale));
-            Marshal.WriteInt32(lp, 28, (int)((UpdateLayout ? 740 : 620) * scale));
+            Marshal.WriteInt32(lp, 24, (int)((UpdateGateShown ? 980 : 860) * scale));
+            Marshal.WriteInt32(lp, 28, (int)((UpdateGateShown ? 740 : 620) * scale));
         }
         return DefSubclassProc(window, message, wp, lp);
     }
