@@ -11,17 +11,17 @@ public sealed class LibraryRow(GameCard card)
     /// An available client patch takes precedence over the install state, so an installed game with
     /// an update shows the update action.
     /// </summary>
-    private bool Update => Card.Entry.ClientPatchState == Shared.Models.CatalogPatchState.UpdateAvailable;
-    public string Status => Update ? "Güncelleme var" : Card.IsInstalled ? "Kurulu" : "Yama hazır";
+    private bool HasUpdate => Card.Entry.ClientPatchState == Shared.Models.CatalogPatchState.UpdateAvailable;
+    public string Status => HasUpdate ? "Güncelleme var" : Card.IsInstalled ? "Kurulu" : "Yama hazır";
     public string Version => $"v{Card.PatchVersion}";
-    public string Action => Update ? "Güncelle" : Card.IsInstalled ? "Oyna" : "Yamayı Kur";
+    public string Action => HasUpdate ? "Güncelle" : Card.IsInstalled ? "Oyna" : "Yamayı Kur";
     /// <summary>
     /// Update and not-installed rows share one icon; only installed, up-to-date rows differ.
     /// </summary>
-    public string Icon => Update || !Card.IsInstalled ? "\uE896" : "\uE768";
+    public string Icon => HasUpdate || !Card.IsInstalled ? "\uE896" : "\uE768";
     /// <summary>
     /// The resource keys must exist in the application resources; the cast fails otherwise.
     /// </summary>
-    public Style ActionStyle => (Style)Microsoft.UI.Xaml.Application.Current.Resources[Update ? "GpUpdateButton" : Card.IsInstalled ? "GpGreenLaunchButton" : "GpPrimaryButton"];
-    public Microsoft.UI.Xaml.Media.Brush StatusBrush => (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources[Update ? "GpGold" : Card.IsInstalled ? "GpGreen" : "GpBlue"];
+    public Style ActionStyle => (Style)Microsoft.UI.Xaml.Application.Current.Resources[HasUpdate ? "GpUpdateButton" : Card.IsInstalled ? "GpGreenLaunchButton" : "GpPrimaryButton"];
+    public Microsoft.UI.Xaml.Media.Brush StatusBrush => (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources[HasUpdate ? "GpGold" : Card.IsInstalled ? "GpGreen" : "GpBlue"];
 }
