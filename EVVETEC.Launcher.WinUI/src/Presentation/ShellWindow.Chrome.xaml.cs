@@ -174,7 +174,7 @@ Model.InstallationFocusRequested-=InstallationFocusRequested;
   return r;
  }
  internal static string? Rgba(Brush brush)=>brush is SolidColorBrush b?$"#{b.Color.A:X2}{b.Color.R:X2}{b.Color.G:X2}{b.Color.B:X2}":null;
- async Task<JsonElement> Video(VideoPlayerView player,bool playing=false)
+ async Task<JsonElement> WaitForVideoStatusAsync(VideoPlayerView player,bool playing=false)
  {
   // The status is polled up to 60 times, 250 ms apart, so the wait takes about 15 s before it
   // fails. Closing the window cancels the delay.

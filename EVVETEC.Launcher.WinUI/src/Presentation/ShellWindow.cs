@@ -50,7 +50,7 @@ public sealed partial class ShellWindow : Window
             Ok(await player.Ready.WaitAsync(
                     TimeSpan.FromSeconds(30), Lifetime),
                 "Oynatıcı hazır olmadı.");
-            var initial = await Video(player, true);
+            var initial = await WaitForVideoStatusAsync(player, true);
             report["ilk"] = initial;
             Ok(initial.GetProperty("volume").GetInt32() == 50,
                 "İlk ses seviyesi %50 değil.");
@@ -63,7 +63,7 @@ public sealed partial class ShellWindow : Window
             }
             await ShotAsync("03-video-oynatma");
             await Task.Delay(1600, Lifetime);
-            var after = await Video(player, true);
+            var after = await WaitForVideoStatusAsync(player, true);
             report["sonra"] = after;
             Ok(after.GetProperty("currentTime").GetDouble() >
                     initial.GetProperty("currentTime").GetDouble(),
@@ -81,12 +81,12 @@ public sealed partial class ShellWindow : Window
             report["35_sessiz"] = Parse(
                 await player.ExerciseControlsAsync());
             await player.RestoreAudioAsync();
-            JsonElement restored = await Video(player);
+            JsonElement restored = await WaitForVideoStatusAsync(player);
             for (var i = 0; i < 20 && (restored.GetProperty("volume").GetInt32() != 70 ||
                     restored.GetProperty("muted").GetBoolean()); i++)
             {
                 await Task.Delay(200, Lifetime);
-                restored = await Video(player);
+                restored = await WaitForVideoStatusAsync(player);
             }
             report["70_sesli"] = restored;
             var silent = (JsonElement)report["35_sessiz"]!;
@@ -191,7 +191,7 @@ public sealed partial class ShellWindow : Window
             Ok(await retried.Ready.WaitAsync(
                     TimeSpan.FromSeconds(30), Lifetime),
                 "Yeniden deneme açılamadı.");
-            var retriedSnapshot = await Video(retried, true);
+            var retriedSnapshot = await WaitForVideoStatusAsync(retried, true);
             Ok(retriedSnapshot.GetProperty("volume").GetInt32() == 50,
                 "Yeniden denemenin ilk sesi korunmadı.");
             report["yeniden_deneme"] = retriedSnapshot;
