@@ -233,11 +233,11 @@ public sealed partial class ShellWindow : Window
         {
             Check(!Model.SignedIn && Model.Games.Count == 0,
                 "Oturum ve yetki durumu değiştirilmedi");
-            var task = Path.Combine(DevelopmentPaths.ModuleRoot,
+            var taskFolder = Path.Combine(DevelopmentPaths.ModuleRoot,
                 "artifacts", "dual-cover-10013");
             var lab = Path.GetFullPath(File.ReadAllText(
-                Path.Combine(task, "last-lab-encrypted.txt")).Trim());
-            if (!lab.StartsWith(task + Path.DirectorySeparatorChar,
+                Path.Combine(taskFolder, "last-lab-encrypted.txt")).Trim());
+            if (!lab.StartsWith(taskFolder + Path.DirectorySeparatorChar,
                     StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException(
                     "Görsel kaynak kökü reddedildi.");
@@ -255,7 +255,7 @@ public sealed partial class ShellWindow : Window
             {
                 var path = CoverCachePath(url, hash, revision);
                 File.WriteAllBytes(path, File.ReadAllBytes(Path.Combine(
-                    gateway ? lab : task, "native-dual-cover-images",
+                    gateway ? lab : taskFolder, "native-dual-cover-images",
                     Path.GetFileName(path))));
             }
             Write(initial.CatalogCoverUrl, initial.CatalogCoverSha256,
