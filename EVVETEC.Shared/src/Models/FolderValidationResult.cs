@@ -27,14 +27,14 @@ public sealed class FolderValidationResult
     public string? DetectedGameEngine { get; set; }
     public string? DetectedEngineVersion { get; set; }
 
-    // Version-binding fields (compat-preamble). Defaults are fail-closed.
+    // Version-binding fields. Defaults are fail-closed.
     public string? EvidenceSource { get; set; }
     public string? ConfidenceLevel { get; set; }
     public bool IsIdentityVerified { get; set; }
     public bool IsPatchCompatibilityVerified { get; set; }
     public string? CompatibilityWarningReason { get; set; }
 
-    // Supported/observed split fields (compat-preamble).
+    // Supported/observed split fields.
     public string? AnalyzerStatus { get; set; }
     public string? AnalyzerReasonCode { get; set; }
     public string? ConflictingSteamAppId { get; set; }
