@@ -1,6 +1,6 @@
 namespace EVVETEC.Shared.Interfaces;
 
-/// <summary>Stable, locale-independent lifecycle classifications (§13.3).</summary>
+/// <summary>Stable, locale-independent lifecycle classifications.</summary>
 public static class DownloadFailureCodes
 {
     /// <summary>

@@ -4,7 +4,7 @@ namespace EVVETEC.Shared.Interfaces;
 
 /// <summary>
 /// Resolves whether the authenticated Forum account may employ Portal
-/// entitlements on the current protected backend operation (§16.1).
+/// entitlements on the current protected backend operation.
 /// </summary>
 public interface IAccountAccessService
 {

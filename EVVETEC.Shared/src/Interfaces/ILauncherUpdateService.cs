@@ -3,9 +3,9 @@ using EVVETEC.Shared.Models;
 namespace EVVETEC.Shared.Interfaces;
 
 /// <summary>
-/// Launcher self-update feed service — the signed mechanism of architecture §22.
+/// Launcher self-update feed service.
 /// Settings actions manage the EVVETEC Türkçe Yama Launcher itself; they do not
-/// install, update, verify or remove game patches (§16.2). Checks a signed
+/// install, update, verify or remove game patches. Checks a signed
 /// <see cref="LauncherUpdateManifest"/> and stages a verified replacement; the actual
 /// applying (swapping the running exe) is done by the platform updater component.
 /// </summary>

@@ -4,7 +4,7 @@ namespace EVVETEC.Shared.Interfaces;
 
 /// <summary>
 /// Authorization-neutral facade over the backend versioned realm and
-/// entitlement-bound native grant protocols (§12.4, §24B).
+/// entitlement-bound native grant protocols.
 /// </summary>
 public interface INativeContentDelivery
 {

@@ -4,7 +4,7 @@ namespace EVVETEC.Shared.Interfaces;
 
 /// <summary>
 /// Verifies the launcher-owned binding between the signed native PCK block and
-/// server-derived native-content claims (§24C).
+/// server-derived native-content claims.
 /// </summary>
 public interface INativeManifestBinding
 {

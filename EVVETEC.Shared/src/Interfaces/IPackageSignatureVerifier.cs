@@ -3,7 +3,7 @@ using EVVETEC.Shared.Models;
 namespace EVVETEC.Shared.Interfaces;
 
 /// <summary>
-/// Verify the signature on a PatchManifest before trusting its file hashes (§15).
+/// Verify the signature on a PatchManifest before trusting its file hashes.
 /// </summary>
 public interface IPackageSignatureVerifier
 {

@@ -82,7 +82,7 @@ public sealed class InstallResult
     /// </summary>
     public string? VerifyStep { get; set; }
 
-    // ---- Content-delivery diagnostics (§17). All values are stable
+    // ---- Content-delivery diagnostics. All values are stable
     //      machine tokens or bounded scalars; no raw URLs carrying
     //      grant/download IDs, no non-support local paths.
     public string? PackageFailureCode { get; set; }
