@@ -192,7 +192,7 @@ public sealed record SupportDiagnosticReport
                 ? result.ObservedPackageSha!.ToUpperInvariant()
                 : null;
         // Blank lines are removed before taking the last 25, so blanks do not use up the limit.
-        var detail = (maskedRecentLogs ?? Array.Empty<string>())
+        var recentLogLines = (maskedRecentLogs ?? Array.Empty<string>())
             .Where(line => !string.IsNullOrWhiteSpace(line))
             .TakeLast(25)
             .ToList();
@@ -211,7 +211,7 @@ public sealed record SupportDiagnosticReport
             ErrorCode = SafeToken(result.FailureReasonCode, "INSTALL_FAILED", "\\A[A-Z0-9_]{1,64}\\z"),
             Stage = SafeToken(result.FailureStage, "Installation", "\\A[A-Za-z0-9_-]{1,48}\\z"),
             Files = files,
-            RecentLogLines = detail
+            RecentLogLines = recentLogLines
         };
     }
 
