@@ -121,9 +121,9 @@ public sealed class InfrastructureTests : IDisposable
             byte[] Spki(NativeRecipientRequest request) =>
                 JsonDocument.Parse(request.RequestBytes).RootElement.GetProperty("recipient_spki").GetBytesFromBase64();
             var createdAt = now.ToUnixTimeSeconds();
-            var recipientSha = Hex(Spki(named));
-            var requestSha = Hex(Encoding.ASCII.GetBytes($"evvetec.native-recipient.v1\n1\n{releaseId}\n{named.Nonce}\n{createdAt}\n"
-                + $"{recipientSha}\n{Hex(Encoding.ASCII.GetBytes(token))}"));
+            var recipientSha = Sha256Hex(Spki(named));
+            var requestSha = Sha256Hex(Encoding.ASCII.GetBytes($"evvetec.native-recipient.v1\n1\n{releaseId}\n{named.Nonce}\n{createdAt}\n"
+                + $"{recipientSha}\n{Sha256Hex(Encoding.ASCII.GetBytes(token))}"));
             using var rsa = RSA.Create();
             rsa.ImportSubjectPublicKeyInfo(Spki(to), out _);
             var keyRelease = new
@@ -287,7 +287,7 @@ public sealed class InfrastructureTests : IDisposable
             schemaVersion = 1, issuer = NativeEnvelopeVerifier.Issuer, audience = NativeEnvelopeVerifier.Audience, channel = "private",
             documentId = Guid.NewGuid().ToString(), issuedAt = now.ToUnixTimeSeconds(), expiresAt = now.ToUnixTimeSeconds() + lifetimeSeconds, data
         });
-        var sha = Hex(payload);
+        var sha = Sha256Hex(payload);
         var signature = key.SignData(Encoding.UTF8.GetBytes($"evvetec.native-document.v1\n1\n{kind}\n{keyId}\n{sha}"),
             HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
         return JsonSerializer.SerializeToUtf8Bytes(new
@@ -297,12 +297,12 @@ public sealed class InfrastructureTests : IDisposable
         });
     }
 
-    private static string Hex(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
+    private static string Sha256Hex(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
     private static string Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     private static DownloadAuthorization Grant(byte[] content, string url) => new()
     {
-        Url = url, ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(10), PackageSize = content.Length, PackageSha256 = Hex(content)
+        Url = url, ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(10), PackageSize = content.Length, PackageSha256 = Sha256Hex(content)
     };
 
     private static HttpResponseMessage Bytes(HttpStatusCode status, Stream body, long length)
@@ -376,7 +376,7 @@ public sealed class InfrastructureTests : IDisposable
                 return Json(status, new { error = "invalid_grant" });
             }
             else if (form["refresh_token"] != _refreshToken || !_proofKey!.VerifyData(
-                         Encoding.ASCII.GetBytes($"evvetec.native-oauth-refresh.v1\n{ClientId}\n{Hex(Encoding.ASCII.GetBytes(_refreshToken))}"),
+                         Encoding.ASCII.GetBytes($"evvetec.native-oauth-refresh.v1\n{ClientId}\n{Sha256Hex(Encoding.ASCII.GetBytes(_refreshToken))}"),
                          Convert.FromBase64String(form["refresh_proof"]!), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
             {
                 return Json(HttpStatusCode.BadRequest, new { error = "invalid_grant" });
@@ -388,7 +388,7 @@ public sealed class InfrastructureTests : IDisposable
             return Json(HttpStatusCode.OK, new
             {
                 access_token = AccessToken, refresh_token = _refreshToken, expires_in = 300, token_type = "Bearer", scope = Scope,
-                cnf = new { spki_sha256 = Hex(bound) }
+                cnf = new { spki_sha256 = Sha256Hex(bound) }
             });
         }
 
