@@ -42,7 +42,7 @@ public sealed partial class DownloadsView:UserControl,IDisposable
  internal void RefreshRows()
  {
   // Download means an active job at step 0, install means an active job at step 1 or 2, and
-  // completed means a successful job. The counts on line 153 must use the same rules.
+  // completed means a successful job. The counts set below use the same rules.
   var rows=_model.Operations.Where(o=>o.Title.Contains(Search.Text,StringComparison.CurrentCultureIgnoreCase)).Where(o=>_filter switch{"download"=>o.Active&&o.Step==0,"install"=>o.Active&&o.Step is 1 or 2,"completed"=>o.Successful,_=>true}).ToArray();
   All.Content=$"Tümü ({_model.Operations.Count})";Downloading.Content=$"İndirilenler ({_model.Operations.Count(o=>o.Active&&o.Step==0)})";Installing.Content=$"Kurulumda ({_model.Operations.Count(o=>o.Active&&o.Step is 1 or 2)})";Completed.Content=$"Tamamlananlar ({_model.Operations.Count(o=>o.Successful)})";
   // Captures the selection before the edits to _rows, because a removal can raise SelectionChanged
