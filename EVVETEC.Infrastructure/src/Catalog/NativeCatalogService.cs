@@ -46,7 +46,7 @@ public sealed class NativeCatalogService : ICatalogService
         _installationMetadataForRelease = installationMetadataForRelease;
     }
 
-    // PKG-34: son başarılı platform durumu (henüz okunmadıysa null).
+    // Son başarılı platform durumu (henüz okunmadıysa null).
     public NativePlatformStatusSnapshot? LastPlatformStatus => _lastPlatformStatus;
 
     public async Task<JsonElement> DocumentAsync(string kind, string? id = null, CancellationToken ct = default) =>
@@ -530,7 +530,7 @@ public sealed class NativeCatalogService : ICatalogService
         return def;
     }
 
-    // PKG-34: platform durumu ve duyuruları; ETag ile 304 yanıtında son durum kullanılır.
+    // Platform durumu ve duyuruları; ETag ile 304 yanıtında son durum kullanılır.
     // Hiçbir hata istemciyi durdurmaz: son bilinen _lastPlatformStatus döndürülür.
     public async Task<NativePlatformStatusSnapshot?> GetPlatformStatusAsync(CancellationToken ct = default)
     {
