@@ -75,14 +75,14 @@ public sealed class HttpGameDeliveryService : IGameDeliveryService
             }
             catch (HttpRequestException exception)
             {
-                var client = exception.HttpRequestError switch
+                var reasonCode = exception.HttpRequestError switch
                 {
                     HttpRequestError.NameResolutionError => "MANIFEST_DNS_FAILED",
                     HttpRequestError.SecureConnectionError => "MANIFEST_TLS_FAILED",
                     _ => "MANIFEST_TRANSPORT_FAILED"
                 };
                 throw new ManifestDownloadException(
-                    client,
+                    reasonCode,
                     safeExceptionType: nameof(HttpRequestException),
                     retryAttempt: attempt,
                     retryMax: maxAttempts);
