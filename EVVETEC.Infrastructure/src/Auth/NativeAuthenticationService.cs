@@ -365,8 +365,8 @@ public sealed partial class NativeAuthenticationService : IAuthenticationService
 
                     if (code is null)
                     {
-                        var otherCallback = BuildCallbackHtml(false, "Giriş doğrulaması tamamlanamadı. OF Launcher üzerinden yeniden deneyebilirsiniz.");
-                        await WriteHttpResponseAsync(stream, 400, "text/html; charset=utf-8", otherCallback, null, deadline.Token).ConfigureAwait(false);
+                        var failurePage = BuildCallbackHtml(false, "Giriş doğrulaması tamamlanamadı. OF Launcher üzerinden yeniden deneyebilirsiniz.");
+                        await WriteHttpResponseAsync(stream, 400, "text/html; charset=utf-8", failurePage, null, deadline.Token).ConfigureAwait(false);
                         continue;
                     }
 
