@@ -484,12 +484,12 @@ public sealed partial class NativeAuthenticationService : IAuthenticationService
             // The buffer is decoded again after every read. That is cheap here because it never
             // grows past 8 KB.
             var request = Encoding.ASCII.GetString(buffer, 0, total);
-            var line = request.IndexOf("\r\n", StringComparison.Ordinal);
+            var lineEnd = request.IndexOf("\r\n", StringComparison.Ordinal);
             // The request line is parsed only once the blank line ending the headers has arrived.
             // Only the method and target are used.
-            if (line > 0 && request.Contains("\r\n\r\n", StringComparison.Ordinal))
+            if (lineEnd > 0 && request.Contains("\r\n\r\n", StringComparison.Ordinal))
             {
-                var parts = request[..line].Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+                var parts = request[..lineEnd].Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
                 return parts.Length >= 2 ? (parts[0], parts[1]) : (null, null);
             }
         }
