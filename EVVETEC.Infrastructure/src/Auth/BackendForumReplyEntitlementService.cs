@@ -58,7 +58,7 @@ public sealed class BackendForumReplyEntitlementService(
         var key = (httpFactory.AuthenticationRevision, gameId.ToLowerInvariant(), forceRefresh);
         var startNetwork = false;
         CheckFlight flight;
-        ForumReplyEntitlementResult perspective;
+        ForumReplyEntitlementResult sharedResult;
         lock (_gate)
         {
             var now = timeProvider?.GetUtcNow() ?? DateTimeOffset.UtcNow;
@@ -95,7 +95,7 @@ public sealed class BackendForumReplyEntitlementService(
             _ = CompleteCheckAsync(key, gameId, forceRefresh, flight);
         }
 
-        perspective = await flight.Completion.Task.WaitAsync(ct).ConfigureAwait(false);
+        sharedResult = await flight.Completion.Task.WaitAsync(ct).ConfigureAwait(false);
         ct.ThrowIfCancellationRequested();
         // The session changed while waiting, so the result belongs to another member and is
         // discarded.
@@ -103,7 +103,7 @@ public sealed class BackendForumReplyEntitlementService(
         {
             return Unavailable(gameId, "FORUM_SESSION_CHANGED");
         }
-        return Copy(perspective, reused: !flight.ClaimDelivery());
+        return Copy(sharedResult, reused: !flight.ClaimDelivery());
     }
 
     private async Task CompleteCheckAsync(
