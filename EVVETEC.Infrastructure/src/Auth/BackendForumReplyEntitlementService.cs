@@ -121,7 +121,7 @@ public sealed class BackendForumReplyEntitlementService(
             lock (_gate)
             {
                 if (result.HttpStatus == (int)HttpStatusCode.TooManyRequests &&
-                    key.Item1 == httpFactory.AuthenticationRevision)
+                    key.Revision == httpFactory.AuthenticationRevision)
                 {
                     var now = timeProvider?.GetUtcNow() ?? DateTimeOffset.UtcNow;
                     var seconds = result.RetryAfterSeconds ?? 10;
@@ -131,7 +131,7 @@ public sealed class BackendForumReplyEntitlementService(
                         : now.AddSeconds(seconds);
                     // The cooldown covers every game for this revision and freshness flag, not
                     // only the game that got the 429.
-                    _cooldowns[(key.Item1, key.Item3)] = (retryAfter, flight);
+                    _cooldowns[(key.Revision, key.Fresh)] = (retryAfter, flight);
                 }
                 // Removing the pending entry, storing the cooldown and publishing the result all
                 // happen in one locked step. A new caller therefore sees either the in-flight
