@@ -734,7 +734,7 @@ public sealed class NativeCatalogService : ICatalogService
     public static List<NativeAnnouncementDefinition> ParseAnnouncements(JsonElement container)
     {
         const int maximumAnnouncements = 20;
-        var realPublishedItemCount = 0;
+        var rowNumber = 0;
         var result = new List<NativeAnnouncementDefinition>();
         if (!container.TryGetProperty("announcements", out var rows) || rows.ValueKind != JsonValueKind.Array) return result;
         foreach (var value in rows.EnumerateArray())
@@ -744,12 +744,12 @@ public sealed class NativeCatalogService : ICatalogService
             if (result.Count >= maximumAnnouncements) break;
             // The counter includes rows skipped for empty text, so generated ids keep each row's
             // position; the third row gets "ann-3".
-            realPublishedItemCount++;
+            rowNumber++;
             var id = ReadFlexibleId(value, "id", 80);
             var title = OptionalText(value, "title", 180)?.Trim() ?? string.Empty;
             var message = OptionalText(value, "message", 600)?.Trim() ?? OptionalText(value, "body", 600)?.Trim() ?? string.Empty;
             if (string.IsNullOrWhiteSpace(title) && string.IsNullOrWhiteSpace(message)) continue;
-            id = string.IsNullOrWhiteSpace(id) ? $"ann-{realPublishedItemCount}" : id;
+            id = string.IsNullOrWhiteSpace(id) ? $"ann-{rowNumber}" : id;
             var actionUrl = (OptionalText(value, "targetUrl", 400)?.Trim() ?? OptionalText(value, "actionUrl", 400)?.Trim());
             // Links not allowed by the branding check are dropped while the announcement itself is
             // kept.
@@ -788,12 +788,12 @@ public sealed class NativeCatalogService : ICatalogService
         // array.
         if (!container.TryGetProperty("sponsorCampaigns", out var rows) || rows.ValueKind != JsonValueKind.Array)
             if (!container.TryGetProperty("sponsors", out rows) || rows.ValueKind != JsonValueKind.Array) return result;
-        var realPublishedItemCount = 0;
+        var rowNumber = 0;
         foreach (var value in rows.EnumerateArray())
         {
             if (value.ValueKind != JsonValueKind.Object) break;
             if (result.Count >= maximumSponsorCampaigns) break;
-            realPublishedItemCount++;
+            rowNumber++;
             var name = OptionalText(value, "sponsorName", 120)?.Trim() ?? OptionalText(value, "name", 120)?.Trim() ?? string.Empty;
             var title = OptionalText(value, "title", 180)?.Trim() ?? name;
             var targetUrl = OptionalText(value, "targetUrl", 400)?.Trim() ?? string.Empty;
@@ -812,7 +812,7 @@ public sealed class NativeCatalogService : ICatalogService
             result.Add(new SponsorCampaignDefinition
             {
                 // Avoid duplicate IDs when multiple legacy rows share one game/sponsor.
-                Id = ReadFlexibleId(value, "id", 80) ?? ReadFlexibleId(value, "campaignId", 80) ?? $"sp-{realPublishedItemCount}",
+                Id = ReadFlexibleId(value, "id", 80) ?? ReadFlexibleId(value, "campaignId", 80) ?? $"sp-{rowNumber}",
                 SponsorName = string.IsNullOrWhiteSpace(name) ? title : name, Title = title,
                 ShortText = OptionalText(value, "shortText", 400)?.Trim() ?? OptionalText(value, "description", 400)?.Trim() ?? string.Empty,
                 CtaText = OptionalText(value, "ctaText", 60)?.Trim() ?? "İncele",
