@@ -799,7 +799,7 @@ public sealed class NativeCatalogService : ICatalogService
             var targetUrl = OptionalText(value, "targetUrl", 400)?.Trim() ?? string.Empty;
             if (string.IsNullOrWhiteSpace(title)) continue;
             // A non-https target skips the whole campaign; an empty target keeps it.
-            if (!string.IsNullOrEmpty(targetUrl) && (!Uri.TryCreate(targetUrl, UriKind.Absolute, out var tu) || !string.Equals(tu.Scheme, "https", StringComparison.OrdinalIgnoreCase))) continue;
+            if (!string.IsNullOrEmpty(targetUrl) && (!Uri.TryCreate(targetUrl, UriKind.Absolute, out var targetUri) || !string.Equals(targetUri.Scheme, "https", StringComparison.OrdinalIgnoreCase))) continue;
             var gameId = ReadFlexibleId(value, "gameId", 80) ?? defaultGameId;
             var placementText = OptionalText(value, "placement", 40)?.Trim().ToUpperInvariant();
             var placement = placementText switch
