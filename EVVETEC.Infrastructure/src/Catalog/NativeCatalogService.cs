@@ -1221,12 +1221,12 @@ public sealed class NativeCatalogService : ICatalogService
     private static List<string> StringList(JsonElement obj, string name, int maxItems, int maxLen)
     {
         var list = new List<string>();
-        if (!obj.TryGetProperty(name, out var v) || v.ValueKind != JsonValueKind.Array) return list;
-        foreach (var s in v.EnumerateArray())
+        if (!obj.TryGetProperty(name, out var items) || items.ValueKind != JsonValueKind.Array) return list;
+        foreach (var item in items.EnumerateArray())
         {
-            if (s.ValueKind == JsonValueKind.String)
+            if (item.ValueKind == JsonValueKind.String)
             {
-                var text = s.GetString();
+                var text = item.GetString();
                 // Empty and over-length strings are skipped silently, while non-string entries are
                 // ignored.
                 if (text is { Length: > 0 } && text.Length <= maxLen)
