@@ -80,7 +80,7 @@ public sealed class NativeCatalogService : ICatalogService
         using var response = await GetWithTransientRetryAsync(relative + "?schema_version=1", ct).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         // Response bodies are capped at 2 MiB before signature verification.
-        var bytes = await NativeHttp.BytesAsync(response, 2 * 1024 * 1024, ct).ConfigureAwait(false);
+        var bytes = await NativeHttp.BytesAsync(response, NativeEnvelopeVerifier.MaximumBytes, ct).ConfigureAwait(false);
         var verified = NativeEnvelopeVerifier.Verify(bytes.AsMemory(), kind, _options.CatalogPins, ServerClock.UtcNow);
         // Every successful catalog read, including the one made on behalf of a release, refreshes
         // the reuse cache with its time and authentication revision.
