@@ -133,7 +133,7 @@ public static class PermanentEncryptedPackage
         // 16-byte key id 56-71, nonce prefix 72-79, identity lengths 80 and 82, variant flag 84,
         // then ASCII game id and version from 88.
         byte[] h=new byte[FixedHeader+m.GameId.Length+m.PatchVersion.Length];Magic.CopyTo(h,0);BinaryPrimitives.WriteUInt32LittleEndian(h.AsSpan(8),3);BinaryPrimitives.WriteUInt32LittleEndian(h.AsSpan(12),checked((uint)chunkSize));
-        BinaryPrimitives.WriteUInt64LittleEndian(h.AsSpan(TagSize),checked((ulong)m.PackageSize));Convert.FromHexString(m.PackageSha256).CopyTo(h,24);Convert.FromHexString(keyId).CopyTo(h,56);prefix.CopyTo(h,72);
+        BinaryPrimitives.WriteUInt64LittleEndian(h.AsSpan(16),checked((ulong)m.PackageSize));Convert.FromHexString(m.PackageSha256).CopyTo(h,24);Convert.FromHexString(keyId).CopyTo(h,56);prefix.CopyTo(h,72);
         BinaryPrimitives.WriteUInt16LittleEndian(h.AsSpan(80),checked((ushort)m.GameId.Length));BinaryPrimitives.WriteUInt16LittleEndian(h.AsSpan(82),checked((ushort)m.PatchVersion.Length));
         // Any variant other than "full" is stored as 1.
         h[84]=(byte)(variant=="full"?0:1);System.Text.Encoding.ASCII.GetBytes(m.GameId).CopyTo(h,FixedHeader);System.Text.Encoding.ASCII.GetBytes(m.PatchVersion).CopyTo(h,FixedHeader+m.GameId.Length);
