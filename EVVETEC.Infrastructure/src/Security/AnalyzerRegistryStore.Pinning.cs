@@ -95,22 +95,22 @@ public sealed class AnalyzerRegistryStore : IDisposable
     private AnalyzerRegistryResult Validate(AnalyzerModuleRegistry registry, bool requireFresh)
     {
         // Strictly amplification-bounded structure validation before signature canonicalization/ECDSA work.
-        const int maximumModuleIdBytes = 80;
-        const int maximumVersionBytes = 32;
-        const int maximumSignatureBytes = 128;
-        const int maximumDownloadUrlBytes = 2048;
-        const int maximumPayloadFormatBytes = 32;
-        const int maximumEntryPointBytes = 240;
+        const int maximumModuleIdLength = 80;
+        const int maximumVersionLength = 32;
+        const int maximumSignatureLength = 128;
+        const int maximumDownloadUrlLength = 2048;
+        const int maximumPayloadFormatLength = 32;
+        const int maximumEntryPointLength = 240;
         const int maximumAnalysisKinds = 32;
-        const int maximumAnalysisKindBytes = 80;
+        const int maximumAnalysisKindLength = 80;
         const int maximumEngines = 10;
-        const int maximumRuntimeBytes = 32;
-        const int maximumMinimumCoreVersionBytes = 32;
-        const int maximumSigningKeyIdBytes = 80;
+        const int maximumRuntimeLength = 32;
+        const int maximumMinimumCoreVersionLength = 32;
+        const int maximumSigningKeyIdLength = 80;
         const int maximumModules = 128;
         const int maximumRevokedHashes = 4_096;
         if (registry.Revision < _minimumRevision || registry.Modules is null || registry.Modules.Count > maximumModules || registry.RevokedPayloadHashes is null || registry.RevokedPayloadHashes.Count > maximumRevokedHashes || registry.Modules.Any(module => module is null) || registry.Modules.GroupBy(module => (module.ModuleId, module.Version)).Any(group => group.Count() > 1) || registry.Modules.Any(module =>
-            module.ModuleId is not { Length: >= 2 and <= maximumModuleIdBytes } || module.Version is not { Length: <= maximumVersionBytes } || module.Signature is not { Length: <= maximumSignatureBytes } || module.DownloadUrl is not { Length: <= maximumDownloadUrlBytes } || module.PayloadFormat is not { Length: <= maximumPayloadFormatBytes } || module.EntryPoint is not { Length: <= maximumEntryPointBytes } || module.AnalysisKinds is not { Length: <= maximumAnalysisKinds } || module.AnalysisKinds.Any(kind => kind is null || kind.Length > maximumAnalysisKindBytes) || module.SupportedEngines is not { Length: <= maximumEngines } || module.Runtime is not { Length: <= maximumRuntimeBytes } || module.MinimumCoreVersion is not { Length: <= maximumMinimumCoreVersionBytes } || module.SigningKeyId is not { Length: <= maximumSigningKeyIdBytes } || module.PayloadSha256 is not { Length: 64 }) || registry.RevokedPayloadHashes.Any(hash => hash is not { Length: 64 } || !hash.All(Uri.IsHexDigit)) || registry.RevokedPayloadHashes.Distinct(StringComparer.OrdinalIgnoreCase).Count() != registry.RevokedPayloadHashes.Count) return new(false, "REGISTRY_INVALID");
+            module.ModuleId is not { Length: >= 2 and <= maximumModuleIdLength } || module.Version is not { Length: <= maximumVersionLength } || module.Signature is not { Length: <= maximumSignatureLength } || module.DownloadUrl is not { Length: <= maximumDownloadUrlLength } || module.PayloadFormat is not { Length: <= maximumPayloadFormatLength } || module.EntryPoint is not { Length: <= maximumEntryPointLength } || module.AnalysisKinds is not { Length: <= maximumAnalysisKinds } || module.AnalysisKinds.Any(kind => kind is null || kind.Length > maximumAnalysisKindLength) || module.SupportedEngines is not { Length: <= maximumEngines } || module.Runtime is not { Length: <= maximumRuntimeLength } || module.MinimumCoreVersion is not { Length: <= maximumMinimumCoreVersionLength } || module.SigningKeyId is not { Length: <= maximumSigningKeyIdLength } || module.PayloadSha256 is not { Length: 64 }) || registry.RevokedPayloadHashes.Any(hash => hash is not { Length: 64 } || !hash.All(Uri.IsHexDigit)) || registry.RevokedPayloadHashes.Distinct(StringComparer.OrdinalIgnoreCase).Count() != registry.RevokedPayloadHashes.Count) return new(false, "REGISTRY_INVALID");
         // Lifetime must be positive and at most one day; IssuedAt may lead the local clock by up
         // to five minutes.
         var now = _clock.GetUtcNow(); if (registry.ValidUntil <= registry.IssuedAt || registry.ValidUntil - registry.IssuedAt > TimeSpan.FromDays(1) || registry.IssuedAt > now.AddMinutes(5)) return new(false, "REGISTRY_TIME_INVALID");
@@ -118,7 +118,7 @@ public sealed class AnalyzerRegistryStore : IDisposable
         {
             // Signatures under 80 chars are refused before Base64 decoding. FormatException and
             // CryptographicException both map to SIGNATURE_INVALID.
-            var signature = registry.Signature; if (signature is null || signature.Length is < 80 or > maximumSignatureBytes) return new(false, "REGISTRY_SIGNATURE_INVALID"); using var key = ECDsa.Create(); key.ImportSubjectPublicKeyInfo(_key, out _); return key.VerifyData(Encoding.UTF8.GetBytes(AnalyzerRegistrySigningPayload.Create(registry)), Convert.FromBase64String(registry.Signature), HashAlgorithmName.SHA256) ? new(true, "REGISTRY_VERIFIED", registry.Revision) : new(false, "REGISTRY_SIGNATURE_INVALID");
+            var signature = registry.Signature; if (signature is null || signature.Length is < 80 or > maximumSignatureLength) return new(false, "REGISTRY_SIGNATURE_INVALID"); using var key = ECDsa.Create(); key.ImportSubjectPublicKeyInfo(_key, out _); return key.VerifyData(Encoding.UTF8.GetBytes(AnalyzerRegistrySigningPayload.Create(registry)), Convert.FromBase64String(registry.Signature), HashAlgorithmName.SHA256) ? new(true, "REGISTRY_VERIFIED", registry.Revision) : new(false, "REGISTRY_SIGNATURE_INVALID");
         }
         catch (Exception ex) when (ex is FormatException or CryptographicException) { return new(false, "REGISTRY_SIGNATURE_INVALID"); }
     }
