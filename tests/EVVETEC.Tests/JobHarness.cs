@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using EVVETEC.Application;
 using EVVETEC.Stubs.Backend;
@@ -24,8 +25,18 @@ public sealed class JobHarness : IAsyncDisposable
     public CancellationToken Ct => _timeout.Token;
     readonly CancellationTokenSource _timeout = new(TimeSpan.FromMinutes(2));
 
-    public static async Task<JobHarness> StartAsync(bool signIn = true, string? dataFolder = null, Action<StandInState>? arrange = null)
+    public static Task<JobHarness> StartAsync(bool signIn = true, string? dataFolder = null, Action<StandInState>? arrange = null)
     {
+        // The job goes on on a UI thread of its own, as the window's handlers do, so the view model and
+        // the progress reports it makes run one at a time. Set outside an async method, the context
+        // stays for the caller's awaits.
+        SynchronizationContext.SetSynchronizationContext(new UiThread());
+        return StartOnUiThreadAsync(signIn, dataFolder, arrange);
+    }
+
+    static async Task<JobHarness> StartOnUiThreadAsync(bool signIn, string? dataFolder, Action<StandInState>? arrange)
+    {
+        await Task.Yield();
         var harness = new JobHarness();
         harness.Backend = await StandInBackend.StartAsync(dataFolder ?? ExampleData, harness.Ct);
         arrange?.Invoke(harness.Backend.State);
@@ -59,5 +70,20 @@ public sealed class JobHarness : IAsyncDisposable
         }
         await Backend.DisposeAsync();
         _timeout.Dispose();
+    }
+
+    /// <summary>One thread that runs the work posted to it in order, as the window's UI thread does.</summary>
+    sealed class UiThread : SynchronizationContext
+    {
+        readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> _work = new();
+
+        public UiThread() => new Thread(() =>
+        {
+            SetSynchronizationContext(this);
+            foreach (var (callback, state) in _work.GetConsumingEnumerable()) callback(state);
+        }) { IsBackground = true }.Start();
+
+        public override void Post(SendOrPostCallback callback, object? state) => _work.Add((callback, state));
+        public override SynchronizationContext CreateCopy() => this;
     }
 }
