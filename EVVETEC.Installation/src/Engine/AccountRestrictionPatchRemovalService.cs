@@ -124,7 +124,6 @@ public sealed class AccountRestrictionPatchRemovalService
             {
                 var currentPath=GetSafePath(record.GamePath,relativePath);
                 if(!File.Exists(currentPath)) continue;
-                presentBefore.Add(relativePath);
                 var transactionPath=GetSafePath(transactionDirectory,relativePath);
                 Directory.CreateDirectory(Path.GetDirectoryName(transactionPath)!);
                 File.Copy(currentPath,transactionPath,true);
