@@ -250,12 +250,12 @@ public sealed class LauncherDiagnosticLogService : ILauncherDiagnosticService
     private static bool IsSecretKey(string key)
     {
         // Folds '-' and '.' into '_' and lowercases, so "Access-Token" and "access.token" both
-        // match "access_token". Keys and fragments are also compared with underscores removed, so
-        // camel-case keys such as "grantToken" match "grant_token".
+        // match "access_token". Keys and fragments are compared lower-case with underscores removed,
+        // so camel-case keys such as "grantToken" match "grant_token" too.
         var normalized = key.Replace("-", "_", StringComparison.Ordinal).Replace(".", "_", StringComparison.Ordinal).ToLowerInvariant();
         var compact = normalized.Replace("_", "", StringComparison.Ordinal);
-        return SecretKeyFragments.Any(fragment => normalized.Contains(fragment, StringComparison.Ordinal)
-            || compact.Contains(fragment.Replace("_", "", StringComparison.Ordinal).ToLowerInvariant(), StringComparison.Ordinal));
+        return SecretKeyFragments.Any(fragment =>
+            compact.Contains(fragment.Replace("_", "", StringComparison.Ordinal).ToLowerInvariant(), StringComparison.Ordinal));
     }
 
     private static void AddTextEntry(ZipArchive archive, string name, string content)
