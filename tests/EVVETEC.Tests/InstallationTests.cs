@@ -76,6 +76,24 @@ public sealed class InstallationTests : IDisposable
     }
 
     [Fact]
+    public async Task CleaningAPriorPatchAfterTheGameFolderMovedRestoresIntoTheNewFolder()
+    {
+        var folder = Dir("Game");
+        File.WriteAllText(Path.Combine(folder, "data.txt"), "english");
+        var backups = new BackupEngine(Dir("Backups"));
+        var backup = await backups.BackupFilesAsync("game", folder, StoreProvider.Manual, "1.0", ["data.txt"], new Progress<string>());
+        File.WriteAllText(Path.Combine(folder, "data.txt"), "türkçe");
+        var moved = Path.Combine(_root, "Moved");
+        Directory.Move(folder, moved);
+        Assert.NotNull(await backups.DiscoverGameFolderBackupAsync("game", moved));
+
+        var result = await backups.CleanupObsoletePriorPatchFilesAsync(backup.BackupId!, ["data.txt"], new HashSet<string>(), moved, new Progress<string>());
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal("english", File.ReadAllText(Path.Combine(moved, "data.txt")));
+    }
+
+    [Fact]
     public async Task ZipEntryClimbingOutOfItsFolderIsRefusedBeforeAnythingIsWritten()
     {
         var zipPath = Path.Combine(_root, "evil.zip");

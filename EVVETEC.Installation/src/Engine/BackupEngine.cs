@@ -417,7 +417,8 @@ public sealed class BackupEngine : IBackupService
         HashSet<string>? modifiedFiles,
         IProgress<string> log,
         bool deleteBackupAfterRestore,
-        CancellationToken ct)
+        CancellationToken ct,
+        string? gamePath = null)
     {
         var restoredFiles = new List<string>();
         // Each pending write holds the handle opened during preflight, or null when the target did
@@ -450,6 +451,7 @@ public sealed class BackupEngine : IBackupService
                 }
                 return RestoreResult.Fail("Yedek metadatası bulunamadı.");
             }
+            metadata.GamePath = gamePath ?? metadata.GamePath;
 
             // If the game folder itself is gone there is nothing to restore into; a full rollback
             // then just removes the backup, while any other mode keeps it and fails.
@@ -1863,10 +1865,8 @@ public sealed class BackupEngine : IBackupService
         }
 
         log.Report($"Önceki yama sürümünden kalan {pathsToCleanup.Count} eski dosya temizleniyor...");
-        // Backup.GamePath is only adjusted on this local copy; RestoreCoreAsync re-reads metadata
-        // by id, so the restore still uses the game path stored on disk or filled in by
-        // ReadNormalizedMetadataAsync.
-        return await RestoreCoreAsync(cleanBackupId, pathsToCleanup, log, deleteBackupAfterRestore: false, ct);
+        // RestoreCoreAsync re-reads metadata by id, so the adjusted game path is handed to it.
+        return await RestoreCoreAsync(cleanBackupId, pathsToCleanup, log, deleteBackupAfterRestore: false, ct, backup.GamePath);
     }
 
     /// <summary>
